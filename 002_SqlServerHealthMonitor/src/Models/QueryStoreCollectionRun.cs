@@ -1,0 +1,40 @@
+namespace SqlServerHealthMonitor.Models;
+
+/// <summary>
+/// Lifecycle of one Query Store collection run.
+/// </summary>
+public enum QueryStoreRunStatus
+{
+    /// <summary>
+    /// Running is 0, so a run reads as Running until a final status is assigned.
+    /// </summary>
+    Running = 0,
+    Succeeded = 1,
+    /// <summary>
+    /// At least one branch failed while another succeeded - some work was collected, but not
+    /// the whole run.
+    /// </summary>
+    Partial = 2,
+    Failed = 3
+}
+
+/// <summary>
+/// Why a collection run was skipped or found no usable data.
+/// </summary>
+public enum QueryStoreSkipReason
+{
+    /// <summary>
+    /// Unknown is 0, the value of a run that has no recorded reason.
+    /// </summary>
+    Unknown = 0,
+    NotEnabled = 1,
+    ReadOnly = 2,
+    VersionTooOld = 3,
+    PermissionDenied = 4,
+    Timeout = 5,
+    Error = 6,
+    /// <summary>
+    /// Collectible but nothing material, so no rows were written.
+    /// </summary>
+    NoData = 7,
+}
