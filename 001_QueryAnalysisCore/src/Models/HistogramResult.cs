@@ -1,17 +1,6 @@
 namespace QueryAnalysis.Core.Models
 {
     /// <summary>
-    /// Where a filtered value lies relative to a histogram.
-    /// </summary>
-    public enum HistogramValuePosition
-    {
-        /// <summary>The value could not be compared against the histogram.</summary>
-        NotComparable,
-        Between,
-        NoMatchingSlice,
-    }
-
-    /// <summary>
     /// One step of a histogram.
     /// </summary>
     public class HistogramStep
@@ -76,8 +65,8 @@ namespace QueryAnalysis.Core.Models
         /// </summary>
         public double MinRows { get; init; }
         public double MaxRows { get; init; }
-        public bool LowerBoundAboveHistogram { get; init; }
-        public bool UpperBoundBelowHistogram { get; init; }
+        public bool LowerBoundAboveHistogram { get; set; }
+        public bool UpperBoundBelowHistogram { get; set; }
     }
 
     /// <summary>

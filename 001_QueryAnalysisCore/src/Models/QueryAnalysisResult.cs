@@ -1,5 +1,3 @@
-using QueryAnalysis.Core.Analysis;
-
 namespace QueryAnalysis.Core.Models;
 
 /// <summary>

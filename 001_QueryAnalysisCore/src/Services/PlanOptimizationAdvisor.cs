@@ -313,7 +313,7 @@ public static class PlanOptimizationAdvisor
     {
         // A plan from SQL text alone has no compiled values, so this finding applies only to plans
         // that came from a run or the cache.
-        if (plan.Source == PlanSource.SqlText) return; // Nothing has been run, nothing was sniffed.
+        if (plan.Source == PlanSource.Estimated) return; // Nothing has been run, nothing was sniffed.
 
         // Parameters without a value are left out, so the list can be shorter than the parameter
         // list itself.
@@ -615,7 +615,7 @@ public static class PlanOptimizationAdvisor
 
         // Run in SSMS with ARITHABORT ON, the application gets a different plan: a
         // different cache entry, its own parameter sniff, its own regressions.
-        if (plan.Source != PlanSource.SqlText
+        if (plan.Source != PlanSource.Estimated
             && statements.Any(s => s.SetOptions is { ArithAbort: false }))
         {
             // This is reported once, however many statements were compiled with ARITHABORT OFF. A

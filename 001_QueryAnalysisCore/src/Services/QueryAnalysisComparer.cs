@@ -36,17 +36,17 @@ public sealed class QueryComparison
     public List<string> ResolvedSuggestions { get; init; } = [];
 
     /// <summary>
-    /// Same and New directions do not count here. A null PlanChanged, meaning the plans could not
+    /// Unchanged and Incomparable directions do not count here. A null PlanChanged, meaning the plans could not
     /// be compared, also counts as unchanged.
     /// </summary>
-    public bool AnythingChanged => Metrics.Any(m => m.Direction is ComparisonDirection.Improved or ComparisonDirection.Regressed)
+    public bool AnythingChanged => Metrics.Any(m => m.Direction is ComparisonDirection.Better or ComparisonDirection.Worse)
         || PlanChanged == true || NewSuggestions.Count > 0 || ResolvedSuggestions.Count > 0;
 }
 
 public static class QueryAnalysisComparer
 {
     /// <summary>
-    /// A real run has noise, so a move inside this band is reported as <c>same</c> rather than
+    /// A real run has noise, so a move inside this band is reported as <c>Unchanged</c> rather than
     /// as an improvement nobody can act on.
     /// </summary>
     public const double NoiseBandPercent = 10.0;
@@ -89,8 +89,8 @@ public static class QueryAnalysisComparer
         var b = before is > 0 ? before : null;
         var a = after is > 0 ? after : null;
 
-        // If only one side has a measurement, the direction is New whichever side is missing. If
-        // neither side has one, it is Same. PercentChange stays null in both cases.
+        // If only one side has a measurement, the direction is Incomparable whichever side is missing. If
+        // neither side has one, it is Unchanged. PercentChange stays null in both cases.
         if (b is null || a is null)
         {
             return new MetricDelta
@@ -98,13 +98,13 @@ public static class QueryAnalysisComparer
                 Key = key,
                 Before = b,
                 After = a,
-                Direction = b is null && a is null ? ComparisonDirection.Same : ComparisonDirection.New,
+                Direction = b is null && a is null ? ComparisonDirection.Unchanged : ComparisonDirection.Incomparable,
             };
         }
 
         // Worked example: before 200, after 150 gives (150 − 200) / 200 × 100 = −25, which is
-        // outside the band and lower, so Improved. Before 100, after 108 gives 8, which is inside
-        // the band, so Same.
+        // outside the band and lower, so Better. Before 100, after 108 gives 8, which is inside
+        // the band, so Unchanged.
         var change = (a.Value - b.Value) / b.Value * 100.0;
         var better = higherIsBetter ? a > b : a < b;
 
@@ -115,8 +115,8 @@ public static class QueryAnalysisComparer
             After = a,
             PercentChange = change,
             Direction = Math.Abs(change) < NoiseBandPercent
-                ? ComparisonDirection.Same
-                : better ? ComparisonDirection.Improved : ComparisonDirection.Regressed,
+                ? ComparisonDirection.Unchanged
+                : better ? ComparisonDirection.Better : ComparisonDirection.Worse,
         };
     }
 

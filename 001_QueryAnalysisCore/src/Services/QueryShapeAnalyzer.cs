@@ -203,8 +203,8 @@ public static class QueryShapeAnalyzer
     private static QueryExpressionKind Classify(ScalarExpression expression) => expression switch
     {
         FunctionCall call when call.OverClause != null => QueryExpressionKind.WindowFunction,
-        FunctionCall call when IsAggregate(call) => QueryExpressionKind.Aggregation,
-        FunctionCall => QueryExpressionKind.FunctionCall,
+        FunctionCall call when IsAggregate(call) => QueryExpressionKind.Aggregate,
+        FunctionCall => QueryExpressionKind.Function,
         SearchedCaseExpression or SimpleCaseExpression => QueryExpressionKind.Case,
         CastCall or ConvertCall => QueryExpressionKind.Conversion,
         BinaryExpression => QueryExpressionKind.Arithmetic,
