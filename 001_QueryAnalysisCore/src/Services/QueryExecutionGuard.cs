@@ -28,9 +28,6 @@ public static class QueryExecutionGuard
             return new ExecutionVerdict(false, $"The batch does not parse: {errors[0].Message} (line {errors[0].Line}).", "PARSE");
 
         var statements = (fragment as TSqlScript)?.Batches.SelectMany(b => b.Statements).ToList() ?? [];
-        if (!statements.OfType<SelectStatement>().Any())
-            return new ExecutionVerdict(false, "The batch holds no SELECT statement.", "OTHER");
-
         foreach (var statement in statements)
         {
             var refusal = statement switch
@@ -50,6 +47,8 @@ public static class QueryExecutionGuard
                     refusal.Item1);
         }
 
-        return new ExecutionVerdict(true, "Read-only SELECT batch.");
+        return statements.OfType<SelectStatement>().Any()
+            ? new ExecutionVerdict(true, "Read-only SELECT batch.")
+            : new ExecutionVerdict(false, "The batch holds no SELECT statement.", "OTHER");
     }
 }

@@ -39,7 +39,11 @@ public class QueryStructureAnalyzer
             return new QueryStructure { ParseSucceeded = false, ParseError = message };
         }
 
-        var visitor = new StructureVisitor();
+        // The first walk fills the alias map; the second resolves every clause against it, so a
+        // select list or join condition that the tree visits before its FROM still resolves.
+        var aliasPass = new StructureVisitor();
+        fragment.Accept(aliasPass);
+        var visitor = new StructureVisitor(aliasPass.AliasToTable);
         fragment.Accept(visitor);
 
         // Distinct tables, preferring the most-qualified binding; alias-qualified references in
@@ -63,11 +67,11 @@ public class QueryStructureAnalyzer
     }
 
     /// <summary>
-    /// Single-pass visitor building both the alias map (referenced alias -> base table) and the
-    /// per-clause column references, resolving each reference back to a real table when its
-    /// qualifier is a known alias.
+    /// Visitor building both the alias map (referenced alias -> base table) and the per-clause
+    /// column references, resolving each reference back to a real table when its qualifier is a
+    /// known alias.
     /// </summary>
-    private sealed class StructureVisitor : TSqlFragmentVisitor
+    private sealed class StructureVisitor(Dictionary<string, string>? knownAliases = null) : TSqlFragmentVisitor
     {
         public List<QueryTableRef> Tables { get; } = new();
         public List<QueryColumnRef> WhereColumns { get; } = new();
@@ -80,7 +84,9 @@ public class QueryStructureAnalyzer
         /// Matching ignores case, matching SQL Server's usual case-insensitive identifiers, so
         /// "O.Id" and "o.Id" resolve alike.
         /// </summary>
-        private readonly Dictionary<string, string> _aliasToTable = new(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, string> _aliasToTable = new(knownAliases ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase);
+
+        public Dictionary<string, string> AliasToTable => _aliasToTable;
 
         public override void Visit(NamedTableReference node)
         {
@@ -118,8 +124,8 @@ public class QueryStructureAnalyzer
         }
 
         /// <summary>
-        /// Columns are resolved when the clause is visited, so an alias must already be in the map
-        /// by then; one declared later in the tree leaves its qualifier unresolved.
+        /// Columns are resolved when the clause is visited, against the aliases of the first walk
+        /// and those met so far.
         /// </summary>
         public override void Visit(WhereClause node)
         {

@@ -204,7 +204,7 @@ public class DashboardModel(
         // Bulk-ack-and-silence mutates alert state, so it is audited.
         await _audit.LogAsync(
             "Alerts.BulkAckAndSilence",
-            entityId: string.Join(",", ids),
+            target: string.Join(",", ids),
             details: $"ack={ok}/{ids.Count}, silences={silences}, minutes={silenceMinutes}",
             success: true);
 

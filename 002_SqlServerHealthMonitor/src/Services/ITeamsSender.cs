@@ -8,6 +8,6 @@ public interface ITeamsSender
     /// <summary>
     /// Only the facts dictionary and the token are optional.
     /// </summary>
-    Task<TeamsResult> SendAsync(string title, string message, string themeColor,
+    Task<TeamsResult> SendAsync(string title, string text, string themeColor,
         IDictionary<string, string>? facts = null, CancellationToken ct = default);
 }

@@ -243,6 +243,8 @@ public class MultiServerService : IMultiServerService
                     
                     // Determine server status based on metrics
                     var newStatus = healthMetrics.DetermineServerStatus();
+                    _dashboardCache.Upsert(BuildCacheSnapshot(server, healthMetrics, newStatus));
+                    await _alertingService.ClearServerUnreachableAsync(server.Id);
                     
                     // Update server status if changed
                     if (server.Status != newStatus)
@@ -265,6 +267,8 @@ public class MultiServerService : IMultiServerService
                     // Every failure in the steps above lands here, not just connectivity errors.
                     // An exception from history saving or alerting also marks the server Offline.
                     _logger.LogWarning(serverEx, "Server {ServerName} is not reachable", server.Name);
+                    _dashboardCache.MarkError(server.Id, server.Name, serverEx.Message);
+                    await _alertingService.FireServerUnreachableAsync(server.Id, serverEx.Message);
                     
                     // Mark server as offline if we can't connect
                     if (server.Status != ServerStatus.Offline)
@@ -282,6 +286,31 @@ public class MultiServerService : IMultiServerService
         {
             _logger.LogError(ex, "Error refreshing all server statuses");
         }
+    }
+
+    /// <summary>
+    /// The dashboard's copy of one reading, with the reasons behind a status other than Online.
+    /// </summary>
+    private static ServerDashboardSnapshot BuildCacheSnapshot(SqlServerInstance server, DatabaseHealthMetrics metrics, ServerStatus status)
+    {
+        var snapshot = new ServerDashboardSnapshot
+        {
+            ServerId = server.Id,
+            ServerName = server.Name,
+            Status = status,
+            CpuUsagePercent = metrics.CpuUsagePercent,
+            MemoryUsageMB = metrics.MemoryUsageMB,
+            ActiveConnections = metrics.ActiveConnections,
+            BlockedProcesses = metrics.BlockedProcesses,
+            CollectedAt = DateTime.UtcNow,
+            WaitStats = metrics.WaitStats
+        };
+        var severity = status == ServerStatus.Critical ? "critical" : "warning";
+        if (status != ServerStatus.Online && metrics.CpuUsagePercent > 80)
+            snapshot.HealthReasons.Add(new HealthReason(severity, $"CPU {metrics.CpuUsagePercent:F0}%"));
+        if (metrics.BlockedProcesses > 0)
+            snapshot.HealthReasons.Add(new HealthReason(severity, $"{metrics.BlockedProcesses} blocked process(es)"));
+        return snapshot;
     }
 
     /// <summary>
@@ -394,6 +423,7 @@ public class MultiServerService : IMultiServerService
             await txn.CommitAsync();
         });
 
+        _dashboardCache.Remove(serverId);
         _logger.LogInformation("Deleted server {ServerId} ({ServerName}) and all associated history", serverId, serverName);
         return true;
     }
@@ -649,16 +679,16 @@ public class MultiServerService : IMultiServerService
             .GroupBy(t => t.ServerId)
             .ToDictionary(g => g.Key, g => g.OrderByDescending(x => x.Timestamp).First());
 
-        // Index: latest finished full scan run per server (last 7 days).
+        // Index: latest finished fragmentation scan run per server (last 7 days).
         var indexScanSince = now.AddDays(-7);
         var indexLatestRuns = await _context.IndexScanRuns
             .Where(r => serverIds.Contains(r.ServerId)
-                     && (r.Status == IndexScanRunStatus.Completed || r.Status == IndexScanRunStatus.PartiallyCompleted)
-                     && r.ScanType == IndexScanType.Full
+                     && (r.Status == IndexScanStatus.Succeeded || r.Status == IndexScanStatus.Partial)
+                     && r.ScanType == IndexScanType.Fragmented
                      && r.CompletedAt != null
                      && r.CompletedAt >= indexScanSince)
             .ToListAsync();
-        // Partially completed full scans also count as the latest run.
+        // Partially completed scans also count as the latest run.
         var indexByServer = indexLatestRuns
             .GroupBy(r => r.ServerId)
             .ToDictionary(g => g.Key, g => g.OrderByDescending(x => x.CompletedAt).First());

@@ -9,7 +9,7 @@ namespace SqlServerHealthMonitor.Services;
 public static class NotificationChannelResolver
 {
     /// <param name="ruleChannels">The alert rule's channel list. Null means the rule has no list.</param>
-    /// <param name="globallyEnabledChannels">Channels turned on in the notification settings. A channel not in here is never used, whatever the rule says.</param>
+    /// <param name="globallyEnabledChannels">Channels turned on in the notification settings. A channel with a switch (<see cref="NotificationChannels.GloballySwitchable"/>) that is not in here is never used, whatever the rule says.</param>
     public static ChannelDecision Resolve(
         string? ruleChannels,
         AlertSeverity severity,
@@ -31,6 +31,7 @@ public static class NotificationChannelResolver
             // A non-null list that parses to nothing is labelled "rule-none", so a rule can switch
             // notifications off for its alerts.
             wanted = NotificationService.ParseChannels(ruleChannels);
+            wanted.IntersectWith(NotificationChannels.All); // unknown names ("off", typos) are dropped, not reported
             source = wanted.Count > 0 ? "rule" : "rule-none";
         }
 
@@ -43,7 +44,7 @@ public static class NotificationChannelResolver
         {
             // Whether the match ignores case depends on the comparer of the set the caller passes
             // in.
-            if (globallyEnabledChannels.Contains(channel))
+            if (globallyEnabledChannels.Contains(channel) || !NotificationChannels.GloballySwitchable.Contains(channel))
                 sending.Add(channel);
             else
                 suppressed.Add(channel);
@@ -75,6 +76,7 @@ public static class NotificationChannelResolver
                 set.Add(channel.Trim().ToLowerInvariant());
         }
 
+        set.IntersectWith(NotificationChannels.All);
         return set;
     }
 }

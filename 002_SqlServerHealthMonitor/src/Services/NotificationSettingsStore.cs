@@ -87,7 +87,7 @@ namespace SqlServerHealthMonitor.Services
             await _context.SaveChangesAsync();
         }
 
-        public async Task<Dictionary<string, (DateTime UpdatedAt, string UpdatedBy)>> GetMetadataAsync()
+        public async Task<Dictionary<string, (DateTime UpdatedUtc, string UpdatedBy)>> GetMetadataAsync()
         {
             // ToDictionaryAsync throws if two rows share a Channel, so this relies on one row per
             // channel.

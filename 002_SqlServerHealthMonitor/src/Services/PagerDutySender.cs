@@ -19,8 +19,6 @@ namespace SqlServerHealthMonitor.Services
     /// </summary>
     public class PagerDutySender : IPagerDutySender
     {
-        private const string EventsEndpoint = "https://events.pagerduty.com/v2/enqueue";
-
         private readonly HttpClient _http;
         private readonly INotificationSettingsStore _store;
         private readonly ILogger<PagerDutySender> _logger;
@@ -67,7 +65,7 @@ namespace SqlServerHealthMonitor.Services
                     custom_details = customDetails,
                 },
             };
-            return await PostAsync(payload, key, ct);
+            return await PostAsync(settings.EventsUrl, payload, key, ct);
         }
 
         /// <summary>
@@ -88,7 +86,7 @@ namespace SqlServerHealthMonitor.Services
                 event_action = "resolve",
                 dedup_key    = dedupKey,
             };
-            return await PostAsync(payload, dedupKey, ct);
+            return await PostAsync(settings.EventsUrl, payload, dedupKey, ct);
         }
 
         /// <summary>
@@ -108,11 +106,11 @@ namespace SqlServerHealthMonitor.Services
         /// Any exception, including cancellation or a network error, becomes a failed result. A
         /// non-success body is logged in full but cut to 200 chars in the result.
         /// </summary>
-        private async Task<PagerDutyResult> PostAsync(object payload, string dedupKey, CancellationToken ct)
+        private async Task<PagerDutyResult> PostAsync(string eventsUrl, object payload, string dedupKey, CancellationToken ct)
         {
             try
             {
-                var resp = await _http.PostAsJsonAsync(EventsEndpoint, payload, ct);
+                var resp = await _http.PostAsJsonAsync(eventsUrl, payload, ct);
                 if (!resp.IsSuccessStatusCode)
                 {
                     var body = await resp.Content.ReadAsStringAsync(ct);

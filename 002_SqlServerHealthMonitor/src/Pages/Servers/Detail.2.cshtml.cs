@@ -13,10 +13,6 @@ namespace SqlServerHealthMonitor.Pages.Servers {
     using SqlServerHealthMonitor;
     using SqlServerHealthMonitor.Models;
     using SqlServerHealthMonitor.Resources;
-    using SqlServerHealthMonitor.ViewModels;
-    using SqlServerHealthMonitor.ViewModels.Common;
-    using UserManagementView.ViewModels;
-    using SqlServerHealthMonitor.Helpers;
     using SqlServerHealthMonitor.Pages.Servers;
     using SqlServerHealthMonitor.Data;
     using Microsoft.AspNetCore.Http;

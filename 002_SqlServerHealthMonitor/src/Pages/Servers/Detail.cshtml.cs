@@ -69,12 +69,12 @@ public class DetailModel : PageModel
         // last 48 h so the user gets them in the single-server view.
         try
         {
-            // Passing a single server id together with a null id list limits the 48-hour window to
-            // this server.
+            // A null source set takes every source; the server filter limits the 48-hour window
+            // to this server.
             RecentErrors = await _multiServerService.GetRecentErrorsAsync(
                 hours: 48,
-                onlyServerIds: null,
-                onlyServerId: id);
+                sources: null,
+                serverIdFilter: id);
         }
         catch (Exception ex)
         {
@@ -97,20 +97,20 @@ public class DetailModel : PageModel
         // The AJAX handlers report failures inside a JSON body with success false instead of an
         // HTTP error status, so the panel script has to check that flag.
         if (string.IsNullOrEmpty(id))
-            return new JsonResult(new { success = false, message = "no id" });
+            return new JsonResult(new { success = false, error = "no id" });
 
         try
         {
             var servers = await _multiServerService.GetServersAsync();
             var server = servers.FirstOrDefault(s => s.Id == id);
             if (server == null)
-                return new JsonResult(new { success = false, message = "Server not found" });
+                return new JsonResult(new { success = false, error = "Server not found" });
 
             var activeQueries = await _monitoringService.GetActiveExpensiveQueriesAsync(
                 server.ConnectionString,
                 minElapsedMs: minElapsedMs,
                 minCpuMs: minCpuMs,
-                excludeSelf: false);
+                includeSystemSessions: false);
 
             return new JsonResult(new
             {
@@ -124,7 +124,7 @@ public class DetailModel : PageModel
         {
             // Any exception message, including one from the target server, is passed straight to
             // the client.
-            return new JsonResult(new { success = false, message = ex.Message });
+            return new JsonResult(new { success = false, error = ex.Message });
         }
     }
 }

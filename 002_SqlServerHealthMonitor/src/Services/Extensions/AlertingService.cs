@@ -622,16 +622,16 @@ public class AlertingService : IAlertingService
             }
             case MetricType.IndexFragmentation:
             {
-                // The latest average fragmentation across completed detailed scans
+                // The latest average fragmentation across finished fragmentation scans
                 // in the past week.
                 var sinceFrag = since.AddDays(-7);
-                // PartiallyFailed scans count alongside Completed ones. Only detailed scans
+                // Partial scans count alongside Succeeded ones. Only fragmentation scans
                 // finished within the last 7 days that carry an average are considered, and the
                 // newest of them is used.
                 var fragScan = await _context.IndexScanRuns
                     .Where(r => r.ServerId == serverId
-                             && (r.Status == ScanStatus.Completed || r.Status == ScanStatus.PartiallyFailed)
-                             && r.ScanType == ScanType.Detailed
+                             && (r.Status == IndexScanStatus.Succeeded || r.Status == IndexScanStatus.Partial)
+                             && r.ScanType == IndexScanType.Fragmented
                              && r.CompletedAt != null
                              && r.CompletedAt >= sinceFrag
                              && r.AverageFragmentation != null)

@@ -1,0 +1,77 @@
+using System.Net;
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace SqlServerHealthMonitor.Tests;
+
+/// <summary>
+/// The app as Program.cs builds it, on a SQLite store in a folder of its own, with the first
+/// admin from settings and the live poll held back (a test runs a pass itself).
+/// </summary>
+public partial class AppFactory : WebApplicationFactory<Program>
+{
+    public const string AdminUser = "admin@localhost";
+    public const string AdminPassword = "first-admin1!";
+
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "sshm-tests-" + Guid.NewGuid().ToString("N"));
+    private readonly Action<IServiceCollection>? _services;
+
+    public AppFactory() { }
+
+    protected AppFactory(Action<IServiceCollection> services) => _services = services;
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        builder.UseSetting("DataFolder", _folder);
+        builder.UseSetting("Store:Provider", "Sqlite");
+        builder.UseSetting("InitialAdmin:Password", AdminPassword);
+        builder.UseSetting("Encryption:Key", Convert.ToBase64String(new byte[32]));
+        builder.UseSetting("Monitoring:BackgroundMonitoringIntervalSeconds", "3600");
+        if (_services != null) builder.ConfigureTestServices(_services);
+    }
+
+    public HttpClient Client() => CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+
+    /// <summary>Signs in through the sign-in page; returns the response to the sign-in post.</summary>
+    public static async Task<HttpResponseMessage> SignInAsync(HttpClient client, string user, string password) =>
+        await PostFormAsync(client, "/Identity/Account/Login", new()
+        {
+            ["Input.Email"] = user,
+            ["Input.Password"] = password,
+            ["Input.RememberMe"] = "false",
+        });
+
+    public async Task<HttpClient> AdminClientAsync()
+    {
+        var client = Client();
+        var response = await SignInAsync(client, AdminUser, AdminPassword);
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        return client;
+    }
+
+    /// <summary>Reads the antiforgery token from the page's form, then posts the fields with it.</summary>
+    public static async Task<HttpResponseMessage> PostFormAsync(HttpClient client, string url, Dictionary<string, string> fields, string? formPage = null)
+    {
+        fields["__RequestVerificationToken"] = await TokenAsync(client, formPage ?? url);
+        return await client.PostAsync(url, new FormUrlEncodedContent(fields));
+    }
+
+    public static async Task<string> TokenAsync(HttpClient client, string page)
+    {
+        var html = await client.GetStringAsync(page);
+        return TokenField().Match(html).Groups[1].Value;
+    }
+
+    [GeneratedRegex("name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"")]
+    private static partial Regex TokenField();
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        try { Directory.Delete(_folder, recursive: true); } catch (IOException) { }
+    }
+}

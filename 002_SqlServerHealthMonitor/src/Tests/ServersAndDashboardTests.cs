@@ -1,0 +1,140 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using SqlServerHealthMonitor.Data;
+using SqlServerHealthMonitor.Models;
+using SqlServerHealthMonitor.Services;
+using Xunit;
+
+namespace SqlServerHealthMonitor.Tests;
+
+/// <summary>Servers, the live poll, the dashboard and trends, through the app as it runs.</summary>
+public class ServersAndDashboardTests : IClassFixture<ServersAndDashboardTests.App>
+{
+    /// <summary>The app with the live reads answered by <see cref="FakeMonitoring"/>.</summary>
+    public sealed class App() : AppFactory(services => services.AddScoped<ISqlServerMonitoringService, FakeMonitoring>());
+
+    /// <summary>Answers "up" connection strings with a fixed reading and refuses every other.</summary>
+    private sealed class FakeMonitoring : ISqlServerMonitoringService
+    {
+        public Task<DatabaseHealthMetrics> GetHealthMetricsAsync(string connectionString, bool includeSlowQueries = true, bool includeFragmentation = false) =>
+            connectionString.Contains("up")
+                ? Task.FromResult(new DatabaseHealthMetrics
+                {
+                    CpuUsagePercent = 42, MemoryUsageMB = 2048, ActiveConnections = 7,
+                    WaitStats = { new WaitStatistic { WaitType = "PAGEIOLATCH_SH", WaitTimeMs = 900 }, new WaitStatistic { WaitType = "LCK_M_X", WaitTimeMs = 100 } },
+                })
+                : throw new InvalidOperationException("server does not answer");
+
+        public Task<List<DatabaseSize>> GetDatabaseSizesAsync(string connectionString) => throw new NotSupportedException();
+        public Task<List<AlertInfo>> GetAlertsAsync(DatabaseHealthMetrics metrics) => throw new NotSupportedException();
+        public Task<SqlServerMonitoringService.QueryParameterExtractionResult> GetQueryParameterValuesAsync(string connectionString, string queryHash) => throw new NotSupportedException();
+        public Task<List<WaitStatistic>> GetWaitStatsDeltaAsync(string connectionString, int sampleSeconds, bool excludeIdleWaits) => throw new NotSupportedException();
+        public Task<List<WaitingTaskInfo>> GetCurrentlyWaitingTasksAsync(string connectionString, bool excludeIdleWaits) => throw new NotSupportedException();
+        public Task<List<QueryAnalysis.Core.Models.ActiveQueryInfo>> GetActiveExpensiveQueriesAsync(string connectionString, long minElapsedMs, long minCpuMs, bool includeSystemSessions) => throw new NotSupportedException();
+    }
+
+    private readonly App _app;
+
+    public ServersAndDashboardTests(App app) => _app = app;
+
+    private async Task<T> WithStoreAsync<T>(Func<MonitoringDbContext, Task<T>> work)
+    {
+        using var scope = _app.Services.CreateScope();
+        return await work(scope.ServiceProvider.GetRequiredService<MonitoringDbContext>());
+    }
+
+    private Task<string> AddServerAsync(string name, string connectionString) => WithStoreAsync(async db =>
+    {
+        var server = new SqlServerInstance { Name = name, ConnectionString = connectionString, Status = ServerStatus.Offline };
+        db.SqlServerInstances.Add(server);
+        await db.SaveChangesAsync();
+        return server.Id;
+    });
+
+    [Fact]
+    public async Task Create_page_stores_the_server()
+    {
+        var client = await _app.AdminClientAsync();
+        var response = await AppFactory.PostFormAsync(client, "/servers/create", new()
+        {
+            ["Server.Name"] = "Sales primary",
+            ["Server.ConnectionString"] = "Server=127.0.0.1,14330;User ID=monitor;Password=x;Encrypt=False",
+            ["Server.Environment"] = "Production",
+            ["Server.IsEnabled"] = "true",
+        });
+
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        var stored = await WithStoreAsync(db => db.SqlServerInstances.SingleAsync(s => s.Name == "Sales primary"));
+        Assert.Equal(EnvironmentType.Production, stored.Environment);
+        Assert.Equal("", stored.Description);
+        Assert.Contains("Sales primary", await client.GetStringAsync("/servers"));
+    }
+
+    [Fact]
+    public async Task Connection_test_reports_failure_for_a_server_that_does_not_answer()
+    {
+        var client = await _app.AdminClientAsync();
+        using var request = new HttpRequestMessage(HttpMethod.Post, "/servers/create?handler=TestConnection")
+        {
+            Content = JsonContent.Create(new { connectionString = "Server=127.0.0.1,1;User ID=x;Password=y;Encrypt=False;Connect Timeout=3" }),
+        };
+        request.Headers.Add("X-CSRF-TOKEN", await AppFactory.TokenAsync(client, "/servers/create"));
+
+        var result = JsonDocument.Parse(await (await client.SendAsync(request)).Content.ReadAsStringAsync()).RootElement;
+
+        Assert.False(result.GetProperty("success").GetBoolean());
+        Assert.NotEmpty(result.GetProperty("message").GetString()!);
+    }
+
+    [Fact]
+    public async Task Poll_turns_readings_into_dashboard_cards_history_and_an_unreachable_alert()
+    {
+        var up = await AddServerAsync("poll up", "Server=up");
+        var down = await AddServerAsync("poll down", "Server=down");
+
+        using (var scope = _app.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<IMultiServerService>().RefreshAllServerStatusAsync();
+
+        var snapshot = JsonDocument.Parse(await _app.Client().GetStringAsync("/Dashboard?handler=Snapshot")).RootElement;
+        var cards = snapshot.GetProperty("servers").EnumerateArray().ToDictionary(c => c.GetProperty("serverId").GetString()!);
+        Assert.Equal("Online", cards[up].GetProperty("status").GetString());
+        Assert.Equal(42, cards[up].GetProperty("cpuUsagePercent").GetDouble());
+        Assert.Equal("PAGEIOLATCH_SH", cards[up].GetProperty("dominantWaitType").GetString());
+        Assert.Equal("IO", cards[up].GetProperty("dominantWaitCategory").GetString());
+        Assert.Equal("Offline", cards[down].GetProperty("status").GetString());
+        Assert.Equal("server does not answer", cards[down].GetProperty("collectionError").GetString());
+
+        var history = await WithStoreAsync(db => db.PerformanceHistories.Where(h => h.ServerId == up).ToListAsync());
+        Assert.Equal(42, Assert.Single(history).CpuUsagePercent);
+        Assert.Equal(ServerStatus.Offline, await WithStoreAsync(db => db.SqlServerInstances.Where(s => s.Id == down).Select(s => s.Status).SingleAsync()));
+        Assert.True(await WithStoreAsync(db => db.ActiveAlerts.AnyAsync(a => a.ServerId == down && a.AlertRule.MetricType == MetricType.ServerUnreachable)));
+    }
+
+    [Fact]
+    public async Task Trends_project_stored_history_forward()
+    {
+        var id = await AddServerAsync("trend", "Server=trend");
+        await WithStoreAsync(async db =>
+        {
+            // CPU climbs two points a day for ten days.
+            for (var day = 10; day >= 1; day--)
+                db.PerformanceHistories.Add(new PerformanceHistory
+                {
+                    ServerId = id, Timestamp = DateTime.UtcNow.Date.AddDays(-day).AddHours(12),
+                    CpuUsagePercent = 50 - 2 * day, MemoryUsageMB = 4096, TopWaitType = "", DatabaseName = "",
+                });
+            return await db.SaveChangesAsync();
+        });
+
+        var client = await _app.AdminClientAsync();
+        var json = JsonDocument.Parse(await client.GetStringAsync($"/performance/trends?handler=Projections&selectedServerId={id}&historyDays=30&projectionDays=10")).RootElement;
+
+        var cpu = json.GetProperty("projections").EnumerateArray().Single(p => p.GetProperty("metricName").GetString() == "CpuUsagePercent");
+        Assert.Equal(2, cpu.GetProperty("dailyChangeRate").GetDouble(), 3);
+        Assert.Equal("Rising", cpu.GetProperty("trend").GetString());
+        Assert.Equal(70, cpu.GetProperty("projectedValue").GetDouble(), 3);
+    }
+}
