@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Identity.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;
 using SqlServerHealthMonitor.Models;
+using SqlServerHealthMonitor.Services;
 
 namespace SqlServerHealthMonitor.Data;
 
@@ -18,9 +19,14 @@ public class MonitoringDbContext : IdentityDbContext<ApplicationUser>
     /// <summary>Length of <see cref="SqlServerInstance.Id"/> and of every ServerId column.</summary>
     private const int ServerIdLength = 50;
 
-    public MonitoringDbContext(DbContextOptions<MonitoringDbContext> options)
+    private readonly IConnectionStringProtector? _connectionStringProtector;
+
+    /// <param name="connectionStringProtector">Encrypts server connection strings as they are
+    /// stored and decrypts them as they are read; without one they are stored as typed.</param>
+    public MonitoringDbContext(DbContextOptions<MonitoringDbContext> options, IConnectionStringProtector? connectionStringProtector = null)
         : base(options)
     {
+        _connectionStringProtector = connectionStringProtector;
     }
 
     // Servers and history (AddAuditLog model)
@@ -68,6 +74,10 @@ public class MonitoringDbContext : IdentityDbContext<ApplicationUser>
 
         ConfigureIdentity(modelBuilder);
         ConfigureServers(modelBuilder);
+        // EF builds the model once per process, so the converter keeps this first protector.
+        if (_connectionStringProtector is { } protector)
+            modelBuilder.Entity<SqlServerInstance>().Property(s => s.ConnectionString)
+                .HasConversion(plain => protector.Protect(plain), stored => protector.Unprotect(stored));
         ConfigureAlerting(modelBuilder);
         ConfigureHistory(modelBuilder);
         ConfigureAudit(modelBuilder);

@@ -6,9 +6,9 @@ namespace SqlServerHealthMonitor.Services;
 /// Both generations behind one call graph: Protect writes only the fixed-key form, unwrap reads
 /// either. A blank value maps to a blank value in both directions — there's nothing to protect,
 /// and overwriting a stored "no password" with an encrypted empty string just makes the UI think
-/// something is configured.
+/// something is configured. The same envelopes protect server connection strings in the store.
 /// </summary>
-public class NotificationSecretProtector : INotificationSecretProtector
+public class NotificationSecretProtector : INotificationSecretProtector, IConnectionStringProtector
 {
     /// <summary>
     /// The envelope prefixes are part of the stored format; changing either one makes existing

@@ -260,7 +260,8 @@ public class NotificationService : INotificationService
     /// </summary>
     private async Task<ChannelDecision> DecideChannelsAsync(AlertRule rule)
     {
-        var routing = await _settingsStore.GetAsync<SeverityRoutingSettings>("_SeverityRouting");
+        // Until an admin saves routing, the defaults that the Notifications page shows apply.
+        var routing = await _settingsStore.GetAsync<SeverityRoutingSettings>("_SeverityRouting") ?? new SeverityRoutingSettings();
 
         var enabled = await GetGloballyEnabledChannelsAsync();
         var decision = NotificationChannelResolver.Resolve(rule.NotificationChannels, rule.Severity, routing, enabled);

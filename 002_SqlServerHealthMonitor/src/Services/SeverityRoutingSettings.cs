@@ -1,4 +1,3 @@
-using System.Text.Json.Serialization;
 using SqlServerHealthMonitor.Models;
 
 namespace SqlServerHealthMonitor.Services;
@@ -17,14 +16,6 @@ public class SeverityRoutingSettings
 
     /// <summary>Low-severity alerts notify nobody by default; they show on the dashboard only.</summary>
     public List<string> Low { get; set; } = new();
-
-    /// <summary>
-    /// Not a routing entry: there is no "Memory" severity in <see cref="AlertSeverity"/>, and
-    /// <see cref="ForSeverity"/> never reads this. It exists only because
-    /// Tests/ChannelDecisionTests.cs sets it; it is not stored.
-    /// </summary>
-    [JsonIgnore]
-    public string? Memory { get; set; }
 
     /// <summary>
     /// The channel list for <paramref name="severity"/>, matched by name: Warning (4) sorts

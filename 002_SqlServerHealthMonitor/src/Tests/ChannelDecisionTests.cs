@@ -133,13 +133,13 @@ public class ChannelDecisionTests
     [Fact]
     public void Severity_default_respects_saved_routing_not_hardcoded_values()
     {
-        // Memory is the severity with no email by default — make sure that's
-        // what we use, not "critical gets everything".
-        var withMemory = new SeverityRoutingSettings { Memory = NotificationChannels.None };
+        // Saved routing sends Warning to Teams only — make sure that's what we
+        // use, not the default "Warning goes to email".
+        var saved = new SeverityRoutingSettings { Warning = new() { NotificationChannels.Teams } };
         // The rule is null and the severity is Warning, so the routing settings object is the only
         // thing deciding the result.
         var decision = NotificationChannelResolver.Resolve(
-            null, AlertSeverity.Warning, withMemory, GlobalEmailAndTeams);
+            null, AlertSeverity.Warning, saved, GlobalEmailAndTeams);
 
         Assert.DoesNotContain(NotificationChannels.Email, decision.Channels);
         Assert.Contains(NotificationChannels.Teams, decision.Channels);

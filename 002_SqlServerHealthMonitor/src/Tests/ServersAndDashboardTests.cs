@@ -70,6 +70,10 @@ public class ServersAndDashboardTests : IClassFixture<ServersAndDashboardTests.A
         var stored = await WithStoreAsync(db => db.SqlServerInstances.SingleAsync(s => s.Name == "Sales primary"));
         Assert.Equal(EnvironmentType.Production, stored.Environment);
         Assert.Equal("", stored.Description);
+        Assert.Equal("Server=127.0.0.1,14330;User ID=monitor;Password=x;Encrypt=False", stored.ConnectionString);
+        // At rest the connection string is encrypted.
+        var atRest = await WithStoreAsync(db => db.Database.SqlQuery<string>($"SELECT ConnectionString AS Value FROM SqlServerInstances WHERE Id = {stored.Id}").SingleAsync());
+        Assert.StartsWith("enc:v2:", atRest);
         Assert.Contains("Sales primary", await client.GetStringAsync("/servers"));
     }
 
