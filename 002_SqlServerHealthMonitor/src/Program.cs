@@ -49,8 +49,7 @@ builder.Services.AddDataProtection()
 builder.Services.AddAntiforgery(options => options.HeaderName = "X-CSRF-TOKEN");
 builder.Services.AddLocalization();
 builder.Services.AddRazorPages()
-    .AddMvcOptions(options => options.Filters.Add(new SelectedServerStickyFilter()))
-    .AddViewLocalization();
+    .AddMvcOptions(options => options.Filters.Add(new SelectedServerStickyFilter()));
 builder.Services.AddControllers();
 builder.Services.AddHttpContextAccessor();
 
