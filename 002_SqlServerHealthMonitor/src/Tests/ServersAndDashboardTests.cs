@@ -75,6 +75,8 @@ public class ServersAndDashboardTests : IClassFixture<ServersAndDashboardTests.A
         var atRest = await WithStoreAsync(db => db.Database.SqlQuery<string>($"SELECT ConnectionString AS Value FROM SqlServerInstances WHERE Id = {stored.Id}").SingleAsync());
         Assert.StartsWith("enc:v2:", atRest);
         Assert.Contains("Sales primary", await client.GetStringAsync("/servers"));
+        var audit = await WithStoreAsync(db => db.AuditLog.SingleAsync(a => a.Action == "ServerCreated"));
+        Assert.Equal((AppFactory.AdminUser, "Sales primary", true), (audit.UserName, audit.Target, audit.Success));
     }
 
     [Fact]
