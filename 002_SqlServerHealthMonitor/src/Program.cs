@@ -60,6 +60,7 @@ builder.Services.Configure<DashboardSettings>(config.GetSection("Dashboard"));
 // Services: the dashboard cache and the cipher hold state or keys for the whole process.
 builder.Services.AddSingleton<IDashboardCacheService, DashboardCacheService>();
 builder.Services.AddSingleton<IFixedKeyCipher, FixedKeyCipher>();
+builder.Services.AddSingleton<IHelpService, HelpService>();
 builder.Services.AddSingleton<NotificationSecretProtector>();
 builder.Services.AddSingleton<INotificationSecretProtector>(sp => sp.GetRequiredService<NotificationSecretProtector>());
 builder.Services.AddSingleton<IConnectionStringProtector>(sp => sp.GetRequiredService<NotificationSecretProtector>());
