@@ -85,8 +85,8 @@ public class ActiveQueriesModel : PageModel
             return new JsonResult(new
             {
                 success = true,
-                timestamp = DateTime.UtcNow,
-                totalCount = activeQueries.Count,
+                sampledAt = DateTime.UtcNow,
+                count = activeQueries.Count,
                 queries = activeQueries.Select(q => new
                 {
                     sessionId = q.SessionId,
