@@ -63,7 +63,7 @@ namespace SqlServerHealthMonitor.Pages.Performance
                 if (server == null) return new JsonResult(new { error = "Server not found" });
 
                 var metrics = await _monitoringService.GetHealthMetricsAsync(
-                    server.ConnectionString, includeExtendedMetrics: true, includeHistoricalData: false);
+                    server.ConnectionString, includeSlowQueries: true, includeFragmentation: false);
 
                 var stats = (metrics?.WaitStats ?? new List<WaitStatistic>()).AsEnumerable();
 
@@ -94,7 +94,7 @@ namespace SqlServerHealthMonitor.Pages.Performance
                 if (server == null) return new JsonResult(new { error = "Server not found" });
 
                 var delta = await _monitoringService.GetWaitStatsDeltaAsync(
-                    server.ConnectionString, sampleSeconds, excludeIdle: excludeIdleWaits);
+                    server.ConnectionString, sampleSeconds, excludeIdleWaits: excludeIdleWaits);
 
                 // Idle waits are excluded by the service, driven by excludeIdleWaits, so only the
                 // user's suppress list is applied here.
@@ -130,7 +130,7 @@ namespace SqlServerHealthMonitor.Pages.Performance
 
                 return new JsonResult(new
                 {
-                    tasks = tasks.Select(t => new
+                    items = tasks.Select(t => new
                     {
                         t.SessionId,
                         t.BlockingSessionId,
@@ -140,8 +140,8 @@ namespace SqlServerHealthMonitor.Pages.Performance
                         t.HostName,
                         t.LoginName,
                         t.DatabaseName,
-                        query = TruncateQuery(t.QueryText, 500),
-                        category = GetWaitCategory(t.WaitType)
+                        queryText = TruncateQuery(t.QueryText, 500),
+                        waitCategory = GetWaitCategory(t.WaitType)
                     })
                 });
             }
@@ -171,7 +171,7 @@ namespace SqlServerHealthMonitor.Pages.Performance
             var filtered = stats.Where(w => w.WaitTimeMs >= MinWaitTime).ToList();
 
             // Unrecognised SortBy values sort by total wait time. This only sets the order for
-            // TopCount; biggestWait and the categories ignore it.
+            // TopCount; topWait and the categories ignore it.
             List<WaitStatistic> sorted = SortBy switch
             {
                 "WaitCount" => filtered.OrderByDescending(w => w.WaitingTasksCount).ToList(),
@@ -206,10 +206,10 @@ namespace SqlServerHealthMonitor.Pages.Performance
                     category = GetWaitCategory(w.WaitType),
                     waitTimeMs = w.WaitTimeMs,
                     waitingTasksCount = w.WaitingTasksCount,
-                    avramMs = avram,
+                    avgWaitMs = avram,
                     maxWaitMs = w.MaxWaitTimeMs,
                     signalWaitMs = w.SignalWaitTimeMs,
-                    percentage = pct,
+                    percentageOfTotal = pct,
                     severity = GetWaitSeverity(w.WaitType, pct),
                     description = GetWaitDescription(w.WaitType)
                 };
@@ -219,11 +219,11 @@ namespace SqlServerHealthMonitor.Pages.Performance
             {
                 mode,
                 sampleSeconds,
-                rowCount = filtered.Count,
+                totalWaitTypes = filtered.Count,
                 totalWaitTimeMs = totalWaitTime,
-                signalWaitPct = totalWaitTime > 0 ? (totalSignalMs / totalWaitTime * 100) : 0.0,
-                biggestWait = filtered.OrderByDescending(w => w.WaitTimeMs).FirstOrDefault()?.WaitType,
-                topWaits,
+                signalWaitRatio = totalWaitTime > 0 ? (totalSignalMs / totalWaitTime * 100) : 0.0,
+                topWait = filtered.OrderByDescending(w => w.WaitTimeMs).FirstOrDefault()?.WaitType,
+                items = topWaits,
                 categories
             });
         }
@@ -283,7 +283,7 @@ namespace SqlServerHealthMonitor.Pages.Performance
                 if (server == null) { ErrorMessage = "Select a server first."; return Page(); }
 
                 var metrics = await _monitoringService.GetHealthMetricsAsync(
-                    server.ConnectionString, includeExtendedMetrics: true, includeHistoricalData: false);
+                    server.ConnectionString, includeSlowQueries: true, includeFragmentation: false);
 
                 var stats = (metrics?.WaitStats ?? new List<WaitStatistic>()).AsEnumerable();
                 if (excludeIdleWaits)
@@ -309,7 +309,7 @@ namespace SqlServerHealthMonitor.Pages.Performance
                     var avram = w.WaitingTasksCount > 0 ? (w.WaitTimeMs / w.WaitingTasksCount) : 0.0;
                     // Only the description is quoted. A comma or quote inside the other fields
                     // would shift the CSV columns.
-                    sb.AppendLine($"{w.WaitType},{GetWaitCategory(w.WaitType)},{w.WaitTimeMs:F2},{w.WaitingTasksCount},{avram:F2},{pct:F1}%,{GetWaitSeverity(w.WaitType, pct)},\"{GetWaitDescription(w.WaitType)}\"");
+                    sb.AppendLine(FormattableString.Invariant($"{w.WaitType},{GetWaitCategory(w.WaitType)},{w.WaitTimeMs:F2},{w.WaitingTasksCount},{avram:F2},{pct:F1}%,{GetWaitSeverity(w.WaitType, pct)},\"{GetWaitDescription(w.WaitType)}\""));
                 }
 
                 // The timestamp uses the server's local time and goes down to the second.
