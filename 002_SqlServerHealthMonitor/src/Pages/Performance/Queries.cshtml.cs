@@ -88,7 +88,7 @@ public class QueriesModel : PageModel
                 var cleanQuery = query.QueryText.Replace("\"", "\"\"").Replace("\r\n", " ").Replace("\n", " ");
                 var queryType = GetQueryType(query.QueryText);
 
-                csv.AppendLine($"\"{cleanQuery}\",{queryType},{query.AvgDurationMs:F2},{query.MaxDurationMs:F2},{query.ExecutionCount},{query.AvgCpuTimeMs:F2},{query.AvgLogicalReads},{query.AvgPhysicalReads},{query.LastExecuted:yyyy-MM-dd HH:mm:ss}");
+                csv.AppendLine(FormattableString.Invariant($"\"{cleanQuery}\",{queryType},{query.AvgDurationMs:F2},{query.MaxDurationMs:F2},{query.ExecutionCount},{query.AvgCpuTimeMs:F2},{query.AvgLogicalReads},{query.AvgPhysicalReads},{query.LastExecuted:yyyy-MM-dd HH:mm:ss}"));
             }
 
             var fileName = $"query_analysis_{DateTime.Now:yyyyMMdd_HHmmss}.csv";
@@ -139,7 +139,7 @@ public class QueriesModel : PageModel
                     value = p.CompiledValue,
                     hasValue = p.HasValue
                 }),
-                source = parameterResult.Reason
+                reason = parameterResult.Reason
             });
         }
         catch (Exception ex)
@@ -176,7 +176,7 @@ public class QueriesModel : PageModel
                 var selectedServer = AvailableServers.FirstOrDefault(s => s.Id == targetServerId);
                 if (selectedServer != null)
                 {
-                    HealthMetrics = await _monitoringService.GetHealthMetricsAsync(selectedServer.ConnectionString, includeSlowQueries: true, includeWaitStatistics: false);
+                    HealthMetrics = await _monitoringService.GetHealthMetricsAsync(selectedServer.ConnectionString, includeSlowQueries: true, includeFragmentation: false);
 
                     if (HealthMetrics?.SlowQueries != null)
                     {
