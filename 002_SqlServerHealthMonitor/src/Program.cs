@@ -56,6 +56,7 @@ builder.Services.AddHttpContextAccessor();
 // Settings, each from its section.
 builder.Services.Configure<MonitoringSettings>(config.GetSection("Monitoring"));
 builder.Services.Configure<DashboardSettings>(config.GetSection("Dashboard"));
+builder.Services.Configure<LicensingOptions>(config.GetSection("Licensing"));
 
 // Services: the dashboard cache and the cipher hold state or keys for the whole process.
 builder.Services.AddSingleton<IDashboardCacheService, DashboardCacheService>();
@@ -63,6 +64,8 @@ builder.Services.AddSingleton<IFixedKeyCipher, FixedKeyCipher>();
 builder.Services.AddSingleton<NotificationSecretProtector>();
 builder.Services.AddSingleton<INotificationSecretProtector>(sp => sp.GetRequiredService<NotificationSecretProtector>());
 builder.Services.AddSingleton<IConnectionStringProtector>(sp => sp.GetRequiredService<NotificationSecretProtector>());
+// The licence state lives in the service between reloads.
+builder.Services.AddSingleton<ILicenseService, LicenseService>();
 builder.Services.AddScoped<IAuditLogger, AuditLogger>();
 builder.Services.AddScoped<ISqlServerMonitoringService, SqlServerMonitoringService>();
 builder.Services.AddScoped<IMultiServerService, MultiServerService>();
@@ -83,6 +86,7 @@ builder.Services.AddHostedService<LiveMonitoringBackgroundService>();
 var app = builder.Build();
 
 await InitializeStoreAsync(app.Services, useSqlite, config);
+await app.Services.GetRequiredService<ILicenseService>().ReloadAsync();
 
 app.UseExceptionHandler("/Error");
 app.UseRequestLocalization(options =>

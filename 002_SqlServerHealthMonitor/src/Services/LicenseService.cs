@@ -4,20 +4,6 @@ using System.Text.Json.Serialization;
 
 namespace SqlServerHealthMonitor.Services;
 
-public enum LicenseState
-{
-    /// <summary>Signature OK, not expired.</summary>
-    Valid,
-    /// <summary>Signature OK, but past ExpiresAt — support lapsed; product keeps running.</summary>
-    Expired,
-    /// <summary>No license file installed at all.</summary>
-    Missing,
-    /// <summary>License file present but the signature could not be verified.</summary>
-    Tampered,
-    /// <summary>License file is malformed JSON / wrong shape.</summary>
-    Invalid
-}
-
 /// <summary>Current license state for the running instance.</summary>
 public class LicenseStatus
 {
@@ -85,23 +71,13 @@ public class LicensingOptions
     public string LicenseFilePath { get; set; } = "license.lic";
 }
 
-public interface ILicenseService
-{
-    LicenseStatus Current { get; }
-    string LicenseFilePath { get; }
-    Task<LicenseStatus> ReloadAsync();
-    Task<LicenseStatus> InstallAsync(byte[] fileContent);
-    Task<LicenseStatus> ValidateAsync(byte[] fileContent);
-}
-
 public class LicenseService : ILicenseService
 {
     private readonly LicensingOptions _options;
     private readonly ILogger<LicenseService> _logger;
     /// <summary>
-    /// Starts as a default status, State Missing (the enum's first value is Valid, so the zero
-    /// value is Valid) — until ReloadAsync runs, Current reports Valid with the "No license file"
-    /// reason.
+    /// Starts as a default status, State Missing (the enum's first value), until ReloadAsync
+    /// runs at start.
     /// </summary>
     private LicenseStatus _current = new();
 
