@@ -96,7 +96,7 @@ public class UsersModel : PageModel
                 SuccessMessage = $"New password for {user.UserName}: {newPassword} — share securely and have the user change it.";
                 _logger.LogInformation("Password reset for {UserName} by {Admin}.",
                     user.UserName, User.Identity?.Name);
-                await _audit.LogAsync("UserPasswordReset", entityName: user.UserName);
+                await _audit.LogAsync("UserPasswordReset", target: user.UserName);
             }
             else
             {
@@ -183,7 +183,7 @@ public class UsersModel : PageModel
                 SuccessMessage = $"User '{user.UserName}' deleted.";
                 _logger.LogInformation("User {UserName} deleted by {Admin}.",
                     user.UserName, User.Identity?.Name);
-                await _audit.LogAsync("UserDeleted", entityName: user.UserName);
+                await _audit.LogAsync("UserDeleted", target: user.UserName);
             }
         }
         catch (Exception ex)
@@ -220,7 +220,7 @@ public class UsersModel : PageModel
 
             SuccessMessage = $"2FA reset for {user.UserName}. They can re-enroll from Account → Security.";
             _logger.LogInformation("2FA reset for {UserName} by {Admin}.", user.UserName, User.Identity?.Name);
-            await _audit.LogAsync("UserTwoFactorReset", entityName: user.UserName);
+            await _audit.LogAsync("UserTwoFactorReset", target: user.UserName);
         }
         catch (Exception ex)
         {
