@@ -131,9 +131,9 @@ public class LicenseService : ILicenseService
             _logger.LogInformation("New license file installed for customer '{Customer}'.", status.Customer);
         }
         // Reloads from disk even after a rejected upload, so Current keeps describing the file
-        // actually installed rather than the upload.
+        // actually installed rather than the upload; the caller gets the upload's own result.
         _current = await ReloadAsync();
-        return _current;
+        return status;
     }
 
     private LicenseStatus ValidateInternal(byte[] fileContent)

@@ -84,6 +84,8 @@ public class LicenseModel : PageModel
                 ErrorMessage = "License could not be installed: " + Status.Reason;
                 // Rejections are audited as failures with no target, recording only the reason.
                 await _audit.LogAsync("LicenseInstallRejected", null, Status.Reason, false, null);
+                // The status card shows the licence still in force, not the rejected upload.
+                Status = _licenseService.Current;
             }
         }
         catch (Exception ex)
