@@ -145,6 +145,8 @@ namespace SqlServerHealthMonitor.Pages.Settings
             Email.DefaultRecipients = (EmailRecipientsCsv ?? string.Empty)
                 .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                 .ToList();
+            // The form never shows a stored secret, so a blank one keeps what is stored.
+            if (string.IsNullOrEmpty(Email.Password)) Email.Password = (await _store.GetAsync<EmailSettings>("Email"))?.Password ?? string.Empty;
             return await SaveChannelAsync("Email", Email);
         }
 
@@ -276,11 +278,17 @@ namespace SqlServerHealthMonitor.Pages.Settings
             return RedirectToPage();
         }
 
-        public Task<IActionResult> OnPostSaveTeamsAsync()
-            => SaveChannelAsync("Teams", Teams);
+        public async Task<IActionResult> OnPostSaveTeamsAsync()
+        {
+            if (string.IsNullOrEmpty(Teams.WebhookUrl)) Teams.WebhookUrl = (await _store.GetAsync<TeamsSettings>("Teams"))?.WebhookUrl ?? string.Empty;
+            return await SaveChannelAsync("Teams", Teams);
+        }
 
-        public Task<IActionResult> OnPostSavePagerDutyAsync()
-            => SaveChannelAsync("PagerDuty", PagerDuty);
+        public async Task<IActionResult> OnPostSavePagerDutyAsync()
+        {
+            if (string.IsNullOrEmpty(PagerDuty.RoutingKey)) PagerDuty.RoutingKey = (await _store.GetAsync<PagerDutySettings>("PagerDuty"))?.RoutingKey ?? string.Empty;
+            return await SaveChannelAsync("PagerDuty", PagerDuty);
+        }
 
         /// <summary>
         /// This is shared by the Email, Teams and PagerDuty save handlers. The channel name is both
