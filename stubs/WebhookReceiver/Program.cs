@@ -8,6 +8,7 @@
 // PagerDuty events URL: http://127.0.0.1:<port>/v2/enqueue → 202 {"status":"success",...}.
 using System.Net;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -26,6 +27,8 @@ listener.Prefixes.Add($"http://127.0.0.1:{port}/");
 listener.Start();
 Console.WriteLine($"WebhookReceiver listening on http://127.0.0.1:{port}/, recording to {outFile}");
 
+// Bodies stay readable in the record: quotes and non-ASCII text are not escaped to \uXXXX.
+var json = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 var fileLock = new object();
 while (true)
 {
@@ -59,7 +62,7 @@ async Task AnswerAsync(HttpListenerContext context)
             ["path"] = path,
             ["headers"] = headers,
             ["body"] = body,
-        }.ToJsonString();
+        }.ToJsonString(json);
         lock (fileLock)
         {
             File.AppendAllText(outFile, line + "\n");
