@@ -58,7 +58,7 @@ builder.Services.Configure<MonitoringSettings>(config.GetSection("Monitoring"));
 builder.Services.Configure<DashboardSettings>(config.GetSection("Dashboard"));
 builder.Services.Configure<LicensingOptions>(config.GetSection("Licensing"));
 
-// Services: the dashboard cache and the cipher hold state or keys for the whole process.
+// Services. Singletons hold state, keys or loaded content for the whole process.
 builder.Services.AddSingleton<IDashboardCacheService, DashboardCacheService>();
 builder.Services.AddSingleton<IFixedKeyCipher, FixedKeyCipher>();
 builder.Services.AddSingleton<IHelpService, HelpService>();
