@@ -1,4 +1,5 @@
 #pragma warning disable 1591
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(global::SqlServerHealthMonitor.Pages.Pages_Storage), @"mvc.1.0.razor-page", @"/Pages/Storage.cshtml")]
 
 namespace SqlServerHealthMonitor.Pages
 {

@@ -30,8 +30,10 @@ public class TempDbModel : PageModel
         _logger = logger;
     }
 
-    public async Task OnGetAsync(string? serverId)
+    public async Task OnGetAsync(string? serverId, string? selectedServerId)
     {
+        // The server detail page links here with SelectedServerId, the server picker with serverId.
+        serverId ??= selectedServerId;
         Servers = await _context.SqlServerInstances
             .Where(s => s.IsEnabled)
             .OrderBy(s => s.Name)
