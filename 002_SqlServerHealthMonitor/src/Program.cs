@@ -56,6 +56,7 @@ builder.Services.AddHttpContextAccessor();
 // Settings, each from its section.
 builder.Services.Configure<MonitoringSettings>(config.GetSection("Monitoring"));
 builder.Services.Configure<DashboardSettings>(config.GetSection("Dashboard"));
+builder.Services.Configure<BackupMonitoringSettings>(config.GetSection("BackupMonitoring"));
 
 // Services: the dashboard cache and the cipher hold state or keys for the whole process.
 builder.Services.AddSingleton<IDashboardCacheService, DashboardCacheService>();
@@ -72,6 +73,7 @@ builder.Services.AddScoped<IBaselineService, BaselineService>();
 builder.Services.AddScoped<ICloudCompatibilityService, CloudCompatibilityService>();
 builder.Services.AddScoped<IStorageMonitoringService, StorageMonitoringService>();
 builder.Services.AddScoped<ITempDbMonitoringService, TempDbMonitoringService>();
+builder.Services.AddScoped<IBackupMonitoringService, BackupMonitoringService>();
 builder.Services.AddScoped<ICapacityPlanningService, CapacityPlanningService>();
 builder.Services.AddScoped<INotificationService, NotificationService>();
 builder.Services.AddScoped<INotificationSettingsStore, NotificationSettingsStore>();

@@ -36,6 +36,7 @@ public class MonitoringDbContext : IdentityDbContext<ApplicationUser>
     public DbSet<WaitStatisticsHistory> WaitStatisticsHistories => Set<WaitStatisticsHistory>();
     public DbSet<AvailabilityGroupStatus> AvailabilityGroupStatuses => Set<AvailabilityGroupStatus>();
     public DbSet<BackupHistory> BackupHistories => Set<BackupHistory>();
+    public DbSet<DatabaseBackupStatus> DatabaseBackupStatuses => Set<DatabaseBackupStatus>();
     public DbSet<BlockingHistory> BlockingHistories => Set<BlockingHistory>();
     public DbSet<DeadlockHistory> DeadlockHistories => Set<DeadlockHistory>();
     public DbSet<MetricBaseline> MetricBaselines => Set<MetricBaseline>();
@@ -267,6 +268,20 @@ public class MonitoringDbContext : IdentityDbContext<ApplicationUser>
             b.HasIndex(h => h.ServerId);
             b.HasIndex(h => h.Timestamp);
             b.HasIndex(h => new { h.ServerId, h.DatabaseName, h.Timestamp });
+        });
+
+        modelBuilder.Entity<DatabaseBackupStatus>(b =>
+        {
+            b.ToTable("DatabaseBackupStatuses");
+            b.HasKey(s => s.Id);
+            b.Property(s => s.ServerId).IsRequired().HasMaxLength(ServerIdLength);
+            b.Property(s => s.DatabaseName).IsRequired().HasMaxLength(128);
+            b.Property(s => s.RecoveryModel).IsRequired().HasMaxLength(60);
+            b.Property(s => s.State).IsRequired().HasMaxLength(60);
+            b.Property(s => s.Reason).IsRequired().HasMaxLength(1000);
+
+            // BackupMonitoringService keeps one row per server and database.
+            b.HasIndex(s => new { s.ServerId, s.DatabaseName }).IsUnique();
         });
 
         modelBuilder.Entity<BlockingHistory>(b =>

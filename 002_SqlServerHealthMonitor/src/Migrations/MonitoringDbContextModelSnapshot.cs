@@ -683,6 +683,71 @@ namespace SqlServerHealthMonitor.Migrations
                     b.ToTable("BlockingHistories", (string)null);
                 });
 
+            modelBuilder.Entity("SqlServerHealthMonitor.Models.DatabaseBackupStatus", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<long>("Id"));
+
+                    b.Property<DateTime>("CheckedAt")
+                        .HasColumnType("datetime2");
+
+                    b.Property<DateTime?>("CreatedAt")
+                        .HasColumnType("datetime2");
+
+                    b.Property<string>("DatabaseName")
+                        .IsRequired()
+                        .HasMaxLength(128)
+                        .HasColumnType("nvarchar(128)");
+
+                    b.Property<DateTime?>("LastDiff")
+                        .HasColumnType("datetime2");
+
+                    b.Property<DateTime?>("LastFull")
+                        .HasColumnType("datetime2");
+
+                    b.Property<DateTime?>("LastFullChainBase")
+                        .HasColumnType("datetime2");
+
+                    b.Property<DateTime?>("LastLog")
+                        .HasColumnType("datetime2");
+
+                    b.Property<int>("Level")
+                        .HasColumnType("int");
+
+                    b.Property<string>("Reason")
+                        .IsRequired()
+                        .HasMaxLength(1000)
+                        .HasColumnType("nvarchar(1000)");
+
+                    b.Property<string>("RecoveryModel")
+                        .IsRequired()
+                        .HasMaxLength(60)
+                        .HasColumnType("nvarchar(60)");
+
+                    b.Property<double?>("RecoveryPointAgeMinutes")
+                        .HasColumnType("float");
+
+                    b.Property<string>("ServerId")
+                        .IsRequired()
+                        .HasMaxLength(50)
+                        .HasColumnType("nvarchar(50)");
+
+                    b.Property<string>("State")
+                        .IsRequired()
+                        .HasMaxLength(60)
+                        .HasColumnType("nvarchar(60)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ServerId", "DatabaseName")
+                        .IsUnique();
+
+                    b.ToTable("DatabaseBackupStatuses", (string)null);
+                });
+
             modelBuilder.Entity("SqlServerHealthMonitor.Models.DeadlockHistory", b =>
                 {
                     b.Property<long>("Id")
