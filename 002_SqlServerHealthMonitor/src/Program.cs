@@ -57,6 +57,7 @@ builder.Services.AddHttpContextAccessor();
 builder.Services.Configure<MonitoringSettings>(config.GetSection("Monitoring"));
 builder.Services.Configure<DashboardSettings>(config.GetSection("Dashboard"));
 builder.Services.Configure<BackupMonitoringSettings>(config.GetSection("BackupMonitoring"));
+builder.Services.Configure<OsMetricsSettings>(config.GetSection("OsMetrics"));
 
 // Services: the dashboard cache and the cipher hold state or keys for the whole process.
 builder.Services.AddSingleton<IDashboardCacheService, DashboardCacheService>();
@@ -74,6 +75,7 @@ builder.Services.AddScoped<ICloudCompatibilityService, CloudCompatibilityService
 builder.Services.AddScoped<IStorageMonitoringService, StorageMonitoringService>();
 builder.Services.AddScoped<ITempDbMonitoringService, TempDbMonitoringService>();
 builder.Services.AddScoped<IBackupMonitoringService, BackupMonitoringService>();
+builder.Services.AddScoped<IWmiCollectorService, WmiCollectorService>();
 builder.Services.AddScoped<ICapacityPlanningService, CapacityPlanningService>();
 builder.Services.AddScoped<INotificationService, NotificationService>();
 builder.Services.AddScoped<INotificationSettingsStore, NotificationSettingsStore>();
@@ -83,6 +85,7 @@ builder.Services.AddHttpClient<IPagerDutySender, PagerDutySender>();
 
 // Background work.
 builder.Services.AddHostedService<LiveMonitoringBackgroundService>();
+builder.Services.AddHostedService<InfrastructureSnapshotService>();
 
 var app = builder.Build();
 
