@@ -1121,7 +1121,8 @@ public class AlertingService : IAlertingService
 
         rule = new AlertRule
         {
-            RuleName = "Backup RPO",
+            // Rule names are unique across the store, and there is one such rule per server.
+            RuleName = $"Backup RPO ({serverId})",
             Description = "One or more databases are outside their backup thresholds. " +
                           "Resolves by itself once every database is back within them.",
             MetricType = MetricType.BackupRpo,
