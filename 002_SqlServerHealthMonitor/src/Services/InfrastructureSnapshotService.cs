@@ -79,7 +79,7 @@ public class InfrastructureSnapshotService : BackgroundService
         _logger.LogInformation("Infrastructure snapshot service stopped");
     }
 
-    private async Task RunSnapshotTickAsync(CancellationToken stoppingToken)
+    internal async Task RunSnapshotTickAsync(CancellationToken stoppingToken)
     {
         // A scoped DbContext can't be injected directly into a singleton hosted
         // service, so we create a new scope per tick.
