@@ -100,6 +100,7 @@ public class ServersAndDashboardTests : IClassFixture<ServersAndDashboardTests.A
     {
         var up = await AddServerAsync("poll up", "Server=up");
         var down = await AddServerAsync("poll down", "Server=down");
+        var downToo = await AddServerAsync("poll down too", "Server=down too");
 
         using (var scope = _app.Services.CreateScope())
             await scope.ServiceProvider.GetRequiredService<IMultiServerService>().RefreshAllServerStatusAsync();
@@ -116,7 +117,9 @@ public class ServersAndDashboardTests : IClassFixture<ServersAndDashboardTests.A
         var history = await WithStoreAsync(db => db.PerformanceHistories.Where(h => h.ServerId == up).ToListAsync());
         Assert.Equal(42, Assert.Single(history).CpuUsagePercent);
         Assert.Equal(ServerStatus.Offline, await WithStoreAsync(db => db.SqlServerInstances.Where(s => s.Id == down).Select(s => s.Status).SingleAsync()));
-        Assert.True(await WithStoreAsync(db => db.ActiveAlerts.AnyAsync(a => a.ServerId == down && a.AlertRule.MetricType == MetricType.ServerUnreachable)));
+        // Each unreachable server gets its own alert rule and alert.
+        foreach (var id in new[] { down, downToo })
+            Assert.True(await WithStoreAsync(db => db.ActiveAlerts.AnyAsync(a => a.ServerId == id && a.AlertRule.MetricType == MetricType.ServerUnreachable)));
     }
 
     [Fact]

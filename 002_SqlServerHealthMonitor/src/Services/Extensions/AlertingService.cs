@@ -897,7 +897,8 @@ public class AlertingService : IAlertingService
 
         rule = new AlertRule
         {
-            RuleName = $"Error log: {level}",
+            // Rule names are unique across the store, and there is one such rule per server.
+            RuleName = $"Error log: {level} ({serverId})",
             Description = $"A {level} entry appeared in the SQL Server error log. " +
                           "Point-in-time event — it does not resolve itself; acknowledge it once handled.",
             MetricType = MetricType.ErrorLogEvent,
@@ -1000,7 +1001,8 @@ public class AlertingService : IAlertingService
 
         rule = new AlertRule
         {
-            RuleName = "Unusual login read volume",
+            // Rule names are unique across the store, and there is one such rule per server.
+            RuleName = $"Unusual login read volume ({serverId})",
             Description = "A login returned far more rows than it usually does at this hour of the week. " +
                           "Intended as an exfiltration signal; review who, from where, and with which client.",
             MetricType = MetricType.LoginAnomaly,
@@ -1183,7 +1185,8 @@ public class AlertingService : IAlertingService
 
         rule = new AlertRule
         {
-            RuleName = "Server unreachable",
+            // Rule names are unique across the store, and there is one such rule per server.
+            RuleName = $"Server unreachable ({serverId})",
             Description = "The live monitoring probe failed to collect metrics from this server.",
             MetricType = MetricType.ServerUnreachable,
             Threshold = UnreachableThreshold,
