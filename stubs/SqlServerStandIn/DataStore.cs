@@ -92,10 +92,11 @@ public sealed record SqlType(SqlKind Kind, int Length = 0, byte Precision = 0, b
 public static class SqlValue
 {
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-    static readonly Regex Relative = new(@"^now((?:[+-]\d+(?:\.\d+)?[smhd])*)$", RegexOptions.IgnoreCase);
+    static readonly Regex Relative = new(@"^(now|today)((?:[+-]\d+(?:\.\d+)?[smhd])*)$", RegexOptions.IgnoreCase);
 
     /// <summary>Cell text to a value: NULL is null; \t \n \r \\ are unescaped; date columns accept
-    /// "now", "now-2h", "now-1d-30m" (relative to the stand-in's clock, s/m/h/d).</summary>
+    /// "now", "now-2h", "now-1d-30m" (relative to the stand-in's clock, s/m/h/d), or "today-7h" (relative
+    /// to midnight, so the value stays the same all day, as an event's time does).</summary>
     public static object? Parse(string? raw, SqlType type)
     {
         if (raw == null || raw == "NULL") return null;
@@ -104,8 +105,8 @@ public static class SqlValue
         if (rel.Success && type.Kind is SqlKind.DateTime or SqlKind.SmallDateTime or SqlKind.DateTime2
                 or SqlKind.Date or SqlKind.DateTimeOffset)
         {
-            var at = DateTimeOffset.Now;
-            foreach (Match part in Regex.Matches(rel.Groups[1].Value, @"([+-]\d+(?:\.\d+)?)([smhd])", RegexOptions.IgnoreCase))
+            var at = rel.Groups[1].Value.Equals("today", StringComparison.OrdinalIgnoreCase) ? new DateTimeOffset(DateTime.Today) : DateTimeOffset.Now;
+            foreach (Match part in Regex.Matches(rel.Groups[2].Value, @"([+-]\d+(?:\.\d+)?)([smhd])", RegexOptions.IgnoreCase))
             {
                 var n = double.Parse(part.Groups[1].Value, Inv);
                 at += part.Groups[2].Value.ToLowerInvariant() switch
