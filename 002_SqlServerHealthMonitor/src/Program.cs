@@ -56,6 +56,7 @@ builder.Services.AddHttpContextAccessor();
 // Settings, each from its section.
 builder.Services.Configure<MonitoringSettings>(config.GetSection("Monitoring"));
 builder.Services.Configure<DashboardSettings>(config.GetSection("Dashboard"));
+builder.Services.Configure<BlockingMonitoringSettings>(config.GetSection("BlockingMonitoring"));
 builder.Services.Configure<LicensingOptions>(config.GetSection("Licensing"));
 
 // Services: the dashboard cache and the cipher hold state or keys for the whole process.
@@ -71,6 +72,9 @@ builder.Services.AddScoped<IAuditLogger, AuditLogger>();
 builder.Services.AddScoped<ISqlServerMonitoringService, SqlServerMonitoringService>();
 builder.Services.AddScoped<IMultiServerService, MultiServerService>();
 builder.Services.AddScoped<IHistoricalDataService, HistoricalDataService>();
+builder.Services.AddScoped<IBlockingMonitoringService, BlockingMonitoringService>();
+builder.Services.AddScoped<IDeadlockParserService, DeadlockParserService>();
+builder.Services.AddScoped<IAgentJobService, AgentJobService>();
 builder.Services.AddScoped<IAlertingService, AlertingService>();
 builder.Services.AddScoped<IBaselineService, BaselineService>();
 builder.Services.AddScoped<ICloudCompatibilityService, CloudCompatibilityService>();
@@ -83,6 +87,7 @@ builder.Services.AddHttpClient<IPagerDutySender, PagerDutySender>();
 
 // Background work.
 builder.Services.AddHostedService<LiveMonitoringBackgroundService>();
+builder.Services.AddHostedService<BlockingMonitoringBackgroundService>();
 
 var app = builder.Build();
 

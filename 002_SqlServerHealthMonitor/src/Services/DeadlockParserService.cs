@@ -116,8 +116,10 @@ public class DeadlockParserService : IDeadlockParserService
                 Resources = new List<DeadlockResource>()
             };
 
-            // Parse victim process
-            var victimProcess = deadlockDetailNode.Attributes?["victim"];
+            // Parse victim process: a victim attribute in the deadlock-list form, victim-list/victimProcess
+            // in the xml_deadlock_report events of system_health.
+            var victimProcess = deadlockDetailNode.Attributes?["victim"]
+                ?? deadlockDetailNode.SelectSingleNode("victim-list/victimProcess")?.Attributes?["id"];
             // Must be set before the process loop, because IsVictim compares each process id
             // against this value.
             deadlock.VictimProcessId = victimProcess?.Value ?? string.Empty;
