@@ -1,41 +1,41 @@
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
-using QueryAnalysis.Core.Data;
-using QueryAnalysis.Core.Services;
 using SqlServerHealthMonitor.Models;
+using SqlServerHealthMonitor.Services;
 using System.Text.Json;
 
 namespace SqlServerHealthMonitor.Pages.Blocking;
 
 public class DeadlocksModel : PageModel
 {
-    private readonly IDataService _dataService;
-    private readonly IMultiServerQueryService _multiServerService;
+    private readonly IDeadlockParserService _deadlockService;
+    private readonly IMultiServerService _multiServerService;
     private readonly ILogger<DeadlocksModel> _logger;
 
     public DeadlocksModel(
-        IDataService dataService,
-        IMultiServerQueryService multiServerService,
+        IDeadlockParserService deadlockService,
+        IMultiServerService multiServerService,
         ILogger<DeadlocksModel> logger)
     {
-        _dataService = dataService;
+        _deadlockService = deadlockService;
         _multiServerService = multiServerService;
         _logger = logger;
     }
 
     public List<SqlServerInstance> Servers { get; set; } = new();
-    public int SelectedServerId { get; set; }
+    [BindProperty(SupportsGet = true)]
+    public string? SelectedServerId { get; set; }
     public int Hours { get; set; } = 24;
     public List<DeadlockHistory> Deadlocks { get; set; } = new();
     public string? ErrorMessage { get; set; }
 
-    public async Task OnGetAsync(int? serverId, string? serverName, int hours = 24)
+    public async Task OnGetAsync(string? serverName, int hours = 24)
     {
-        LoadServers();
+        await LoadServersAsync();
 
-        // serverId takes priority over serverName. The first server is used only when neither is
-        // given. An unmatched serverName leaves SelectedServerId at 0.
-        if (serverId.HasValue) SelectedServerId = serverId.Value;
+        // SelectedServerId takes priority over serverName. The first server is used only when neither is
+        // given. An unmatched serverName leaves SelectedServerId empty.
+        if (!string.IsNullOrEmpty(SelectedServerId)) { /* chosen in the picker or a link */ }
         else if (!string.IsNullOrEmpty(serverName))
         {
             var server = Servers.FirstOrDefault(s => s.Name == serverName);
@@ -45,13 +45,13 @@ public class DeadlocksModel : PageModel
 
         Hours = hours;
 
-        // 0 means no server was resolved. The query is skipped and the empty list shows the "none
+        // Empty means no server was resolved. The query is skipped and the empty list shows the "none
         // found" notice.
-        if (SelectedServerId > 0)
+        if (!string.IsNullOrEmpty(SelectedServerId))
         {
             try
             {
-                Deadlocks = await _dataService.GetDeadlocksAsync(SelectedServerId, hours);
+                Deadlocks = await _deadlockService.GetDeadlockHistoryAsync(SelectedServerId, DateTime.UtcNow.AddHours(-hours), DateTime.UtcNow);
             }
             catch (Exception ex)
             {
@@ -61,24 +61,25 @@ public class DeadlocksModel : PageModel
         }
     }
 
-    public async Task<IActionResult> OnPostCollectAsync(int serverId)
+    public async Task<IActionResult> OnPostCollectAsync(string serverId)
     {
         try
         {
-            // Collects metrics for every server, not only serverId. Failures are only logged, and
-            // the redirect still happens.
-            await _multiServerService.CollectAllMetricsAsync();
+            // Collects the new deadlocks of serverId. Failures are only logged, and the redirect
+            // still happens.
+            var server = (await _multiServerService.GetServersAsync()).FirstOrDefault(s => s.Id == serverId);
+            if (server != null) await _deadlockService.CollectDeadlocksAsync(server.Id, server.ConnectionString);
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error collecting deadlock data");
         }
         // Redirecting resets the span to 24 hours, whatever span was chosen before.
-        return RedirectToPage(new { serverId, hours = 24 });
+        return RedirectToPage(new { SelectedServerId = serverId, hours = 24 });
     }
 
-    private void LoadServers()
+    private async Task LoadServersAsync()
     {
-        Servers = _dataService.GetConfiguredServers();
+        Servers = await _multiServerService.GetServersAsync();
     }
 }
