@@ -10,7 +10,7 @@ namespace SqlServerHealthMonitor.Tests;
 
 /// <summary>
 /// The app as Program.cs builds it, on a SQLite store in a folder of its own, with the first
-/// admin from settings and the live poll held back (a test runs a pass itself).
+/// admin from settings and the live poll and the blocking collection held back (a test runs a pass itself).
 /// </summary>
 public partial class AppFactory : WebApplicationFactory<Program>
 {
@@ -31,6 +31,7 @@ public partial class AppFactory : WebApplicationFactory<Program>
         builder.UseSetting("InitialAdmin:Password", AdminPassword);
         builder.UseSetting("Encryption:Key", Convert.ToBase64String(new byte[32]));
         builder.UseSetting("Monitoring:BackgroundMonitoringIntervalSeconds", "3600");
+        builder.UseSetting("BlockingMonitoring:Enabled", "false");
         if (_services != null) builder.ConfigureTestServices(_services);
     }
 
