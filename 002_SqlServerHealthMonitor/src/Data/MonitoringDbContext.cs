@@ -67,6 +67,13 @@ public class MonitoringDbContext : IdentityDbContext<ApplicationUser>
     public DbSet<ServerReportSchedule> ServerReportSchedules => Set<ServerReportSchedule>();
     public DbSet<OsMetricSnapshot> OsMetricSnapshots => Set<OsMetricSnapshot>();
 
+    // Error log harvest
+    public DbSet<ErrorLogEvent> ErrorLogEvents => Set<ErrorLogEvent>();
+    public DbSet<ErrorLogHarvestState> ErrorLogHarvestStates => Set<ErrorLogHarvestState>();
+
+    // Change tracking (read by the error log correlation)
+    public DbSet<ServerChangeEvent> ServerChangeEvents => Set<ServerChangeEvent>();
+
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
         // Identity tables (AspNetUsers, AspNetRoles, …) and their keys, indexes and cascades.
@@ -84,6 +91,8 @@ public class MonitoringDbContext : IdentityDbContext<ApplicationUser>
         ConfigureIndexScans(modelBuilder);
         ConfigureNotificationsAndReports(modelBuilder);
         ConfigureOsMetrics(modelBuilder);
+        ConfigureErrorLog(modelBuilder);
+        ConfigureChangeTracking(modelBuilder);
     }
 
     private static void ConfigureIdentity(ModelBuilder modelBuilder)
@@ -470,6 +479,59 @@ public class MonitoringDbContext : IdentityDbContext<ApplicationUser>
             b.ToTable("OsVolumeSnapshots");
             b.HasKey(v => v.Id);
             b.Property(v => v.Name).IsRequired();
+        });
+    }
+
+    private static void ConfigureErrorLog(ModelBuilder modelBuilder)
+    {
+        modelBuilder.Entity<ErrorLogEvent>(b =>
+        {
+            b.ToTable("ErrorLogEvents");
+            b.HasKey(e => e.Id);
+            b.Property(e => e.ServerId).IsRequired().HasMaxLength(ServerIdLength);
+            // ErrorLogHarvestService cuts the process column to 100 and the message to 4000.
+            b.Property(e => e.ProcessInfo).IsRequired().HasMaxLength(100);
+            b.Property(e => e.Message).IsRequired().HasMaxLength(4000);
+
+            // History per server newest first; the cleanup and reports by time.
+            b.HasIndex(e => new { e.ServerId, e.LoggedAt });
+            b.HasIndex(e => e.LoggedAt);
+        });
+
+        modelBuilder.Entity<ErrorLogHarvestState>(b =>
+        {
+            b.ToTable("ErrorLogHarvestStates");
+            b.HasKey(s => s.Id);
+            b.Property(s => s.ServerId).IsRequired().HasMaxLength(ServerIdLength);
+            b.Property(s => s.LastError).HasMaxLength(1000);
+
+            // One cursor per server and log source.
+            b.HasIndex(s => new { s.ServerId, s.Source }).IsUnique();
+        });
+    }
+
+    private static void ConfigureChangeTracking(ModelBuilder modelBuilder)
+    {
+        modelBuilder.Entity<ServerChangeEvent>(b =>
+        {
+            b.ToTable("ServerChangeEvents");
+            b.HasKey(e => e.Id);
+            b.Property(e => e.ServerId).IsRequired().HasMaxLength(ServerIdLength);
+            b.Property(e => e.DatabaseName).HasMaxLength(128);
+            // ChangeTrackingService cuts object names and values to 400.
+            b.Property(e => e.ObjectName).IsRequired().HasMaxLength(400);
+            b.Property(e => e.ChangeType).IsRequired().HasMaxLength(50);
+            b.Property(e => e.OldValue).HasMaxLength(400);
+            b.Property(e => e.NewValue).HasMaxLength(400);
+            b.Property(e => e.LoginName).HasMaxLength(128);
+            b.Property(e => e.HostName).HasMaxLength(128);
+            b.Property(e => e.ApplicationName).HasMaxLength(256);
+            b.Property(e => e.Source).IsRequired().HasMaxLength(20);
+            b.Property(e => e.Fingerprint).IsRequired().HasMaxLength(800);
+
+            b.HasIndex(e => new { e.ServerId, e.OccurredAt });
+            b.HasIndex(e => new { e.ServerId, e.Fingerprint });
+            b.HasIndex(e => e.OccurredAt);
         });
     }
 }
