@@ -57,6 +57,7 @@ builder.Services.AddHttpContextAccessor();
 builder.Services.Configure<MonitoringSettings>(config.GetSection("Monitoring"));
 builder.Services.Configure<DashboardSettings>(config.GetSection("Dashboard"));
 builder.Services.Configure<LicensingOptions>(config.GetSection("Licensing"));
+builder.Services.Configure<ErrorLogMonitoringSettings>(config.GetSection("ErrorLogMonitoring"));
 
 // Services: the dashboard cache and the cipher hold state or keys for the whole process.
 builder.Services.AddSingleton<IDashboardCacheService, DashboardCacheService>();
@@ -74,6 +75,9 @@ builder.Services.AddScoped<IHistoricalDataService, HistoricalDataService>();
 builder.Services.AddScoped<IAlertingService, AlertingService>();
 builder.Services.AddScoped<IBaselineService, BaselineService>();
 builder.Services.AddScoped<ICloudCompatibilityService, CloudCompatibilityService>();
+builder.Services.AddScoped<IErrorLogService, ErrorLogService>();
+builder.Services.AddScoped<IErrorLogHarvestService, ErrorLogHarvestService>();
+builder.Services.AddScoped<IErrorLogCorrelationService, ErrorLogCorrelationService>();
 builder.Services.AddScoped<ICapacityPlanningService, CapacityPlanningService>();
 builder.Services.AddScoped<INotificationService, NotificationService>();
 builder.Services.AddScoped<INotificationSettingsStore, NotificationSettingsStore>();
@@ -83,6 +87,7 @@ builder.Services.AddHttpClient<IPagerDutySender, PagerDutySender>();
 
 // Background work.
 builder.Services.AddHostedService<LiveMonitoringBackgroundService>();
+builder.Services.AddHostedService<ErrorLogHarvestBackgroundService>();
 
 var app = builder.Build();
 

@@ -198,7 +198,7 @@ public class ErrorLogModel : PageModel
                     severity = e.Severity,
                     source = e.Source.ToString(),
                     id = e.Id,
-                    hasContext = e.ContextStatus != ErrorLogContextStatus.None,
+                    hasContext = e.ContextStatus != ErrorLogContextStatus.NotApplicable,
                 }),
                 totalCount = history.TotalCount,
                 truncated = history.TotalCount > history.Events.Count,
