@@ -60,6 +60,7 @@ builder.Services.Configure<BlockingMonitoringSettings>(config.GetSection("Blocki
 builder.Services.Configure<LicensingOptions>(config.GetSection("Licensing"));
 builder.Services.Configure<BackupMonitoringSettings>(config.GetSection("BackupMonitoring"));
 builder.Services.Configure<OsMetricsSettings>(config.GetSection("OsMetrics"));
+builder.Services.Configure<ErrorLogMonitoringSettings>(config.GetSection("ErrorLogMonitoring"));
 
 // Services. Singletons hold state, keys or loaded content for the whole process.
 builder.Services.AddSingleton<IDashboardCacheService, DashboardCacheService>();
@@ -84,6 +85,9 @@ builder.Services.AddScoped<IStorageMonitoringService, StorageMonitoringService>(
 builder.Services.AddScoped<ITempDbMonitoringService, TempDbMonitoringService>();
 builder.Services.AddScoped<IBackupMonitoringService, BackupMonitoringService>();
 builder.Services.AddScoped<IWmiCollectorService, WmiCollectorService>();
+builder.Services.AddScoped<IErrorLogService, ErrorLogService>();
+builder.Services.AddScoped<IErrorLogHarvestService, ErrorLogHarvestService>();
+builder.Services.AddScoped<IErrorLogCorrelationService, ErrorLogCorrelationService>();
 builder.Services.AddScoped<ICapacityPlanningService, CapacityPlanningService>();
 builder.Services.AddScoped<INotificationService, NotificationService>();
 builder.Services.AddScoped<INotificationSettingsStore, NotificationSettingsStore>();
@@ -95,6 +99,7 @@ builder.Services.AddHttpClient<IPagerDutySender, PagerDutySender>();
 builder.Services.AddHostedService<LiveMonitoringBackgroundService>();
 builder.Services.AddHostedService<InfrastructureSnapshotService>();
 builder.Services.AddHostedService<BlockingMonitoringBackgroundService>();
+builder.Services.AddHostedService<ErrorLogHarvestBackgroundService>();
 
 var app = builder.Build();
 
