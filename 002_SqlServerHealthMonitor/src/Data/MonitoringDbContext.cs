@@ -62,6 +62,10 @@ public class MonitoringDbContext : IdentityDbContext<ApplicationUser>
     public DbSet<IndexScanIndexResult> IndexScanIndexResults => Set<IndexScanIndexResult>();
     public DbSet<IndexScanSkip> IndexScanSkips => Set<IndexScanSkip>();
 
+    // Query Store collection
+    public DbSet<QueryStoreCollectionRun> QueryStoreCollectionRuns => Set<QueryStoreCollectionRun>();
+    public DbSet<QueryStoreRegression> QueryStoreRegressions => Set<QueryStoreRegression>();
+
     // Notifications, reports, host metrics
     public DbSet<NotificationConfigEntry> NotificationConfigEntries => Set<NotificationConfigEntry>();
     public DbSet<ServerReportSchedule> ServerReportSchedules => Set<ServerReportSchedule>();
@@ -82,6 +86,7 @@ public class MonitoringDbContext : IdentityDbContext<ApplicationUser>
         ConfigureHistory(modelBuilder);
         ConfigureAudit(modelBuilder);
         ConfigureIndexScans(modelBuilder);
+        ConfigureQueryStore(modelBuilder);
         ConfigureNotificationsAndReports(modelBuilder);
         ConfigureOsMetrics(modelBuilder);
     }
@@ -409,6 +414,59 @@ public class MonitoringDbContext : IdentityDbContext<ApplicationUser>
             b.HasKey(s => s.Id);
             b.Property(s => s.DatabaseName).IsRequired().HasMaxLength(128);
             b.Property(s => s.Reason).IsRequired();
+        });
+    }
+
+    private static void ConfigureQueryStore(ModelBuilder modelBuilder)
+    {
+        modelBuilder.Entity<QueryStoreCollectionRun>(b =>
+        {
+            b.ToTable("QueryStoreCollectionRuns");
+            b.HasKey(r => r.Id);
+            b.Property(r => r.ServerId).IsRequired().HasMaxLength(ServerIdLength);
+            // QueryStoreService caps the message at 1900 characters.
+            b.Property(r => r.ErrorMessage).HasMaxLength(2000);
+
+            // Regressions and skipped databases belong to their run. DataCleanupService deletes
+            // old runs with ExecuteDelete, so the database has to cascade to the children.
+            b.HasMany(r => r.Regressions)
+                .WithOne()
+                .HasForeignKey(x => x.RunId)
+                .OnDelete(DeleteBehavior.Cascade)
+                .IsRequired();
+            b.HasMany(r => r.Skips)
+                .WithOne()
+                .HasForeignKey(x => x.RunId)
+                .OnDelete(DeleteBehavior.Cascade)
+                .IsRequired();
+
+            // Latest / running run per server; old runs by start.
+            b.HasIndex(r => new { r.ServerId, r.StartedAt });
+            b.HasIndex(r => r.StartedAt);
+        });
+
+        modelBuilder.Entity<QueryStoreRegression>(b =>
+        {
+            b.ToTable("QueryStoreRegressions");
+            b.HasKey(r => r.Id);
+            b.Property(r => r.ServerId).IsRequired().HasMaxLength(ServerIdLength);
+            b.Property(r => r.DatabaseName).IsRequired().HasMaxLength(128);
+            // Lengths of the catalog values: CONVERT(VARCHAR(64), query_hash, 1),
+            // OBJECT_NAME (sysname), LEFT(query_sql_text, 500), last_force_failure_reason_desc.
+            b.Property(r => r.QueryHash).HasMaxLength(64);
+            b.Property(r => r.ObjectName).HasMaxLength(128);
+            b.Property(r => r.QueryTextSample).HasMaxLength(500);
+            b.Property(r => r.ForceFailureReason).HasMaxLength(128);
+
+            b.HasIndex(r => new { r.ServerId, r.DatabaseName });
+        });
+
+        modelBuilder.Entity<QueryStoreSkip>(b =>
+        {
+            b.ToTable("QueryStoreSkips");
+            b.HasKey(s => s.Id);
+            b.Property(s => s.DatabaseName).IsRequired().HasMaxLength(128);
+            b.Property(s => s.Detail).HasMaxLength(1000);
         });
     }
 

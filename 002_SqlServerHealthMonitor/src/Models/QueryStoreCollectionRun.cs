@@ -1,6 +1,42 @@
 namespace SqlServerHealthMonitor.Models;
 
 /// <summary>
+/// One Query Store collection on one server. Its skipped databases and regressions are deleted
+/// with it (cascade).
+/// </summary>
+public class QueryStoreCollectionRun
+{
+    public long Id { get; set; }
+
+    public string ServerId { get; set; } = string.Empty;
+
+    public QueryStoreRunStatus Status { get; set; }
+
+    public DateTime StartedAt { get; set; }
+
+    public DateTime? CompletedAt { get; set; }
+
+    public bool TriggeredManually { get; set; }
+
+    /// <summary>The window the run read, in hours.</summary>
+    public int LookbackHours { get; set; }
+
+    /// <summary>Number of regressions the run stored.</summary>
+    public int ItemCount { get; set; }
+
+    public int DatabasesScanned { get; set; }
+
+    public int DatabasesSkipped { get; set; }
+
+    /// <summary>Failure text (the service caps it at 1900 characters).</summary>
+    public string? ErrorMessage { get; set; }
+
+    public List<QueryStoreSkip> Skips { get; set; } = new();
+
+    public List<QueryStoreRegression> Regressions { get; set; } = new();
+}
+
+/// <summary>
 /// Lifecycle of one Query Store collection run.
 /// </summary>
 public enum QueryStoreRunStatus
