@@ -57,6 +57,8 @@ builder.Services.AddHttpContextAccessor();
 builder.Services.Configure<MonitoringSettings>(config.GetSection("Monitoring"));
 builder.Services.Configure<DashboardSettings>(config.GetSection("Dashboard"));
 builder.Services.Configure<LicensingOptions>(config.GetSection("Licensing"));
+builder.Services.Configure<QueryStoreSettings>(config.GetSection("QueryStore"));
+builder.Services.Configure<PlanRegressionSettings>(config.GetSection("PlanRegression"));
 
 // Services: the dashboard cache and the cipher hold state or keys for the whole process.
 builder.Services.AddSingleton<IDashboardCacheService, DashboardCacheService>();
@@ -75,6 +77,8 @@ builder.Services.AddScoped<IAlertingService, AlertingService>();
 builder.Services.AddScoped<IBaselineService, BaselineService>();
 builder.Services.AddScoped<ICloudCompatibilityService, CloudCompatibilityService>();
 builder.Services.AddScoped<ICapacityPlanningService, CapacityPlanningService>();
+builder.Services.AddScoped<IQueryStoreService, QueryStoreService>();
+builder.Services.AddScoped<IPlanRegressionDetectionService, PlanRegressionDetectionService>();
 builder.Services.AddScoped<INotificationService, NotificationService>();
 builder.Services.AddScoped<INotificationSettingsStore, NotificationSettingsStore>();
 builder.Services.AddScoped<IEmailSender, EmailSender>();
@@ -83,6 +87,8 @@ builder.Services.AddHttpClient<IPagerDutySender, PagerDutySender>();
 
 // Background work.
 builder.Services.AddHostedService<LiveMonitoringBackgroundService>();
+builder.Services.AddHostedService<QueryStoreCollectionBackgroundService>();
+builder.Services.AddHostedService<PlanRegressionDetectionBackgroundService>();
 
 var app = builder.Build();
 

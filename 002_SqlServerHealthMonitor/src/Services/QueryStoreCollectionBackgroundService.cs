@@ -127,7 +127,7 @@ public class QueryStoreCollectionBackgroundService : BackgroundService
             {
                 // Via the service, so every scheduled collection lands in the same run history
                 // as a manual "Collect Now".
-                await queryStore.CollectAsync(server.Id, ct: stoppingToken);
+                await queryStore.CollectAsync(server.Id, triggeredManually: false, ct: stoppingToken);
             }
             catch (OperationCanceledException)
             {

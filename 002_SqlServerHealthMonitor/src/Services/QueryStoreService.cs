@@ -613,7 +613,7 @@ public class QueryStoreService : IQueryStoreService
             .FirstOrDefaultAsync(ct);
     }
 
-    public async Task<(List<QueryStoreRegression> Regressions, int TotalCount, QueryStoreCollectionRun? Run)>
+    public async Task<(List<QueryStoreRegression> Regressions, int TotalCount, QueryStoreCollectionRun? LatestRun)>
         GetLatestRegressionsPagedAsync(string serverId, int pageSize, int currentPage, string? databaseFilter, CancellationToken ct = default)
     {
         var run = await GetLatestCompletedRunAsync(serverId, ct);
