@@ -10,6 +10,11 @@ public class PlanRegressionDetectionService : IPlanRegressionDetectionService
 {
     private const string SystemRuleName = "System: Plan Regression Detected";
 
+    /// <summary>Query Store payloads keep the fingerprint as it is (its '>' and any non-ASCII
+    /// database name unescaped), because the cooldown finds it in the stored JSON as text.</summary>
+    private static readonly System.Text.Json.JsonSerializerOptions PayloadJson =
+        new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
     private readonly MonitoringDbContext _context;
     private readonly ILogger<PlanRegressionDetectionService> _logger;
     private readonly IOptionsMonitor<PlanRegressionSettings> _settingsMonitor;
@@ -141,7 +146,7 @@ public class PlanRegressionDetectionService : IPlanRegressionDetectionService
                     ActualValue = reg.EstimatedImpactSecondsPerHour,
                     TriggeredAt = DateTime.UtcNow,
                     IsActive = true,
-                    AdditionalData = System.Text.Json.JsonSerializer.Serialize(data)
+                    AdditionalData = System.Text.Json.JsonSerializer.Serialize(data, PayloadJson)
                 };
                 _context.AlertInstances.Add(alert);
                 newAlerts.Add(alert);
