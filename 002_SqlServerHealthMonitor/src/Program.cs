@@ -61,6 +61,8 @@ builder.Services.Configure<LicensingOptions>(config.GetSection("Licensing"));
 builder.Services.Configure<BackupMonitoringSettings>(config.GetSection("BackupMonitoring"));
 builder.Services.Configure<OsMetricsSettings>(config.GetSection("OsMetrics"));
 builder.Services.Configure<ErrorLogMonitoringSettings>(config.GetSection("ErrorLogMonitoring"));
+builder.Services.Configure<QueryStoreSettings>(config.GetSection("QueryStore"));
+builder.Services.Configure<PlanRegressionSettings>(config.GetSection("PlanRegression"));
 
 // Services. Singletons hold state, keys or loaded content for the whole process.
 builder.Services.AddSingleton<IDashboardCacheService, DashboardCacheService>();
@@ -89,6 +91,8 @@ builder.Services.AddScoped<IErrorLogService, ErrorLogService>();
 builder.Services.AddScoped<IErrorLogHarvestService, ErrorLogHarvestService>();
 builder.Services.AddScoped<IErrorLogCorrelationService, ErrorLogCorrelationService>();
 builder.Services.AddScoped<ICapacityPlanningService, CapacityPlanningService>();
+builder.Services.AddScoped<IQueryStoreService, QueryStoreService>();
+builder.Services.AddScoped<IPlanRegressionDetectionService, PlanRegressionDetectionService>();
 builder.Services.AddScoped<INotificationService, NotificationService>();
 builder.Services.AddScoped<INotificationSettingsStore, NotificationSettingsStore>();
 builder.Services.AddScoped<IEmailSender, EmailSender>();
@@ -100,6 +104,8 @@ builder.Services.AddHostedService<LiveMonitoringBackgroundService>();
 builder.Services.AddHostedService<InfrastructureSnapshotService>();
 builder.Services.AddHostedService<BlockingMonitoringBackgroundService>();
 builder.Services.AddHostedService<ErrorLogHarvestBackgroundService>();
+builder.Services.AddHostedService<QueryStoreCollectionBackgroundService>();
+builder.Services.AddHostedService<PlanRegressionDetectionBackgroundService>();
 
 var app = builder.Build();
 
