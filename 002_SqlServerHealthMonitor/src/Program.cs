@@ -59,6 +59,7 @@ builder.Services.Configure<DashboardSettings>(config.GetSection("Dashboard"));
 builder.Services.Configure<LicensingOptions>(config.GetSection("Licensing"));
 builder.Services.Configure<BackupMonitoringSettings>(config.GetSection("BackupMonitoring"));
 builder.Services.Configure<OsMetricsSettings>(config.GetSection("OsMetrics"));
+builder.Services.Configure<LicenseCostSettings>(config.GetSection("LicenseCost"));
 
 // Services. Singletons hold state, keys or loaded content for the whole process.
 builder.Services.AddSingleton<IDashboardCacheService, DashboardCacheService>();
@@ -81,6 +82,7 @@ builder.Services.AddScoped<ITempDbMonitoringService, TempDbMonitoringService>();
 builder.Services.AddScoped<IBackupMonitoringService, BackupMonitoringService>();
 builder.Services.AddScoped<IWmiCollectorService, WmiCollectorService>();
 builder.Services.AddScoped<ICapacityPlanningService, CapacityPlanningService>();
+builder.Services.AddScoped<ILicenseOptimizationService, LicenseOptimizationService>();
 builder.Services.AddScoped<INotificationService, NotificationService>();
 builder.Services.AddScoped<INotificationSettingsStore, NotificationSettingsStore>();
 builder.Services.AddScoped<IEmailSender, EmailSender>();
@@ -90,6 +92,7 @@ builder.Services.AddHttpClient<IPagerDutySender, PagerDutySender>();
 // Background work.
 builder.Services.AddHostedService<LiveMonitoringBackgroundService>();
 builder.Services.AddHostedService<InfrastructureSnapshotService>();
+builder.Services.AddHostedService<LicenseAssessmentBackgroundService>();
 
 var app = builder.Build();
 

@@ -68,6 +68,10 @@ public class MonitoringDbContext : IdentityDbContext<ApplicationUser>
     public DbSet<ServerReportSchedule> ServerReportSchedules => Set<ServerReportSchedule>();
     public DbSet<OsMetricSnapshot> OsMetricSnapshots => Set<OsMetricSnapshot>();
 
+    // SQL Server licence assessments
+    public DbSet<LicenseAssessment> LicenseAssessments => Set<LicenseAssessment>();
+    public DbSet<LicenseFeatureBlocker> LicenseFeatureBlockers => Set<LicenseFeatureBlocker>();
+
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
         // Identity tables (AspNetUsers, AspNetRoles, …) and their keys, indexes and cascades.
@@ -85,6 +89,7 @@ public class MonitoringDbContext : IdentityDbContext<ApplicationUser>
         ConfigureIndexScans(modelBuilder);
         ConfigureNotificationsAndReports(modelBuilder);
         ConfigureOsMetrics(modelBuilder);
+        ConfigureLicenseAssessments(modelBuilder);
     }
 
     private static void ConfigureIdentity(ModelBuilder modelBuilder)
@@ -485,6 +490,46 @@ public class MonitoringDbContext : IdentityDbContext<ApplicationUser>
             b.ToTable("OsVolumeSnapshots");
             b.HasKey(v => v.Id);
             b.Property(v => v.Name).IsRequired();
+        });
+    }
+
+    private static void ConfigureLicenseAssessments(ModelBuilder modelBuilder)
+    {
+        modelBuilder.Entity<LicenseAssessment>(b =>
+        {
+            // Table names as the AddLicenseAssessmentAndChangeTracking migration drops them.
+            b.ToTable("LicenseAssessments");
+            b.HasKey(a => a.Id);
+            b.Property(a => a.ServerId).IsRequired().HasMaxLength(ServerIdLength);
+            b.Property(a => a.Edition).IsRequired().HasMaxLength(128);
+            b.Property(a => a.ProductVersion).IsRequired().HasMaxLength(128);
+            b.Property(a => a.ProductLevel).IsRequired().HasMaxLength(128);
+            b.Property(a => a.ProductUpdateLevel).HasMaxLength(128);
+            b.Property(a => a.Currency).IsRequired().HasMaxLength(10);
+            b.Property(a => a.EstimatedAnnualSavings).HasPrecision(18, 2);
+            // LicenseOptimizationService caps the message at 1900 characters.
+            b.Property(a => a.ErrorMessage).HasMaxLength(2000);
+
+            // DataCleanupService deletes old assessments with ExecuteDelete, so the database has
+            // to cascade to the blockers.
+            b.HasMany(a => a.Blockers)
+                .WithOne()
+                .HasForeignKey(x => x.AssessmentId)
+                .OnDelete(DeleteBehavior.Cascade)
+                .IsRequired();
+
+            // Latest assessment per server.
+            b.HasIndex(a => new { a.ServerId, a.AssessedAt });
+            b.HasIndex(a => a.AssessedAt);
+        });
+
+        modelBuilder.Entity<LicenseFeatureBlocker>(b =>
+        {
+            b.ToTable("LicenseFeatureBlockers");
+            b.HasKey(x => x.Id);
+            b.Property(x => x.DatabaseName).HasMaxLength(128);
+            b.Property(x => x.FeatureName).IsRequired().HasMaxLength(512);
+            b.Property(x => x.Reason).IsRequired().HasMaxLength(1000);
         });
     }
 }
