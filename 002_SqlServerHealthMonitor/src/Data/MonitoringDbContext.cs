@@ -505,7 +505,7 @@ public class MonitoringDbContext : IdentityDbContext<ApplicationUser>
             b.Property(a => a.ProductVersion).IsRequired().HasMaxLength(128);
             b.Property(a => a.ProductLevel).IsRequired().HasMaxLength(128);
             b.Property(a => a.ProductUpdateLevel).HasMaxLength(128);
-            b.Property(a => a.Currency).IsRequired().HasMaxLength(10);
+            b.Property(a => a.Currency).IsRequired().HasMaxLength(32);
             b.Property(a => a.EstimatedAnnualSavings).HasPrecision(18, 2);
             // LicenseOptimizationService caps the message at 1900 characters.
             b.Property(a => a.ErrorMessage).HasMaxLength(2000);
