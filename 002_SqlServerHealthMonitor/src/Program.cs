@@ -63,6 +63,7 @@ builder.Services.Configure<OsMetricsSettings>(config.GetSection("OsMetrics"));
 builder.Services.Configure<ErrorLogMonitoringSettings>(config.GetSection("ErrorLogMonitoring"));
 builder.Services.Configure<QueryStoreSettings>(config.GetSection("QueryStore"));
 builder.Services.Configure<PlanRegressionSettings>(config.GetSection("PlanRegression"));
+builder.Services.Configure<LicenseCostSettings>(config.GetSection("LicenseCost"));
 
 // Services. Singletons hold state, keys or loaded content for the whole process.
 builder.Services.AddSingleton<IDashboardCacheService, DashboardCacheService>();
@@ -93,6 +94,7 @@ builder.Services.AddScoped<IErrorLogCorrelationService, ErrorLogCorrelationServi
 builder.Services.AddScoped<ICapacityPlanningService, CapacityPlanningService>();
 builder.Services.AddScoped<IQueryStoreService, QueryStoreService>();
 builder.Services.AddScoped<IPlanRegressionDetectionService, PlanRegressionDetectionService>();
+builder.Services.AddScoped<ILicenseOptimizationService, LicenseOptimizationService>();
 builder.Services.AddScoped<INotificationService, NotificationService>();
 builder.Services.AddScoped<INotificationSettingsStore, NotificationSettingsStore>();
 builder.Services.AddScoped<IEmailSender, EmailSender>();
@@ -106,6 +108,7 @@ builder.Services.AddHostedService<BlockingMonitoringBackgroundService>();
 builder.Services.AddHostedService<ErrorLogHarvestBackgroundService>();
 builder.Services.AddHostedService<QueryStoreCollectionBackgroundService>();
 builder.Services.AddHostedService<PlanRegressionDetectionBackgroundService>();
+builder.Services.AddHostedService<LicenseAssessmentBackgroundService>();
 
 var app = builder.Build();
 
