@@ -67,6 +67,16 @@ public class MonitoringDbContext : IdentityDbContext<ApplicationUser>
     public DbSet<ServerReportSchedule> ServerReportSchedules => Set<ServerReportSchedule>();
     public DbSet<OsMetricSnapshot> OsMetricSnapshots => Set<OsMetricSnapshot>();
 
+    // Change tracking
+    public DbSet<ServerChangeEvent> ServerChangeEvents => Set<ServerChangeEvent>();
+    public DbSet<ChangeHarvestState> ChangeHarvestStates => Set<ChangeHarvestState>();
+    public DbSet<ServerConfigBaseline> ServerConfigBaselines => Set<ServerConfigBaseline>();
+
+    // Login activity
+    public DbSet<LoginActivitySnapshot> LoginActivitySnapshots => Set<LoginActivitySnapshot>();
+    public DbSet<LoginActivityBaseline> LoginActivityBaselines => Set<LoginActivityBaseline>();
+    public DbSet<LoginAnomaly> LoginAnomalies => Set<LoginAnomaly>();
+
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
         // Identity tables (AspNetUsers, AspNetRoles, …) and their keys, indexes and cascades.
@@ -84,6 +94,8 @@ public class MonitoringDbContext : IdentityDbContext<ApplicationUser>
         ConfigureIndexScans(modelBuilder);
         ConfigureNotificationsAndReports(modelBuilder);
         ConfigureOsMetrics(modelBuilder);
+        ConfigureChangeTracking(modelBuilder);
+        ConfigureLoginActivity(modelBuilder);
     }
 
     private static void ConfigureIdentity(ModelBuilder modelBuilder)
@@ -470,6 +482,97 @@ public class MonitoringDbContext : IdentityDbContext<ApplicationUser>
             b.ToTable("OsVolumeSnapshots");
             b.HasKey(v => v.Id);
             b.Property(v => v.Name).IsRequired();
+        });
+    }
+
+    private static void ConfigureChangeTracking(ModelBuilder modelBuilder)
+    {
+        modelBuilder.Entity<ServerChangeEvent>(b =>
+        {
+            b.ToTable("ServerChangeEvents");
+            b.HasKey(e => e.Id);
+            b.Property(e => e.ServerId).IsRequired().HasMaxLength(ServerIdLength);
+            b.Property(e => e.DatabaseName).HasMaxLength(256);
+            // ChangeTrackingService cuts object names and values to 400 characters.
+            b.Property(e => e.ObjectName).IsRequired().HasMaxLength(400);
+            b.Property(e => e.ChangeType).IsRequired().HasMaxLength(50);
+            b.Property(e => e.OldValue).HasMaxLength(400);
+            b.Property(e => e.NewValue).HasMaxLength(400);
+            b.Property(e => e.LoginName).HasMaxLength(256);
+            b.Property(e => e.HostName).HasMaxLength(256);
+            b.Property(e => e.ApplicationName).HasMaxLength(256);
+            b.Property(e => e.Source).IsRequired().HasMaxLength(20);
+            // Indexed with ServerId, so it stays under SQL Server's index key size.
+            b.Property(e => e.Fingerprint).IsRequired().HasMaxLength(700);
+
+            b.HasIndex(e => new { e.ServerId, e.OccurredAt });
+            b.HasIndex(e => new { e.ServerId, e.Fingerprint });
+            b.HasIndex(e => e.OccurredAt);
+        });
+
+        modelBuilder.Entity<ChangeHarvestState>(b =>
+        {
+            b.ToTable("ChangeHarvestStates");
+            // One row per server.
+            b.HasKey(s => s.ServerId);
+            b.Property(s => s.ServerId).HasMaxLength(ServerIdLength).ValueGeneratedNever();
+            // ChangeTrackingService cuts the message to 900 characters.
+            b.Property(s => s.LastError).HasMaxLength(1000);
+        });
+
+        modelBuilder.Entity<ServerConfigBaseline>(b =>
+        {
+            b.ToTable("ServerConfigBaselines");
+            b.HasKey(c => c.Id);
+            b.Property(c => c.ServerId).IsRequired().HasMaxLength(ServerIdLength);
+            b.Property(c => c.Scope).IsRequired().HasMaxLength(32);
+            b.Property(c => c.SettingKey).IsRequired().HasMaxLength(400);
+            b.Property(c => c.DatabaseName).HasMaxLength(128);
+            b.Property(c => c.Value).IsRequired().HasMaxLength(400);
+
+            b.HasIndex(c => new { c.ServerId, c.Scope });
+        });
+    }
+
+    private static void ConfigureLoginActivity(ModelBuilder modelBuilder)
+    {
+        modelBuilder.Entity<LoginActivitySnapshot>(b =>
+        {
+            b.ToTable("LoginActivitySnapshots");
+            b.HasKey(s => s.Id);
+            b.Property(s => s.ServerId).IsRequired().HasMaxLength(ServerIdLength);
+            b.Property(s => s.LoginName).IsRequired().HasMaxLength(128);
+            b.Property(s => s.TopHost).HasMaxLength(128);
+            b.Property(s => s.TopProgram).HasMaxLength(128);
+
+            b.HasIndex(s => new { s.ServerId, s.CapturedAt });
+            b.HasIndex(s => new { s.ServerId, s.LoginName, s.CapturedAt });
+            b.HasIndex(s => s.CapturedAt);
+        });
+
+        modelBuilder.Entity<LoginActivityBaseline>(b =>
+        {
+            b.ToTable("LoginActivityBaselines");
+            b.HasKey(x => x.Id);
+            b.Property(x => x.ServerId).IsRequired().HasMaxLength(ServerIdLength);
+            b.Property(x => x.LoginName).IsRequired().HasMaxLength(128);
+
+            // One baseline per server, login, weekday and hour.
+            b.HasIndex(x => new { x.ServerId, x.LoginName, x.DayOfWeek, x.Hour }).IsUnique();
+        });
+
+        modelBuilder.Entity<LoginAnomaly>(b =>
+        {
+            b.ToTable("LoginAnomalies");
+            b.HasKey(a => a.Id);
+            b.Property(a => a.ServerId).IsRequired().HasMaxLength(ServerIdLength);
+            b.Property(a => a.LoginName).IsRequired().HasMaxLength(128);
+            b.Property(a => a.Reason).IsRequired().HasMaxLength(400);
+            b.Property(a => a.TopHost).HasMaxLength(128);
+            b.Property(a => a.TopProgram).HasMaxLength(128);
+            b.Property(a => a.AcknowledgedBy).HasMaxLength(256);
+
+            b.HasIndex(a => new { a.ServerId, a.DetectedAt });
         });
     }
 }
