@@ -20,7 +20,7 @@ public static class ChangeSeverityEvaluator
         // and yields Info.
         switch (optionKey?.ToLowerInvariant())
         {
-            case "recovery_model":
+            case "recovery_model_desc":
                 return string.Equals(newValue, "SIMPLE", StringComparison.OrdinalIgnoreCase)
                     ? ChangeSeverity.Critical : ChangeSeverity.Notable;
             case "is_auto_shrink_on":
