@@ -57,11 +57,15 @@ builder.Services.AddHttpContextAccessor();
 builder.Services.Configure<MonitoringSettings>(config.GetSection("Monitoring"));
 builder.Services.Configure<DashboardSettings>(config.GetSection("Dashboard"));
 builder.Services.Configure<LicensingOptions>(config.GetSection("Licensing"));
+builder.Services.Configure<ChangeTrackingSettings>(config.GetSection("ChangeTracking"));
+builder.Services.Configure<LoginActivitySettings>(config.GetSection("LoginActivity"));
 
 // Services: the dashboard cache and the cipher hold state or keys for the whole process.
 builder.Services.AddSingleton<IDashboardCacheService, DashboardCacheService>();
 builder.Services.AddSingleton<IFixedKeyCipher, FixedKeyCipher>();
 builder.Services.AddSingleton<IHelpService, HelpService>();
+// Each server's session counters from its last login-activity capture.
+builder.Services.AddSingleton<LoginActivityStateStore>();
 builder.Services.AddSingleton<NotificationSecretProtector>();
 builder.Services.AddSingleton<INotificationSecretProtector>(sp => sp.GetRequiredService<NotificationSecretProtector>());
 builder.Services.AddSingleton<IConnectionStringProtector>(sp => sp.GetRequiredService<NotificationSecretProtector>());
@@ -78,11 +82,15 @@ builder.Services.AddScoped<ICapacityPlanningService, CapacityPlanningService>();
 builder.Services.AddScoped<INotificationService, NotificationService>();
 builder.Services.AddScoped<INotificationSettingsStore, NotificationSettingsStore>();
 builder.Services.AddScoped<IEmailSender, EmailSender>();
+builder.Services.AddScoped<IChangeTrackingService, ChangeTrackingService>();
+builder.Services.AddScoped<ILoginActivityService, LoginActivityService>();
 builder.Services.AddHttpClient<ITeamsSender, TeamsSender>();
 builder.Services.AddHttpClient<IPagerDutySender, PagerDutySender>();
 
 // Background work.
 builder.Services.AddHostedService<LiveMonitoringBackgroundService>();
+builder.Services.AddHostedService<ChangeTrackingBackgroundService>();
+builder.Services.AddHostedService<LoginActivityBackgroundService>();
 
 var app = builder.Build();
 

@@ -69,19 +69,19 @@ public class LoginActivityModel : PageModel
                 {
                     a.Id,
                     detectedAt = a.DetectedAt,
-                    loginName = a.LoginName,
+                    login = a.LoginName,
                     level = a.Level.ToString(),
                     reason = a.Reason,
-                    observedRows = a.ObservedRows,
-                    expectedRows = a.ExpectedRows,
+                    observed = a.ObservedRows,
+                    expected = a.ExpectedRows,
                     sigma = a.Sigma,
                     sessions = a.Sessions,
                     distinctHosts = a.DistinctHosts,
                     topHost = a.TopHost,
                     topProgram = a.TopProgram,
-                    dayHour = $"{(DayOfWeek)a.DayOfWeek} {a.Hour:00}:00",
-                    ackAt = a.AcknowledgedAt,
-                    ackBy = a.AcknowledgedBy
+                    bucket = $"{(DayOfWeek)a.DayOfWeek} {a.Hour:00}:00",
+                    acknowledgedAt = a.AcknowledgedAt,
+                    acknowledgedBy = a.AcknowledgedBy
                 })
             });
         }
@@ -148,14 +148,14 @@ public class LoginActivityModel : PageModel
             return new JsonResult(new
             {
                 hours,
-                hasData = capped.Count > 0,
-                baselineCount,
-                totalBaselines,
+                collected = capped.Count > 0,
+                baselineReady = baselineCount,
+                baselineTotal = totalBaselines,
                 minSamples = Settings.MinSamples,
                 minRowsReturned = Settings.MinRowsReturned,
-                sources = capped.Select(t => new
+                logins = capped.Select(t => new
                 {
-                    loginName = t.LoginName,
+                    login = t.LoginName,
                     rowsReturned = t.RowsReturned,
                     logicalReads = t.LogicalReads,
                     cpuMs = t.CpuMs,

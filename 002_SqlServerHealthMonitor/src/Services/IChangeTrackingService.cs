@@ -17,7 +17,7 @@ public interface IChangeTrackingService
     /// <summary>Paged, filtered change events (most recent first) between <paramref name="fromUtc"/>
     /// and <paramref name="toUtc"/> (inclusive), plus the total count across all pages.</summary>
     Task<(List<ServerChangeEvent> Events, int TotalCount)> GetChangesAsync(
-        string serverId,
+        string? serverId,
         DateTime fromUtc,
         DateTime toUtc,
         IReadOnlyCollection<ChangeCategory>? categories,

@@ -116,11 +116,11 @@ namespace SqlServerHealthMonitor.Services
             CancellationToken ct)
         {
             var thresholds = settings.ToThresholds();
-            // Parsing ignores case. A missing or unrecognised setting falls back to Critical, the
+            // Parsing ignores case. A missing or unrecognised setting falls back to High, the
             // strictest threshold for alerting.
             var alertLevel = Enum.TryParse<LoginAnomalyLevel>(settings.AlertLevel, true, out var parsed)
                 ? parsed
-                : LoginAnomalyLevel.Critical;
+                : LoginAnomalyLevel.High;
 
             // Local time, not UTC, because RecalculateBaselinesAsync buckets snapshots by local
             // weekday and hour. Both sides must use the same clock or lookups hit the wrong
@@ -153,7 +153,7 @@ namespace SqlServerHealthMonitor.Services
                     baseline?.SampleCount ?? 0,
                     thresholds);
 
-                if (verdict.Level == LoginAnomalyLevel.Normal) continue;
+                if (verdict.Level == LoginAnomalyLevel.None) continue;
 
                 anomalies.Add(new LoginAnomaly
                 {
