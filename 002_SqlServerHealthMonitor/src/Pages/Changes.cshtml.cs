@@ -60,7 +60,8 @@ public class ChangesModel : PageModel
         _logger = logger;
     }
 
-    public async Task OnGetAsync(string? serverId, int days = 7, int? minSeverity = null, string? categories = null, string? search = null, int page = 1, CancellationToken ct = default)
+    // "page" is also the route value naming the Razor page, so the page number is read from the query string only.
+    public async Task OnGetAsync(string? serverId, int days = 7, int? minSeverity = null, string? categories = null, string? search = null, [FromQuery] int page = 1, CancellationToken ct = default)
     {
         // Non-positive day counts and page numbers fall back to defaults instead of producing an
         // empty or inverted window.
