@@ -167,7 +167,7 @@ public class ChangeTrackingService : IChangeTrackingService
         command.Parameters.AddWithValue("@path", tracePath);
         command.Parameters.AddWithValue("@since", since);
 
-        DateTime? maxSeen = state.LastTraceEventAt;
+        DateTime? maxSeen = since;
         await using var reader = await command.ExecuteReaderAsync(ct);
         while (await reader.ReadAsync(ct))
         {
