@@ -64,11 +64,15 @@ builder.Services.Configure<ErrorLogMonitoringSettings>(config.GetSection("ErrorL
 builder.Services.Configure<QueryStoreSettings>(config.GetSection("QueryStore"));
 builder.Services.Configure<PlanRegressionSettings>(config.GetSection("PlanRegression"));
 builder.Services.Configure<LicenseCostSettings>(config.GetSection("LicenseCost"));
+builder.Services.Configure<ChangeTrackingSettings>(config.GetSection("ChangeTracking"));
+builder.Services.Configure<LoginActivitySettings>(config.GetSection("LoginActivity"));
 
 // Services. Singletons hold state, keys or loaded content for the whole process.
 builder.Services.AddSingleton<IDashboardCacheService, DashboardCacheService>();
 builder.Services.AddSingleton<IFixedKeyCipher, FixedKeyCipher>();
 builder.Services.AddSingleton<IHelpService, HelpService>();
+// Each server's session counters from its last login-activity capture.
+builder.Services.AddSingleton<LoginActivityStateStore>();
 builder.Services.AddSingleton<NotificationSecretProtector>();
 builder.Services.AddSingleton<INotificationSecretProtector>(sp => sp.GetRequiredService<NotificationSecretProtector>());
 builder.Services.AddSingleton<IConnectionStringProtector>(sp => sp.GetRequiredService<NotificationSecretProtector>());
@@ -98,6 +102,8 @@ builder.Services.AddScoped<ILicenseOptimizationService, LicenseOptimizationServi
 builder.Services.AddScoped<INotificationService, NotificationService>();
 builder.Services.AddScoped<INotificationSettingsStore, NotificationSettingsStore>();
 builder.Services.AddScoped<IEmailSender, EmailSender>();
+builder.Services.AddScoped<IChangeTrackingService, ChangeTrackingService>();
+builder.Services.AddScoped<ILoginActivityService, LoginActivityService>();
 builder.Services.AddHttpClient<ITeamsSender, TeamsSender>();
 builder.Services.AddHttpClient<IPagerDutySender, PagerDutySender>();
 
@@ -109,6 +115,8 @@ builder.Services.AddHostedService<ErrorLogHarvestBackgroundService>();
 builder.Services.AddHostedService<QueryStoreCollectionBackgroundService>();
 builder.Services.AddHostedService<PlanRegressionDetectionBackgroundService>();
 builder.Services.AddHostedService<LicenseAssessmentBackgroundService>();
+builder.Services.AddHostedService<ChangeTrackingBackgroundService>();
+builder.Services.AddHostedService<LoginActivityBackgroundService>();
 
 var app = builder.Build();
 

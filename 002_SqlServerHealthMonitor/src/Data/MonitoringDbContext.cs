@@ -76,8 +76,15 @@ public class MonitoringDbContext : IdentityDbContext<ApplicationUser>
     public DbSet<ErrorLogEvent> ErrorLogEvents => Set<ErrorLogEvent>();
     public DbSet<ErrorLogHarvestState> ErrorLogHarvestStates => Set<ErrorLogHarvestState>();
 
-    // Change tracking (read by the error log correlation)
+    // Change tracking
     public DbSet<ServerChangeEvent> ServerChangeEvents => Set<ServerChangeEvent>();
+    public DbSet<ChangeHarvestState> ChangeHarvestStates => Set<ChangeHarvestState>();
+    public DbSet<ServerConfigBaseline> ServerConfigBaselines => Set<ServerConfigBaseline>();
+
+    // Login activity
+    public DbSet<LoginActivitySnapshot> LoginActivitySnapshots => Set<LoginActivitySnapshot>();
+    public DbSet<LoginActivityBaseline> LoginActivityBaselines => Set<LoginActivityBaseline>();
+    public DbSet<LoginAnomaly> LoginAnomalies => Set<LoginAnomaly>();
 
     // SQL Server licence assessments
     public DbSet<LicenseAssessment> LicenseAssessments => Set<LicenseAssessment>();
@@ -103,6 +110,7 @@ public class MonitoringDbContext : IdentityDbContext<ApplicationUser>
         ConfigureOsMetrics(modelBuilder);
         ConfigureErrorLog(modelBuilder);
         ConfigureChangeTracking(modelBuilder);
+        ConfigureLoginActivity(modelBuilder);
         ConfigureLicenseAssessments(modelBuilder);
     }
 
@@ -595,21 +603,87 @@ public class MonitoringDbContext : IdentityDbContext<ApplicationUser>
             b.ToTable("ServerChangeEvents");
             b.HasKey(e => e.Id);
             b.Property(e => e.ServerId).IsRequired().HasMaxLength(ServerIdLength);
-            b.Property(e => e.DatabaseName).HasMaxLength(128);
-            // ChangeTrackingService cuts object names and values to 400.
+            b.Property(e => e.DatabaseName).HasMaxLength(256);
+            // ChangeTrackingService cuts object names and values to 400 characters.
             b.Property(e => e.ObjectName).IsRequired().HasMaxLength(400);
             b.Property(e => e.ChangeType).IsRequired().HasMaxLength(50);
             b.Property(e => e.OldValue).HasMaxLength(400);
             b.Property(e => e.NewValue).HasMaxLength(400);
-            b.Property(e => e.LoginName).HasMaxLength(128);
-            b.Property(e => e.HostName).HasMaxLength(128);
+            b.Property(e => e.LoginName).HasMaxLength(256);
+            b.Property(e => e.HostName).HasMaxLength(256);
             b.Property(e => e.ApplicationName).HasMaxLength(256);
             b.Property(e => e.Source).IsRequired().HasMaxLength(20);
-            b.Property(e => e.Fingerprint).IsRequired().HasMaxLength(800);
+            // Indexed with ServerId, so it stays under SQL Server's index key size.
+            b.Property(e => e.Fingerprint).IsRequired().HasMaxLength(700);
 
             b.HasIndex(e => new { e.ServerId, e.OccurredAt });
             b.HasIndex(e => new { e.ServerId, e.Fingerprint });
             b.HasIndex(e => e.OccurredAt);
+        });
+
+        modelBuilder.Entity<ChangeHarvestState>(b =>
+        {
+            b.ToTable("ChangeHarvestStates");
+            // One row per server.
+            b.HasKey(s => s.ServerId);
+            b.Property(s => s.ServerId).HasMaxLength(ServerIdLength).ValueGeneratedNever();
+            // ChangeTrackingService cuts the message to 900 characters.
+            b.Property(s => s.LastError).HasMaxLength(1000);
+        });
+
+        modelBuilder.Entity<ServerConfigBaseline>(b =>
+        {
+            b.ToTable("ServerConfigBaselines");
+            b.HasKey(c => c.Id);
+            b.Property(c => c.ServerId).IsRequired().HasMaxLength(ServerIdLength);
+            b.Property(c => c.Scope).IsRequired().HasMaxLength(32);
+            b.Property(c => c.SettingKey).IsRequired().HasMaxLength(400);
+            b.Property(c => c.DatabaseName).HasMaxLength(128);
+            b.Property(c => c.Value).IsRequired().HasMaxLength(400);
+
+            b.HasIndex(c => new { c.ServerId, c.Scope });
+        });
+    }
+
+    private static void ConfigureLoginActivity(ModelBuilder modelBuilder)
+    {
+        modelBuilder.Entity<LoginActivitySnapshot>(b =>
+        {
+            b.ToTable("LoginActivitySnapshots");
+            b.HasKey(s => s.Id);
+            b.Property(s => s.ServerId).IsRequired().HasMaxLength(ServerIdLength);
+            b.Property(s => s.LoginName).IsRequired().HasMaxLength(128);
+            b.Property(s => s.TopHost).HasMaxLength(128);
+            b.Property(s => s.TopProgram).HasMaxLength(128);
+
+            b.HasIndex(s => new { s.ServerId, s.CapturedAt });
+            b.HasIndex(s => new { s.ServerId, s.LoginName, s.CapturedAt });
+            b.HasIndex(s => s.CapturedAt);
+        });
+
+        modelBuilder.Entity<LoginActivityBaseline>(b =>
+        {
+            b.ToTable("LoginActivityBaselines");
+            b.HasKey(x => x.Id);
+            b.Property(x => x.ServerId).IsRequired().HasMaxLength(ServerIdLength);
+            b.Property(x => x.LoginName).IsRequired().HasMaxLength(128);
+
+            // One baseline per server, login, weekday and hour.
+            b.HasIndex(x => new { x.ServerId, x.LoginName, x.DayOfWeek, x.Hour }).IsUnique();
+        });
+
+        modelBuilder.Entity<LoginAnomaly>(b =>
+        {
+            b.ToTable("LoginAnomalies");
+            b.HasKey(a => a.Id);
+            b.Property(a => a.ServerId).IsRequired().HasMaxLength(ServerIdLength);
+            b.Property(a => a.LoginName).IsRequired().HasMaxLength(128);
+            b.Property(a => a.Reason).IsRequired().HasMaxLength(400);
+            b.Property(a => a.TopHost).HasMaxLength(128);
+            b.Property(a => a.TopProgram).HasMaxLength(128);
+            b.Property(a => a.AcknowledgedBy).HasMaxLength(256);
+
+            b.HasIndex(a => new { a.ServerId, a.DetectedAt });
         });
     }
 
