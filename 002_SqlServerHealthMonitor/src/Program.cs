@@ -56,6 +56,7 @@ builder.Services.AddHttpContextAccessor();
 // Settings, each from its section.
 builder.Services.Configure<MonitoringSettings>(config.GetSection("Monitoring"));
 builder.Services.Configure<DashboardSettings>(config.GetSection("Dashboard"));
+builder.Services.Configure<IndexScanSettings>(config.GetSection("IndexScan"));
 
 // Services: the dashboard cache and the cipher hold state or keys for the whole process.
 builder.Services.AddSingleton<IDashboardCacheService, DashboardCacheService>();
@@ -68,6 +69,8 @@ builder.Services.AddScoped<IAuditLogger, AuditLogger>();
 builder.Services.AddScoped<ISqlServerMonitoringService, SqlServerMonitoringService>();
 builder.Services.AddScoped<IMultiServerService, MultiServerService>();
 builder.Services.AddScoped<IHistoricalDataService, HistoricalDataService>();
+builder.Services.AddScoped<IIndexMonitoringService, IndexMonitoringService>();
+builder.Services.AddScoped<IIndexScanService, IndexScanService>();
 builder.Services.AddScoped<IAlertingService, AlertingService>();
 builder.Services.AddScoped<IBaselineService, BaselineService>();
 builder.Services.AddScoped<ICloudCompatibilityService, CloudCompatibilityService>();
@@ -80,6 +83,7 @@ builder.Services.AddHttpClient<IPagerDutySender, PagerDutySender>();
 
 // Background work.
 builder.Services.AddHostedService<LiveMonitoringBackgroundService>();
+builder.Services.AddHostedService<IndexScanBackgroundService>();
 
 var app = builder.Build();
 

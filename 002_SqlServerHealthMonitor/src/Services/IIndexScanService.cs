@@ -49,7 +49,7 @@ public interface IIndexScanService
     /// <summary>
     /// Explicit-ID read - returns exactly the requested rows.
     /// </summary>
-    Task<List<(IndexScanIndexResult Result, IndexScanType ScanType)>> GetResultsByIdAsync(string serverId,
+    Task<List<(IndexScanIndexResult Row, IndexScanType ScanType)>> GetResultsByIdAsync(string serverId,
         IReadOnlyCollection<long> ids, CancellationToken ct = default);
 
     /// <summary>

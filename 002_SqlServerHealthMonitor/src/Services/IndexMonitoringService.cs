@@ -331,7 +331,7 @@ namespace SqlServerHealthMonitor.Services
         ISNULL(ips.avg_fragmentation_in_percent, 0) AS FragmentationPercent,
         ISNULL(ips.page_count, 0) AS PageCount,
         ISNULL(p.rows, 0) AS NrRow,
-        ISNULL(ips.page_count * 8.0 / 1024, 0) AS IndexSizeMB
+        CAST(ISNULL(ips.page_count * 8.0 / 1024, 0) AS FLOAT) AS IndexSizeMB
         -- No avg_page_space_used_in_percent: it is always NULL in LIMITED mode, and the
         -- ISNULL(…, 0) that used to wrap it turned that into a page density of 0 % on
         -- every index. SAMPLED would read the leaf pages; nothing shows it (Gotcha #17).
@@ -413,13 +413,55 @@ namespace SqlServerHealthMonitor.Services
             string schemaName, string tableName, string indexName, string maintenanceType)
         {
             var connectionString = await GetConnectionStringAsync(serverId);
-            return await ExecuteIndexMaintenanceAsync(connectionString, databaseName, schemaName, tableName, indexName, maintenanceType);
+            return await RunIndexMaintenanceAsync(connectionString, databaseName, schemaName, tableName, indexName, maintenanceType);
         }
         
         public async Task<bool> ExecuteIndexMaintenanceAsync(string connectionString, IndexInfo indexInfo, string maintenanceType)
         {
             return await ExecuteIndexMaintenanceAsync(connectionString, indexInfo.DatabaseName, indexInfo.SchemaName, 
                 indexInfo.TableName, indexInfo.IndexName, maintenanceType);
+        }
+
+        /// <summary>
+        /// Runs one REBUILD, REORGANIZE or UPDATE STATISTICS in the index's database; the names are
+        /// bracket-quoted and any other maintenance type runs nothing. A failure is logged and gives
+        /// false.
+        /// </summary>
+        private async Task<bool> RunIndexMaintenanceAsync(string connectionString, string databaseName,
+            string schemaName, string tableName, string indexName, string maintenanceType)
+        {
+            var table = $"{QuoteIdentifier(schemaName)}.{QuoteIdentifier(tableName)}";
+            var statement = (maintenanceType ?? string.Empty).Trim().ToUpperInvariant() switch
+            {
+                "REBUILD" => $"ALTER INDEX {QuoteIdentifier(indexName)} ON {table} REBUILD;",
+                "REORGANIZE" => $"ALTER INDEX {QuoteIdentifier(indexName)} ON {table} REORGANIZE;",
+                "UPDATE STATISTICS" or "UPDATE_STATISTICS" => $"UPDATE STATISTICS {table} {QuoteIdentifier(indexName)};",
+                _ => null
+            };
+            if (statement == null)
+            {
+                _logger.LogWarning("Unknown index maintenance type {MaintenanceType}; nothing was run.", maintenanceType);
+                return false;
+            }
+
+            try
+            {
+                using var connection = new SqlConnection(connectionString);
+                await connection.OpenAsync();
+                if (!string.IsNullOrWhiteSpace(databaseName))
+                    await connection.ChangeDatabaseAsync(databaseName);
+                using var command = new SqlCommand(statement, connection);
+                // No time limit: a cancelled REBUILD rolls back all its work, so it is left to finish.
+                command.CommandTimeout = 0;
+                await command.ExecuteNonQueryAsync();
+                _logger.LogInformation("Index maintenance in {Database}: {Statement}", databaseName, statement);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Index maintenance failed in {Database}: {Statement}", databaseName, statement);
+                return false;
+            }
         }
 
         /// <summary>
@@ -735,7 +777,7 @@ namespace SqlServerHealthMonitor.Services
                             CAST(0 AS FLOAT) AS FragmentationPercent,
                             ISNULL(ps.UsedPages, 0) AS PageCount,
                             ISNULL(ps.[Rows], 0) AS [RowCount],
-                            ISNULL(ps.UsedPages * 8.0 / 1024, 0) AS IndexSizeMB
+                            CAST(ISNULL(ps.UsedPages * 8.0 / 1024, 0) AS FLOAT) AS IndexSizeMB
                         FROM sys.indexes i
                         INNER JOIN sys.tables t ON i.object_id = t.object_id
                         LEFT JOIN sys.dm_db_index_usage_stats ius ON i.object_id = ius.object_id AND i.index_id = ius.index_id AND ius.database_id = DB_ID()
@@ -1508,13 +1550,13 @@ namespace SqlServerHealthMonitor.Services
                             ic.table_name AS TableName,
                             ic.index_name AS IndexName,
                             'NONCLUSTERED' AS IndexType,
-                            0 AS IsUnique,
-                            0 AS IsPrimaryKey,
-                            0 AS IsDisabled,
-                            0.0 AS FragmentationPercent,
-                            0 AS PageCount,
-                            0 AS [RowCount],
-                            0.0 AS IndexSizeMB
+                            CAST(0 AS BIT) AS IsUnique,
+                            CAST(0 AS BIT) AS IsPrimaryKey,
+                            CAST(0 AS BIT) AS IsDisabled,
+                            CAST(0 AS FLOAT) AS FragmentationPercent,
+                            CAST(0 AS BIGINT) AS PageCount,
+                            CAST(0 AS BIGINT) AS [RowCount],
+                            CAST(0 AS FLOAT) AS IndexSizeMB
                         FROM IndexColumns ic
                         INNER JOIN DuplicateGroups dg ON ic.key_columns = dg.key_columns
                         ORDER BY ic.key_columns, ic.index_name";

@@ -100,7 +100,7 @@ public class IndexScanService : IIndexScanService
 
     private async Task ScanFragmentedAsync(SqlServerInstance server, IndexScanRun run, CancellationToken ct)
     {
-        var diag = await _indexService.GetFragmentedIndexesWithDiagnosticsAsync(server.ConnectionString, 0);
+        var diag = await _indexService.GetFragmentedIndexesWithDiagnosticsAsync(server.ConnectionString, 0, null);
         run.AverageFragmentation = diag.AverageFragmentation;
         run.DatabasesSkipped = diag.SkippedDatabases.Count;
 
@@ -213,7 +213,7 @@ public class IndexScanService : IIndexScanService
 
     private async Task ScanUnusedAsync(SqlServerInstance server, IndexScanRun run, CancellationToken ct)
     {
-        var diag = await _indexService.GetUnusedIndexesWithDiagnosticsAsync(server.ConnectionString);
+        var diag = await _indexService.GetUnusedIndexesWithDiagnosticsAsync(server.ConnectionString, null);
         var indexes = diag.Indexes;
         run.DatabasesSkipped = diag.SkippedDatabases.Count;
 
@@ -258,7 +258,7 @@ public class IndexScanService : IIndexScanService
 
     private async Task ScanDuplicateAsync(SqlServerInstance server, IndexScanRun run, CancellationToken ct)
     {
-        var diag = await _indexService.GetDuplicateIndexesWithDiagnosticsAsync(server.ConnectionString);
+        var diag = await _indexService.GetDuplicateIndexesWithDiagnosticsAsync(server.ConnectionString, null);
         var duplicates = diag.Indexes;
         run.DatabasesSkipped = diag.SkippedDatabases.Count;
 
@@ -335,7 +335,7 @@ public class IndexScanService : IIndexScanService
     /// Returns an empty page and a null run when the type has never completed a scan. currentPage
     /// is 1-based: page 3 with pageSize 50 skips 100 rows.
     /// </summary>
-    public async Task<(List<IndexScanIndexResult> items, int totalCount, IndexScanRun? run)> GetLatestResultsPagedAsync(
+    public async Task<(List<IndexScanIndexResult> Results, int TotalCount, IndexScanRun? LatestRun)> GetLatestResultsPagedAsync(
         string serverId, IndexScanType scanType, int pageSize, int currentPage,
         string? databaseFilter, List<string>? selectedDatabases, double minFragmentation, CancellationToken ct = default)
     {
@@ -435,7 +435,7 @@ public class IndexScanService : IIndexScanService
     /// The join on runs limits the lookup to serverId. Ids that belong to another server's runs, or
     /// that do not exist, are left out rather than raising an error.
     /// </summary>
-    public async Task<List<(IndexScanIndexResult result, IndexScanType ScanType)>> GetResultsByIdAsync(
+    public async Task<List<(IndexScanIndexResult Row, IndexScanType ScanType)>> GetResultsByIdAsync(
         string serverId, IReadOnlyCollection<long> ids, CancellationToken ct = default)
     {
         // Returns early for an empty id list, so no query is sent.
