@@ -87,16 +87,16 @@ namespace SqlServerHealthMonitor.Pages.Performance
                     cpuPercent = (double)metrics.CpuUsagePercent,
                     memoryMB = (long)metrics.MemoryUsageMB,
                     connections = metrics.ActiveConnections,
-                    blocked = metrics.BlockedProcesses,
+                    blockedProcesses = metrics.BlockedProcesses,
                     lastUpdated = metrics.LastUpdated,
-                    totalSlowQueries = summary.TotalSlowQueries,
+                    slowQueriesCount = summary.TotalSlowQueries,
                     highCpuQueries = summary.HighCpuQueries,
-                    avgQueryDuration = summary.AverageQueryDuration,
-                    topWaits = metrics.WaitStats?.Take(3).Select(w => new 
+                    avgQueryDurationMs = summary.AverageQueryDuration,
+                    waitStats = metrics.WaitStats?.Take(3).Select(w => new 
                     { 
-                        type = w.WaitType, 
-                        ms = (double)w.WaitTimeMs, 
-                        count = (long)w.WaitingTasksCount 
+                        waitType = w.WaitType, 
+                        waitTimeMs = (double)w.WaitTimeMs, 
+                        waitingTasks = (long)w.WaitingTasksCount 
                     })
                 });
             }
@@ -124,9 +124,9 @@ namespace SqlServerHealthMonitor.Pages.Performance
                 return new JsonResult(new
                 {
                     totalIndexes = indexSummary.TotalIndexes,
-                    healthScore = indexSummary.HealthScore,
+                    healthScore = indexSummary.OverallHealthScore,
                     unusedIndexes = indexSummary.UnusedIndexes,
-                    missingRecommendations = indexSummary.MissingIndexes,
+                    missingIndexes = indexSummary.MissingIndexes,
                     disabledIndexes = indexSummary.DisabledIndexes
                 });
             }

@@ -1,4 +1,5 @@
 #pragma warning disable 1591
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(global::SqlServerHealthMonitor.Pages.Performance.Pages_Performance_Index), @"mvc.1.0.razor-page", @"/Pages/Performance/Index.cshtml")]
 
 namespace SqlServerHealthMonitor.Pages.Performance
 {
