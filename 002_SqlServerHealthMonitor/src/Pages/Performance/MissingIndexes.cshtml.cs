@@ -109,7 +109,7 @@ namespace SqlServerHealthMonitor.Pages.Performance
                 {
                     // The three column lists are wrapped in quotes because they can contain
                     // commas. The other fields are written as-is.
-                    csv.AppendLine($"{index.DatabaseName},{index.SchemaName},{index.TableName},\"{index.EqualityColumns}\",\"{index.InequalityColumns}\",\"{index.IncludedColumns}\",{index.ImpactScore},{index.UserSeeks},{index.UniqueCompiles},{index.AvgTotalUserCost:F2},{index.LastUserSeek:yyyy-MM-dd HH:mm:ss}");
+                    csv.AppendLine(FormattableString.Invariant($"{index.DatabaseName},{index.SchemaName},{index.TableName},\"{index.EqualityColumns}\",\"{index.InequalityColumns}\",\"{index.IncludedColumns}\",{index.ImpactScore},{index.UserSeeks},{index.UniqueCompiles},{index.AvgTotalUserCost:F2},{index.LastUserSeek:yyyy-MM-dd HH:mm:ss}"));
                 }
 
                 var fileName = $"missing_indexes_{DateTime.Now:yyyyMMdd_HHmmss}.csv";
