@@ -103,8 +103,8 @@ public class IndexHealthModel : PageModel
                 fragmentedIndexes = summary.FragmentedIndexes,
                 unusedIndexes = summary.UnusedIndexes,
                 missingIndexes = summary.MissingIndexes,
-                avgFragmentation = summary.AverageFragmentation,
-                healthScore = summary.HealthScore
+                avgFragmentation = summary.AvgFragmentation,
+                healthScore = summary.OverallHealthScore
             });
         }
         catch (Exception ex)
@@ -601,7 +601,7 @@ public class IndexHealthModel : PageModel
                 foreach (var index in indexes)
                 {
                     var stats = index.UsageStats;
-                    csv.AppendLine($"{index.DatabaseName},{index.SchemaName},{index.TableName},{index.IndexName},{index.IndexSizeMB:F1},{index.PageCount},{(stats?.UserSeeks ?? 0)},{(stats?.UserScans ?? 0)},{(stats?.UserLookups ?? 0)},{(stats?.UserUpdates ?? 0)}");
+                    csv.AppendLine(FormattableString.Invariant($"{index.DatabaseName},{index.SchemaName},{index.TableName},{index.IndexName},{index.IndexSizeMB:F1},{index.PageCount},{(stats?.UserSeeks ?? 0)},{(stats?.UserScans ?? 0)},{(stats?.UserLookups ?? 0)},{(stats?.UserUpdates ?? 0)}"));
                 }
             }
             else if (ViewType == "duplicates")
@@ -612,7 +612,7 @@ public class IndexHealthModel : PageModel
                 {
                     // Column lists are quoted because they can contain commas; the other fields
                     // are written unquoted.
-                    csv.AppendLine($"{index.DatabaseName},{index.SchemaName},{index.TableName},{index.IndexName},\"{index.KeyColumnsText}\",\"{index.IncludedColumnsText}\",{index.IndexSizeMB:F1}");
+                    csv.AppendLine(FormattableString.Invariant($"{index.DatabaseName},{index.SchemaName},{index.TableName},{index.IndexName},\"{index.KeyColumnsText}\",\"{index.IncludedColumnsText}\",{index.IndexSizeMB:F1}"));
                 }
             }
             else
@@ -624,7 +624,7 @@ public class IndexHealthModel : PageModel
                     // Size here comes only from page count at 8 KB per page; 2560 pages export as
                     // 20.0 MB.
                     var sizeMB = index.PageCount * 8 / 1024.0;
-                    csv.AppendLine($"{index.DatabaseName},{index.SchemaName},{index.TableName},{index.IndexName},{index.FragmentationPercent:F1},{index.PageCount},{sizeMB:F1},{MaintenanceRecommendation(index.FragmentationPercent)}");
+                    csv.AppendLine(FormattableString.Invariant($"{index.DatabaseName},{index.SchemaName},{index.TableName},{index.IndexName},{index.FragmentationPercent:F1},{index.PageCount},{sizeMB:F1},{MaintenanceRecommendation(index.FragmentationPercent)}"));
                 }
             }
 
