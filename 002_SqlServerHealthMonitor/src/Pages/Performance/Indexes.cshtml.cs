@@ -72,6 +72,10 @@ namespace SqlServerHealthMonitor.Pages.Performance
                 csvData.AppendLine("Schema,Table,Index Name,Index Type,Fragmentation %,Size MB,Page Count,Row Count,Is Unique,Is Primary Key,Is Disabled,Key Columns,Included Columns,User Seeks,User Scans,User Lookups,User Updates,Last Used,Usage Pattern,Maintenance Action");
                 foreach (var index in FilteredIndexes)
                 {
+                    var usage = index.UsageStats;
+                    var lastUsed = new[] { usage?.LastUserSeek, usage?.LastUserScan, usage?.LastUserLookup }.Max();
+                    var pattern = usage == null ? "" : usage.TotalReads == 0 ? "Unused" : usage.UserUpdates > usage.TotalReads ? "Write-heavy" : "Read-heavy";
+                    csvData.AppendLine(FormattableString.Invariant($"{index.SchemaName},{index.TableName},{index.IndexName},{index.IndexType},{index.FragmentationPercent:F1},{index.IndexSizeMB:F1},{index.PageCount},{index.RowCount},{index.IsUnique},{index.IsPrimaryKey},{index.IsDisabled},\"{index.KeyColumnsText}\",\"{index.IncludedColumnsText}\",{usage?.UserSeeks},{usage?.UserScans},{usage?.UserLookups},{usage?.UserUpdates},{lastUsed:yyyy-MM-dd HH:mm:ss},{pattern},{index.MaintenanceAction}"));
                 }
                 // Local server time, down to the second, keeps repeated exports from sharing a
                 // file name.
@@ -111,7 +115,8 @@ namespace SqlServerHealthMonitor.Pages.Performance
                 {
                     return new JsonResult(new { success = false, error = "Index not found" });
                 }
-                var success = true;
+                var success = await _indexService.ExecuteIndexMaintenanceAsync(server.ConnectionString, index.DatabaseName,
+                    index.SchemaName, index.TableName, index.IndexName, request.MaintenanceType);
                 if (success)
                 {
                     _logger.LogInformation("Successfully executed {MaintenanceType} on index {Schema}.{Table}.{IndexName}", 
