@@ -86,16 +86,18 @@ public static class IndexMergeAdvisor
                 }
                 else
                 {
+                    // The existing key stays in front, in its own order, so its current seeks keep working.
+                    var widened = existingKeys.Concat(keys.Where(c => !existingKeys.Contains(c, Names))).ToList();
                     extend = true;
                     option.Recommendation = $"Widen {index.IndexName} to the suggested key; it keeps serving its current queries.";
-                    option.AlterSql = Rebuild(index, table, keys,
-                        existingIncludes.Concat(includes).Where(c => !keys.Contains(c, Names)));
+                    option.AlterSql = Rebuild(index, table, widened,
+                        existingIncludes.Concat(includes).Where(c => !widened.Contains(c, Names)));
                 }
             }
             else
             {
                 option.Relation = "PartialOverlap";
-                option.Recommendation = $"{index.IndexName} shares {string.Join(", ", shared)} but in another key order; a separate index is needed for this access pattern.";
+                option.Recommendation = $"{index.IndexName} shares {string.Join(", ", shared)}, but its key columns do not line up with the suggested key; a separate index is needed for this access pattern.";
             }
             options.Add(option);
         }
