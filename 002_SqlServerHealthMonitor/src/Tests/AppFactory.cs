@@ -31,6 +31,7 @@ public partial class AppFactory : WebApplicationFactory<Program>
         builder.UseSetting("InitialAdmin:Password", AdminPassword);
         builder.UseSetting("Encryption:Key", Convert.ToBase64String(new byte[32]));
         builder.UseSetting("Monitoring:BackgroundMonitoringIntervalSeconds", "3600");
+        builder.UseSetting("IndexScan:Enabled", "false"); // no scheduled index scans either
         if (_services != null) builder.ConfigureTestServices(_services);
     }
 

@@ -481,4 +481,29 @@ public class QueryAnalysisCoreTests
         Assert.Equal((15, "", true), (windows.ConnectTimeout, windows.UserID, windows.IntegratedSecurity));
         Assert.Null(ConnectionStringComposer.Parse("this is not a connection string"));
     }
+
+    [Fact]
+    public void Merge_advisor_takes_equality_columns_in_any_order_and_widens_only_plain_nonclustered_indexes()
+    {
+        Assert.Equal(["A", "B c", "D]x"], IndexMergeAdvisor.SplitColumns("[A], [B c],, [D]]x]"));
+        var existing = new List<ExistingIndexInfo>
+        {
+            new() { IndexName = "IX_BA", TypeDesc = "NONCLUSTERED", KeyColumns = "[B], [A]", IncludeColumns = "[E]" },
+            new() { IndexName = "UX_A", TypeDesc = "NONCLUSTERED", IsUnique = true, KeyColumns = "[A]" },
+            new() { IndexName = "IX_CA", TypeDesc = "NONCLUSTERED", KeyColumns = "[C], [A]" },
+            new() { IndexName = "IX_Z", TypeDesc = "NONCLUSTERED", KeyColumns = "[Z]" },
+        };
+
+        var (conflicts, options, action) = IndexMergeAdvisor.Advise(existing, "", "T", "[A], [B]", "[C]", "[D]");
+
+        Assert.Equal("Extend", action);
+        Assert.Equal([("IX_BA", "ExistingIsPrefix"), ("UX_A", "ExistingIsPrefix"), ("IX_CA", "PartialOverlap")], options.Select(o => (o.ExistingIndexName, o.Relation)));
+        // The existing key keeps its order in front, so the seeks it serves today keep working.
+        Assert.Equal("CREATE NONCLUSTERED INDEX [IX_BA] ON [dbo].[T] ([B], [A], [C]) INCLUDE ([E], [D]) WITH (DROP_EXISTING = ON);", options[0].AlterSql);
+        Assert.Equal(["", ""], options.Skip(1).Select(o => o.AlterSql));
+        Assert.Equal(3, conflicts.Count);
+        // A clustered index carries every column, so a suggestion leading its key is covered.
+        var clustered = new List<ExistingIndexInfo> { new() { IndexName = "PK_T", TypeDesc = "CLUSTERED", IsUnique = true, KeyColumns = "[A], [B], [C]" } };
+        Assert.Equal("Redundant", IndexMergeAdvisor.Advise(clustered, "s", "T", "[B], [A]", "", "[Q]").OverallAction);
+    }
 }
