@@ -66,6 +66,7 @@ builder.Services.Configure<PlanRegressionSettings>(config.GetSection("PlanRegres
 builder.Services.Configure<LicenseCostSettings>(config.GetSection("LicenseCost"));
 builder.Services.Configure<ChangeTrackingSettings>(config.GetSection("ChangeTracking"));
 builder.Services.Configure<LoginActivitySettings>(config.GetSection("LoginActivity"));
+builder.Services.Configure<IndexScanSettings>(config.GetSection("IndexScan"));
 
 // Services. Singletons hold state, keys or loaded content for the whole process.
 builder.Services.AddSingleton<IDashboardCacheService, DashboardCacheService>();
@@ -85,6 +86,8 @@ builder.Services.AddScoped<IHistoricalDataService, HistoricalDataService>();
 builder.Services.AddScoped<IBlockingMonitoringService, BlockingMonitoringService>();
 builder.Services.AddScoped<IDeadlockParserService, DeadlockParserService>();
 builder.Services.AddScoped<IAgentJobService, AgentJobService>();
+builder.Services.AddScoped<IIndexMonitoringService, IndexMonitoringService>();
+builder.Services.AddScoped<IIndexScanService, IndexScanService>();
 builder.Services.AddScoped<IAlertingService, AlertingService>();
 builder.Services.AddScoped<IBaselineService, BaselineService>();
 builder.Services.AddScoped<ICloudCompatibilityService, CloudCompatibilityService>();
@@ -117,6 +120,7 @@ builder.Services.AddHostedService<PlanRegressionDetectionBackgroundService>();
 builder.Services.AddHostedService<LicenseAssessmentBackgroundService>();
 builder.Services.AddHostedService<ChangeTrackingBackgroundService>();
 builder.Services.AddHostedService<LoginActivityBackgroundService>();
+builder.Services.AddHostedService<IndexScanBackgroundService>();
 
 var app = builder.Build();
 

@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
+using SqlServerHealthMonitor.Services;
 using Xunit;
 
 namespace SqlServerHealthMonitor.Tests;
@@ -30,9 +31,15 @@ public partial class AppFactory : WebApplicationFactory<Program>
         builder.UseSetting("Store:Provider", "Sqlite");
         builder.UseSetting("InitialAdmin:Password", AdminPassword);
         builder.UseSetting("Encryption:Key", Convert.ToBase64String(new byte[32]));
-        builder.UseSetting("Monitoring:BackgroundMonitoringIntervalSeconds", "3600");
         builder.UseSetting("BlockingMonitoring:Enabled", "false");
-        if (_services != null) builder.ConfigureTestServices(_services);
+        builder.UseSetting("IndexScan:Enabled", "false"); // no scheduled index scans either
+        builder.ConfigureTestServices(services =>
+        {
+            // The live poll's first pass runs at start and would race the servers a test adds;
+            // tests run passes themselves.
+            services.Remove(services.Single(d => d.ImplementationType == typeof(LiveMonitoringBackgroundService)));
+            _services?.Invoke(services);
+        });
     }
 
     public HttpClient Client() => CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
