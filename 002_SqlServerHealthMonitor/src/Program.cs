@@ -112,6 +112,7 @@ builder.Services.AddHttpClient<IPagerDutySender, PagerDutySender>();
 
 // Background work.
 builder.Services.AddHostedService<LiveMonitoringBackgroundService>();
+builder.Services.AddHostedService<DataCleanupService>();
 builder.Services.AddHostedService<InfrastructureSnapshotService>();
 builder.Services.AddHostedService<BlockingMonitoringBackgroundService>();
 builder.Services.AddHostedService<ErrorLogHarvestBackgroundService>();

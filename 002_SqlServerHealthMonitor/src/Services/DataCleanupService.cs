@@ -58,6 +58,8 @@ public class DataCleanupService : BackgroundService
                 await alertingService.CleanupOldAlertsAsync(_settings.AlertRetentionDays);
                 await storageService.CleanupOldStorageDataAsync(_settings.HistoryRetentionDays);
                 await tempDbService.CleanupOldTempDbDataAsync(_settings.HistoryRetentionDays);
+                await scope.ServiceProvider.GetRequiredService<IBlockingMonitoringService>().CleanupOldBlockingDataAsync(_settings.HistoryRetentionDays);
+                await scope.ServiceProvider.GetRequiredService<IDeadlockParserService>().CleanupOldDeadlockDataAsync(_settings.HistoryRetentionDays);
 
                 await CleanupOldIndexScanRunsAsync(db, stoppingToken);
                 await CleanupOldQueryStoreRunsAsync(db, stoppingToken);

@@ -35,9 +35,10 @@ public partial class AppFactory : WebApplicationFactory<Program>
         builder.UseSetting("IndexScan:Enabled", "false"); // no scheduled index scans either
         builder.ConfigureTestServices(services =>
         {
-            // The live poll's first pass runs at start and would race the servers a test adds;
-            // tests run passes themselves.
+            // The live poll and the cleanup run a pass at start, which would race what a test
+            // adds; tests run passes themselves.
             services.Remove(services.Single(d => d.ImplementationType == typeof(LiveMonitoringBackgroundService)));
+            services.Remove(services.Single(d => d.ImplementationType == typeof(DataCleanupService)));
             _services?.Invoke(services);
         });
     }

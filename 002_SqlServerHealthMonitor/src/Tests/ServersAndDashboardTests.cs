@@ -146,4 +146,39 @@ public class ServersAndDashboardTests : IClassFixture<ServersAndDashboardTests.A
         Assert.Equal("Rising", cpu.GetProperty("trend").GetString());
         Assert.Equal(70, cpu.GetProperty("projectedValue").GetDouble(), 3);
     }
+
+    [Fact]
+    public async Task Cleanup_pass_drops_history_past_its_retention_and_keeps_the_rest()
+    {
+        var id = await AddServerAsync("cleanup", "Server=cleanup");
+        await WithStoreAsync(db =>
+        {
+            foreach (var age in new[] { 40, 2 })
+            {
+                var at = DateTime.UtcNow.AddDays(-age);
+                db.PerformanceHistories.Add(new PerformanceHistory { ServerId = id, Timestamp = at, TopWaitType = "", DatabaseName = "" });
+                db.BlockingHistories.Add(new BlockingHistory { ServerId = id, Timestamp = at });
+                db.DeadlockHistories.Add(new DeadlockHistory { ServerId = id, Timestamp = at });
+                db.TempDbUsageHistories.Add(new TempDbUsageHistory { ServerId = id, Timestamp = at });
+            }
+            return db.SaveChangesAsync();
+        });
+
+        // The service runs its first pass as soon as it starts (retention: 30 days of history).
+        var cleanup = ActivatorUtilities.CreateInstance<DataCleanupService>(_app.Services);
+        await cleanup.StartAsync(CancellationToken.None);
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (await WithStoreAsync(db => db.DeadlockHistories.CountAsync(d => d.ServerId == id)) > 1 && DateTime.UtcNow < deadline)
+            await Task.Delay(100);
+        await cleanup.StopAsync(CancellationToken.None);
+
+        var left = await WithStoreAsync(async db => new[]
+        {
+            await db.PerformanceHistories.CountAsync(h => h.ServerId == id),
+            await db.BlockingHistories.CountAsync(h => h.ServerId == id),
+            await db.DeadlockHistories.CountAsync(h => h.ServerId == id),
+            await db.TempDbUsageHistories.CountAsync(h => h.ServerId == id),
+        });
+        Assert.Equal(new[] { 1, 1, 1, 1 }, left);
+    }
 }
