@@ -413,6 +413,22 @@ public class MultiServerService : IMultiServerService
             var reportSchedules = await _context.ServerReportSchedules
                 .Where(x => x.ServerId == serverId)
                 .ExecuteDeleteAsync();
+            // The history of the other collectors goes the same way; runs and assessments take
+            // their child rows with them (cascade).
+            await _context.AvailabilityGroupStatuses.Where(x => x.ServerId == serverId).ExecuteDeleteAsync();
+            await _context.BackupHistories.Where(x => x.ServerId == serverId).ExecuteDeleteAsync();
+            await _context.DatabaseBackupStatuses.Where(x => x.ServerId == serverId).ExecuteDeleteAsync();
+            await _context.OsMetricSnapshots.Where(x => x.ServerId == serverId).ExecuteDeleteAsync();
+            await _context.QueryStoreCollectionRuns.Where(x => x.ServerId == serverId).ExecuteDeleteAsync();
+            await _context.ErrorLogEvents.Where(x => x.ServerId == serverId).ExecuteDeleteAsync();
+            await _context.ErrorLogHarvestStates.Where(x => x.ServerId == serverId).ExecuteDeleteAsync();
+            await _context.ServerChangeEvents.Where(x => x.ServerId == serverId).ExecuteDeleteAsync();
+            await _context.ChangeHarvestStates.Where(x => x.ServerId == serverId).ExecuteDeleteAsync();
+            await _context.ServerConfigBaselines.Where(x => x.ServerId == serverId).ExecuteDeleteAsync();
+            await _context.LoginActivitySnapshots.Where(x => x.ServerId == serverId).ExecuteDeleteAsync();
+            await _context.LoginActivityBaselines.Where(x => x.ServerId == serverId).ExecuteDeleteAsync();
+            await _context.LoginAnomalies.Where(x => x.ServerId == serverId).ExecuteDeleteAsync();
+            await _context.LicenseAssessments.Where(x => x.ServerId == serverId).ExecuteDeleteAsync();
 
             // The server row is removed last through the tracker, after all dependent rows are
             // gone, so foreign keys to it are not violated.

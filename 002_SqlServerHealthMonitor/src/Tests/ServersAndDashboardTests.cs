@@ -181,4 +181,33 @@ public class ServersAndDashboardTests : IClassFixture<ServersAndDashboardTests.A
         });
         Assert.Equal(new[] { 1, 1, 1, 1 }, left);
     }
+
+    [Fact]
+    public async Task Deleting_a_server_on_its_edit_page_removes_it_with_its_history()
+    {
+        var id = await AddServerAsync("to delete", "Server=gone");
+        await WithStoreAsync(db =>
+        {
+            db.PerformanceHistories.Add(new PerformanceHistory { ServerId = id, Timestamp = DateTime.UtcNow, TopWaitType = "", DatabaseName = "" });
+            db.ErrorLogEvents.Add(new ErrorLogEvent { ServerId = id, Message = "m", ProcessInfo = "p" });
+            db.QueryStoreCollectionRuns.Add(new QueryStoreCollectionRun { ServerId = id, Regressions = { new QueryStoreRegression { ServerId = id, DatabaseName = "SalesDb" } } });
+            db.LicenseAssessments.Add(new LicenseAssessment { ServerId = id, Currency = "EUR" });
+            return db.SaveChangesAsync();
+        });
+        var client = await _app.AdminClientAsync();
+
+        var response = await AppFactory.PostFormAsync(client, $"/servers/edit/{id}?handler=Delete", new(), formPage: $"/servers/edit/{id}");
+
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        var left = await WithStoreAsync(async db => new[]
+        {
+            await db.SqlServerInstances.CountAsync(s => s.Id == id),
+            await db.PerformanceHistories.CountAsync(h => h.ServerId == id),
+            await db.ErrorLogEvents.CountAsync(e => e.ServerId == id),
+            await db.QueryStoreRegressions.CountAsync(r => r.ServerId == id),
+            await db.LicenseAssessments.CountAsync(a => a.ServerId == id),
+        });
+        Assert.All(left, count => Assert.Equal(0, count));
+        Assert.True(await WithStoreAsync(db => db.AuditLog.AnyAsync(a => a.Action == "ServerDeleted")));
+    }
 }
