@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Identity;
@@ -11,7 +10,6 @@ using SqlServerHealthMonitor.Data;
 using SqlServerHealthMonitor.Models;
 using SqlServerHealthMonitor.Services;
 using Xunit;
-using StandInEngine = SqlServerStandIn;
 
 namespace SqlServerHealthMonitor.Tests;
 
@@ -24,48 +22,6 @@ public partial class ChangesAndLoginActivityTests : IClassFixture<ChangesAndLogi
     public sealed class App() : AppFactory(services => services
         .Configure<ChangeTrackingSettings>(s => s.Enabled = false)
         .Configure<LoginActivitySettings>(s => { s.Enabled = false; s.ExcludedLogins = "monitor"; }));
-
-    /// <summary>The stand-in in this process on a free port, over a data folder of its own.</summary>
-    private sealed class StandInServer : IDisposable
-    {
-        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-        private readonly string _folder = Directory.CreateTempSubdirectory("sshm-standin-").FullName;
-        private int _writes;
-
-        public StandInServer()
-        {
-            var store = new StandInEngine.DataStore(_folder);
-            var answerer = new StandInEngine.StatementAnswerer(store);
-            _listener.Start();
-            _ = Task.Run(async () =>
-            {
-                for (var spid = 51; ; spid++)
-                {
-                    TcpClient client;
-                    try { client = await _listener.AcceptTcpClientAsync(); } catch (Exception) { return; }
-                    _ = Task.Run(new StandInEngine.TdsConnection(client, spid, answerer, store).RunAsync);
-                }
-            });
-        }
-
-        public string ConnectionString =>
-            $"Server=127.0.0.1,{((IPEndPoint)_listener.LocalEndpoint).Port};User ID=monitor;Password=x;Encrypt=False;Pooling=false";
-
-        /// <summary>Writes a data file: a header of "column:type" and tab-separated rows.</summary>
-        public void Write(string objectName, string header, params string[] rows)
-        {
-            var path = Path.Combine(_folder, objectName + ".tsv");
-            File.WriteAllLines(path, [header, .. rows]);
-            // The stand-in reloads a file when its time stamp changes.
-            File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddSeconds(++_writes));
-        }
-
-        public void Dispose()
-        {
-            _listener.Stop();
-            try { Directory.Delete(_folder, recursive: true); } catch (IOException) { }
-        }
-    }
 
     private readonly App _app;
 
@@ -85,6 +41,9 @@ public partial class ChangesAndLoginActivityTests : IClassFixture<ChangesAndLogi
         return server.Id;
     });
 
+    /// <summary>The stand-in's connection string, without connection pooling.</summary>
+    private static string NoPooling(StandIn standIn) => standIn.ConnectionString + ";Pooling=false";
+
     private static Task<HttpResponseMessage> HarvestAsync(HttpClient client, string serverId) =>
         AppFactory.PostFormAsync(client, "/Changes?handler=Harvest", new() { ["serverId"] = serverId }, "/Changes");
 
@@ -102,12 +61,12 @@ public partial class ChangesAndLoginActivityTests : IClassFixture<ChangesAndLogi
     [Fact]
     public async Task Harvest_baselines_first_then_stores_each_change_with_the_evaluators_severity_once()
     {
-        using var standIn = new StandInServer();
+        using var standIn = StandIn.Empty();
         standIn.Write("sys.configurations", ConfigurationsHeader, "max degree of parallelism\t8", "cost threshold for parallelism\t50", "clr enabled\t0");
         standIn.Write("sys.databases", DatabasesHeader, "SalesDb\tFULL", "InventoryDb\tFULL");
         standIn.Write("sys.traces", "path:nvarchar(260)", "default.trc");
         standIn.Write("sys.fn_trace_gettable", TraceHeader);
-        var serverId = await AddServerAsync("changes harvest", standIn.ConnectionString);
+        var serverId = await AddServerAsync("changes harvest", NoPooling(standIn));
         var client = await _app.AdminClientAsync();
 
         Assert.Equal(HttpStatusCode.Redirect, (await HarvestAsync(client, serverId)).StatusCode);
@@ -146,9 +105,9 @@ public partial class ChangesAndLoginActivityTests : IClassFixture<ChangesAndLogi
     [Fact]
     public async Task Harvest_is_for_admins_and_records_an_unreachable_server_and_a_missing_default_trace()
     {
-        using var standIn = new StandInServer();
+        using var standIn = StandIn.Empty();
         standIn.Write("sys.configurations", ConfigurationsHeader, "max degree of parallelism\t8");
-        var noTrace = await AddServerAsync("changes no trace", standIn.ConnectionString);
+        var noTrace = await AddServerAsync("changes no trace", NoPooling(standIn));
         var unreachable = await AddServerAsync("changes unreachable", "Server=127.0.0.1,1;User ID=x;Password=y;Encrypt=False;Connect Timeout=2");
 
         using (var scope = _app.Services.CreateScope())
@@ -233,18 +192,18 @@ public partial class ChangesAndLoginActivityTests : IClassFixture<ChangesAndLogi
     [Fact]
     public async Task Capture_stores_login_deltas_and_an_anomaly_against_the_baseline_which_the_page_lists_and_acknowledges()
     {
-        using var standIn = new StandInServer();
+        using var standIn = StandIn.Empty();
         var loginTime = DateTime.Now.AddHours(-1).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
         var laterLogin = DateTime.Now.AddMinutes(-1).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
         standIn.Write("sys.dm_exec_sessions", SessionsHeader,
             $"51\t{loginTime}\tetl_user\tHOST-A\tetl.exe\trunning\t1000\t5000\t100",
             $"52\t{loginTime}\tapp_user\tAPP-1\tapp.exe\tsleeping\t300\t900\t10",
             $"53\t{loginTime}\tmonitor\tMON\tmonitor\trunning\t5\t5\t5");
-        var serverId = await AddServerAsync("login activity", standIn.ConnectionString);
+        var serverId = await AddServerAsync("login activity", NoPooling(standIn));
         Task<int> CaptureAsync()
         {
             var scope = _app.Services.CreateScope();
-            return scope.ServiceProvider.GetRequiredService<ILoginActivityService>().CaptureAsync(serverId, standIn.ConnectionString)
+            return scope.ServiceProvider.GetRequiredService<ILoginActivityService>().CaptureAsync(serverId, NoPooling(standIn))
                 .ContinueWith(t => { scope.Dispose(); return t.Result; });
         }
 

@@ -1,6 +1,4 @@
 using System.Globalization;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -8,7 +6,6 @@ using Microsoft.Extensions.Hosting;
 using SqlServerHealthMonitor.Data;
 using SqlServerHealthMonitor.Models;
 using SqlServerHealthMonitor.Services;
-using SqlServerStandIn;
 using Xunit;
 
 namespace SqlServerHealthMonitor.Tests;
@@ -23,60 +20,21 @@ public class ErrorLogTests : IClassFixture<ErrorLogTests.App>
     public sealed class App() : AppFactory(services => services
         .Configure<ErrorLogMonitoringSettings>(s => s.Enabled = false));
 
-    /// <summary>The stand-in on a free port, answering from data files in a folder of its own.</summary>
-    private sealed class StandIn : IDisposable
-    {
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), "sshm-standin-" + Guid.NewGuid().ToString("N"));
-        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-        private int _version;
-
-        public StandIn(int engineEdition = 3)
-        {
-            Directory.CreateDirectory(_folder);
-            Write("serverproperty", "property\ttype\tvalue", $"EngineEdition\tint\t{engineEdition}");
-            var store = new DataStore(_folder);
-            var answerer = new StatementAnswerer(store);
-            _listener.Start();
-            _ = Task.Run(async () =>
-            {
-                var spid = 50;
-                try
-                {
-                    while (true)
-                    {
-                        var client = await _listener.AcceptTcpClientAsync();
-                        _ = Task.Run(new TdsConnection(client, spid++, answerer, store).RunAsync);
-                    }
-                }
-                catch (Exception e) when (e is SocketException or ObjectDisposedException) { }
-            });
-        }
-
-        public string ConnectionString =>
-            $"Server=127.0.0.1,{((IPEndPoint)_listener.LocalEndpoint).Port};User ID=monitor;Password=x;Encrypt=False";
-
-        public void Write(string name, params string[] lines)
-        {
-            var path = Path.Combine(_folder, name + ".tsv");
-            File.WriteAllLines(path, lines);
-            // The stand-in re-reads a file when its time stamp changes.
-            File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddSeconds(++_version));
-        }
-
-        public void ErrorLog(IEnumerable<(DateTime At, string Process, string Text)> lines) =>
-            Write("xp_readerrorlog", ["LogDate:datetime\tProcessInfo:nvarchar(50)\tText:nvarchar(4000)",
-                .. lines.Select(l => $"{l.At.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)}\t{l.Process}\t{l.Text}")]);
-
-        public void Dispose()
-        {
-            _listener.Stop();
-            try { Directory.Delete(_folder, recursive: true); } catch (IOException) { }
-        }
-    }
-
     private readonly App _app;
 
     public ErrorLogTests(App app) => _app = app;
+
+    /// <summary>The stand-in over a folder of its own, answering as the given engine edition.</summary>
+    private static StandIn NewStandIn(int engineEdition = 3)
+    {
+        var standIn = StandIn.Empty();
+        standIn.Write("serverproperty", "property\ttype\tvalue", $"EngineEdition\tint\t{engineEdition}");
+        return standIn;
+    }
+
+    private static void ErrorLog(StandIn standIn, IEnumerable<(DateTime At, string Process, string Text)> lines) =>
+        standIn.Write("xp_readerrorlog", ["LogDate:datetime\tProcessInfo:nvarchar(50)\tText:nvarchar(4000)",
+            .. lines.Select(l => $"{l.At.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)}\t{l.Process}\t{l.Text}")]);
 
     /// <summary>The local time in whole seconds, as the stand-in's data files carry it.</summary>
     private static DateTime Now
@@ -116,9 +74,9 @@ public class ErrorLogTests : IClassFixture<ErrorLogTests.App>
     [Fact]
     public async Task Live_entries_are_classified_counted_per_level_filtered_and_capped()
     {
-        using var standIn = new StandIn();
+        using var standIn = NewStandIn();
         var at = Now.AddMinutes(-5);
-        standIn.ErrorLog([
+        ErrorLog(standIn, [
             (at, "spid52", "Error: 824, Severity: 24, State: 2."),
             .. Enumerable.Range(0, 4).Select(i => (at, "spid84", "Error: 9002, Severity: 17, State: 2.")),
             .. Enumerable.Range(0, 10).Select(i => (at, "Logon", $"Login failed for user 'app'. [CLIENT: 10.0.0.{i}]")),
@@ -148,9 +106,9 @@ public class ErrorLogTests : IClassFixture<ErrorLogTests.App>
     [Fact]
     public async Task Csv_export_writes_the_filtered_lines_one_quoted_row_each()
     {
-        using var standIn = new StandIn();
+        using var standIn = NewStandIn();
         var at = Now.AddMinutes(-5);
-        standIn.ErrorLog([
+        ErrorLog(standIn, [
             (at, "spid9s", "Starting up database 'SalesDb'."),
             (at, "spid84", "Error: 9002, Severity: 17, State: 2. Log \"InventoryDb\"\\nis full"),
         ]);
@@ -174,7 +132,7 @@ public class ErrorLogTests : IClassFixture<ErrorLogTests.App>
     [Fact]
     public async Task Harvest_keeps_the_first_read_as_baseline_then_stores_only_newer_lines_and_alerts_on_errors()
     {
-        using var standIn = new StandIn();
+        using var standIn = NewStandIn();
         var now = Now;
         (DateTime, string, string)[] first =
         [
@@ -182,7 +140,7 @@ public class ErrorLogTests : IClassFixture<ErrorLogTests.App>
             (now.AddHours(-2), "spid84", "Error: 9002, Severity: 17, State: 2."),
             (now.AddHours(-2), "spid84", "The transaction log for database 'InventoryDb' is full due to 'LOG_BACKUP'."),
         ];
-        standIn.ErrorLog(first);
+        ErrorLog(standIn, first);
         var id = await ServerAsync(standIn.ConnectionString, enabled: true);
         var harvester = _app.Services.GetServices<IHostedService>().OfType<ErrorLogHarvestBackgroundService>().Single();
 
@@ -197,7 +155,7 @@ public class ErrorLogTests : IClassFixture<ErrorLogTests.App>
         Assert.False(await StoreAsync(db => db.AlertInstances.AnyAsync(a => a.ServerId == id)));
 
         // An older line, a line stored before at the mark, a new line at the mark and a new error.
-        standIn.ErrorLog([
+        ErrorLog(standIn, [
             (now.AddHours(-4), "spid9s", "Starting up database 'late'."),
             .. first,
             (now.AddHours(-2), "spid12s", "Recovery is complete."),
@@ -220,7 +178,7 @@ public class ErrorLogTests : IClassFixture<ErrorLogTests.App>
     [Fact]
     public async Task Azure_sql_database_shows_a_note_reads_as_unavailable_and_is_not_baselined()
     {
-        using var standIn = new StandIn(engineEdition: 5);
+        using var standIn = NewStandIn(engineEdition: 5);
         var id = await ServerAsync(standIn.ConnectionString);
         var client = await _app.AdminClientAsync();
 

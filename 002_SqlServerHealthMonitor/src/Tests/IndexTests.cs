@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -18,42 +17,6 @@ namespace SqlServerHealthMonitor.Tests;
 /// </summary>
 public class IndexTests : IClassFixture<IndexTests.App>
 {
-    /// <summary>The stand-in, in this process on a free port, answering from the files it is given.</summary>
-    public sealed class StandIn : IDisposable
-    {
-        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), "sshm-standin-" + Guid.NewGuid().ToString("N"));
-
-        /// <summary>Each file: its object name and its lines, cells separated by '|'.</summary>
-        public StandIn(Dictionary<string, string[]> files)
-        {
-            Directory.CreateDirectory(_folder);
-            foreach (var (name, lines) in files)
-                File.WriteAllLines(Path.Combine(_folder, name + ".tsv"), lines.Select(l => l.Replace('|', '\t')));
-            var store = new SqlServerStandIn.DataStore(_folder);
-            var answerer = new SqlServerStandIn.StatementAnswerer(store);
-            _listener.Start();
-            _ = Task.Run(async () =>
-            {
-                for (var spid = 51; ; spid++)
-                {
-                    TcpClient client;
-                    try { client = await _listener.AcceptTcpClientAsync(); }
-                    catch (Exception e) when (e is SocketException or ObjectDisposedException) { return; }
-                    _ = Task.Run(new SqlServerStandIn.TdsConnection(client, spid, answerer, store).RunAsync);
-                }
-            });
-        }
-
-        public string ConnectionString => $"Server=127.0.0.1,{((IPEndPoint)_listener.LocalEndpoint).Port};User ID=monitor;Password=x;Encrypt=False";
-
-        public void Dispose()
-        {
-            _listener.Stop();
-            try { Directory.Delete(_folder, recursive: true); } catch (IOException) { }
-        }
-    }
-
     private const string PartitionStatsHeader = "SchemaName:nvarchar(128)|TableName:nvarchar(128)|IndexName:nvarchar(128)|IndexType:nvarchar(60)|IsUnique:bit|IsPrimaryKey:bit|IsDisabled:bit|FragmentationPercent:float|PageCount:bigint|RowCount:bigint|IndexSizeMB:decimal(33,12)|UserSeeks:bigint|UserScans:bigint|UserLookups:bigint|UserUpdates:bigint|LastUserSeek:datetime|LastUserScan:datetime";
 
     /// <summary>
@@ -90,15 +53,24 @@ public class IndexTests : IClassFixture<IndexTests.App>
         ],
     };
 
+    /// <summary>A stand-in over a folder of its own with the given files: object name and lines, cells separated by '|'.</summary>
+    private static StandIn StandInOver(Dictionary<string, string[]> files)
+    {
+        var standIn = StandIn.Empty();
+        foreach (var (name, lines) in files)
+            standIn.Write(name, [.. lines.Select(l => l.Replace('|', '\t'))]);
+        return standIn;
+    }
+
     /// <summary>The app with the index services reading the stand-in and the live reading a fixed one.</summary>
     public sealed class App() : AppFactory(services => services.AddScoped<ISqlServerMonitoringService, FakeMetrics>())
     {
-        public StandIn Server { get; } = new(Files);
+        public StandIn StandIn { get; } = StandInOver(Files);
 
         protected override void Dispose(bool disposing)
         {
             base.Dispose(disposing);
-            Server.Dispose();
+            StandIn.Dispose();
         }
     }
 
@@ -138,7 +110,7 @@ public class IndexTests : IClassFixture<IndexTests.App>
         {
             var server = await db.SqlServerInstances.FirstOrDefaultAsync(s => s.Name == "standin");
             if (server != null) return server.Id;
-            server = new SqlServerInstance { Name = "standin", ConnectionString = _app.Server.ConnectionString, Status = ServerStatus.Online };
+            server = new SqlServerInstance { Name = "standin", ConnectionString = _app.StandIn.ConnectionString, Status = ServerStatus.Online };
             db.SqlServerInstances.Add(server);
             await db.SaveChangesAsync();
             return server.Id;

@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Reflection;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
@@ -9,7 +6,6 @@ using Microsoft.Extensions.Hosting;
 using SqlServerHealthMonitor.Data;
 using SqlServerHealthMonitor.Models;
 using SqlServerHealthMonitor.Services;
-using SqlServerStandIn;
 using Xunit;
 
 namespace SqlServerHealthMonitor.Tests;
@@ -20,37 +16,14 @@ namespace SqlServerHealthMonitor.Tests;
 /// </summary>
 public class InfrastructureTests : IClassFixture<InfrastructureTests.App>
 {
-    /// <summary>The app, plus the stand-in listening on a free loopback port.</summary>
+    /// <summary>The app, plus the stand-in on the shipped data files.</summary>
     public sealed class App : AppFactory
     {
-        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-
-        public string StandIn { get; }
-
-        public App()
-        {
-            var data = typeof(DataStore).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
-                .First(a => a.Key == "DataDirectory").Value!;
-            var store = new DataStore(data);
-            var answerer = new StatementAnswerer(store);
-            _listener.Start();
-            StandIn = $"Server=127.0.0.1,{((IPEndPoint)_listener.LocalEndpoint).Port};User ID=monitor;Password=x;Encrypt=False";
-            _ = Task.Run(async () =>
-            {
-                for (var spid = 51; ; spid++)
-                {
-                    TcpClient client;
-                    try { client = await _listener.AcceptTcpClientAsync(); }
-                    catch (Exception e) when (e is SocketException or ObjectDisposedException) { return; }
-                    client.NoDelay = true;
-                    _ = Task.Run(new TdsConnection(client, spid, answerer, store).RunAsync);
-                }
-            });
-        }
+        public StandIn StandIn { get; } = new();
 
         protected override void Dispose(bool disposing)
         {
-            _listener.Stop();
+            StandIn.Dispose();
             base.Dispose(disposing);
         }
     }
@@ -78,7 +51,7 @@ public class InfrastructureTests : IClassFixture<InfrastructureTests.App>
     {
         // First by name, so the page picks it when no server is given; it does not answer.
         await AddServerAsync("0 storage unreachable", "Server=127.0.0.1,1;User ID=x;Password=y;Encrypt=False;Connect Timeout=2", ServerStatus.Offline);
-        var id = await AddServerAsync("storage", _app.StandIn);
+        var id = await AddServerAsync("storage", _app.StandIn.ConnectionString);
         var client = await _app.AdminClientAsync();
 
         Assert.Contains("Fehler: ", await client.GetStringAsync("/storage"));
@@ -95,7 +68,7 @@ public class InfrastructureTests : IClassFixture<InfrastructureTests.App>
     [Fact]
     public async Task TempDb_page_shows_space_files_recommendation_and_top_consumers()
     {
-        var id = await AddServerAsync("tempdb", _app.StandIn);
+        var id = await AddServerAsync("tempdb", _app.StandIn.ConnectionString);
         var client = await _app.AdminClientAsync();
 
         var html = await client.GetStringAsync($"/tempdb?SelectedServerId={id}");
@@ -112,9 +85,9 @@ public class InfrastructureTests : IClassFixture<InfrastructureTests.App>
     [Fact]
     public async Task Backups_page_reports_the_stored_check_the_msdb_history_and_a_csv()
     {
-        var id = await AddServerAsync("backups", _app.StandIn);
+        var id = await AddServerAsync("backups", _app.StandIn.ConnectionString);
         using (var scope = _app.Services.CreateScope())
-            await scope.ServiceProvider.GetRequiredService<IBackupMonitoringService>().RefreshAsync(id, _app.StandIn);
+            await scope.ServiceProvider.GetRequiredService<IBackupMonitoringService>().RefreshAsync(id, _app.StandIn.ConnectionString);
         var client = await _app.AdminClientAsync();
 
         var status = JsonDocument.Parse(await client.GetStringAsync($"/backups?handler=Status&selectedServerId={id}")).RootElement;
@@ -149,8 +122,8 @@ public class InfrastructureTests : IClassFixture<InfrastructureTests.App>
     public async Task One_snapshot_pass_writes_storage_and_tempdb_history_that_the_health_matrix_rates()
     {
         // A neighbour visited first: each server gets its own backup alert rule in the same pass.
-        await AddServerAsync("snapshot neighbour", _app.StandIn);
-        var id = await AddServerAsync("snapshot", _app.StandIn);
+        await AddServerAsync("snapshot neighbour", _app.StandIn.ConnectionString);
+        var id = await AddServerAsync("snapshot", _app.StandIn.ConnectionString);
         var collector = _app.Services.GetServices<IHostedService>().OfType<InfrastructureSnapshotService>().Single();
 
         await collector.RunSnapshotTickAsync(CancellationToken.None);

@@ -1,14 +1,12 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using SqlServerHealthMonitor.Data;
 using SqlServerHealthMonitor.Models;
 using SqlServerHealthMonitor.Services;
-using SqlServerStandIn;
 using Xunit;
 
 namespace SqlServerHealthMonitor.Tests;
@@ -20,22 +18,15 @@ public class QueryStoreTests : IClassFixture<QueryStoreTests.App>
     /// <summary>The app, one stand-in on the shipped data files and one answering as SQL Server 2014.</summary>
     public sealed class App : AppFactory
     {
-        public static readonly string DataDirectory = typeof(DataStore).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
-            .Single(a => a.Key == "DataDirectory").Value!;
-
-        private readonly string _oldData = Path.Combine(Path.GetTempPath(), "sshm-qs-old-" + Guid.NewGuid().ToString("N"));
-
-        public StandIn Current { get; } = new(DataDirectory);
-        public StandIn Sql2014 { get; }
+        public StandIn Current { get; } = new();
+        public StandIn Sql2014 { get; } = StandIn.Empty();
 
         public App()
         {
-            Directory.CreateDirectory(_oldData);
-            foreach (var file in Directory.GetFiles(DataDirectory))
-                File.Copy(file, Path.Combine(_oldData, Path.GetFileName(file)));
-            var properties = Path.Combine(_oldData, "serverproperty.tsv");
+            foreach (var file in Directory.GetFiles(StandIn.ShippedData))
+                File.Copy(file, Path.Combine(Sql2014.Folder, Path.GetFileName(file)));
+            var properties = Path.Combine(Sql2014.Folder, "serverproperty.tsv");
             File.WriteAllText(properties, File.ReadAllText(properties).Replace("ProductMajorVersion\tnvarchar(128)\t16", "ProductMajorVersion\tnvarchar(128)\t12"));
-            Sql2014 = new StandIn(_oldData);
         }
 
         protected override void Dispose(bool disposing)
@@ -43,36 +34,7 @@ public class QueryStoreTests : IClassFixture<QueryStoreTests.App>
             base.Dispose(disposing);
             Current.Dispose();
             Sql2014.Dispose();
-            try { Directory.Delete(_oldData, recursive: true); } catch (IOException) { }
         }
-    }
-
-    /// <summary>The stand-in's listener on a free port, each connection answered from one data folder.</summary>
-    public sealed class StandIn : IDisposable
-    {
-        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-
-        public StandIn(string dataDirectory)
-        {
-            var store = new DataStore(dataDirectory);
-            var answerer = new StatementAnswerer(store);
-            _listener.Start();
-            _ = Task.Run(async () =>
-            {
-                for (var spid = 51; ; spid++)
-                {
-                    TcpClient client;
-                    try { client = await _listener.AcceptTcpClientAsync(); }
-                    catch (Exception e) when (e is SocketException or ObjectDisposedException) { return; }
-                    client.NoDelay = true;
-                    _ = Task.Run(new TdsConnection(client, spid, answerer, store).RunAsync);
-                }
-            });
-        }
-
-        public string ConnectionString => $"Server=127.0.0.1,{((IPEndPoint)_listener.LocalEndpoint).Port};User ID=monitor;Password=x;Encrypt=False";
-
-        public void Dispose() => _listener.Stop();
     }
 
     private const string Page = "/performance/query-store";

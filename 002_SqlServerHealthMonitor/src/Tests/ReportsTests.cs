@@ -1,6 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
-using System.Reflection;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
@@ -8,7 +6,6 @@ using Microsoft.Extensions.DependencyInjection;
 using SqlServerHealthMonitor.Data;
 using SqlServerHealthMonitor.Models;
 using SqlServerHealthMonitor.Services;
-using SqlServerStandIn;
 using Xunit;
 
 namespace SqlServerHealthMonitor.Tests;
@@ -19,31 +16,10 @@ namespace SqlServerHealthMonitor.Tests;
 /// </summary>
 public class ReportsTests : IClassFixture<ReportsTests.App>
 {
-    /// <summary>The app with licence prices set, plus the stand-in listening on a free loopback port.</summary>
+    /// <summary>The app with licence prices set, plus the stand-in on the shipped data files.</summary>
     public sealed class App : AppFactory
     {
-        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-
-        public string StandIn { get; }
-
-        public App()
-        {
-            var data = typeof(DataStore).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "DataDirectory").Value!;
-            var store = new DataStore(data);
-            var answerer = new StatementAnswerer(store);
-            _listener.Start();
-            StandIn = $"Server=127.0.0.1,{((IPEndPoint)_listener.LocalEndpoint).Port};User ID=monitor;Password=x;Encrypt=False";
-            _ = Task.Run(async () =>
-            {
-                for (var spid = 51; ; spid++)
-                {
-                    TcpClient client;
-                    try { client = await _listener.AcceptTcpClientAsync(); }
-                    catch (Exception e) when (e is SocketException or ObjectDisposedException) { return; }
-                    _ = Task.Run(new TdsConnection(client, spid, answerer, store).RunAsync);
-                }
-            });
-        }
+        public StandIn StandIn { get; } = new();
 
         protected override void ConfigureWebHost(IWebHostBuilder builder)
         {
@@ -55,7 +31,7 @@ public class ReportsTests : IClassFixture<ReportsTests.App>
 
         protected override void Dispose(bool disposing)
         {
-            _listener.Stop();
+            StandIn.Dispose();
             base.Dispose(disposing);
         }
     }
@@ -87,7 +63,7 @@ public class ReportsTests : IClassFixture<ReportsTests.App>
     [Fact]
     public async Task Assessing_all_servers_stores_the_evaluators_verdict_and_the_fleet_summary_prices_it_from_the_settings()
     {
-        var id = await AddServerAsync("licence standin", _app.StandIn);
+        var id = await AddServerAsync("licence standin", _app.StandIn.ConnectionString);
         var down = await AddServerAsync("licence unreachable");
         var client = await _app.AdminClientAsync();
 
