@@ -105,6 +105,8 @@ builder.Services.AddScoped<ILicenseOptimizationService, LicenseOptimizationServi
 builder.Services.AddScoped<INotificationService, NotificationService>();
 builder.Services.AddScoped<INotificationSettingsStore, NotificationSettingsStore>();
 builder.Services.AddScoped<IEmailSender, EmailSender>();
+builder.Services.AddSingleton<IReportRenderer, ReportRenderer>();
+builder.Services.AddScoped<IScheduledReportService, ScheduledReportService>();
 builder.Services.AddScoped<IChangeTrackingService, ChangeTrackingService>();
 builder.Services.AddScoped<ILoginActivityService, LoginActivityService>();
 builder.Services.AddHttpClient<ITeamsSender, TeamsSender>();
@@ -121,6 +123,7 @@ builder.Services.AddHostedService<LicenseAssessmentBackgroundService>();
 builder.Services.AddHostedService<ChangeTrackingBackgroundService>();
 builder.Services.AddHostedService<LoginActivityBackgroundService>();
 builder.Services.AddHostedService<IndexScanBackgroundService>();
+builder.Services.AddHostedService<ScheduledReportDispatchService>();
 
 var app = builder.Build();
 

@@ -1,9 +1,9 @@
 using System.Globalization;
 using System.Text;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
-using PdfSharp.Fonts;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
+using PdfSharpCore.Fonts;
 using SqlServerHealthMonitor.Models;
 
 namespace SqlServerHealthMonitor.Services;
@@ -22,9 +22,10 @@ public sealed class ReportRenderer : IReportRenderer
     // PdfSharp's font names are served from these bytes through a single static resolver.
     static ReportRenderer()
     {
-        // ??= keeps a resolver that is already installed. The setting is process-wide, so this
-        // runs once per type load.
-        GlobalFontSettings.FontResolver ??= new EmbeddedFontResolver();
+        // PdfSharpCore's getter never returns null (its first read installs a system-font
+        // resolver), so the resolver is set outright. The setting is process-wide, so this runs
+        // once per type load.
+        GlobalFontSettings.FontResolver = new EmbeddedFontResolver();
     }
     public string FileExtension(string format) =>
         string.Equals(format, "Pdf", StringComparison.OrdinalIgnoreCase) ? "pdf" : "csv";
@@ -93,8 +94,8 @@ public sealed class ReportRenderer : IReportRenderer
         normal.Font.Size = 9;
 
         var section = document.AddSection();
-        section.PageSetup.PageFormat = MigraDoc.DocumentObjectModel.PageFormat.A4;
-        section.PageSetup.Orientation = MigraDoc.DocumentObjectModel.Orientation.Landscape;
+        section.PageSetup.PageFormat = MigraDocCore.DocumentObjectModel.PageFormat.A4;
+        section.PageSetup.Orientation = MigraDocCore.DocumentObjectModel.Orientation.Landscape;
         section.PageSetup.TopMargin = Unit.FromCentimeter(1.5);
         section.PageSetup.BottomMargin = Unit.FromCentimeter(1.5);
         section.PageSetup.LeftMargin = Unit.FromCentimeter(1.5);
@@ -183,6 +184,8 @@ internal sealed class EmbeddedFontResolver : IFontResolver
 {
     private static readonly byte[] Regular = Load("DejaVuSans.ttf");
     private static readonly byte[] Bold = Load("DejaVuSans-Bold.ttf");
+
+    public string DefaultFontName => "DejaVu Sans";
 
     /// <summary>
     /// Italic has no embedded face, so it is always requested as simulated. Bold switches to the
