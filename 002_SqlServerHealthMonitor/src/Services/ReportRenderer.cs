@@ -165,7 +165,8 @@ public sealed class ReportRenderer : IReportRenderer
             }
         }
 
-        var renderer = new PdfDocumentRenderer { Document = document };
+        // unicode: true, or MigraDocCore writes WinAnsi text, which has no Polish diacritics.
+        var renderer = new PdfDocumentRenderer(unicode: true) { Document = document };
         renderer.RenderDocument();
 
         using var stream = new MemoryStream();

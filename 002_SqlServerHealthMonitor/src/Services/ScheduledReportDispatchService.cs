@@ -62,7 +62,7 @@ public class ScheduledReportDispatchService : BackgroundService
         _logger.LogInformation("ScheduledReportDispatchService stopped");
     }
 
-    private async Task RunTickAsync(CancellationToken ct)
+    internal async Task RunTickAsync(CancellationToken ct)
     {
         // A fresh scope per tick gives each run its own DbContext, so tracked entities do not pile
         // up across ticks.
