@@ -683,6 +683,33 @@ namespace SqlServerHealthMonitor.Migrations
                     b.ToTable("BlockingHistories", (string)null);
                 });
 
+            modelBuilder.Entity("SqlServerHealthMonitor.Models.ChangeHarvestState", b =>
+                {
+                    b.Property<string>("ServerId")
+                        .HasMaxLength(50)
+                        .HasColumnType("nvarchar(50)");
+
+                    b.Property<bool>("DefaultTraceUnavailable")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("LastError")
+                        .HasMaxLength(1000)
+                        .HasColumnType("nvarchar(1000)");
+
+                    b.Property<DateTime>("LastHarvestAt")
+                        .HasColumnType("datetime2");
+
+                    b.Property<DateTime?>("LastSuccessAt")
+                        .HasColumnType("datetime2");
+
+                    b.Property<DateTime?>("LastTraceEventAt")
+                        .HasColumnType("datetime2");
+
+                    b.HasKey("ServerId");
+
+                    b.ToTable("ChangeHarvestStates", (string)null);
+                });
+
             modelBuilder.Entity("SqlServerHealthMonitor.Models.DatabaseBackupStatus", b =>
                 {
                     b.Property<long>("Id")
@@ -797,6 +824,102 @@ namespace SqlServerHealthMonitor.Migrations
                     b.HasIndex("ServerId", "Timestamp");
 
                     b.ToTable("DeadlockHistories", (string)null);
+                });
+
+            modelBuilder.Entity("SqlServerHealthMonitor.Models.ErrorLogEvent", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<long>("Id"));
+
+                    b.Property<int>("Category")
+                        .HasColumnType("int");
+
+                    b.Property<string>("ContextJson")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<int>("ContextStatus")
+                        .HasColumnType("int");
+
+                    b.Property<int?>("ErrorNumber")
+                        .HasColumnType("int");
+
+                    b.Property<DateTime>("HarvestedAt")
+                        .HasColumnType("datetime2");
+
+                    b.Property<int>("Level")
+                        .HasColumnType("int");
+
+                    b.Property<DateTime>("LoggedAt")
+                        .HasColumnType("datetime2");
+
+                    b.Property<string>("Message")
+                        .IsRequired()
+                        .HasMaxLength(4000)
+                        .HasColumnType("nvarchar(4000)");
+
+                    b.Property<string>("ProcessInfo")
+                        .IsRequired()
+                        .HasMaxLength(100)
+                        .HasColumnType("nvarchar(100)");
+
+                    b.Property<string>("ServerId")
+                        .IsRequired()
+                        .HasMaxLength(50)
+                        .HasColumnType("nvarchar(50)");
+
+                    b.Property<int?>("Severity")
+                        .HasColumnType("int");
+
+                    b.Property<int>("Source")
+                        .HasColumnType("int");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("LoggedAt");
+
+                    b.HasIndex("ServerId", "LoggedAt");
+
+                    b.ToTable("ErrorLogEvents", (string)null);
+                });
+
+            modelBuilder.Entity("SqlServerHealthMonitor.Models.ErrorLogHarvestState", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("int");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<int>("Id"));
+
+                    b.Property<bool>("IsBaselined")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("LastError")
+                        .HasMaxLength(1000)
+                        .HasColumnType("nvarchar(1000)");
+
+                    b.Property<DateTime?>("LastHarvestAt")
+                        .HasColumnType("datetime2");
+
+                    b.Property<DateTime?>("LastLoggedAt")
+                        .HasColumnType("datetime2");
+
+                    b.Property<string>("ServerId")
+                        .IsRequired()
+                        .HasMaxLength(50)
+                        .HasColumnType("nvarchar(50)");
+
+                    b.Property<int>("Source")
+                        .HasColumnType("int");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ServerId", "Source")
+                        .IsUnique();
+
+                    b.ToTable("ErrorLogHarvestStates", (string)null);
                 });
 
             modelBuilder.Entity("SqlServerHealthMonitor.Models.IndexScanIndexResult", b =>
@@ -979,6 +1102,332 @@ namespace SqlServerHealthMonitor.Migrations
                     b.HasIndex("ScanRunId");
 
                     b.ToTable("IndexScanSkips", (string)null);
+                });
+
+            modelBuilder.Entity("SqlServerHealthMonitor.Models.LicenseAssessment", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("int");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<int>("Id"));
+
+                    b.Property<DateTime>("AssessedAt")
+                        .HasColumnType("datetime2");
+
+                    b.Property<double?>("AvgCpuPercent")
+                        .HasColumnType("float");
+
+                    b.Property<int>("CorePacks")
+                        .HasColumnType("int");
+
+                    b.Property<int?>("CoresPerSocket")
+                        .HasColumnType("int");
+
+                    b.Property<int>("CpuCount")
+                        .HasColumnType("int");
+
+                    b.Property<string>("Currency")
+                        .IsRequired()
+                        .HasMaxLength(32)
+                        .HasColumnType("nvarchar(32)");
+
+                    b.Property<int>("DatabaseCount")
+                        .HasColumnType("int");
+
+                    b.Property<int>("DatabasesScanned")
+                        .HasColumnType("int");
+
+                    b.Property<int>("DatabasesSkipped")
+                        .HasColumnType("int");
+
+                    b.Property<string>("Edition")
+                        .IsRequired()
+                        .HasMaxLength(128)
+                        .HasColumnType("nvarchar(128)");
+
+                    b.Property<int>("EngineEdition")
+                        .HasColumnType("int");
+
+                    b.Property<string>("ErrorMessage")
+                        .HasMaxLength(2000)
+                        .HasColumnType("nvarchar(2000)");
+
+                    b.Property<decimal?>("EstimatedAnnualSavings")
+                        .HasPrecision(18, 2)
+                        .HasColumnType("decimal(18,2)");
+
+                    b.Property<int>("LicensableCores")
+                        .HasColumnType("int");
+
+                    b.Property<int>("MajorVersion")
+                        .HasColumnType("int");
+
+                    b.Property<long>("MaxServerMemoryMB")
+                        .HasColumnType("bigint");
+
+                    b.Property<double?>("PeakCpuPercent")
+                        .HasColumnType("float");
+
+                    b.Property<long>("PhysicalMemoryMB")
+                        .HasColumnType("bigint");
+
+                    b.Property<string>("ProductLevel")
+                        .IsRequired()
+                        .HasMaxLength(128)
+                        .HasColumnType("nvarchar(128)");
+
+                    b.Property<string>("ProductUpdateLevel")
+                        .HasMaxLength(128)
+                        .HasColumnType("nvarchar(128)");
+
+                    b.Property<string>("ProductVersion")
+                        .IsRequired()
+                        .HasMaxLength(128)
+                        .HasColumnType("nvarchar(128)");
+
+                    b.Property<string>("ServerId")
+                        .IsRequired()
+                        .HasMaxLength(50)
+                        .HasColumnType("nvarchar(50)");
+
+                    b.Property<int?>("SocketCount")
+                        .HasColumnType("int");
+
+                    b.Property<int>("UtilisationSampleCount")
+                        .HasColumnType("int");
+
+                    b.Property<int>("Verdict")
+                        .HasColumnType("int");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("AssessedAt");
+
+                    b.HasIndex("ServerId", "AssessedAt");
+
+                    b.ToTable("LicenseAssessments", (string)null);
+                });
+
+            modelBuilder.Entity("SqlServerHealthMonitor.Models.LicenseFeatureBlocker", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("int");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<int>("Id"));
+
+                    b.Property<int>("AssessmentId")
+                        .HasColumnType("int");
+
+                    b.Property<bool>("BlocksStandard")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("DatabaseName")
+                        .HasMaxLength(128)
+                        .HasColumnType("nvarchar(128)");
+
+                    b.Property<string>("FeatureName")
+                        .IsRequired()
+                        .HasMaxLength(512)
+                        .HasColumnType("nvarchar(512)");
+
+                    b.Property<string>("Reason")
+                        .IsRequired()
+                        .HasMaxLength(1000)
+                        .HasColumnType("nvarchar(1000)");
+
+                    b.Property<int>("Scope")
+                        .HasColumnType("int");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("AssessmentId");
+
+                    b.ToTable("LicenseFeatureBlockers", (string)null);
+                });
+
+            modelBuilder.Entity("SqlServerHealthMonitor.Models.LoginActivityBaseline", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<long>("Id"));
+
+                    b.Property<double>("AvgRowsReturned")
+                        .HasColumnType("float");
+
+                    b.Property<int>("DayOfWeek")
+                        .HasColumnType("int");
+
+                    b.Property<int>("Hour")
+                        .HasColumnType("int");
+
+                    b.Property<DateTime>("LastUpdated")
+                        .HasColumnType("datetime2");
+
+                    b.Property<string>("LoginName")
+                        .IsRequired()
+                        .HasMaxLength(128)
+                        .HasColumnType("nvarchar(128)");
+
+                    b.Property<int>("SampleCount")
+                        .HasColumnType("int");
+
+                    b.Property<string>("ServerId")
+                        .IsRequired()
+                        .HasMaxLength(50)
+                        .HasColumnType("nvarchar(50)");
+
+                    b.Property<double>("StdDevRowsReturned")
+                        .HasColumnType("float");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ServerId", "LoginName", "DayOfWeek", "Hour")
+                        .IsUnique();
+
+                    b.ToTable("LoginActivityBaselines", (string)null);
+                });
+
+            modelBuilder.Entity("SqlServerHealthMonitor.Models.LoginActivitySnapshot", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<long>("Id"));
+
+                    b.Property<int>("ActiveRequests")
+                        .HasColumnType("int");
+
+                    b.Property<DateTime>("CapturedAt")
+                        .HasColumnType("datetime2");
+
+                    b.Property<long>("CpuMs")
+                        .HasColumnType("bigint");
+
+                    b.Property<int>("DistinctHosts")
+                        .HasColumnType("int");
+
+                    b.Property<int>("DistinctPrograms")
+                        .HasColumnType("int");
+
+                    b.Property<long>("LogicalReads")
+                        .HasColumnType("bigint");
+
+                    b.Property<string>("LoginName")
+                        .IsRequired()
+                        .HasMaxLength(128)
+                        .HasColumnType("nvarchar(128)");
+
+                    b.Property<long>("RowsReturned")
+                        .HasColumnType("bigint");
+
+                    b.Property<string>("ServerId")
+                        .IsRequired()
+                        .HasMaxLength(50)
+                        .HasColumnType("nvarchar(50)");
+
+                    b.Property<int>("Sessions")
+                        .HasColumnType("int");
+
+                    b.Property<string>("TopHost")
+                        .HasMaxLength(128)
+                        .HasColumnType("nvarchar(128)");
+
+                    b.Property<string>("TopProgram")
+                        .HasMaxLength(128)
+                        .HasColumnType("nvarchar(128)");
+
+                    b.Property<int>("WindowSeconds")
+                        .HasColumnType("int");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("CapturedAt");
+
+                    b.HasIndex("ServerId", "CapturedAt");
+
+                    b.HasIndex("ServerId", "LoginName", "CapturedAt");
+
+                    b.ToTable("LoginActivitySnapshots", (string)null);
+                });
+
+            modelBuilder.Entity("SqlServerHealthMonitor.Models.LoginAnomaly", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<long>("Id"));
+
+                    b.Property<DateTime?>("AcknowledgedAt")
+                        .HasColumnType("datetime2");
+
+                    b.Property<string>("AcknowledgedBy")
+                        .HasMaxLength(256)
+                        .HasColumnType("nvarchar(256)");
+
+                    b.Property<int>("DayOfWeek")
+                        .HasColumnType("int");
+
+                    b.Property<DateTime>("DetectedAt")
+                        .HasColumnType("datetime2");
+
+                    b.Property<int>("DistinctHosts")
+                        .HasColumnType("int");
+
+                    b.Property<double>("ExpectedRows")
+                        .HasColumnType("float");
+
+                    b.Property<int>("Hour")
+                        .HasColumnType("int");
+
+                    b.Property<int>("Level")
+                        .HasColumnType("int");
+
+                    b.Property<long>("LogicalReads")
+                        .HasColumnType("bigint");
+
+                    b.Property<string>("LoginName")
+                        .IsRequired()
+                        .HasMaxLength(128)
+                        .HasColumnType("nvarchar(128)");
+
+                    b.Property<double>("ObservedRows")
+                        .HasColumnType("float");
+
+                    b.Property<string>("Reason")
+                        .IsRequired()
+                        .HasMaxLength(400)
+                        .HasColumnType("nvarchar(400)");
+
+                    b.Property<string>("ServerId")
+                        .IsRequired()
+                        .HasMaxLength(50)
+                        .HasColumnType("nvarchar(50)");
+
+                    b.Property<int>("Sessions")
+                        .HasColumnType("int");
+
+                    b.Property<double?>("Sigma")
+                        .HasColumnType("float");
+
+                    b.Property<string>("TopHost")
+                        .HasMaxLength(128)
+                        .HasColumnType("nvarchar(128)");
+
+                    b.Property<string>("TopProgram")
+                        .HasMaxLength(128)
+                        .HasColumnType("nvarchar(128)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ServerId", "DetectedAt");
+
+                    b.ToTable("LoginAnomalies", (string)null);
                 });
 
             modelBuilder.Entity("SqlServerHealthMonitor.Models.MetricBaseline", b =>
@@ -1294,6 +1743,299 @@ namespace SqlServerHealthMonitor.Migrations
                     b.HasIndex("ServerId", "QueryHash", "Timestamp");
 
                     b.ToTable("QueryPerformanceHistories", (string)null);
+                });
+
+            modelBuilder.Entity("SqlServerHealthMonitor.Models.QueryStoreCollectionRun", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<long>("Id"));
+
+                    b.Property<DateTime?>("CompletedAt")
+                        .HasColumnType("datetime2");
+
+                    b.Property<int>("DatabasesScanned")
+                        .HasColumnType("int");
+
+                    b.Property<int>("DatabasesSkipped")
+                        .HasColumnType("int");
+
+                    b.Property<string>("ErrorMessage")
+                        .HasMaxLength(2000)
+                        .HasColumnType("nvarchar(2000)");
+
+                    b.Property<int>("ItemCount")
+                        .HasColumnType("int");
+
+                    b.Property<int>("LookbackHours")
+                        .HasColumnType("int");
+
+                    b.Property<string>("ServerId")
+                        .IsRequired()
+                        .HasMaxLength(50)
+                        .HasColumnType("nvarchar(50)");
+
+                    b.Property<DateTime>("StartedAt")
+                        .HasColumnType("datetime2");
+
+                    b.Property<int>("Status")
+                        .HasColumnType("int");
+
+                    b.Property<bool>("TriggeredManually")
+                        .HasColumnType("bit");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("StartedAt");
+
+                    b.HasIndex("ServerId", "StartedAt");
+
+                    b.ToTable("QueryStoreCollectionRuns", (string)null);
+                });
+
+            modelBuilder.Entity("SqlServerHealthMonitor.Models.QueryStoreRegression", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<long>("Id"));
+
+                    b.Property<double>("BaselineAvgCpuMs")
+                        .HasColumnType("float");
+
+                    b.Property<double>("BaselineAvgDurationMs")
+                        .HasColumnType("float");
+
+                    b.Property<long>("BaselineExecutions")
+                        .HasColumnType("bigint");
+
+                    b.Property<DateTime>("BaselineLastSeenUtc")
+                        .HasColumnType("datetime2");
+
+                    b.Property<long>("BaselinePlanId")
+                        .HasColumnType("bigint");
+
+                    b.Property<double>("CurrentAvgCpuMs")
+                        .HasColumnType("float");
+
+                    b.Property<double>("CurrentAvgDurationMs")
+                        .HasColumnType("float");
+
+                    b.Property<long>("CurrentExecutions")
+                        .HasColumnType("bigint");
+
+                    b.Property<DateTime>("CurrentFirstSeenUtc")
+                        .HasColumnType("datetime2");
+
+                    b.Property<long>("CurrentPlanId")
+                        .HasColumnType("bigint");
+
+                    b.Property<bool>("CurrentPlanIsForced")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("DatabaseName")
+                        .IsRequired()
+                        .HasMaxLength(128)
+                        .HasColumnType("nvarchar(128)");
+
+                    b.Property<double>("EstimatedImpactSecondsPerHour")
+                        .HasColumnType("float");
+
+                    b.Property<string>("ForceFailureReason")
+                        .HasMaxLength(128)
+                        .HasColumnType("nvarchar(128)");
+
+                    b.Property<string>("ObjectName")
+                        .HasMaxLength(128)
+                        .HasColumnType("nvarchar(128)");
+
+                    b.Property<string>("QueryHash")
+                        .HasMaxLength(64)
+                        .HasColumnType("nvarchar(64)");
+
+                    b.Property<long>("QueryId")
+                        .HasColumnType("bigint");
+
+                    b.Property<string>("QueryTextSample")
+                        .HasMaxLength(500)
+                        .HasColumnType("nvarchar(500)");
+
+                    b.Property<double>("RegressionFactor")
+                        .HasColumnType("float");
+
+                    b.Property<long>("RunId")
+                        .HasColumnType("bigint");
+
+                    b.Property<string>("ServerId")
+                        .IsRequired()
+                        .HasMaxLength(50)
+                        .HasColumnType("nvarchar(50)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("RunId");
+
+                    b.HasIndex("ServerId", "DatabaseName");
+
+                    b.ToTable("QueryStoreRegressions", (string)null);
+                });
+
+            modelBuilder.Entity("SqlServerHealthMonitor.Models.QueryStoreSkip", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<long>("Id"));
+
+                    b.Property<string>("DatabaseName")
+                        .IsRequired()
+                        .HasMaxLength(128)
+                        .HasColumnType("nvarchar(128)");
+
+                    b.Property<string>("Detail")
+                        .HasMaxLength(1000)
+                        .HasColumnType("nvarchar(1000)");
+
+                    b.Property<long>("ElapsedMs")
+                        .HasColumnType("bigint");
+
+                    b.Property<int>("Reason")
+                        .HasColumnType("int");
+
+                    b.Property<long>("RunId")
+                        .HasColumnType("bigint");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("RunId");
+
+                    b.ToTable("QueryStoreSkips", (string)null);
+                });
+
+            modelBuilder.Entity("SqlServerHealthMonitor.Models.ServerChangeEvent", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<long>("Id"));
+
+                    b.Property<string>("ApplicationName")
+                        .HasMaxLength(256)
+                        .HasColumnType("nvarchar(256)");
+
+                    b.Property<int>("Category")
+                        .HasColumnType("int");
+
+                    b.Property<string>("ChangeType")
+                        .IsRequired()
+                        .HasMaxLength(50)
+                        .HasColumnType("nvarchar(50)");
+
+                    b.Property<string>("DatabaseName")
+                        .HasMaxLength(256)
+                        .HasColumnType("nvarchar(256)");
+
+                    b.Property<DateTime>("DetectedAt")
+                        .HasColumnType("datetime2");
+
+                    b.Property<string>("Fingerprint")
+                        .IsRequired()
+                        .HasMaxLength(700)
+                        .HasColumnType("nvarchar(700)");
+
+                    b.Property<string>("HostName")
+                        .HasMaxLength(256)
+                        .HasColumnType("nvarchar(256)");
+
+                    b.Property<string>("LoginName")
+                        .HasMaxLength(256)
+                        .HasColumnType("nvarchar(256)");
+
+                    b.Property<string>("NewValue")
+                        .HasMaxLength(400)
+                        .HasColumnType("nvarchar(400)");
+
+                    b.Property<string>("ObjectName")
+                        .IsRequired()
+                        .HasMaxLength(400)
+                        .HasColumnType("nvarchar(400)");
+
+                    b.Property<DateTime>("OccurredAt")
+                        .HasColumnType("datetime2");
+
+                    b.Property<string>("OldValue")
+                        .HasMaxLength(400)
+                        .HasColumnType("nvarchar(400)");
+
+                    b.Property<string>("ServerId")
+                        .IsRequired()
+                        .HasMaxLength(50)
+                        .HasColumnType("nvarchar(50)");
+
+                    b.Property<int>("Severity")
+                        .HasColumnType("int");
+
+                    b.Property<string>("Source")
+                        .IsRequired()
+                        .HasMaxLength(20)
+                        .HasColumnType("nvarchar(20)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("OccurredAt");
+
+                    b.HasIndex("ServerId", "Fingerprint");
+
+                    b.HasIndex("ServerId", "OccurredAt");
+
+                    b.ToTable("ServerChangeEvents", (string)null);
+                });
+
+            modelBuilder.Entity("SqlServerHealthMonitor.Models.ServerConfigBaseline", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<long>("Id"));
+
+                    b.Property<DateTime>("CapturedAt")
+                        .HasColumnType("datetime2");
+
+                    b.Property<string>("DatabaseName")
+                        .HasMaxLength(128)
+                        .HasColumnType("nvarchar(128)");
+
+                    b.Property<string>("Scope")
+                        .IsRequired()
+                        .HasMaxLength(32)
+                        .HasColumnType("nvarchar(32)");
+
+                    b.Property<string>("ServerId")
+                        .IsRequired()
+                        .HasMaxLength(50)
+                        .HasColumnType("nvarchar(50)");
+
+                    b.Property<string>("SettingKey")
+                        .IsRequired()
+                        .HasMaxLength(400)
+                        .HasColumnType("nvarchar(400)");
+
+                    b.Property<string>("Value")
+                        .IsRequired()
+                        .HasMaxLength(400)
+                        .HasColumnType("nvarchar(400)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ServerId", "Scope");
+
+                    b.ToTable("ServerConfigBaselines", (string)null);
                 });
 
             modelBuilder.Entity("SqlServerHealthMonitor.Models.ServerReportSchedule", b =>
@@ -1695,6 +2437,15 @@ namespace SqlServerHealthMonitor.Migrations
                         .IsRequired();
                 });
 
+            modelBuilder.Entity("SqlServerHealthMonitor.Models.LicenseFeatureBlocker", b =>
+                {
+                    b.HasOne("SqlServerHealthMonitor.Models.LicenseAssessment", null)
+                        .WithMany("Blockers")
+                        .HasForeignKey("AssessmentId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+                });
+
             modelBuilder.Entity("SqlServerHealthMonitor.Models.OsVolumeSnapshot", b =>
                 {
                     b.HasOne("SqlServerHealthMonitor.Models.OsMetricSnapshot", null)
@@ -1713,6 +2464,24 @@ namespace SqlServerHealthMonitor.Migrations
                         .IsRequired();
                 });
 
+            modelBuilder.Entity("SqlServerHealthMonitor.Models.QueryStoreRegression", b =>
+                {
+                    b.HasOne("SqlServerHealthMonitor.Models.QueryStoreCollectionRun", null)
+                        .WithMany("Regressions")
+                        .HasForeignKey("RunId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+                });
+
+            modelBuilder.Entity("SqlServerHealthMonitor.Models.QueryStoreSkip", b =>
+                {
+                    b.HasOne("SqlServerHealthMonitor.Models.QueryStoreCollectionRun", null)
+                        .WithMany("Skips")
+                        .HasForeignKey("RunId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+                });
+
             modelBuilder.Entity("SqlServerHealthMonitor.Models.IndexScanRun", b =>
                 {
                     b.Navigation("Results");
@@ -1720,9 +2489,21 @@ namespace SqlServerHealthMonitor.Migrations
                     b.Navigation("Skips");
                 });
 
+            modelBuilder.Entity("SqlServerHealthMonitor.Models.LicenseAssessment", b =>
+                {
+                    b.Navigation("Blockers");
+                });
+
             modelBuilder.Entity("SqlServerHealthMonitor.Models.OsMetricSnapshot", b =>
                 {
                     b.Navigation("Volumes");
+                });
+
+            modelBuilder.Entity("SqlServerHealthMonitor.Models.QueryStoreCollectionRun", b =>
+                {
+                    b.Navigation("Regressions");
+
+                    b.Navigation("Skips");
                 });
 #pragma warning restore 612, 618
         }
