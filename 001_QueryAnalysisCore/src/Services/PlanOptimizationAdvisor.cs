@@ -677,7 +677,7 @@ public static class PlanOptimizationAdvisor
     /// Only these exact, case-sensitive names count as scans. Seeks, lookups and any other spelling
     /// of an operator name are excluded.
     /// </summary>
-    private static bool IsScan(string physicalOp) =>
+    internal static bool IsScan(string physicalOp) =>
         physicalOp == "Table Scan"
         || physicalOp == "Clustered Index Scan"
         || physicalOp == "Index Scan"
