@@ -278,6 +278,13 @@ public sealed class DataStore(string directory)
     /// <summary>The one-row table of server properties (@@VERSION, ProductVersion, Edition, ...).</summary>
     public Table ServerProperties => Load("serverproperty") ?? Table.Empty("serverproperty");
 
+    /// <summary>The whole text of a file in data/ (null when there is none).</summary>
+    public string? Text(string fileName)
+    {
+        var path = Path.Combine(directory, fileName);
+        return File.Exists(path) ? File.ReadAllText(path) : null;
+    }
+
     static string Canon(string part) => part.Trim().Trim('[', ']', '"').ToLowerInvariant();
 
     Table? Load(string canonical)

@@ -71,6 +71,17 @@ public sealed class StatementAnswerer(DataStore store)
         ctx.Ct.ThrowIfCancellationRequested();
         try
         {
+            if (statement is PredicateSetStatement showplan && showplan.Options.HasFlag(SetOptions.ShowPlanXml))
+            {
+                ctx.Session.ShowplanXml = showplan.IsOn;
+                ctx.Outputs.Add(new StatementOutput());
+                return;
+            }
+            if (ctx.Session.ShowplanXml)
+            {
+                ctx.Outputs.Add(new StatementOutput { Result = Showplan() });
+                return;
+            }
             switch (statement)
             {
                 case SelectStatement select:
@@ -109,6 +120,11 @@ public sealed class StatementAnswerer(DataStore store)
             ctx.Outputs.Add(new StatementOutput());
         }
     }
+
+    /// <summary>Under SHOWPLAN_XML a server answers each statement with its plan, one row in one column;
+    /// here it is always the plan in data/showplan.xml.</summary>
+    ResultSet Showplan() =>
+        new([new Column("Microsoft SQL Server 2005 XML Showplan", new SqlType(SqlKind.NVarChar, -1))], [[store.Text("showplan.xml")]]);
 
     async Task ExecAsync(ExecuteSpecification spec, Ctx ctx)
     {

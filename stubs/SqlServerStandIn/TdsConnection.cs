@@ -14,6 +14,8 @@ public sealed class Session
     public string Database { get; set; } = "master";
     public string LoginDatabase { get; set; } = "master";
     public int Spid { get; init; }
+    /// <summary>SET SHOWPLAN_XML ON: statements are answered with their plan instead of being run.</summary>
+    public bool ShowplanXml { get; set; }
 }
 
 /// <summary>One client connection: reads messages, answers them in order, acknowledges attentions.</summary>
@@ -94,9 +96,9 @@ public sealed class TdsConnection(TcpClient client, int spid, StatementAnswerer 
             case Rpc:
             {
                 // sp_reset_connection arrives as a status flag on a pooled connection's next request;
-                // the only state this stand-in keeps is the current database, which goes back to the login's.
+                // the state this stand-in keeps goes back to the login's: its current database, and SHOWPLAN_XML off.
                 if ((message.Status & (StatusResetConnection | StatusResetConnectionSkipTran)) != 0)
-                    _session.Database = _session.LoginDatabase;
+                    (_session.Database, _session.ShowplanXml) = (_session.LoginDatabase, false);
                 var cts = new CancellationTokenSource();
                 Volatile.Write(ref _request, cts);
                 try
