@@ -100,6 +100,7 @@ builder.Services.AddScoped<IErrorLogHarvestService, ErrorLogHarvestService>();
 builder.Services.AddScoped<IErrorLogCorrelationService, ErrorLogCorrelationService>();
 builder.Services.AddScoped<ICapacityPlanningService, CapacityPlanningService>();
 builder.Services.AddScoped<IQueryStoreService, QueryStoreService>();
+builder.Services.AddScoped<QueryAnalysis.Core.Services.IQueryAnalysisService, QueryAnalysis.Core.Services.QueryAnalysisService>();
 builder.Services.AddScoped<IPlanRegressionDetectionService, PlanRegressionDetectionService>();
 builder.Services.AddScoped<ILicenseOptimizationService, LicenseOptimizationService>();
 builder.Services.AddScoped<INotificationService, NotificationService>();

@@ -260,8 +260,16 @@ namespace SqlServerHealthMonitor.Pages.Performance
             }
         }
 
-        public IActionResult OnGetExportAnalysis()
+        public async Task<IActionResult> OnGetExportAnalysisAsync()
         {
+            // The export link carries the server, query text and hash; the query is analysed again
+            // for the file, as OnGetAsync does for the page.
+            if (!string.IsNullOrEmpty(QueryText) && !string.IsNullOrEmpty(SelectedServerId))
+            {
+                await LoadServersAsync();
+                await AnalyzeQueryAsync(QueryText, QueryHash);
+            }
+
             // Without a loaded result there is nothing to export, so the request redirects back to
             // this page.
             if (AnalysisResult == null)
@@ -370,7 +378,7 @@ namespace SqlServerHealthMonitor.Pages.Performance
         public static string ExpressionKindKey(QueryExpressionKind kind) => kind switch
         {
             QueryExpressionKind.Aggregate => "QShapeKindAggregate",
-            QueryExpressionKind.Window => "QShapeKindWindow",
+            QueryExpressionKind.WindowFunction => "QShapeKindWindow",
             QueryExpressionKind.Case => "QShapeKindCase",
             QueryExpressionKind.Function => "QShapeKindFunction",
             QueryExpressionKind.Conversion => "QShapeKindConversion",
@@ -386,9 +394,9 @@ namespace SqlServerHealthMonitor.Pages.Performance
         public static string BlockKindKey(QueryBlockKind kind) => kind switch
         {
             QueryBlockKind.Cte => "QShapeBlockCte",
-            QueryBlockKind.Derived => "QShapeBlockDerived",
+            QueryBlockKind.DerivedTable => "QShapeBlockDerived",
             QueryBlockKind.Subquery => "QShapeBlockSubquery",
-            QueryBlockKind.SetOperation => "QShapeBlockSetOperation",
+            QueryBlockKind.SetOperationPart => "QShapeBlockSetOperation",
             _ => "QShapeBlockStatement"
         };
 
