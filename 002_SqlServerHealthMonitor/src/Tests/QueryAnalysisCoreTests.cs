@@ -506,4 +506,67 @@ public class QueryAnalysisCoreTests
         var clustered = new List<ExistingIndexInfo> { new() { IndexName = "PK_T", TypeDesc = "CLUSTERED", IsUnique = true, KeyColumns = "[A], [B], [C]" } };
         Assert.Equal("Redundant", IndexMergeAdvisor.Advise(clustered, "s", "T", "[B], [A]", "", "[Q]").OverallAction);
     }
+
+    [Fact]
+    public void Plan_analysis_fills_the_plan_lists_advice_index_suggestions_and_score_in_the_ui_language()
+    {
+        var previous = CultureInfo.CurrentUICulture;
+        try
+        {
+            CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo("de");
+            var result = new QueryAnalysisService().AnalyzePlanXml(PlanXmlSamples.Estimated);
+            var plan = result.ExecutionPlan!;
+
+            Assert.Null(result.ErrorMessage);
+            Assert.Equal(PlanSource.Imported, plan.Source);
+            Assert.StartsWith("SELECT o.Total, c.Name FROM dbo.Orders o JOIN", result.QueryText);
+            Assert.Equal("Hash Match", Assert.Single(plan.OperatorTree).PhysicalOp);
+            Assert.Equal(3, plan.Operators.Count);
+            Assert.Equal(["Clustered Index Scan on dbo.Orders (PK_Orders): 70.0 %", "Hash Match: 20.0 %", "Index Seek on dbo.Customers (IX_Customers_Region): 10.0 %"], plan.KeyOperations);
+            Assert.Equal(["Clustered Index Scan on dbo.Orders (PK_Orders)"], plan.TableScans);
+            Assert.Equal(["Index Seek on dbo.Customers (IX_Customers_Region)"], plan.IndexSeeks);
+            Assert.Equal(["Index Seek: PlanAffectingConvert (Customers.Region)"], plan.Warnings);
+            Assert.Equal(["CREATE NONCLUSTERED INDEX [IX_Orders_CustomerId] ON [Sales].[dbo].[Orders] ([CustomerId]) INCLUDE ([Total]);"], plan.MissingIndexes);
+
+            // An imported plan was compiled for values, so it is told so; three High findings and a Low one.
+            Assert.Equal(["PlanDominantScan", "PlanImplicitConversionOn", "PlanMissingIndex", "PlanParameterSniffing"], result.OptimizationSuggestions.Select(s => s.Key));
+            Assert.Equal((52.0, "Fair", "Befriedigend"), (result.PerformanceScore, result.PerformanceCategory, result.PerformanceCategoryDisplay));
+            Assert.Equal("Clustered Index Scan trägt 70,0 % der Anweisung", result.OptimizationSuggestions[0].Title);
+            Assert.Equal(("Hoch", "Index"), (result.OptimizationSuggestions[0].PriorityDisplay, result.OptimizationSuggestions[0].CategoryDisplay));
+            Assert.StartsWith("Diese Abfrage hat erhebliche", result.OverallRecommendation);
+
+            var recommendation = Assert.Single(result.IndexRecommendations);
+            Assert.Equal((2, "MISSING_INDEX", "[CustomerId]", plan.MissingIndexes[0]),
+                (recommendation.Priority, recommendation.Reason, recommendation.SuggestedKeyColumns, recommendation.SqlCommand));
+
+            CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo("en");
+            Assert.Equal("Clustered Index Scan carries 70.0 % of the statement",
+                new QueryAnalysisService().AnalyzePlanXml(PlanXmlSamples.Estimated).OptimizationSuggestions[0].Title);
+        }
+        finally
+        {
+            CultureInfo.CurrentUICulture = previous;
+        }
+    }
+
+    [Theory] // the optimizer's own index for a table wins over one built from the scan's predicate
+    [InlineData(true, "ExecutionPlan", "CREATE NONCLUSTERED INDEX [IX_Orders_CustomerId] ON [Sales].[dbo].[Orders] ([CustomerId]) INCLUDE ([Total]);")]
+    [InlineData(false, "ScanPredicate", "CREATE NONCLUSTERED INDEX [IX_Orders_CustomerId] ON [dbo].[Orders] ([CustomerId]);")]
+    public void Plan_analysis_proposes_an_index_for_a_dominant_scan_only_where_the_optimizer_names_none(bool optimizerIndex, string context, string sql)
+    {
+        var xml = optimizerIndex ? PlanXmlSamples.Estimated : Regex.Replace(PlanXmlSamples.Estimated, "<MissingIndexes>.*</MissingIndexes>", "", RegexOptions.Singleline);
+
+        var index = Assert.Single(new QueryAnalysisService().AnalyzePlanXml(xml).MissingIndexSuggestions);
+
+        Assert.Equal((context, sql), (index.AnalysisContext, index.CreateIndexSql));
+    }
+
+    [Fact]
+    public void Plan_analysis_of_unreadable_xml_reports_it_and_grades_nothing()
+    {
+        var result = new QueryAnalysisService().AnalyzePlanXml("<ShowPlanXML");
+
+        Assert.Equal("The execution plan could not be read.", result.ErrorMessage);
+        Assert.Equal((0.0, 0, 0), (result.PerformanceScore, result.OptimizationSuggestions.Count, result.MissingIndexSuggestions.Count));
+    }
 }
