@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
+using SqlServerHealthMonitor.Data;
 using SqlServerHealthMonitor.Services;
 using Xunit;
 
@@ -41,6 +42,13 @@ public partial class AppFactory : WebApplicationFactory<Program>
             services.Remove(services.Single(d => d.ImplementationType == typeof(DataCleanupService)));
             _services?.Invoke(services);
         });
+    }
+
+    /// <summary>Runs work on the app's store, in a scope of its own.</summary>
+    public async Task<T> WithStoreAsync<T>(Func<MonitoringDbContext, Task<T>> work)
+    {
+        using var scope = Services.CreateScope();
+        return await work(scope.ServiceProvider.GetRequiredService<MonitoringDbContext>());
     }
 
     public HttpClient Client() => CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });

@@ -32,13 +32,7 @@ public class BlockingTests : IClassFixture<BlockingTests.App>
 
     public BlockingTests(App app) => _app = app;
 
-    private async Task<T> WithStoreAsync<T>(Func<MonitoringDbContext, Task<T>> work)
-    {
-        using var scope = _app.Services.CreateScope();
-        return await work(scope.ServiceProvider.GetRequiredService<MonitoringDbContext>());
-    }
-
-    private Task<string> AddServerAsync(string name, string? connectionString = null, bool enabled = true) => WithStoreAsync(async db =>
+    private Task<string> AddServerAsync(string name, string? connectionString = null, bool enabled = true) => _app.WithStoreAsync(async db =>
     {
         var server = new SqlServerInstance { Name = name, ConnectionString = connectionString ?? _app.StandIn.ConnectionString, IsEnabled = enabled };
         db.SqlServerInstances.Add(server);
@@ -61,7 +55,7 @@ public class BlockingTests : IClassFixture<BlockingTests.App>
         // A second collection finds no event newer than the stored ones.
         await AppFactory.PostFormAsync(client, "/blocking/deadlocks?handler=Collect", new() { ["serverId"] = id }, page);
 
-        var stored = await WithStoreAsync(db => db.DeadlockHistories.Where(d => d.ServerId == id).OrderByDescending(d => d.Timestamp).ToListAsync());
+        var stored = await _app.WithStoreAsync(db => db.DeadlockHistories.Where(d => d.ServerId == id).OrderByDescending(d => d.Timestamp).ToListAsync());
         Assert.Equal(2, stored.Count);
         var newest = stored[0];
         // The victim is named in the event's victim-list.
@@ -99,12 +93,12 @@ public class BlockingTests : IClassFixture<BlockingTests.App>
         var collector = _app.Services.GetServices<IHostedService>().OfType<BlockingMonitoringBackgroundService>().Single();
         await collector.CollectAsync();
 
-        var rows = await WithStoreAsync(db => db.BlockingHistories.Where(b => b.ServerId == id || b.ServerId == down || b.ServerId == off).OrderBy(b => b.HeadBlockerSpid).ToListAsync());
+        var rows = await _app.WithStoreAsync(db => db.BlockingHistories.Where(b => b.ServerId == id || b.ServerId == down || b.ServerId == off).OrderBy(b => b.HeadBlockerSpid).ToListAsync());
         Assert.Equal([(id, 58, 1, "63", "LCK_M_S", "sales_app"), (id, 85, 2, "81, 83", "LCK_M_U", @"CONTOSO\mmeyer")],
             rows.Select(b => (b.ServerId, b.HeadBlockerSpid, b.BlockedSessionCount, b.BlockedSpids, b.WaitType, b.HeadBlockerLoginName)));
         Assert.Equal(540.112, rows[0].MaxWaitTimeSeconds);
-        Assert.Equal(2, await WithStoreAsync(db => db.DeadlockHistories.CountAsync(d => d.ServerId == id)));
-        Assert.False(await WithStoreAsync(db => db.DeadlockHistories.AnyAsync(d => d.ServerId == down || d.ServerId == off)));
+        Assert.Equal(2, await _app.WithStoreAsync(db => db.DeadlockHistories.CountAsync(d => d.ServerId == id)));
+        Assert.False(await _app.WithStoreAsync(db => db.DeadlockHistories.AnyAsync(d => d.ServerId == down || d.ServerId == off)));
 
         var history = await client.GetStringAsync($"/blocking/history?SelectedServerId={id}");
         Assert.Contains("<td>81, 83</td>", history);
@@ -149,6 +143,6 @@ public class BlockingTests : IClassFixture<BlockingTests.App>
         // The deadlock parser logs the failure and stores nothing.
         var collect = await AppFactory.PostFormAsync(client, "/blocking/deadlocks?handler=Collect", new() { ["serverId"] = id }, "/blocking/deadlocks");
         Assert.Equal(HttpStatusCode.Redirect, collect.StatusCode);
-        Assert.False(await WithStoreAsync(db => db.DeadlockHistories.AnyAsync(d => d.ServerId == id)));
+        Assert.False(await _app.WithStoreAsync(db => db.DeadlockHistories.AnyAsync(d => d.ServerId == id)));
     }
 }

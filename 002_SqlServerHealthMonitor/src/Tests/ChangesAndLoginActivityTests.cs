@@ -27,13 +27,7 @@ public partial class ChangesAndLoginActivityTests : IClassFixture<ChangesAndLogi
 
     public ChangesAndLoginActivityTests(App app) => _app = app;
 
-    private async Task<T> WithStoreAsync<T>(Func<MonitoringDbContext, Task<T>> work)
-    {
-        using var scope = _app.Services.CreateScope();
-        return await work(scope.ServiceProvider.GetRequiredService<MonitoringDbContext>());
-    }
-
-    private Task<string> AddServerAsync(string name, string connectionString) => WithStoreAsync(async db =>
+    private Task<string> AddServerAsync(string name, string connectionString) => _app.WithStoreAsync(async db =>
     {
         var server = new SqlServerInstance { Name = name, ConnectionString = connectionString };
         db.SqlServerInstances.Add(server);
@@ -71,8 +65,8 @@ public partial class ChangesAndLoginActivityTests : IClassFixture<ChangesAndLogi
 
         Assert.Equal(HttpStatusCode.Redirect, (await HarvestAsync(client, serverId)).StatusCode);
         Assert.Equal("0 neue Änderung(en) erfasst.", await StatusAsync(client, serverId));
-        Assert.Equal(0, await WithStoreAsync(db => db.ServerChangeEvents.CountAsync(e => e.ServerId == serverId)));
-        Assert.Contains(await WithStoreAsync(db => db.ServerConfigBaselines.Where(b => b.ServerId == serverId).Select(b => b.SettingKey).ToListAsync()),
+        Assert.Equal(0, await _app.WithStoreAsync(db => db.ServerChangeEvents.CountAsync(e => e.ServerId == serverId)));
+        Assert.Contains(await _app.WithStoreAsync(db => db.ServerConfigBaselines.Where(b => b.ServerId == serverId).Select(b => b.SettingKey).ToListAsync()),
             key => key == "SalesDb|recovery_model_desc");
 
         var dropped = DateTime.Now.AddMinutes(-5).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
@@ -82,7 +76,7 @@ public partial class ChangesAndLoginActivityTests : IClassFixture<ChangesAndLogi
 
         await HarvestAsync(client, serverId);
         Assert.Equal("6 neue Änderung(en) erfasst.", await StatusAsync(client, serverId));
-        var events = await WithStoreAsync(db => db.ServerChangeEvents.Where(e => e.ServerId == serverId).ToListAsync());
+        var events = await _app.WithStoreAsync(db => db.ServerChangeEvents.Where(e => e.ServerId == serverId).ToListAsync());
         Assert.Equal(new Dictionary<string, (ChangeCategory, ChangeSeverity, string?, string?)>
         {
             ["max degree of parallelism"] = (ChangeCategory.ServerConfiguration, ChangeSeverity.Critical, "8", "1"),
@@ -98,7 +92,7 @@ public partial class ChangesAndLoginActivityTests : IClassFixture<ChangesAndLogi
         // Nothing changed since: the trace event comes back but is already stored.
         await HarvestAsync(client, serverId);
         Assert.Equal("0 neue Änderung(en) erfasst.", await StatusAsync(client, serverId));
-        var audit = await WithStoreAsync(db => db.AuditLog.Where(a => a.Action == "ChangeTracking.Harvest" && a.Target == serverId).OrderBy(a => a.Id).Select(a => a.Details).ToListAsync());
+        var audit = await _app.WithStoreAsync(db => db.AuditLog.Where(a => a.Action == "ChangeTracking.Harvest" && a.Target == serverId).OrderBy(a => a.Id).Select(a => a.Details).ToListAsync());
         Assert.Equal(["0 neue Änderung(en)", "6 neue Änderung(en)", "0 neue Änderung(en)"], audit);
     }
 
@@ -121,20 +115,20 @@ public partial class ChangesAndLoginActivityTests : IClassFixture<ChangesAndLogi
         await AppFactory.SignInAsync(viewerClient, "changes-viewer@localhost", "viewer-pass1!");
         var refused = await HarvestAsync(viewerClient, noTrace);
         Assert.Contains("AccessDenied", refused.Headers.Location?.ToString());
-        Assert.Null(await WithStoreAsync(db => db.ChangeHarvestStates.FindAsync(noTrace).AsTask()));
+        Assert.Null(await _app.WithStoreAsync(db => db.ChangeHarvestStates.FindAsync(noTrace).AsTask()));
 
         var client = await _app.AdminClientAsync();
         await HarvestAsync(client, "");
         Assert.Equal("Kein Server ausgewählt.", WebUtility.HtmlDecode(StatusLine().Match(await client.GetStringAsync("/Changes")).Groups[1].Value));
 
         await HarvestAsync(client, noTrace);
-        var state = await WithStoreAsync(db => db.ChangeHarvestStates.SingleAsync(s => s.ServerId == noTrace));
+        var state = await _app.WithStoreAsync(db => db.ChangeHarvestStates.SingleAsync(s => s.ServerId == noTrace));
         Assert.True(state.DefaultTraceUnavailable);
         Assert.Null(state.LastError);
         Assert.NotNull(state.LastSuccessAt);
 
         await HarvestAsync(client, unreachable);
-        state = await WithStoreAsync(db => db.ChangeHarvestStates.SingleAsync(s => s.ServerId == unreachable));
+        state = await _app.WithStoreAsync(db => db.ChangeHarvestStates.SingleAsync(s => s.ServerId == unreachable));
         Assert.Null(state.LastSuccessAt);
         Assert.NotNull(state.LastError);
         Assert.Contains(state.LastError!, WebUtility.HtmlDecode(await client.GetStringAsync("/Changes?serverId=" + unreachable)));
@@ -151,7 +145,7 @@ public partial class ChangesAndLoginActivityTests : IClassFixture<ChangesAndLogi
             ServerId = server, Category = category, Severity = severity, ObjectName = objectName, OccurredAt = now - ago,
             DetectedAt = now, ChangeType = "ValueChanged", Source = "ConfigDiff", Fingerprint = objectName, LoginName = login,
         };
-        await WithStoreAsync(db =>
+        await _app.WithStoreAsync(db =>
         {
             db.ServerChangeEvents.AddRange(
                 Event(serverId, ChangeCategory.ServerConfiguration, ChangeSeverity.Critical, "max degree of parallelism", TimeSpan.FromHours(1)),
@@ -211,7 +205,7 @@ public partial class ChangesAndLoginActivityTests : IClassFixture<ChangesAndLogi
         Assert.Equal(0, await CaptureAsync());
 
         var local = DateTime.Now;
-        await WithStoreAsync(db =>
+        await _app.WithStoreAsync(db =>
         {
             foreach (var at in new[] { local, local.AddMinutes(2) }.DistinctBy(t => (t.DayOfWeek, t.Hour)))
                 db.LoginActivityBaselines.Add(new LoginActivityBaseline
@@ -229,16 +223,16 @@ public partial class ChangesAndLoginActivityTests : IClassFixture<ChangesAndLogi
             $"53\t{loginTime}\tmonitor\tMON\tmonitor\trunning\t900000\t5\t5");
 
         Assert.Equal(2, await CaptureAsync());
-        var snapshots = await WithStoreAsync(db => db.LoginActivitySnapshots.Where(s => s.ServerId == serverId).ToDictionaryAsync(s => s.LoginName));
+        var snapshots = await _app.WithStoreAsync(db => db.LoginActivitySnapshots.Where(s => s.ServerId == serverId).ToDictionaryAsync(s => s.LoginName));
         Assert.Equal(["app_user", "etl_user"], snapshots.Keys.Order());
         var etl = snapshots["etl_user"];
         Assert.Equal((2, 1, 230000L, 900100L, 1050L, 2, 2, "HOST-A", "etl.exe"),
             (etl.Sessions, etl.ActiveRequests, etl.RowsReturned, etl.LogicalReads, etl.CpuMs, etl.DistinctHosts, etl.DistinctPrograms, etl.TopHost, etl.TopProgram));
         Assert.Equal((120L, 400L, 5L), (snapshots["app_user"].RowsReturned, snapshots["app_user"].LogicalReads, snapshots["app_user"].CpuMs));
 
-        var anomaly = await WithStoreAsync(db => db.LoginAnomalies.SingleAsync(a => a.ServerId == serverId));
+        var anomaly = await _app.WithStoreAsync(db => db.LoginAnomalies.SingleAsync(a => a.ServerId == serverId));
         Assert.Equal(("etl_user", LoginAnomalyLevel.High, 230000d, 1000d, 2290d), (anomaly.LoginName, anomaly.Level, anomaly.ObservedRows, anomaly.ExpectedRows, anomaly.Sigma));
-        Assert.True(await WithStoreAsync(db => db.ActiveAlerts.AnyAsync(a => a.ServerId == serverId && a.AlertRule.MetricType == MetricType.LoginAnomaly)));
+        Assert.True(await _app.WithStoreAsync(db => db.ActiveAlerts.AnyAsync(a => a.ServerId == serverId && a.AlertRule.MetricType == MetricType.LoginAnomaly)));
 
         var client = await _app.AdminClientAsync();
         var page = await client.GetStringAsync("/login-activity?SelectedServerId=" + serverId);
@@ -257,10 +251,10 @@ public partial class ChangesAndLoginActivityTests : IClassFixture<ChangesAndLogi
         }
         Assert.True((await AcknowledgeAsync(anomaly.Id)).GetProperty("success").GetBoolean());
         Assert.Equal("Not found", (await AcknowledgeAsync(-1)).GetProperty("error").GetString());
-        anomaly = await WithStoreAsync(db => db.LoginAnomalies.SingleAsync(a => a.Id == anomaly.Id));
+        anomaly = await _app.WithStoreAsync(db => db.LoginAnomalies.SingleAsync(a => a.Id == anomaly.Id));
         Assert.Equal(AppFactory.AdminUser, anomaly.AcknowledgedBy);
         Assert.NotNull(anomaly.AcknowledgedAt);
-        var audit = await WithStoreAsync(db => db.AuditLog.SingleAsync(a => a.Action == "LoginAnomaly.Acknowledged"));
+        var audit = await _app.WithStoreAsync(db => db.AuditLog.SingleAsync(a => a.Action == "LoginAnomaly.Acknowledged"));
         Assert.Equal(("etl_user", AppFactory.AdminUser), (audit.Target, audit.UserName));
     }
 

@@ -96,17 +96,11 @@ public class IndexTests : IClassFixture<IndexTests.App>
 
     public IndexTests(App app) => _app = app;
 
-    private async Task<T> WithStoreAsync<T>(Func<MonitoringDbContext, Task<T>> work)
-    {
-        using var scope = _app.Services.CreateScope();
-        return await work(scope.ServiceProvider.GetRequiredService<MonitoringDbContext>());
-    }
-
     /// <summary>The stand-in as a server of the app; the first caller scans it once through the page, as an admin would.</summary>
     private async Task<(HttpClient Client, string Id)> ScannedServerAsync()
     {
         var client = await _app.AdminClientAsync();
-        var id = await WithStoreAsync(async db =>
+        var id = await _app.WithStoreAsync(async db =>
         {
             var server = await db.SqlServerInstances.FirstOrDefaultAsync(s => s.Name == "standin");
             if (server != null) return server.Id;
@@ -115,7 +109,7 @@ public class IndexTests : IClassFixture<IndexTests.App>
             await db.SaveChangesAsync();
             return server.Id;
         });
-        if (!await WithStoreAsync(db => db.IndexScanRuns.AnyAsync()))
+        if (!await _app.WithStoreAsync(db => db.IndexScanRuns.AnyAsync()))
             foreach (var type in new[] { "Fragmented", "Unused", "Duplicate", "Missing" })
             {
                 var scan = await PostJsonAsync(client, "/performance/index-health?handler=ScanNow", new { selectedServerId = id, scanType = type }, $"/performance/index-health?SelectedServerId={id}");
@@ -145,7 +139,7 @@ public class IndexTests : IClassFixture<IndexTests.App>
     {
         var (client, id) = await ScannedServerAsync();
 
-        var runs = await WithStoreAsync(db => db.IndexScanRuns.Include(r => r.Skips).Where(r => r.ServerId == id).ToListAsync());
+        var runs = await _app.WithStoreAsync(db => db.IndexScanRuns.Include(r => r.Skips).Where(r => r.ServerId == id).ToListAsync());
         var fragmentedRun = runs.Single(r => r.ScanType == IndexScanType.Fragmented);
         Assert.Equal((IndexScanStatus.Partial, 2, 1, 1), (fragmentedRun.Status, fragmentedRun.ItemCount, fragmentedRun.DatabasesScanned, fragmentedRun.DatabasesSkipped));
         Assert.Equal("Broken", fragmentedRun.Skips.Single().DatabaseName);
@@ -193,7 +187,7 @@ public class IndexTests : IClassFixture<IndexTests.App>
             "ALTER INDEX [IX_Orders_Customer] ON [dbo].[Orders] REORGANIZE;",
             "DROP INDEX [IX_Orders_Customer] ON [dbo].[Orders];",
         ], statements);
-        Assert.True(await WithStoreAsync(db => db.AuditLog.AnyAsync(a => a.Action == "IndexMaintenanceScriptGenerated" && a.Target == "standin")));
+        Assert.True(await _app.WithStoreAsync(db => db.AuditLog.AnyAsync(a => a.Action == "IndexMaintenanceScriptGenerated" && a.Target == "standin")));
     }
 
     [Theory]
@@ -208,7 +202,7 @@ public class IndexTests : IClassFixture<IndexTests.App>
             $"/performance/index-health?SelectedServerId={id}");
 
         Assert.Equal(runs, result.GetProperty("success").GetBoolean());
-        Assert.True(await WithStoreAsync(db => db.AuditLog.AnyAsync(a => a.Action == "IndexMaintenance" && a.Details!.EndsWith("Type=" + type) && a.Success == runs)));
+        Assert.True(await _app.WithStoreAsync(db => db.AuditLog.AnyAsync(a => a.Action == "IndexMaintenance" && a.Details!.EndsWith("Type=" + type) && a.Success == runs)));
     }
 
     [Fact]

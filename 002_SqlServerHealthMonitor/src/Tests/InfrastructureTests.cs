@@ -32,13 +32,7 @@ public class InfrastructureTests : IClassFixture<InfrastructureTests.App>
 
     public InfrastructureTests(App app) => _app = app;
 
-    private async Task<T> WithStoreAsync<T>(Func<MonitoringDbContext, Task<T>> work)
-    {
-        using var scope = _app.Services.CreateScope();
-        return await work(scope.ServiceProvider.GetRequiredService<MonitoringDbContext>());
-    }
-
-    private Task<string> AddServerAsync(string name, string connectionString, ServerStatus status = ServerStatus.Online) => WithStoreAsync(async db =>
+    private Task<string> AddServerAsync(string name, string connectionString, ServerStatus status = ServerStatus.Online) => _app.WithStoreAsync(async db =>
     {
         var server = new SqlServerInstance { Name = name, ConnectionString = connectionString, Status = status };
         db.SqlServerInstances.Add(server);
@@ -99,7 +93,7 @@ public class InfrastructureTests : IClassFixture<InfrastructureTests.App>
         // SalesDb: full 52 h ago, differential 20 h, log 12 min: the log is the recovery point.
         Assert.Equal("ok", dbs["SalesDb"].GetProperty("status").GetString());
         Assert.Equal(12, dbs["SalesDb"].GetProperty("recoveryPointAgeMinutes").GetDouble(), 0);
-        Assert.True(await WithStoreAsync(db => db.ActiveAlerts.AnyAsync(a => a.ServerId == id && a.AlertRule.MetricType == MetricType.BackupRpo)));
+        Assert.True(await _app.WithStoreAsync(db => db.ActiveAlerts.AnyAsync(a => a.ServerId == id && a.AlertRule.MetricType == MetricType.BackupRpo)));
 
         var history = JsonDocument.Parse(await client.GetStringAsync($"/backups?handler=History&selectedServerId={id}&databaseName=SalesDb&take=2")).RootElement;
         var entries = history.GetProperty("entries").EnumerateArray().ToList();
@@ -128,18 +122,18 @@ public class InfrastructureTests : IClassFixture<InfrastructureTests.App>
 
         await collector.RunSnapshotTickAsync(CancellationToken.None);
 
-        Assert.Equal(3, await WithStoreAsync(db => db.SqlServerInstances.Where(s => s.Id == id).Select(s => s.ServerEdition).SingleAsync()));
+        Assert.Equal(3, await _app.WithStoreAsync(db => db.SqlServerInstances.Where(s => s.Id == id).Select(s => s.ServerEdition).SingleAsync()));
         // Only this pass: the collector's own loop may have taken a sample of its own meanwhile.
-        var files = await WithStoreAsync(db => db.StorageHistories.Where(h => h.ServerId == id).ToListAsync());
+        var files = await _app.WithStoreAsync(db => db.StorageHistories.Where(h => h.ServerId == id).ToListAsync());
         files = files.Where(f => f.Timestamp == files.Min(x => x.Timestamp)).ToList();
         Assert.Equal(15, files.Count);
         var salesData = files.Single(f => f.FileName == "SalesDb");
         Assert.Equal((51200L, 31744L, 38.0, 22.4, @"D:\"), (salesData.SizeMB, salesData.UsedMB, Math.Round(salesData.FreeSpacePercent, 1), salesData.DiskFreePercent, salesData.VolumeMountPoint));
-        var tempdb = await WithStoreAsync(db => db.TempDbUsageHistories.Where(h => h.ServerId == id).OrderBy(h => h.Timestamp).FirstAsync());
+        var tempdb = await _app.WithStoreAsync(db => db.TempDbUsageHistories.Where(h => h.ServerId == id).OrderBy(h => h.Timestamp).FirstAsync());
         Assert.Equal((1024L, 138L, 2, "66,58,63,71,74"), (tempdb.TotalSizeMB, tempdb.UsedMB, tempdb.FileCount, tempdb.TopConsumerSpids));
-        Assert.Equal(7, await WithStoreAsync(db => db.DatabaseBackupStatuses.CountAsync(s => s.ServerId == id)));
-        Assert.False(await WithStoreAsync(db => db.OsMetricSnapshots.AnyAsync(s => s.ServerId == id)));
-        Assert.True(await WithStoreAsync(db => db.ActiveAlerts.AnyAsync(a => a.ServerId == id && a.AlertRule.MetricType == MetricType.BackupRpo)));
+        Assert.Equal(7, await _app.WithStoreAsync(db => db.DatabaseBackupStatuses.CountAsync(s => s.ServerId == id)));
+        Assert.False(await _app.WithStoreAsync(db => db.OsMetricSnapshots.AnyAsync(s => s.ServerId == id)));
+        Assert.True(await _app.WithStoreAsync(db => db.ActiveAlerts.AnyAsync(a => a.ServerId == id && a.AlertRule.MetricType == MetricType.BackupRpo)));
 
         var row = await MatrixRowAsync(id);
         Assert.Equal(("warn", @"D:\", 22.4), (row.GetProperty("storageSeverity").GetString(), row.GetProperty("storageWorstDb").GetString(), row.GetProperty("storageWorstFreePercent").GetDouble()));
@@ -167,7 +161,7 @@ public class InfrastructureTests : IClassFixture<InfrastructureTests.App>
         foreach (var (diskFree, tempUsed, storage, tempDb) in cases)
         {
             var id = await AddServerAsync($"matrix {diskFree} {tempUsed}", "Server=matrix", ServerStatus.Offline);
-            await WithStoreAsync(db =>
+            await _app.WithStoreAsync(db =>
             {
                 db.StorageHistories.Add(new StorageHistory { ServerId = id, Timestamp = DateTime.UtcNow, DatabaseName = "db", FileName = "f", FileType = "ROWS", PhysicalName = "p", DiskFreePercent = diskFree, VolumeMountPoint = "E:\\" });
                 db.TempDbUsageHistories.Add(new TempDbUsageHistory { ServerId = id, Timestamp = DateTime.UtcNow, TotalSizeMB = 1000, UsedMB = tempUsed });

@@ -43,13 +43,7 @@ public class QueryStoreTests : IClassFixture<QueryStoreTests.App>
 
     public QueryStoreTests(App app) => _app = app;
 
-    private async Task<T> WithStoreAsync<T>(Func<MonitoringDbContext, Task<T>> work)
-    {
-        using var scope = _app.Services.CreateScope();
-        return await work(scope.ServiceProvider.GetRequiredService<MonitoringDbContext>());
-    }
-
-    private Task<string> AddServerAsync(string connectionString) => WithStoreAsync(async db =>
+    private Task<string> AddServerAsync(string connectionString) => _app.WithStoreAsync(async db =>
     {
         var server = new SqlServerInstance { Name = "qs-" + Guid.NewGuid().ToString("N"), ConnectionString = connectionString, Status = ServerStatus.Online };
         db.SqlServerInstances.Add(server);
@@ -93,10 +87,10 @@ public class QueryStoreTests : IClassFixture<QueryStoreTests.App>
         // SalesDb is read; InventoryDb's Query Store is read-only and the other databases have it off.
         Assert.Equal((true, "Partial", 2, 1, 6), (collected.GetProperty("success").GetBoolean(), collected.GetProperty("status").GetString(),
             collected.GetProperty("regressions").GetInt32(), collected.GetProperty("databasesScanned").GetInt32(), collected.GetProperty("databasesSkipped").GetInt32()));
-        var run = await WithStoreAsync(db => db.QueryStoreCollectionRuns.Include(r => r.Regressions).Include(r => r.Skips).SingleAsync(r => r.ServerId == id));
+        var run = await _app.WithStoreAsync(db => db.QueryStoreCollectionRuns.Include(r => r.Regressions).Include(r => r.Skips).SingleAsync(r => r.ServerId == id));
         Assert.Equal((QueryStoreRunStatus.Partial, true, 24, 2), (run.Status, run.TriggeredManually, run.LookbackHours, run.ItemCount));
         Assert.Equal([4411L, 4702L], run.Regressions.Select(r => r.QueryId).Order());
-        var audit = await WithStoreAsync(db => db.AuditLog.OrderBy(a => a.Id).LastAsync(a => a.Action == "QueryStoreManualCollection"));
+        var audit = await _app.WithStoreAsync(db => db.AuditLog.OrderBy(a => a.Id).LastAsync(a => a.Action == "QueryStoreManualCollection"));
         Assert.Equal("Status=Partial, Regressions=2, Skipped=6", audit.Details);
 
         // Costliest first, one a page.
@@ -130,7 +124,7 @@ public class QueryStoreTests : IClassFixture<QueryStoreTests.App>
     {
         var admin = await _app.AdminClientAsync();
         var busy = await AddServerAsync(_app.Current.ConnectionString);
-        await WithStoreAsync(async db =>
+        await _app.WithStoreAsync(async db =>
         {
             db.QueryStoreCollectionRuns.Add(new QueryStoreCollectionRun { ServerId = busy, StartedAt = DateTime.UtcNow.AddMinutes(-1), Status = QueryStoreRunStatus.Running });
             return await db.SaveChangesAsync();
@@ -163,10 +157,10 @@ public class QueryStoreTests : IClassFixture<QueryStoreTests.App>
         var failed = await PostAsync(admin, "CollectNow", new { selectedServerId = down });
         Assert.Equal((false, "Failed"), (failed.GetProperty("success").GetBoolean(), failed.GetProperty("status").GetString()));
         Assert.False(string.IsNullOrEmpty(failed.GetProperty("error").GetString()));
-        var failedRun = await WithStoreAsync(db => db.QueryStoreCollectionRuns.SingleAsync(r => r.ServerId == down));
+        var failedRun = await _app.WithStoreAsync(db => db.QueryStoreCollectionRuns.SingleAsync(r => r.ServerId == down));
         Assert.Equal((QueryStoreRunStatus.Failed, true), (failedRun.Status, failedRun.CompletedAt.HasValue));
         Assert.Equal("never", (await GetAsync(admin, $"handler=Regressions&selectedServerId={down}")).GetProperty("status").GetString());
-        Assert.False((await WithStoreAsync(db => db.AuditLog.OrderBy(a => a.Id).LastAsync(a => a.Action == "QueryStoreManualCollection"))).Success);
+        Assert.False((await _app.WithStoreAsync(db => db.AuditLog.OrderBy(a => a.Id).LastAsync(a => a.Action == "QueryStoreManualCollection"))).Success);
 
         // SQL Server 2014 has no Query Store: one skip for the whole server, no database read.
         var old = await AddServerAsync(_app.Sql2014.ConnectionString);
@@ -182,7 +176,7 @@ public class QueryStoreTests : IClassFixture<QueryStoreTests.App>
     public async Task Scripts_force_and_unforce_the_baseline_plans_of_the_selected_regressions()
     {
         var (client, id) = await CollectedServerAsync();
-        var ids = await WithStoreAsync(db => db.QueryStoreRegressions.Where(r => r.ServerId == id).Select(r => r.Id).ToListAsync());
+        var ids = await _app.WithStoreAsync(db => db.QueryStoreRegressions.Where(r => r.ServerId == id).Select(r => r.Id).ToListAsync());
 
         var force = await PostAsync(client, "GenerateScript", new { selectedServerId = id, ids, mode = "force" });
         Assert.Equal((true, 2), (force.GetProperty("success").GetBoolean(), force.GetProperty("includedCount").GetInt32()));
@@ -210,7 +204,7 @@ public class QueryStoreTests : IClassFixture<QueryStoreTests.App>
     }
 
     private Task<List<AlertInstance>> AlertsAsync(string serverId) =>
-        WithStoreAsync(db => db.AlertInstances.Include(a => a.AlertRule).Where(a => a.ServerId == serverId).ToListAsync());
+        _app.WithStoreAsync(db => db.AlertInstances.Include(a => a.AlertRule).Where(a => a.ServerId == serverId).ToListAsync());
 
     private async Task DetectAsync()
     {
@@ -245,7 +239,7 @@ public class QueryStoreTests : IClassFixture<QueryStoreTests.App>
             ServerId = id, QueryHash = query, QueryPlanHash = plan, Timestamp = now.AddMinutes(-minutesAgo), AvgDurationMs = avgMs,
             ExecutionCount = executions, QueryTextSample = "SELECT " + query,
         };
-        await WithStoreAsync(async db =>
+        await _app.WithStoreAsync(async db =>
         {
             db.QueryPerformanceHistories.AddRange(
                 // 100 × 20 ms and 300 × 40 ms before: a 35 ms baseline; 60 ms now is past +50 %.

@@ -40,17 +40,11 @@ public class ReportsTests : IClassFixture<ReportsTests.App>
 
     public ReportsTests(App app) => _app = app;
 
-    private async Task<T> WithStoreAsync<T>(Func<MonitoringDbContext, Task<T>> work)
-    {
-        using var scope = _app.Services.CreateScope();
-        return await work(scope.ServiceProvider.GetRequiredService<MonitoringDbContext>());
-    }
-
     /// <summary>Refused at once, so assessing every server stays quick.</summary>
     private const string Unreachable = "Server=127.0.0.1,1;User ID=x;Password=y;Encrypt=False;Connect Timeout=2";
 
     // Offline, so the infrastructure snapshot leaves the servers (and their alerts) alone.
-    private Task<string> AddServerAsync(string name, string connectionString = Unreachable) => WithStoreAsync(async db =>
+    private Task<string> AddServerAsync(string name, string connectionString = Unreachable) => _app.WithStoreAsync(async db =>
     {
         var server = new SqlServerInstance { Name = name, ConnectionString = connectionString, Status = ServerStatus.Offline };
         db.SqlServerInstances.Add(server);
@@ -70,7 +64,7 @@ public class ReportsTests : IClassFixture<ReportsTests.App>
         var response = await AppFactory.PostFormAsync(client, "/Reports/License?handler=Assess", new(), "/Reports/License");
 
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
-        var a = await WithStoreAsync(db => db.LicenseAssessments.Include(x => x.Blockers).SingleAsync(x => x.ServerId == id));
+        var a = await _app.WithStoreAsync(db => db.LicenseAssessments.Include(x => x.Blockers).SingleAsync(x => x.ServerId == id));
         // Enterprise 2022 with 8 CPUs and 28 GB max server memory; In-Memory OLTP in InventoryDb is
         // Standard since 2016 SP1.
         Assert.Equal(("Enterprise Edition: Core-based Licensing (64-bit)", 16, 8, 4, 28672L), (a.Edition, a.MajorVersion, a.LicensableCores, a.CorePacks, a.MaxServerMemoryMB));
@@ -80,10 +74,10 @@ public class ReportsTests : IClassFixture<ReportsTests.App>
         Assert.Equal(EditionVerdict.DowngradeToStandard, a.Verdict);
         Assert.Equal((20800m, "CHF"), (a.EstimatedAnnualSavings, a.Currency));
         // A server that does not answer is stored as well, with verdict Unknown and the error.
-        var failed = await WithStoreAsync(db => db.LicenseAssessments.SingleAsync(x => x.ServerId == down));
+        var failed = await _app.WithStoreAsync(db => db.LicenseAssessments.SingleAsync(x => x.ServerId == down));
         Assert.Equal(EditionVerdict.Unknown, failed.Verdict);
         Assert.False(string.IsNullOrEmpty(failed.ErrorMessage));
-        Assert.True(await WithStoreAsync(db => db.AuditLog.AnyAsync(e => e.Action == "LicenseAssessment.RunAll" && e.UserName == AppFactory.AdminUser)));
+        Assert.True(await _app.WithStoreAsync(db => db.AuditLog.AnyAsync(e => e.Action == "LicenseAssessment.RunAll" && e.UserName == AppFactory.AdminUser)));
 
         var html = await PageAsync(client, "/Reports/License");
         Assert.Contains("id=\"totalSavings\">20.800 CHF<", html);
@@ -108,7 +102,7 @@ public class ReportsTests : IClassFixture<ReportsTests.App>
 
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
         Assert.Contains("/Identity/Account/AccessDenied", response.Headers.Location!.ToString());
-        Assert.False(await WithStoreAsync(db => db.LicenseAssessments.AnyAsync(a => a.ServerId == id)));
+        Assert.False(await _app.WithStoreAsync(db => db.LicenseAssessments.AnyAsync(a => a.ServerId == id)));
     }
 
     [Theory]
@@ -159,7 +153,7 @@ public class ReportsTests : IClassFixture<ReportsTests.App>
         var a = await AddServerAsync("alerts a");
         var b = await AddServerAsync("alerts b");
         var now = DateTime.UtcNow;
-        await WithStoreAsync(async db =>
+        await _app.WithStoreAsync(async db =>
         {
             var cpu = new AlertRule { RuleName = "stats cpu", Severity = AlertSeverity.Critical };
             var blocking = new AlertRule { RuleName = "stats blocking", Severity = AlertSeverity.Warning };
@@ -193,7 +187,7 @@ public class ReportsTests : IClassFixture<ReportsTests.App>
     {
         var id = await AddServerAsync("capacity");
         var shortId = await AddServerAsync("capacity short");
-        await WithStoreAsync(db =>
+        await _app.WithStoreAsync(db =>
         {
             // CPU climbs 3 points a day to 87 %: the 90 % threshold is 1 day away.
             for (var d = 0; d < 10; d++)

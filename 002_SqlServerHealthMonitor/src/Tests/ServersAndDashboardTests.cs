@@ -40,13 +40,7 @@ public class ServersAndDashboardTests : IClassFixture<ServersAndDashboardTests.A
 
     public ServersAndDashboardTests(App app) => _app = app;
 
-    private async Task<T> WithStoreAsync<T>(Func<MonitoringDbContext, Task<T>> work)
-    {
-        using var scope = _app.Services.CreateScope();
-        return await work(scope.ServiceProvider.GetRequiredService<MonitoringDbContext>());
-    }
-
-    private Task<string> AddServerAsync(string name, string connectionString) => WithStoreAsync(async db =>
+    private Task<string> AddServerAsync(string name, string connectionString) => _app.WithStoreAsync(async db =>
     {
         var server = new SqlServerInstance { Name = name, ConnectionString = connectionString, Status = ServerStatus.Offline };
         db.SqlServerInstances.Add(server);
@@ -67,15 +61,15 @@ public class ServersAndDashboardTests : IClassFixture<ServersAndDashboardTests.A
         });
 
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
-        var stored = await WithStoreAsync(db => db.SqlServerInstances.SingleAsync(s => s.Name == "Sales primary"));
+        var stored = await _app.WithStoreAsync(db => db.SqlServerInstances.SingleAsync(s => s.Name == "Sales primary"));
         Assert.Equal(EnvironmentType.Production, stored.Environment);
         Assert.Equal("", stored.Description);
         Assert.Equal("Server=127.0.0.1,14330;User ID=monitor;Password=x;Encrypt=False", stored.ConnectionString);
         // At rest the connection string is encrypted.
-        var atRest = await WithStoreAsync(db => db.Database.SqlQuery<string>($"SELECT ConnectionString AS Value FROM SqlServerInstances WHERE Id = {stored.Id}").SingleAsync());
+        var atRest = await _app.WithStoreAsync(db => db.Database.SqlQuery<string>($"SELECT ConnectionString AS Value FROM SqlServerInstances WHERE Id = {stored.Id}").SingleAsync());
         Assert.StartsWith("enc:v2:", atRest);
         Assert.Contains("Sales primary", await client.GetStringAsync("/servers"));
-        var audit = await WithStoreAsync(db => db.AuditLog.SingleAsync(a => a.Action == "ServerCreated"));
+        var audit = await _app.WithStoreAsync(db => db.AuditLog.SingleAsync(a => a.Action == "ServerCreated"));
         Assert.Equal((AppFactory.AdminUser, "Sales primary", true), (audit.UserName, audit.Target, audit.Success));
     }
 
@@ -114,19 +108,19 @@ public class ServersAndDashboardTests : IClassFixture<ServersAndDashboardTests.A
         Assert.Equal("Offline", cards[down].GetProperty("status").GetString());
         Assert.Equal("server does not answer", cards[down].GetProperty("collectionError").GetString());
 
-        var history = await WithStoreAsync(db => db.PerformanceHistories.Where(h => h.ServerId == up).ToListAsync());
+        var history = await _app.WithStoreAsync(db => db.PerformanceHistories.Where(h => h.ServerId == up).ToListAsync());
         Assert.Equal(42, Assert.Single(history).CpuUsagePercent);
-        Assert.Equal(ServerStatus.Offline, await WithStoreAsync(db => db.SqlServerInstances.Where(s => s.Id == down).Select(s => s.Status).SingleAsync()));
+        Assert.Equal(ServerStatus.Offline, await _app.WithStoreAsync(db => db.SqlServerInstances.Where(s => s.Id == down).Select(s => s.Status).SingleAsync()));
         // Each unreachable server gets its own alert rule and alert.
         foreach (var id in new[] { down, downToo })
-            Assert.True(await WithStoreAsync(db => db.ActiveAlerts.AnyAsync(a => a.ServerId == id && a.AlertRule.MetricType == MetricType.ServerUnreachable)));
+            Assert.True(await _app.WithStoreAsync(db => db.ActiveAlerts.AnyAsync(a => a.ServerId == id && a.AlertRule.MetricType == MetricType.ServerUnreachable)));
     }
 
     [Fact]
     public async Task Trends_project_stored_history_forward()
     {
         var id = await AddServerAsync("trend", "Server=trend");
-        await WithStoreAsync(async db =>
+        await _app.WithStoreAsync(async db =>
         {
             // CPU climbs two points a day for ten days.
             for (var day = 10; day >= 1; day--)
@@ -151,7 +145,7 @@ public class ServersAndDashboardTests : IClassFixture<ServersAndDashboardTests.A
     public async Task Cleanup_pass_drops_history_past_its_retention_and_keeps_the_rest()
     {
         var id = await AddServerAsync("cleanup", "Server=cleanup");
-        await WithStoreAsync(db =>
+        await _app.WithStoreAsync(db =>
         {
             foreach (var age in new[] { 40, 2 })
             {
@@ -168,11 +162,11 @@ public class ServersAndDashboardTests : IClassFixture<ServersAndDashboardTests.A
         var cleanup = ActivatorUtilities.CreateInstance<DataCleanupService>(_app.Services);
         await cleanup.StartAsync(CancellationToken.None);
         var deadline = DateTime.UtcNow.AddSeconds(20);
-        while (await WithStoreAsync(db => db.DeadlockHistories.CountAsync(d => d.ServerId == id)) > 1 && DateTime.UtcNow < deadline)
+        while (await _app.WithStoreAsync(db => db.DeadlockHistories.CountAsync(d => d.ServerId == id)) > 1 && DateTime.UtcNow < deadline)
             await Task.Delay(100);
         await cleanup.StopAsync(CancellationToken.None);
 
-        var left = await WithStoreAsync(async db => new[]
+        var left = await _app.WithStoreAsync(async db => new[]
         {
             await db.PerformanceHistories.CountAsync(h => h.ServerId == id),
             await db.BlockingHistories.CountAsync(h => h.ServerId == id),
@@ -186,7 +180,7 @@ public class ServersAndDashboardTests : IClassFixture<ServersAndDashboardTests.A
     public async Task Deleting_a_server_on_its_edit_page_removes_it_with_its_history()
     {
         var id = await AddServerAsync("to delete", "Server=gone");
-        await WithStoreAsync(db =>
+        await _app.WithStoreAsync(db =>
         {
             db.PerformanceHistories.Add(new PerformanceHistory { ServerId = id, Timestamp = DateTime.UtcNow, TopWaitType = "", DatabaseName = "" });
             db.ErrorLogEvents.Add(new ErrorLogEvent { ServerId = id, Message = "m", ProcessInfo = "p" });
@@ -199,7 +193,7 @@ public class ServersAndDashboardTests : IClassFixture<ServersAndDashboardTests.A
         var response = await AppFactory.PostFormAsync(client, $"/servers/edit/{id}?handler=Delete", new(), formPage: $"/servers/edit/{id}");
 
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
-        var left = await WithStoreAsync(async db => new[]
+        var left = await _app.WithStoreAsync(async db => new[]
         {
             await db.SqlServerInstances.CountAsync(s => s.Id == id),
             await db.PerformanceHistories.CountAsync(h => h.ServerId == id),
@@ -208,6 +202,6 @@ public class ServersAndDashboardTests : IClassFixture<ServersAndDashboardTests.A
             await db.LicenseAssessments.CountAsync(a => a.ServerId == id),
         });
         Assert.All(left, count => Assert.Equal(0, count));
-        Assert.True(await WithStoreAsync(db => db.AuditLog.AnyAsync(a => a.Action == "ServerDeleted")));
+        Assert.True(await _app.WithStoreAsync(db => db.AuditLog.AnyAsync(a => a.Action == "ServerDeleted")));
     }
 }

@@ -23,14 +23,8 @@ public partial class SettingsTests : IClassFixture<AppFactory>
 
     public SettingsTests(AppFactory app) => _app = app;
 
-    private async Task<T> WithStoreAsync<T>(Func<MonitoringDbContext, Task<T>> work)
-    {
-        using var scope = _app.Services.CreateScope();
-        return await work(scope.ServiceProvider.GetRequiredService<MonitoringDbContext>());
-    }
-
     private Task<List<AuditLogEntry>> AuditAsync(string action) =>
-        WithStoreAsync(db => db.AuditLog.Where(a => a.Action == action).OrderBy(a => a.Id).ToListAsync());
+        _app.WithStoreAsync(db => db.AuditLog.Where(a => a.Action == action).OrderBy(a => a.Id).ToListAsync());
 
     /// <summary>The status line a page shows after a post (TempData or the page's own message).</summary>
     private static async Task<string> StatusAsync(HttpClient client, string page)
@@ -54,18 +48,18 @@ public partial class SettingsTests : IClassFixture<AppFactory>
         };
 
         Assert.Equal(HttpStatusCode.Redirect, (await AppFactory.PostFormAsync(client, "/Settings/Alerts?handler=Save", Form("0", false), "/Settings/Alerts")).StatusCode);
-        var rule = await WithStoreAsync(db => db.AlertRules.SingleAsync(r => r.RuleName == "CPU high"));
+        var rule = await _app.WithStoreAsync(db => db.AlertRules.SingleAsync(r => r.RuleName == "CPU high"));
         Assert.Equal((90d, AlertSeverity.High, (string?)null, "teams", 1, true), (rule.Threshold, rule.Severity, rule.ServerId, rule.NotificationChannels, rule.ConsecutiveFailures, rule.IsEnabled));
         Assert.Equal("Alert rule created.", await StatusAsync(client, "/Settings/Alerts"));
 
         await AppFactory.PostFormAsync(client, $"/Settings/Alerts?handler=Toggle&id={rule.Id}", new(), "/Settings/Alerts");
         // An update copies the form's fields; the switch it does not carry keeps its stored value.
         await AppFactory.PostFormAsync(client, "/Settings/Alerts?handler=Save", Form(rule.Id.ToString(), true), "/Settings/Alerts");
-        rule = await WithStoreAsync(db => db.AlertRules.SingleAsync(r => r.Id == rule.Id));
+        rule = await _app.WithStoreAsync(db => db.AlertRules.SingleAsync(r => r.Id == rule.Id));
         Assert.Equal((false, (string?)null), (rule.IsEnabled, rule.NotificationChannels));
 
         await AppFactory.PostFormAsync(client, $"/Settings/Alerts?handler=Delete&id={rule.Id}", new(), "/Settings/Alerts");
-        Assert.False(await WithStoreAsync(db => db.AlertRules.AnyAsync(r => r.Id == rule.Id)));
+        Assert.False(await _app.WithStoreAsync(db => db.AlertRules.AnyAsync(r => r.Id == rule.Id)));
 
         foreach (var action in new[] { "AlertRule.Created", "AlertRule.Toggled", "AlertRule.Updated", "AlertRule.Deleted" })
         {
@@ -88,16 +82,16 @@ public partial class SettingsTests : IClassFixture<AppFactory>
 
         await AppFactory.PostFormAsync(client, "/Settings/Silences?handler=Save", Form(now.AddHours(2), now.AddHours(1)), "/Settings/Silences");
         Assert.Equal("End time must be after start time.", await StatusAsync(client, "/Settings/Silences"));
-        Assert.False(await WithStoreAsync(db => db.AlertSilences.AnyAsync(s => s.Reason == "patch night")));
+        Assert.False(await _app.WithStoreAsync(db => db.AlertSilences.AnyAsync(s => s.Reason == "patch night")));
 
         await AppFactory.PostFormAsync(client, "/Settings/Silences?handler=Save", Form(now.AddHours(-1), now.AddHours(1)), "/Settings/Silences");
-        var silence = await WithStoreAsync(db => db.AlertSilences.SingleAsync(s => s.Reason == "patch night"));
+        var silence = await _app.WithStoreAsync(db => db.AlertSilences.SingleAsync(s => s.Reason == "patch night"));
         var minute = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0, DateTimeKind.Utc);
         Assert.Equal((minute.AddHours(-1), minute.AddHours(1), (string?)null, (int?)null, AppFactory.AdminUser),
             (silence.StartsAtUtc, silence.EndsAtUtc, silence.ServerId, silence.AlertRuleId, silence.CreatedBy));
 
         await AppFactory.PostFormAsync(client, $"/Settings/Silences?handler=EndNow&id={silence.Id}", new(), "/Settings/Silences");
-        Assert.True(await WithStoreAsync(db => db.AlertSilences.Where(s => s.Id == silence.Id).Select(s => s.EndsAtUtc).SingleAsync()) <= DateTime.UtcNow);
+        Assert.True(await _app.WithStoreAsync(db => db.AlertSilences.Where(s => s.Id == silence.Id).Select(s => s.EndsAtUtc).SingleAsync()) <= DateTime.UtcNow);
         Assert.Single(await AuditAsync("AlertSilence.Created"), a => a.Target == silence.Id.ToString());
         Assert.Single(await AuditAsync("AlertSilence.EndedEarly"), a => a.Target == silence.Id.ToString());
     }
@@ -106,7 +100,7 @@ public partial class SettingsTests : IClassFixture<AppFactory>
     public async Task Baselines_are_recalculated_from_the_last_30_days_of_stored_history()
     {
         var local = DateTime.Now;
-        var serverId = await WithStoreAsync(async db =>
+        var serverId = await _app.WithStoreAsync(async db =>
         {
             var server = new SqlServerInstance { Name = "baseline", ConnectionString = "Server=baseline", Status = ServerStatus.Online };
             db.SqlServerInstances.Add(server);
@@ -125,7 +119,7 @@ public partial class SettingsTests : IClassFixture<AppFactory>
         var response = await AppFactory.PostFormAsync(client, "/Settings/Baselining?handler=Recalculate", new() { ["serverId"] = serverId }, "/Settings/Baselining");
 
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
-        var cpu = await WithStoreAsync(db => db.MetricBaselines.SingleAsync(b => b.ServerId == serverId && b.MetricName == "CpuUsagePercent"));
+        var cpu = await _app.WithStoreAsync(db => db.MetricBaselines.SingleAsync(b => b.ServerId == serverId && b.MetricName == "CpuUsagePercent"));
         Assert.Equal((20d, 10d, 3, (int)local.DayOfWeek, local.Hour), (cpu.AvgValue, cpu.StdDev, cpu.SampleCount, cpu.DayOfWeek, cpu.Hour));
         var page = await client.GetStringAsync(response.Headers.Location!.ToString());
         Assert.Contains("Baselines erfolgreich neu berechnet.", page);
@@ -135,7 +129,7 @@ public partial class SettingsTests : IClassFixture<AppFactory>
     [Fact]
     public async Task Audit_log_page_filters_by_user_action_status_and_date()
     {
-        await WithStoreAsync(db =>
+        await _app.WithStoreAsync(db =>
         {
             db.AuditLog.AddRange(
                 new AuditLogEntry { UserName = "alice@filter", Action = "Filter.One", Target = "a1", Success = true },
@@ -176,7 +170,7 @@ public partial class SettingsTests : IClassFixture<AppFactory>
         await SaveChannelAsync(client, "SaveTeams", new() { ["Teams.WebhookUrl"] = "https://teams.example/hook-s3cret" });
         await SaveChannelAsync(client, "SavePagerDuty", new() { ["PagerDuty.RoutingKey"] = "rk-s3cret" });
 
-        var atRest = await WithStoreAsync(db => db.NotificationConfigEntries.Select(e => e.EncryptedJson).ToListAsync());
+        var atRest = await _app.WithStoreAsync(db => db.NotificationConfigEntries.Select(e => e.EncryptedJson).ToListAsync());
         Assert.DoesNotContain(atRest, json => json.Contains("s3cret") || json.Contains("smtp.example"));
 
         // Saved again with the secrets left blank, as the form shows them.
@@ -273,7 +267,7 @@ public partial class SettingsTests : IClassFixture<AppFactory>
     private static partial Regex UsersMessage();
 
     private async Task<string> UserIdAsync(string userName) =>
-        await WithStoreAsync(db => db.Users.Where(u => u.UserName == userName).Select(u => u.Id).SingleAsync());
+        await _app.WithStoreAsync(db => db.Users.Where(u => u.UserName == userName).Select(u => u.Id).SingleAsync());
 
     [Fact]
     public async Task A_created_user_signs_in_with_the_password_a_reset_hands_out()
@@ -282,7 +276,7 @@ public partial class SettingsTests : IClassFixture<AppFactory>
         Assert.Equal("User 'carol@localhost' created.", await UsersMessageAsync(client, "Create",
             new() { ["userName"] = "carol@localhost", ["email"] = "carol@localhost", ["password"] = "carol-pass1!", ["isAdmin"] = "false" }));
         var carol = await UserIdAsync("carol@localhost");
-        Assert.Equal("Viewer", await WithStoreAsync(db => db.UserRoles.Where(r => r.UserId == carol).Join(db.Roles, r => r.RoleId, r => r.Id, (_, r) => r.Name).SingleAsync()));
+        Assert.Equal("Viewer", await _app.WithStoreAsync(db => db.UserRoles.Where(r => r.UserId == carol).Join(db.Roles, r => r.RoleId, r => r.Id, (_, r) => r.Name).SingleAsync()));
 
         var message = await UsersMessageAsync(client, "ResetPassword", new() { ["userId"] = carol });
         var newPassword = Regex.Match(message, "^New password for carol@localhost: (\\S+) ").Groups[1].Value;
@@ -308,7 +302,7 @@ public partial class SettingsTests : IClassFixture<AppFactory>
         Assert.Equal("dave@localhost is now a Viewer.", await UsersMessageAsync(admin, "ToggleAdmin", new() { ["userId"] = await UserIdAsync("dave@localhost") }));
 
         Assert.Equal("Cannot delete the last administrator.", await UsersMessageAsync(dave, "Delete", new() { ["userId"] = adminId }));
-        Assert.True(await WithStoreAsync(db => db.Users.AnyAsync(u => u.Id == adminId)));
+        Assert.True(await _app.WithStoreAsync(db => db.Users.AnyAsync(u => u.Id == adminId)));
     }
 }
 
