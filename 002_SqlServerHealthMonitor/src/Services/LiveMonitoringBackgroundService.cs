@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Options;
+using SqlServerHealthMonitor.Services.Extensions;
 
 namespace SqlServerHealthMonitor.Services;
 
@@ -35,6 +36,7 @@ public class LiveMonitoringBackgroundService : BackgroundService
             {
                 using var scope = _serviceProvider.CreateScope();
                 await scope.ServiceProvider.GetRequiredService<IMultiServerService>().RefreshAllServerStatusAsync();
+                await scope.ServiceProvider.GetRequiredService<IAlertingService>().ResolveOrphanedAlertsAsync();
             }
             catch (Exception ex)
             {

@@ -117,6 +117,28 @@ public class ServersAndDashboardTests : IClassFixture<ServersAndDashboardTests.A
     }
 
     [Fact]
+    public async Task Poll_pass_resolves_the_alert_of_a_disabled_rule()
+    {
+        var id = await AddServerAsync("orphan", "Server=up orphan");
+        var alertId = await _app.WithStoreAsync(async db =>
+        {
+            var alert = new AlertInstance { ServerId = id, IsActive = true, TriggeredAt = DateTime.UtcNow, AlertRule = new AlertRule { RuleName = "switched off", IsEnabled = false } };
+            db.AlertInstances.Add(alert);
+            await db.SaveChangesAsync();
+            return alert.Id;
+        });
+
+        var poll = ActivatorUtilities.CreateInstance<LiveMonitoringBackgroundService>(_app.Services);
+        await poll.StartAsync(CancellationToken.None);
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (await _app.WithStoreAsync(db => db.ActiveAlerts.AnyAsync(a => a.Id == alertId)) && DateTime.UtcNow < deadline)
+            await Task.Delay(100);
+        await poll.StopAsync(CancellationToken.None);
+
+        Assert.NotNull(await _app.WithStoreAsync(db => db.AlertInstances.Where(a => a.Id == alertId).Select(a => a.ResolvedAt).SingleAsync()));
+    }
+
+    [Fact]
     public async Task Trends_project_stored_history_forward()
     {
         var id = await AddServerAsync("trend", "Server=trend");
