@@ -271,6 +271,18 @@ public class PerformancePagesTests : IClassFixture<PerformancePagesTests.App>
     }
 
     [Fact]
+    public async Task Queries_page_writes_a_decimal_filter_with_a_point_under_German()
+    {
+        var id = await ServerAsync("Server=perf");
+        var client = await _app.AdminClientAsync(); // no culture cookie: German, the default
+
+        var html = await client.GetStringAsync($"/performance/queries?SelectedServerId={id}&MinDuration=39.5");
+
+        Assert.Contains("name=\"MinDuration\" value=\"39.5\"", html);
+        Assert.Matches("href=\"[^\"]*sortBy=Duration[^\"]*minDuration=39.5[&\"]", html);
+    }
+
+    [Fact]
     public async Task Queries_export_writes_the_filtered_queries_as_csv()
     {
         var id = await ServerAsync("Server=perf");
