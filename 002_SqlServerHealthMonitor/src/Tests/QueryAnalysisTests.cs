@@ -69,6 +69,11 @@ public class QueryAnalysisTests : IClassFixture<QueryAnalysisTests.App>
         Assert.Contains("id=\"qa-statistics\"", html);
         // The query shape is read from the text alone.
         Assert.Contains("<td><code>OrderDate</code></td>", html);
+
+        // A statement that is no SELECT has no shape, and the card says so.
+        response = await AppFactory.PostFormAsync(client, Page + "?handler=Analyze",
+            new() { ["SelectedServerId"] = id, ["InputQueryText"] = "UPDATE dbo.Orders SET Total = 0 WHERE OrderId = 1" }, Page);
+        Assert.Contains("<p class=\"text-muted mb-0\">No SELECT statement found.</p>", await response.Content.ReadAsStringAsync());
     }
 
     [Fact]
