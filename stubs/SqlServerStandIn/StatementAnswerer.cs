@@ -1,7 +1,12 @@
 // Stand-in for a monitored SQL Server, used for local runs and tests of the health monitor.
 // It is not a database engine: it parses each statement with ScriptDom only to find the output
 // column names and the object in FROM, and answers with that object's rows from the data files.
-// It computes nothing: WHERE, joins, aggregates and ORDER BY are ignored.
+// It evaluates little: WHERE conjuncts "column = constant" on the FROM object's columns, numeric
+// constant arguments of a table-valued function (filtering the column at the same position),
+// DECLARE @x = <constant> (OBJECT_ID, QUOTENAME and + of strings included), searched CASE, and one
+// row of constants from a FROM-less derived table joined in. Other conditions, joins, aggregates
+// and ORDER BY are ignored. SET STATISTICS XML adds the plan in data/showplan.xml after each SELECT,
+// SET STATISTICS IO an info message per table in its FROM, with the page count from sys.indexes.
 using System.Globalization;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 
@@ -18,6 +23,8 @@ public sealed class StatementOutput
     public string? Error { get; init; }
     public int ErrorNumber { get; init; } = 102;
     public int ErrorLine { get; init; } = 1;
+    /// <summary>Info messages (SET STATISTICS IO) sent after the result's rows.</summary>
+    public List<string> Info { get; init; } = [];
 }
 
 public sealed class StatementAnswerer(DataStore store)
@@ -29,17 +36,21 @@ public sealed class StatementAnswerer(DataStore store)
         public static Plan Const(SqlType type, object? value) => new(type, _ => value);
     }
 
-    /// <summary>The object rows come from, and the name the query uses for the first table.</summary>
-    sealed record Source(Table Table, string? Exposed);
+    /// <summary>The object rows come from, and the name the query uses for the first table; Equal: (column, value)
+    /// filters from a function's arguments; Joined: the constant columns of joined FROM-less derived tables ("v.value").</summary>
+    sealed record Source(Table Table, string? Exposed, List<(int Column, object? Value)>? Equal = null, Dictionary<string, Plan>? Joined = null);
 
-    sealed record Ctx(Session Session, IReadOnlyDictionary<string, TypedValue> Parameters, CancellationToken Ct, List<StatementOutput> Outputs);
+    /// <summary>Parameters holds the batch's variables too (DECLARE adds them).</summary>
+    sealed record Ctx(Session Session, Dictionary<string, TypedValue> Parameters, CancellationToken Ct, List<StatementOutput> Outputs);
 
     static readonly StringComparer NoCase = StringComparer.OrdinalIgnoreCase;
+    static readonly Source NoRows = new(Table.Empty("?"), null);
+    static readonly SqlType NumberType = new(SqlKind.Float), DateType = new(SqlKind.DateTime2, 0, 0, 7), TextType = new(SqlKind.NVarChar, -1);
 
     public async Task<List<StatementOutput>> AnswerAsync(string sql, Session session,
         IReadOnlyDictionary<string, TypedValue> parameters, CancellationToken ct)
     {
-        var ctx = new Ctx(session, parameters, ct, []);
+        var ctx = new Ctx(session, new Dictionary<string, TypedValue>(parameters, NoCase), ct, []);
         await RunBatchAsync(sql, ctx);
         return ctx.Outputs;
     }
@@ -85,7 +96,23 @@ public sealed class StatementAnswerer(DataStore store)
             switch (statement)
             {
                 case SelectStatement select:
-                    ctx.Outputs.Add(new StatementOutput { Result = Select(select, ctx) });
+                    var result = Select(select, ctx);
+                    ctx.Outputs.Add(new StatementOutput { Result = result, Info = ctx.Session.StatisticsIo ? TableIo(select, ctx) : [] });
+                    if (ctx.Session.StatisticsXml && result is { Columns.Count: > 0 }) ctx.Outputs.Add(new StatementOutput { Result = Showplan() });
+                    break;
+                case SetStatisticsStatement statistics:
+                    if (statistics.Options.HasFlag(SetStatisticsOptions.Xml)) ctx.Session.StatisticsXml = statistics.IsOn;
+                    if (statistics.Options.HasFlag(SetStatisticsOptions.IO)) ctx.Session.StatisticsIo = statistics.IsOn;
+                    ctx.Outputs.Add(new StatementOutput());
+                    break;
+                case DeclareVariableStatement declare:
+                    foreach (var variable in declare.Declarations)
+                        if (variable.Value != null && PlanFor(variable.Value, null, NoRows, ctx) is { Unknown: false } plan)
+                        {
+                            var type = ToSqlType(variable.DataType) ?? plan.Type;
+                            ctx.Parameters[variable.VariableName.Value] = new TypedValue(type, SqlValue.Convert(plan.Get([]), type));
+                        }
+                    ctx.Outputs.Add(new StatementOutput());
                     break;
                 case UseStatement use:
                     var old = ctx.Session.Database;
@@ -109,7 +136,7 @@ public sealed class StatementAnswerer(DataStore store)
                 case ExecuteStatement exec:
                     await ExecAsync(exec.ExecuteSpecification, ctx);
                     break;
-                default: // SET, DECLARE, CREATE/DROP/INSERT, ...: nothing to return
+                default: // SET, CREATE/DROP/INSERT, ...: nothing to return
                     ctx.Outputs.Add(new StatementOutput());
                     break;
             }
@@ -125,6 +152,27 @@ public sealed class StatementAnswerer(DataStore store)
     /// here it is always the plan in data/showplan.xml.</summary>
     ResultSet Showplan() =>
         new([new Column("Microsoft SQL Server 2005 XML Showplan", new SqlType(SqlKind.NVarChar, -1))], [[store.Text("showplan.xml")]]);
+
+    /// <summary>SET STATISTICS IO: a message per table in FROM (joins included, sys. objects left out), its logical
+    /// reads the page count of its heap or clustered index in the session database's sys.indexes (else 0).</summary>
+    List<string> TableIo(SelectStatement select, Ctx ctx)
+    {
+        static IEnumerable<NamedTableReference> Tables(TableReference reference) => reference switch
+        {
+            JoinTableReference join => Tables(join.FirstTableReference).Concat(Tables(join.SecondTableReference)),
+            JoinParenthesisTableReference parens => Tables(parens.Join),
+            NamedTableReference named => [named],
+            _ => []
+        };
+        var indexes = store.Find(null, "sys", "indexes", ctx.Session.Database) ?? Table.Empty("indexes");
+        var (name, id, pages) = (indexes.IndexOf("TableName"), indexes.IndexOf("index_id"), indexes.IndexOf("PageCount"));
+        var rows = name < 0 || id < 0 || pages < 0 ? [] : indexes.Rows();
+        return (FirstSpecification(select.QueryExpression)?.FromClause?.TableReferences ?? []).SelectMany(Tables)
+            .Where(t => !NoCase.Equals(t.SchemaObject.SchemaIdentifier?.Value, "sys"))
+            .Select(t => t.SchemaObject.BaseIdentifier.Value)
+            .Select(table => $"Table '{table}'. Scan count 1, logical reads {rows.FirstOrDefault(r => NoCase.Equals(r[name] as string, table) && Convert.ToInt64(r[id]) <= 1)?[pages] ?? 0}, physical reads 0, page server reads 0, read-ahead reads 0, page server read-ahead reads 0, lob logical reads 0, lob physical reads 0, lob page server reads 0, lob read-ahead reads 0, lob page server read-ahead reads 0.")
+            .ToList();
+    }
 
     async Task ExecAsync(ExecuteSpecification spec, Ctx ctx)
     {
@@ -177,9 +225,11 @@ public sealed class StatementAnswerer(DataStore store)
     ResultSet Build(QuerySpecification spec, Dictionary<string, QueryExpression> ctes, Ctx ctx)
     {
         var from = spec.FromClause?.TableReferences.FirstOrDefault();
-        var source = from == null ? new Source(store.ServerProperties, null) : Resolve(from, ctes, ctx, 0);
+        var source = from == null ? new Source(store.ServerProperties, null) : Resolve(from, ctes, ctx, 0) with { Joined = Joined(from, ctx) };
         var rows = source.Table.Rows();
         if (from == null && rows.Count == 0) rows.Add(new object?[source.Table.Columns.Count]);
+        foreach (var (column, value) in (source.Equal ?? []).Concat(Equalities(spec.WhereClause?.SearchCondition, source, ctx)))
+            rows = rows.Where(r => Compare(r[column], value) == 0).ToList();
         if (Top(spec.TopRowFilter, ctx) is { } top) rows = rows.Take(top).ToList();
 
         var columns = new List<Column>();
@@ -207,6 +257,32 @@ public sealed class StatementAnswerer(DataStore store)
         return new ResultSet(columns, rows.Select(r => plans.Select(p => p.Get(r)).ToArray()).ToList());
     }
 
+    /// <summary>The WHERE conjuncts honoured: column = constant (a literal, parameter or variable), the column
+    /// unqualified or qualified with the first table's name, and in its data file. Any other is ignored.</summary>
+    IEnumerable<(int Column, object? Value)> Equalities(BooleanExpression? where, Source source, Ctx ctx) => where switch
+    {
+        BooleanParenthesisExpression parens => Equalities(parens.Expression, source, ctx),
+        BooleanBinaryExpression { BinaryExpressionType: BooleanBinaryExpressionType.And } and =>
+            Equalities(and.FirstExpression, source, ctx).Concat(Equalities(and.SecondExpression, source, ctx)),
+        BooleanComparisonExpression { ComparisonType: BooleanComparisonType.Equals, FirstExpression: ColumnReferenceExpression { MultiPartIdentifier.Identifiers: var ids } } equal
+            when (ids.Count == 1 || (ids.Count == 2 && NoCase.Equals(ids[0].Value, source.Exposed))) && source.Table.IndexOf(ids[^1].Value) is >= 0 and var column
+                && ValueOf(equal.SecondExpression, ctx) is { } value => [(column, value.Value)],
+        _ => []
+    };
+
+    /// <summary>FROM-less derived tables joined to the first table, as in CROSS JOIN (SELECT @v AS value) AS v: their
+    /// one row of constants, by "alias.column".</summary>
+    Dictionary<string, Plan> Joined(TableReference from, Ctx ctx)
+    {
+        var joined = new Dictionary<string, Plan>(NoCase);
+        for (var reference = from; reference is JoinTableReference join; reference = join.FirstTableReference)
+            if (join.SecondTableReference is QueryDerivedTable { Alias: { } alias, QueryExpression: QuerySpecification { FromClause: null } spec })
+                foreach (var element in spec.SelectElements.OfType<SelectScalarExpression>())
+                    if (element.ColumnName?.Value is { } name && PlanFor(element.Expression, null, NoRows, ctx) is var plan)
+                        joined[alias.Value + "." + name] = Plan.Const(plan.Type, plan.Get([]));
+        return joined;
+    }
+
     /// <summary>Follows a FROM item to its first base object: a join's first table, a CTE's or derived table's inner FROM.</summary>
     Source Resolve(TableReference reference, Dictionary<string, QueryExpression> ctes, Ctx ctx, int depth)
     {
@@ -222,7 +298,14 @@ public sealed class StatementAnswerer(DataStore store)
                 return new Source(Find(so, ctx), exposed);
             }
             case SchemaObjectFunctionTableReference function:
-                return new Source(Find(function.SchemaObject, ctx), function.Alias?.Value);
+            {
+                // Numeric constant arguments filter the column at their position (object_id, stats_id, ...).
+                var table = Find(function.SchemaObject, ctx);
+                var equal = function.Parameters.Select((p, i) => (Column: i, Value: ValueOf(p, ctx)))
+                    .Where(a => a.Column < table.Columns.Count && a.Value is { Value: not null, Type.Kind: <= SqlKind.SmallMoney })
+                    .Select(a => (a.Column, a.Value!.Value)).ToList();
+                return new Source(table, function.Alias?.Value, equal);
+            }
             case QueryDerivedTable derived:
                 return Inner(derived.QueryExpression, ctes, ctx, depth) with { Exposed = derived.Alias?.Value };
             case JoinTableReference join:
@@ -253,8 +336,9 @@ public sealed class StatementAnswerer(DataStore store)
     /// <summary>
     /// Where an output column's value comes from: a plain column reference reads the data column of
     /// that name; a CAST/CONVERT converts its operand; @@X, SERVERPROPERTY('X'), DB_NAME(), @@SPID and the clock
-    /// functions are answered directly; literals and parameters give their value; anything else reads the
-    /// data column named like the alias (ISNULL/COALESCE then fall back to their other operands), else NULL.
+    /// functions are answered directly; literals, parameters and variables give their value; anything else reads the
+    /// data column named like the alias (ISNULL/COALESCE then fall back to their other operands), and where there is
+    /// none, a negative number, OBJECT_ID, QUOTENAME, + of strings and a searched CASE are computed; else NULL.
     /// </summary>
     Plan PlanFor(ScalarExpression expr, string? alias, Source source, Ctx ctx)
     {
@@ -266,6 +350,19 @@ public sealed class StatementAnswerer(DataStore store)
                 return PlanFor(parens.Expression, alias, source, ctx);
             case Literal literal:
                 return LiteralPlan(literal);
+            case UnaryExpression { UnaryExpressionType: UnaryExpressionType.Negative, Expression: IntegerLiteral or NumericLiteral } negative when ByAlias() == null:
+                var positive = LiteralPlan((Literal)negative.Expression);
+                return Plan.Const(positive.Type, SqlValue.Convert(-Convert.ToDecimal(positive.Get([]), CultureInfo.InvariantCulture), positive.Type));
+            case BinaryExpression { BinaryExpressionType: BinaryExpressionType.Add } add when ByAlias() == null:
+            {
+                // + of strings concatenates (NULL when a side is NULL); arithmetic is not computed
+                var (left, right) = (PlanFor(add.FirstExpression, null, source, ctx), PlanFor(add.SecondExpression, null, source, ctx));
+                if (left.Unknown || right.Unknown || !(left.Type.Kind is SqlKind.NVarChar or SqlKind.VarChar || right.Type.Kind is SqlKind.NVarChar or SqlKind.VarChar))
+                    return Plan.Null;
+                return new Plan(new SqlType(SqlKind.NVarChar, 4000), r => left.Get(r) is { } a && right.Get(r) is { } b ? $"{SqlValue.Convert(a, TextType)}{SqlValue.Convert(b, TextType)}" : null);
+            }
+            case SearchedCaseExpression search when ByAlias() == null:
+                return Case(search, source, ctx) ?? Plan.Null;
             case VariableReference variable:
                 return ctx.Parameters.TryGetValue(variable.Name, out var value) ? Plan.Const(value.Type, value.Value) : AliasOrNull();
             case GlobalVariableExpression global when NoCase.Equals(global.Name, "@@SPID"):
@@ -287,6 +384,12 @@ public sealed class StatementAnswerer(DataStore store)
                     case "SYSUTCDATETIME": return Plan.Const(new SqlType(SqlKind.DateTime2, 0, 0, 7), DateTime.UtcNow);
                     case "SYSDATETIMEOFFSET": return Plan.Const(new SqlType(SqlKind.DateTimeOffset, 0, 0, 7), DateTimeOffset.Now);
                     case "ISNULL": return Coalesce(call.Parameters, alias, source, ctx);
+                    case "OBJECT_ID" when call.Parameters.Count == 1 && ByAlias() == null:
+                        var objectName = PlanFor(call.Parameters[0], null, source, ctx);
+                        return new Plan(new SqlType(SqlKind.Int), r => ObjectId(objectName.Get(r), ctx), objectName.Unknown);
+                    case "QUOTENAME" when call.Parameters.Count == 1 && ByAlias() == null:
+                        var unquoted = PlanFor(call.Parameters[0], null, source, ctx);
+                        return new Plan(new SqlType(SqlKind.NVarChar, 258), r => unquoted.Get(r) is string s ? "[" + s.Replace("]", "]]") + "]" : null, unquoted.Unknown);
                 }
                 return AliasOrNull();
             case CoalesceExpression coalesce:
@@ -297,6 +400,7 @@ public sealed class StatementAnswerer(DataStore store)
                 if (ids == null || ids.Count == 0) return AliasOrNull();
                 // t.name AS TableName, where t is not the table the rows come from: prefer the alias column.
                 var qualifier = ids.Count >= 2 ? ids[^2].Value : null;
+                if (qualifier != null && source.Joined?.GetValueOrDefault(qualifier + "." + ids[^1].Value) is { } joined) return joined;
                 if (qualifier != null && source.Exposed != null && !NoCase.Equals(qualifier, source.Exposed) && ByAlias() is { } other)
                     return other;
                 return ColumnPlan(source.Table, ids[^1].Value) ?? AliasOrNull();
@@ -308,6 +412,69 @@ public sealed class StatementAnswerer(DataStore store)
             default:
                 return AliasOrNull();
         }
+    }
+
+    /// <summary>OBJECT_ID: the last part of the name looked up in the session database's sys.tables, else sys.objects.</summary>
+    object? ObjectId(object? name, Ctx ctx)
+    {
+        var last = (name as string)?.Split('.')[^1].Trim().Trim('[', ']');
+        foreach (var view in new[] { "tables", "objects" })
+            if (store.Find(null, "sys", view, ctx.Session.Database) is { } table && table.IndexOf("name") is >= 0 and var n
+                && table.IndexOf("object_id") is >= 0 and var id && table.Rows().FirstOrDefault(r => NoCase.Equals(r[n] as string, last)) is { } row)
+                return row[id];
+        return null;
+    }
+
+    /// <summary>Searched CASE per row: the THEN of the first WHEN that holds, else the ELSE; null when a WHEN is not
+    /// one that <see cref="Condition"/> reads.</summary>
+    Plan? Case(SearchedCaseExpression search, Source source, Ctx ctx)
+    {
+        var whens = search.WhenClauses.Select(w => (When: Condition(w.WhenExpression, source, ctx), Then: PlanFor(w.ThenExpression, null, source, ctx))).ToList();
+        if (whens.Any(w => w.When == null)) return null;
+        var otherwise = search.ElseExpression == null ? Plan.Null : PlanFor(search.ElseExpression, null, source, ctx);
+        var type = whens.Select(w => w.Then).Append(otherwise).FirstOrDefault(p => !p.Unknown)?.Type ?? SqlType.UnknownNull;
+        return new Plan(type, r => SqlValue.Convert((whens.FirstOrDefault(w => w.When!(r)).Then ?? otherwise).Get(r), type));
+    }
+
+    /// <summary>A WHEN condition per row: IS [NOT] NULL, = &lt;&gt; != &lt; &gt; &lt;= &gt;= (false when a side is NULL),
+    /// AND, OR; null for any other.</summary>
+    Func<object?[], bool>? Condition(BooleanExpression expr, Source source, Ctx ctx)
+    {
+        switch (expr)
+        {
+            case BooleanParenthesisExpression parens:
+                return Condition(parens.Expression, source, ctx);
+            case BooleanIsNullExpression isNull:
+                var operand = PlanFor(isNull.Expression, null, source, ctx);
+                return r => (operand.Get(r) == null) != isNull.IsNot;
+            case BooleanComparisonExpression comparison:
+                var (left, right) = (PlanFor(comparison.FirstExpression, null, source, ctx), PlanFor(comparison.SecondExpression, null, source, ctx));
+                Func<int, bool>? holds = comparison.ComparisonType switch
+                {
+                    BooleanComparisonType.Equals => c => c == 0,
+                    BooleanComparisonType.NotEqualToBrackets or BooleanComparisonType.NotEqualToExclamation => c => c != 0,
+                    BooleanComparisonType.LessThan => c => c < 0,
+                    BooleanComparisonType.GreaterThan => c => c > 0,
+                    BooleanComparisonType.LessThanOrEqualTo => c => c <= 0,
+                    BooleanComparisonType.GreaterThanOrEqualTo => c => c >= 0,
+                    _ => null
+                };
+                return holds == null ? null : r => Compare(left.Get(r), right.Get(r)) is { } c && holds(c);
+            case BooleanBinaryExpression binary when Condition(binary.FirstExpression, source, ctx) is { } first && Condition(binary.SecondExpression, source, ctx) is { } second:
+                return binary.BinaryExpressionType == BooleanBinaryExpressionType.And ? r => first(r) && second(r) : r => first(r) || second(r);
+            default:
+                return null;
+        }
+    }
+
+    /// <summary>SQL's comparison of two values: numbers by value, dates as dates, anything else as text regardless
+    /// of case; null when either is NULL.</summary>
+    static int? Compare(object? a, object? b)
+    {
+        if (a == null || b == null) return null;
+        var type = a is DateTime or DateTimeOffset || b is DateTime or DateTimeOffset ? DateType : NumberType;
+        if ((a is not string || b is not string) && SqlValue.Convert(a, type) is IComparable x && SqlValue.Convert(b, type) is { } y) return x.CompareTo(y);
+        return string.Compare(SqlValue.Convert(a, TextType) as string, SqlValue.Convert(b, TextType) as string, CultureInfo.InvariantCulture, CompareOptions.IgnoreCase);
     }
 
     static Plan? ColumnPlan(Table table, string? name)

@@ -16,6 +16,10 @@ public sealed class Session
     public int Spid { get; init; }
     /// <summary>SET SHOWPLAN_XML ON: statements are answered with their plan instead of being run.</summary>
     public bool ShowplanXml { get; set; }
+    /// <summary>SET STATISTICS XML ON: each SELECT's result is followed by its plan.</summary>
+    public bool StatisticsXml { get; set; }
+    /// <summary>SET STATISTICS IO ON: each SELECT sends an info message per table it reads.</summary>
+    public bool StatisticsIo { get; set; }
 }
 
 /// <summary>One client connection: reads messages, answers them in order, acknowledges attentions.</summary>
@@ -96,9 +100,9 @@ public sealed class TdsConnection(TcpClient client, int spid, StatementAnswerer 
             case Rpc:
             {
                 // sp_reset_connection arrives as a status flag on a pooled connection's next request;
-                // the state this stand-in keeps goes back to the login's: its current database, and SHOWPLAN_XML off.
+                // the state this stand-in keeps goes back to the login's: its current database, SHOWPLAN_XML and STATISTICS off.
                 if ((message.Status & (StatusResetConnection | StatusResetConnectionSkipTran)) != 0)
-                    (_session.Database, _session.ShowplanXml) = (_session.LoginDatabase, false);
+                    (_session.Database, _session.ShowplanXml, _session.StatisticsXml, _session.StatisticsIo) = (_session.LoginDatabase, false, false, false);
                 var cts = new CancellationTokenSource();
                 Volatile.Write(ref _request, cts);
                 try
@@ -181,6 +185,7 @@ public sealed class TdsConnection(TcpClient client, int spid, StatementAnswerer 
             {
                 w.ColMetadata(result.Columns);
                 foreach (var row in result.Rows) w.Row(result.Columns, row);
+                foreach (var info in o.Info) w.Error(3615, 1, 0, info, ServerName(), 1, TdsWriter.InfoToken);
                 w.Done(doneToken, (ushort)(more | TdsWriter.DoneCount), CurCmdSelect, result.Rows.Count);
             }
             else

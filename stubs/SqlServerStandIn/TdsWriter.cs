@@ -11,7 +11,7 @@ public sealed class TdsWriter
 {
     // Token types ([MS-TDS] 2.2.7).
     public const byte ColMetadataToken = 0x81, RowToken = 0xD1, DoneToken = 0xFD, DoneProcToken = 0xFE,
-        DoneInProcToken = 0xFF, EnvChangeToken = 0xE3, LoginAckToken = 0xAD, ErrorToken = 0xAA, ReturnStatusToken = 0x79;
+        DoneInProcToken = 0xFF, EnvChangeToken = 0xE3, LoginAckToken = 0xAD, ErrorToken = 0xAA, InfoToken = 0xAB, ReturnStatusToken = 0x79;
 
     // DONE status bits.
     public const ushort DoneFinal = 0x00, DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10, DoneAttn = 0x20;
@@ -96,10 +96,11 @@ public sealed class TdsWriter
         Int(value);
     }
 
-    public void Error(int number, byte state, byte severity, string message, string server, int line)
+    /// <summary>An ERROR token, or with token = InfoToken an INFO message (the same layout).</summary>
+    public void Error(int number, byte state, byte severity, string message, string server, int line, byte token = ErrorToken)
     {
         if (message.Length > 2000) message = message[..2000];
-        Byte(ErrorToken);
+        Byte(token);
         UShort((ushort)(4 + 1 + 1 + 2 + 2 * message.Length + 1 + 2 * Math.Min(server.Length, 255) + 1 + 4));
         Int(number);
         Byte(state);

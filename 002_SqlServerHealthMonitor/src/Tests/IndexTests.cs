@@ -143,8 +143,8 @@ public class IndexTests : IClassFixture<IndexTests.App>
         var fragmentedRun = runs.Single(r => r.ScanType == IndexScanType.Fragmented);
         Assert.Equal((IndexScanStatus.Partial, 2, 1, 1), (fragmentedRun.Status, fragmentedRun.ItemCount, fragmentedRun.DatabasesScanned, fragmentedRun.DatabasesSkipped));
         Assert.Equal("Broken", fragmentedRun.Skips.Single().DatabaseName);
-        // The numeric size and the literal columns of the duplicate query read as their CASTs say.
-        Assert.All(runs.Where(r => r.ScanType != IndexScanType.Fragmented), r => Assert.Equal((IndexScanStatus.Succeeded, 2), (r.Status, r.ItemCount)));
+        // The numeric size and the literal columns of the duplicate query read as their CASTs say; the primary key is no unused index.
+        Assert.All(runs.Where(r => r.ScanType != IndexScanType.Fragmented), r => Assert.Equal((IndexScanStatus.Succeeded, r.ScanType == IndexScanType.Unused ? 1 : 2), (r.Status, r.ItemCount)));
 
         var page2 = await JsonAsync(client, $"/performance/index-health?handler=Fragmented&selectedServerId={id}&pageSize=1&currentPage=2&minFragmentation=10");
         Assert.Equal((2, 2, "partial"), (page2.GetProperty("totalCount").GetInt32(), page2.GetProperty("totalPages").GetInt32(), page2.GetProperty("status").GetString()));
@@ -156,7 +156,7 @@ public class IndexTests : IClassFixture<IndexTests.App>
         Assert.Equal(1, above30.GetProperty("recommendations").GetArrayLength());
 
         var unused = await JsonAsync(client, $"/performance/index-health?handler=Unused&selectedServerId={id}");
-        Assert.Equal([468.75, 39.0625], unused.GetProperty("data").EnumerateArray().Select(r => r.GetProperty("indexSizeMB").GetDouble()));
+        Assert.Equal([39.0625], unused.GetProperty("data").EnumerateArray().Select(r => r.GetProperty("indexSizeMB").GetDouble()));
         Assert.True(unused.GetProperty("usageStatsTrustworthy").GetBoolean());
 
         var worklist = await JsonAsync(client, $"/performance/index-health?handler=Worklist&selectedServerId={id}&types=missing,fragmented&pageSize=10");

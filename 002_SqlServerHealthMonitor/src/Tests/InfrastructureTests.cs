@@ -98,7 +98,7 @@ public class InfrastructureTests : IClassFixture<InfrastructureTests.App>
         var history = JsonDocument.Parse(await client.GetStringAsync($"/backups?handler=History&selectedServerId={id}&databaseName=SalesDb&take=2")).RootElement;
         var entries = history.GetProperty("entries").EnumerateArray().ToList();
         Assert.Equal(2, entries.Count);
-        Assert.Equal(("Full", 9123.0), (entries[0].GetProperty("type").GetString(), entries[0].GetProperty("sizeMB").GetDouble()));
+        Assert.Equal(("Log", 414.3), (entries[0].GetProperty("type").GetString(), entries[0].GetProperty("sizeMB").GetDouble()));
         Assert.Equal("Log", entries[1].GetProperty("type").GetString());
 
         var csv = await client.PostAsync("/backups?handler=ExportCsv", new FormUrlEncodedContent(new Dictionary<string, string>
