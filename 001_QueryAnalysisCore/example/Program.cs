@@ -80,8 +80,8 @@ if (query?.Column is { } predicate)
     {
         var usedByPlan = plan.Statements.SelectMany(s => s.StatisticsUsed).Select(s => s.Statistics).ToList();
         var histogram = await StatisticsHistogramReader.ReadAsync(connectionString, predicate.Database, predicate, value, null, usedByPlan);
-        Console.WriteLine($"histogram:   {predicate.Display}: " + (histogram.Error ?? (histogram.Problem != HistogramProblem.None
-            ? histogram.Problem.ToString()
+        Console.WriteLine($"histogram:   {predicate.Display}: " + (histogram.Error ?? (histogram.Problem is { } problem
+            ? problem.ToString()
             : $"{histogram.StatisticsName}, {histogram.Steps.Count} steps, {histogram.Position} at step {histogram.Step?.StepNumber} " +
               $"(key {histogram.Step?.RangeHighKey}), {histogram.HistogramRows} rows")));
     }
