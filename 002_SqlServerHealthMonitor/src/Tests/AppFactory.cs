@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using SqlServerHealthMonitor.Data;
+using SqlServerHealthMonitor.Models;
 using SqlServerHealthMonitor.Services;
 using Xunit;
 
@@ -91,4 +92,17 @@ public partial class AppFactory : WebApplicationFactory<Program>
         base.Dispose(disposing);
         try { Directory.Delete(_folder, recursive: true); } catch (IOException) { }
     }
+}
+
+/// <summary>Live reads that give the health reading only; a test's fake says what it reads.</summary>
+public abstract class HealthReadingFake : ISqlServerMonitoringService
+{
+    public abstract Task<DatabaseHealthMetrics> GetHealthMetricsAsync(string connectionString, bool includeSlowQueries = true, bool includeFragmentation = false);
+
+    public Task<List<DatabaseSize>> GetDatabaseSizesAsync(string connectionString) => throw new NotSupportedException();
+    public Task<List<AlertInfo>> GetAlertsAsync(DatabaseHealthMetrics metrics) => throw new NotSupportedException();
+    public Task<SqlServerMonitoringService.QueryParameterExtractionResult> GetQueryParameterValuesAsync(string connectionString, string queryHash) => throw new NotSupportedException();
+    public Task<List<WaitStatistic>> GetWaitStatsDeltaAsync(string connectionString, int sampleSeconds, bool excludeIdleWaits) => throw new NotSupportedException();
+    public Task<List<WaitingTaskInfo>> GetCurrentlyWaitingTasksAsync(string connectionString, bool excludeIdleWaits) => throw new NotSupportedException();
+    public Task<List<QueryAnalysis.Core.Models.ActiveQueryInfo>> GetActiveExpensiveQueriesAsync(string connectionString, long minElapsedMs, long minCpuMs, bool includeSystemSessions) => throw new NotSupportedException();
 }

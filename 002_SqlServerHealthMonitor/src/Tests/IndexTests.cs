@@ -74,22 +74,15 @@ public class IndexTests : IClassFixture<IndexTests.App>
         }
     }
 
-    private sealed class FakeMetrics : ISqlServerMonitoringService
+    private sealed class FakeMetrics : HealthReadingFake
     {
-        public Task<DatabaseHealthMetrics> GetHealthMetricsAsync(string connectionString, bool includeSlowQueries = true, bool includeFragmentation = false) =>
+        public override Task<DatabaseHealthMetrics> GetHealthMetricsAsync(string connectionString, bool includeSlowQueries = true, bool includeFragmentation = false) =>
             Task.FromResult(new DatabaseHealthMetrics
             {
                 CpuUsagePercent = 12, MemoryUsageMB = 4096, ActiveConnections = 9, BlockedProcesses = 2,
                 WaitStats = { new WaitStatistic { WaitType = "PAGEIOLATCH_SH", WaitTimeMs = 900, WaitingTasksCount = 4 } },
                 SlowQueries = { new QueryAnalysis.Core.Models.QueryPerformanceInfo { QueryText = "SELECT 1", AvgDurationMs = 800, AvgCpuTimeMs = 600 } },
             });
-
-        public Task<List<DatabaseSize>> GetDatabaseSizesAsync(string connectionString) => throw new NotSupportedException();
-        public Task<List<AlertInfo>> GetAlertsAsync(DatabaseHealthMetrics metrics) => throw new NotSupportedException();
-        public Task<SqlServerMonitoringService.QueryParameterExtractionResult> GetQueryParameterValuesAsync(string connectionString, string queryHash) => throw new NotSupportedException();
-        public Task<List<WaitStatistic>> GetWaitStatsDeltaAsync(string connectionString, int sampleSeconds, bool excludeIdleWaits) => throw new NotSupportedException();
-        public Task<List<WaitingTaskInfo>> GetCurrentlyWaitingTasksAsync(string connectionString, bool excludeIdleWaits) => throw new NotSupportedException();
-        public Task<List<QueryAnalysis.Core.Models.ActiveQueryInfo>> GetActiveExpensiveQueriesAsync(string connectionString, long minElapsedMs, long minCpuMs, bool includeSystemSessions) => throw new NotSupportedException();
     }
 
     private readonly App _app;

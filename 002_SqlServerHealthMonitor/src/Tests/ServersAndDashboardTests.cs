@@ -17,9 +17,9 @@ public class ServersAndDashboardTests : IClassFixture<ServersAndDashboardTests.A
     public sealed class App() : AppFactory(services => services.AddScoped<ISqlServerMonitoringService, FakeMonitoring>());
 
     /// <summary>Answers "up" connection strings with a fixed reading and refuses every other.</summary>
-    private sealed class FakeMonitoring : ISqlServerMonitoringService
+    private sealed class FakeMonitoring : HealthReadingFake
     {
-        public Task<DatabaseHealthMetrics> GetHealthMetricsAsync(string connectionString, bool includeSlowQueries = true, bool includeFragmentation = false) =>
+        public override Task<DatabaseHealthMetrics> GetHealthMetricsAsync(string connectionString, bool includeSlowQueries = true, bool includeFragmentation = false) =>
             connectionString.Contains("up")
                 ? Task.FromResult(new DatabaseHealthMetrics
                 {
@@ -27,13 +27,6 @@ public class ServersAndDashboardTests : IClassFixture<ServersAndDashboardTests.A
                     WaitStats = { new WaitStatistic { WaitType = "PAGEIOLATCH_SH", WaitTimeMs = 900 }, new WaitStatistic { WaitType = "LCK_M_X", WaitTimeMs = 100 } },
                 })
                 : throw new InvalidOperationException("server does not answer");
-
-        public Task<List<DatabaseSize>> GetDatabaseSizesAsync(string connectionString) => throw new NotSupportedException();
-        public Task<List<AlertInfo>> GetAlertsAsync(DatabaseHealthMetrics metrics) => throw new NotSupportedException();
-        public Task<SqlServerMonitoringService.QueryParameterExtractionResult> GetQueryParameterValuesAsync(string connectionString, string queryHash) => throw new NotSupportedException();
-        public Task<List<WaitStatistic>> GetWaitStatsDeltaAsync(string connectionString, int sampleSeconds, bool excludeIdleWaits) => throw new NotSupportedException();
-        public Task<List<WaitingTaskInfo>> GetCurrentlyWaitingTasksAsync(string connectionString, bool excludeIdleWaits) => throw new NotSupportedException();
-        public Task<List<QueryAnalysis.Core.Models.ActiveQueryInfo>> GetActiveExpensiveQueriesAsync(string connectionString, long minElapsedMs, long minCpuMs, bool includeSystemSessions) => throw new NotSupportedException();
     }
 
     private readonly App _app;
