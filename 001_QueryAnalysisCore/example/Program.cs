@@ -32,7 +32,7 @@ Console.WriteLine($"connection:  {options.Server}, database {options.Database ??
 
 var structure = new QueryStructureAnalyzer().Analyze(sql);
 Console.WriteLine($"structure:   tables {string.Join(", ", structure.Tables.Select(t => t.TableName))}; " +
-                  $"filtered on {string.Join(", ", structure.WhereColumns.Select(c => c.TableName + "." + c.ColumnName))}");
+                  $"filtered on {string.Join(", ", structure.WhereColumns.Select(c => string.IsNullOrEmpty(c.TableName) ? c.ColumnName : c.TableName + "." + c.ColumnName))}");
 
 var analyzer = new QueryAnalysisService();
 var first = await RunAsync("run", sql);
