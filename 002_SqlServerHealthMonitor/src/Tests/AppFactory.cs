@@ -94,6 +94,18 @@ public partial class AppFactory : WebApplicationFactory<Program>
     }
 }
 
+/// <summary>The app, plus the SQL Server stand-in on the shipped data files, started in this process.</summary>
+public class StandInApp : AppFactory
+{
+    public StandIn StandIn { get; } = new();
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        StandIn.Dispose();
+    }
+}
+
 /// <summary>Live reads that give the health reading only; a test's fake says what it reads.</summary>
 public abstract class HealthReadingFake : ISqlServerMonitoringService
 {

@@ -12,25 +12,14 @@ using Xunit;
 namespace SqlServerHealthMonitor.Tests;
 
 /// <summary>Blocking, deadlocks and agent jobs through the app as it runs, against the stand-in.</summary>
-public class BlockingTests : IClassFixture<BlockingTests.App>
+public class BlockingTests : IClassFixture<StandInApp>
 {
-    public sealed class App : AppFactory
-    {
-        public StandIn StandIn { get; } = new();
-
-        protected override void Dispose(bool disposing)
-        {
-            base.Dispose(disposing);
-            StandIn.Dispose();
-        }
-    }
-
     /// <summary>A port nothing listens on: the connection is refused at once.</summary>
     private const string DownServer = "Server=127.0.0.1,1;User ID=monitor;Password=x;Encrypt=False;Connect Timeout=3";
 
-    private readonly App _app;
+    private readonly StandInApp _app;
 
-    public BlockingTests(App app) => _app = app;
+    public BlockingTests(StandInApp app) => _app = app;
 
     private Task<string> AddServerAsync(string name, string? connectionString = null, bool enabled = true) => _app.WithStoreAsync(async db =>
     {

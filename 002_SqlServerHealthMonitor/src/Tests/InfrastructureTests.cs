@@ -14,23 +14,11 @@ namespace SqlServerHealthMonitor.Tests;
 /// Storage, tempdb and backups pages and the infrastructure snapshot collector, through the app
 /// as it runs, reading the SQL Server stand-in (its data/ files) started in this process.
 /// </summary>
-public class InfrastructureTests : IClassFixture<InfrastructureTests.App>
+public class InfrastructureTests : IClassFixture<StandInApp>
 {
-    /// <summary>The app, plus the stand-in on the shipped data files.</summary>
-    public sealed class App : AppFactory
-    {
-        public StandIn StandIn { get; } = new();
+    private readonly StandInApp _app;
 
-        protected override void Dispose(bool disposing)
-        {
-            StandIn.Dispose();
-            base.Dispose(disposing);
-        }
-    }
-
-    private readonly App _app;
-
-    public InfrastructureTests(App app) => _app = app;
+    public InfrastructureTests(StandInApp app) => _app = app;
 
     private Task<string> AddServerAsync(string name, string connectionString, ServerStatus status = ServerStatus.Online) => _app.WithStoreAsync(async db =>
     {

@@ -12,25 +12,14 @@ namespace SqlServerHealthMonitor.Tests;
 /// Deep query analysis through the app as it runs, against the stand-in in this process: it answers
 /// a batch under SHOWPLAN_XML with data/showplan.xml and the plan cache from sys.dm_exec_query_stats.
 /// </summary>
-public class QueryAnalysisTests : IClassFixture<QueryAnalysisTests.App>
+public class QueryAnalysisTests : IClassFixture<StandInApp>
 {
-    public sealed class App : AppFactory
-    {
-        public StandIn StandIn { get; } = new();
-
-        protected override void Dispose(bool disposing)
-        {
-            base.Dispose(disposing);
-            StandIn.Dispose();
-        }
-    }
-
     private const string Page = "/performance/query-analysis";
     private const string Query = "SELECT o.OrderId, o.OrderDate, o.Total, c.Name FROM dbo.Orders AS o JOIN dbo.Customers AS c ON c.CustomerId = o.CustomerId WHERE o.Status = N'Pending' AND c.Region = N'West'";
 
-    private readonly App _app;
+    private readonly StandInApp _app;
 
-    public QueryAnalysisTests(App app) => _app = app;
+    public QueryAnalysisTests(StandInApp app) => _app = app;
 
     private async Task<(HttpClient Client, string Id)> ServerAsync()
     {

@@ -17,22 +17,14 @@ namespace SqlServerHealthMonitor.Tests;
 public class ReportsTests : IClassFixture<ReportsTests.App>
 {
     /// <summary>The app with licence prices set, plus the stand-in on the shipped data files.</summary>
-    public sealed class App : AppFactory
+    public sealed class App : StandInApp
     {
-        public StandIn StandIn { get; } = new();
-
         protected override void ConfigureWebHost(IWebHostBuilder builder)
         {
             base.ConfigureWebHost(builder);
             builder.UseSetting("LicenseCost:EnterpriseCorePackAnnualPrice", "7000");
             builder.UseSetting("LicenseCost:StandardCorePackAnnualPrice", "1800");
             builder.UseSetting("LicenseCost:Currency", "CHF");
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            StandIn.Dispose();
-            base.Dispose(disposing);
         }
     }
 
