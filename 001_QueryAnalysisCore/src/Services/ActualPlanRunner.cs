@@ -82,6 +82,7 @@ public static class ActualPlanRunner
 
                 // The waits table is live, so read it while the connection is still open
                 // and the same session has just run the measured work.
+                await reader.CloseAsync();
                 connection.InfoMessage -= onInfoMessage;
                 var after = await ReadSessionWaitsAsync(connection, timeoutSeconds, ct);
 
