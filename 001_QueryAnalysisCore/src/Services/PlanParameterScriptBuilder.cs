@@ -17,6 +17,11 @@ public static class PlanParameterScriptBuilder
     private static readonly Regex TypePattern = new(
         @"^[A-Za-z][A-Za-z0-9_ ]*(\.[A-Za-z][A-Za-z0-9_]*)?(\(\s*(\d+|max)\s*(,\s*\d+\s*)?\))?$",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    // Compile-time values must be a single SQL literal: NULL, a number, a binary value, a GUID
+    // or a quoted string with embedded quotes doubled, optionally in parentheses.
+    private static readonly Regex ValuePattern = new(
+        @"^\(?\s*(NULL|[-+]?\d+(\.\d+)?([eE][-+]?\d+)?|0x[0-9A-Fa-f]*|\{guid'[0-9A-Fa-f-]*'\}|N?'([^']|'')*')\s*\)?$",
+        RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     public static string BuildDeclareBlock(IEnumerable<PlanParameter> parameters)
     {
@@ -38,7 +43,7 @@ public static class PlanParameterScriptBuilder
                 continue;
             }
 
-            if (parameter.HasValue)
+            if (parameter.HasValue && ValuePattern.IsMatch(parameter.CompiledValue ?? string.Empty))
             {
                 lines.Add($"DECLARE {parameter.Name} {parameter.DataType} = {parameter.CompiledValue};");
             }
