@@ -488,6 +488,7 @@ public static class QueryShapeAnalyzer
         private readonly HashSet<string> _cteNames;
         private readonly Dictionary<string, ResolvedSource> _byName = new(System.StringComparer.OrdinalIgnoreCase);
         private readonly List<ResolvedSource> _sources = new();
+        private bool _hasOtherSource;
 
         public Scope(HashSet<string> cteNames) => _cteNames = cteNames;
 
@@ -529,6 +530,9 @@ public static class QueryShapeAnalyzer
                     AddFrom(join.FirstTableReference);
                     AddFrom(join.SecondTableReference);
                     break;
+                default:
+                    _hasOtherSource = true;
+                    break;
             }
         }
 
@@ -539,7 +543,7 @@ public static class QueryShapeAnalyzer
             => qualifier != null && _byName.TryGetValue(qualifier, out var resolved) ? resolved : null;
 
         /// <summary>An unqualified column in a single-source query can only come from that one source.</summary>
-        public ResolvedSource SingleSource() => _sources.Count == 1 ? _sources[0] : null;
+        public ResolvedSource SingleSource() => !_hasOtherSource && _sources.Count == 1 ? _sources[0] : null;
     }
 
     // ---------- Visitors ----------
@@ -578,7 +582,7 @@ public static class QueryShapeAnalyzer
 
         public SubqueryFinder(HashSet<string> cteNames) => _cteNames = cteNames;
 
-        public override void Visit(ScalarSubquery node)
+        public override void ExplicitVisit(ScalarSubquery node)
         {
             // The block records the line where the subquery starts, not the line of its enclosing
             // clause.

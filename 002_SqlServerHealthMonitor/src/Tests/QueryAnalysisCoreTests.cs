@@ -207,6 +207,18 @@ public class QueryAnalysisCoreTests
     }
 
     [Fact]
+    public void Query_shape_nests_a_subquery_in_a_subquery_once_and_leaves_a_bare_column_beside_a_function_unresolved()
+    {
+        var shape = QueryShapeAnalyzer.Analyze(
+            "SELECT Name FROM dbo.Customers CROSS APPLY dbo.RecentOrders(Id) AS r " +
+            "WHERE Id IN (SELECT CustomerId FROM dbo.Orders WHERE Total > (SELECT AVG(Total) FROM dbo.Orders))");
+
+        var outer = Assert.Single(shape.Root!.Children);
+        Assert.Equal("(subquery)", Assert.Single(outer.Children).Name);
+        Assert.Equal(QueryColumnOrigin.Unresolved, Assert.Single(shape.OutputColumns).Origin);
+    }
+
+    [Fact]
     public void Query_structure_lists_tables_and_resolves_aliased_columns_to_them()
     {
         var s = new QueryStructureAnalyzer().Analyze(
