@@ -68,6 +68,8 @@ namespace SqlServerHealthMonitor.Pages.Performance
                 // Loads with the same bound filters as the GET, so the export holds what the page
                 // currently shows.
                 await LoadData();
+                if (!string.IsNullOrEmpty(ErrorMessage))
+                    return Page();
                 var csvData = new StringBuilder();
                 csvData.AppendLine("Schema,Table,Index Name,Index Type,Fragmentation %,Size MB,Page Count,Row Count,Is Unique,Is Primary Key,Is Disabled,Key Columns,Included Columns,User Seeks,User Scans,User Lookups,User Updates,Last Used,Usage Pattern,Maintenance Action");
                 foreach (var index in FilteredIndexes)

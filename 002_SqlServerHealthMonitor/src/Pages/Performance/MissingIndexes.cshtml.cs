@@ -101,6 +101,8 @@ namespace SqlServerHealthMonitor.Pages.Performance
                 // server, impact and database filters as the page. It writes every filtered row,
                 // not just the current page.
                 await LoadData();
+                if (!string.IsNullOrEmpty(ErrorMessage))
+                    return Page();
 
                 var csv = new System.Text.StringBuilder();
                 csv.AppendLine("Database,Schema,Table,Equality Columns,Inequality Columns,Included Columns,Impact Score,User Seeks,Unique Compiles,Avg Total User Cost,Last User Seek");

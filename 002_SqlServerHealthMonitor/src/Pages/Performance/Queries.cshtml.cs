@@ -74,6 +74,8 @@ public class QueriesModel : PageModel
         try
         {
             await LoadData();
+            if (!string.IsNullOrEmpty(ErrorMessage))
+                return Page();
 
             var csv = new StringBuilder();
             csv.AppendLine("Query Text,Query Type,Avg Duration (ms),Max Duration (ms),Execution Count,Avg CPU Time (ms),Avg Logical Reads,Avg Physical Reads,Last Executed");
