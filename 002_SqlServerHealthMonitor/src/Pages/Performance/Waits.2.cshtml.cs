@@ -63,6 +63,8 @@ namespace SqlServerHealthMonitor.Pages.Performance
             int topCount = 20, string sortBy = "WaitTime", long minWaitTime = 0,
             bool excludeIdleWaits = true, string[]? suppress = null)
         {
+            if (!CanAccessMonitoring())
+                return new JsonResult(new { error = "Access denied" }) { StatusCode = 403 };
             if (string.IsNullOrEmpty(selectedServerId))
                 return new JsonResult(new { error = "selectedServerId required" });
 
@@ -103,6 +105,8 @@ namespace SqlServerHealthMonitor.Pages.Performance
             int sampleSeconds = 10, int topCount = 20, string sortBy = "WaitTime",
             long minWaitTime = 0, bool excludeIdleWaits = true, string[]? suppress = null)
         {
+            if (!CanAccessMonitoring())
+                return new JsonResult(new { error = "Access denied" }) { StatusCode = 403 };
             if (string.IsNullOrEmpty(selectedServerId))
                 return new JsonResult(new { error = "selectedServerId required" });
 
@@ -189,6 +193,8 @@ namespace SqlServerHealthMonitor.Pages.Performance
         public async Task<IActionResult> OnGetWaitingTasksAsync(string? selectedServerId,
             bool excludeIdleWaits = true, string[]? suppress = null)
         {
+            if (!CanAccessMonitoring())
+                return new JsonResult(new { error = "Access denied" }) { StatusCode = 403 };
             if (string.IsNullOrEmpty(selectedServerId))
                 return new JsonResult(new { error = "selectedServerId required" });
 
