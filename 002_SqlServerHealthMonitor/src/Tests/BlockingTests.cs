@@ -94,6 +94,7 @@ public class BlockingTests : IClassFixture<StandInApp>
         Assert.Equal(2, Count(history, "<td>SPID "));
         var detail = await client.GetStringAsync($"/servers/detail/{id}");
         Assert.Contains($"href=\"/blocking/history?SelectedServerId={id}\"", detail);
+        Assert.DoesNotContain("Password=", detail); // the connection string is shown without its password
     }
 
     [Fact]

@@ -140,7 +140,8 @@ namespace SqlServerHealthMonitor.Pages.Servers {
 #line 24 "Pages/Servers/Detail.cshtml"
                      // Math.Min keeps Substring in range for strings shorter than 80 characters.
                      // The "…" written after it appears even when nothing was cut.
-                     Write(s.ConnectionString.Substring(0, Math.Min(80, s.ConnectionString.Length)));
+                     var shownCs = ConnectionStringForDisplay(s.ConnectionString);
+                     Write(shownCs.Substring(0, Math.Min(80, shownCs.Length)));
 
 #line default
 #line hidden
@@ -1430,6 +1431,22 @@ WriteAttributeValue("", 16732, s.Id, 16732, 5, false);
     /// secondary badge, so renaming a status member silently drops it to grey.
     /// </summary>
     static string StatusBadgeClass(string status) => status switch { "Online" => "bg-success", "Warning" => "bg-warning text-dark", "Critical" => "bg-danger", "Offline" => "bg-secondary", _ => "bg-secondary" };
+    /// <summary>
+    /// Returns the connection string without its password, or an empty string when it cannot be parsed.
+    /// </summary>
+    private static string ConnectionStringForDisplay(string cs)
+    {
+        try
+        {
+            var b = new SqlConnectionStringBuilder(cs ?? string.Empty);
+            b.Remove("Password");
+            return b.ConnectionString ?? string.Empty;
+        }
+        catch (Exception)
+        {
+            return string.Empty;
+        }
+    }
 
 #line default
 #line hidden
