@@ -338,7 +338,7 @@ public class AgentJobService : IAgentJobService
         var what = type switch
         {
             1 => "Once",
-            4 => "Every " + (recur > 1 ? recur + " " : string.Empty) + "day(s)",
+            4 => "Every " + (interval > 1 ? interval + " " : string.Empty) + "day(s)",
             8 => "Weekly on " + DescribeWeekdays(interval) + " every " + (recur > 1 ? recur + " weeks" : "week"),
             16 => $"Monthly on day {interval} every {(recur > 1 ? recur + " months" : "month")}",
             32 => $"Monthly relative ({DescribeRelative(relative)} {DescribeDayKind(interval)}) every {(recur > 1 ? recur + " months" : "month")}",
