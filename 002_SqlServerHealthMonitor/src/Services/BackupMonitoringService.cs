@@ -37,7 +37,8 @@ public class BackupMonitoringService : IBackupMonitoringService
                 d.recovery_model_desc AS RecoveryModel,
                 d.state_desc        AS State,
                 d.create_date       AS CreatedAt,
-                a.LastFull, a.LastFullChain, a.LastDiff, a.LastLog
+                a.LastFull, a.LastFullChain, a.LastDiff, a.LastLog,
+                GETDATE()           AS ServerNow
             FROM sys.databases d
             LEFT JOIN Agg a ON a.database_name = d.name
             -- tempdb is recreated on every restart and cannot be backed up at all.
@@ -99,7 +100,7 @@ public class BackupMonitoringService : IBackupMonitoringService
                     CheckedAt = DateTime.UtcNow
                 };
 
-                // Evaluate compares against local DateTime.Now because msdb backup_finish_date and
+                // Evaluate compares against the server's own GETDATE() because msdb backup_finish_date and
                 // create_date are server-local times; CheckedAt stays UTC for storage only.
                 var verdict = BackupRpoEvaluator.Evaluate(
                     row.RecoveryModel,
@@ -108,7 +109,7 @@ public class BackupMonitoringService : IBackupMonitoringService
                     row.LastFull,
                     row.LastDiff,
                     row.LastLog,
-                    DateTime.Now,
+                    reader.GetDateTime(reader.GetOrdinal("ServerNow")),
                     thresholds);
 
                 row.Level = verdict.Level;
