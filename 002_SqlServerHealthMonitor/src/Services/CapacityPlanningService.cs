@@ -117,7 +117,7 @@ public class CapacityPlanningService : ICapacityPlanningService
                     ThresholdDate = daysUntilThreshold.HasValue ? DateTime.UtcNow.Date.AddDays(daysUntilThreshold.Value) : null,
                     RSquared = regression.RSquared,
                     Trend = dailyChange > 0.1 ? "Rising" : dailyChange < -0.1 ? "Falling" : "Stable",
-                    Severity = daysUntilThreshold switch
+                    Severity = config.Threshold > 0 && currentValue >= config.Threshold ? "Critical" : daysUntilThreshold switch
                     {
                         <= 7 => "Critical",
                         <= 30 => "Warning",

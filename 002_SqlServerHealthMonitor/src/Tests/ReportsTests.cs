@@ -181,9 +181,9 @@ public class ReportsTests : IClassFixture<ReportsTests.App>
         var shortId = await AddServerAsync("capacity short");
         await _app.WithStoreAsync(db =>
         {
-            // CPU climbs 3 points a day to 87 %: the 90 % threshold is 1 day away.
+            // CPU climbs 3 points a day to 87 %: the 90 % threshold is 1 day away. Disk is already past its 90 %.
             for (var d = 0; d < 10; d++)
-                db.PerformanceHistories.Add(new PerformanceHistory { ServerId = id, Timestamp = DateTime.UtcNow.AddDays(d - 9), CpuUsagePercent = 60 + 3 * d, ActiveConnections = 40 });
+                db.PerformanceHistories.Add(new PerformanceHistory { ServerId = id, Timestamp = DateTime.UtcNow.AddDays(d - 9), CpuUsagePercent = 60 + 3 * d, ActiveConnections = 40, DiskUsagePercent = 95 });
             for (var d = 0; d < 4; d++)
                 db.PerformanceHistories.Add(new PerformanceHistory { ServerId = shortId, Timestamp = DateTime.UtcNow.AddDays(-d), CpuUsagePercent = 50 });
             return db.SaveChangesAsync();
@@ -194,6 +194,7 @@ public class ReportsTests : IClassFixture<ReportsTests.App>
 
         Assert.Matches(@"<tr data-metric=""CpuUsagePercent"">\s*<td>CPU \(%\)</td>\s*<td class=""text-end"">87,00</td>[\s\S]*?<td class=""text-end"">3,00</td>[\s\S]*?days"">1</td>[\s\S]*?Steigend</td>[\s\S]*?bg-danger severity"">Kritisch</span>", html);
         Assert.Matches(@"<tr data-metric=""ActiveConnections"">[\s\S]*?days"">—</td>[\s\S]*?Stabil</td>[\s\S]*?bg-success severity"">Gesund</span>", html);
+        Assert.Matches(@"<tr data-metric=""DiskUsagePercent"">(?:(?!</tr>)[\s\S])*bg-danger severity"">Kritisch</span>", html);
         Assert.Contains("Zu wenig Verlauf", await PageAsync(client, $"/Reports/CapacityPlanning?serverId={shortId}"));
     }
 }
