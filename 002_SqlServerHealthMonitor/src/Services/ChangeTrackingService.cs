@@ -81,8 +81,9 @@ public class ChangeTrackingService : IChangeTrackingService
             state.LastError = message.Length > 900 ? message.Substring(0, 900) : message;
             _logger.LogError(ex, "Change harvest failed for server {ServerId} ({ServerName})",
                 serverId, server.Name);
+            var partial = await PersistNewAsync(serverId, candidates, ct);
             await _db.SaveChangesAsync(ct);
-            return 0;
+            return partial;
         }
 
         var inserted = await PersistNewAsync(serverId, candidates, ct);
@@ -499,7 +500,8 @@ public class ChangeTrackingService : IChangeTrackingService
             .Where(b => b.ServerId == serverId && b.Scope == scope)
             .ToListAsync(ct);
 
-        var isFirstSnapshot = existing.Count == 0;
+        var isFirstSnapshot = existing.Count == 0 &&
+            _db.ChangeHarvestStates.Local.FirstOrDefault(s => s.ServerId == serverId)?.LastSuccessAt == null;
         var baselines = existing.ToDictionary(b => b.SettingKey, StringComparer.OrdinalIgnoreCase);
         var now = DateTime.UtcNow;
 

@@ -126,6 +126,10 @@ public partial class ChangesAndLoginActivityTests : IClassFixture<ChangesAndLogi
         Assert.True(state.DefaultTraceUnavailable);
         Assert.Null(state.LastError);
         Assert.NotNull(state.LastSuccessAt);
+        // The first harvest found no user database; one created since is reported.
+        standIn.Write("sys.databases", DatabasesHeader, "SalesDb\tFULL");
+        await HarvestAsync(client, noTrace);
+        Assert.Equal("SalesDb Created", await _app.WithStoreAsync(db => db.ServerChangeEvents.Where(e => e.ServerId == noTrace).Select(e => e.ObjectName + " " + e.ChangeType).SingleAsync()));
 
         await HarvestAsync(client, unreachable);
         state = await _app.WithStoreAsync(db => db.ChangeHarvestStates.SingleAsync(s => s.ServerId == unreachable));
