@@ -345,6 +345,10 @@ public class DeadlockParserService : IDeadlockParserService
         }
         catch (Exception ex)
         {
+            foreach (var entry in _context.ChangeTracker.Entries<DeadlockHistory>().Where(e => e.State == EntityState.Added).ToList())
+            {
+                entry.State = EntityState.Detached;
+            }
             _logger.LogError(ex, "Error saving deadlock for server {ServerId}", serverId);
         }
     }
