@@ -34,8 +34,8 @@ public static class HttpsBootstrap
             try
             {
                 // The file is written without a password, so it is read back without one. A
-                // replacement .pfx that needs a password fails here and is overwritten by a new
-                // self-signed one.
+                // replacement .pfx that needs a password fails here; it is copied aside and then
+                // replaced by a new self-signed one.
                 return X509CertificateLoader.LoadPkcs12FromFile(path, password: null, X509KeyStorageFlags.DefaultKeySet);
             }
             catch (Exception ex)
@@ -43,13 +43,16 @@ public static class HttpsBootstrap
                 // A half-written file would otherwise take the whole server down on the
                 // next start. Regenerate rather than refusing to come up.
                 logger.LogWarning(ex, "Existing cert file at {Path} failed to load — regenerating.", path);
+                var backup = path + "." + DateTime.UtcNow.ToString("yyyyMMddHHmmss") + ".bak";
+                File.Copy(path, backup, overwrite: true);
+                logger.LogWarning("Unloadable cert file kept as {Backup}.", backup);
             }
         }
 
         var certificate = GenerateSelfSigned();
         var pfxBytes = certificate.Export(X509ContentType.Pfx);
-        // Overwrites any file that failed to load. A replaced certificate is only kept if it
-        // loads.
+        // Overwrites any file that failed to load. That file has already been copied aside
+        // before this point.
         File.WriteAllBytes(path, pfxBytes);
 
         logger.LogWarning("=================================================================");
