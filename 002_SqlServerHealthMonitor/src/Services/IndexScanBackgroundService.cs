@@ -17,8 +17,8 @@ namespace SqlServerHealthMonitor.Services;
 /// One server's failed scan never stops the rest of the tick (each call is guarded).
 ///
 /// Schedule semantics (set per server):
-///   • Daily mode — IndexScanScheduledTime set: fires within 5 minutes after that
-///     time of day (UTC), and not again within 12 h of its last start.
+///   • Daily mode — IndexScanScheduledTime set: fires at the first tick after that
+///     time of day (UTC) with no start since it, and not again within 12 h of its last start.
 ///   • Interval mode — otherwise: fires when IndexScanIntervalMinutes (or the
 ///     configured default) minutes have elapsed since the last run of that scan type.
 ///     An interval of 0 or less means manual only.
@@ -201,11 +201,13 @@ public class IndexScanBackgroundService : BackgroundService
             // Compared with UtcNow.TimeOfDay, so the scheduled time is read as UTC.
             var due = server.IndexScanScheduledTime.Value;
             var nowTime = now.TimeOfDay;
-            // 5-minute window after the scheduled slot so a 1-minute tick can't
-            // miss it; the 12 h guard stops it from firing twice in one window.
-            bool inWindow  = nowTime >= due && nowTime <  due.Add(TimeSpan.FromMinutes(5));
-            // Example: a scan started at 02:01 blocks the 02:00–02:05 window until 14:01, so later
-            // ticks in the same window do not fire it again.
+            // The latest slot (today's, or yesterday's before today's time) stays open until a run
+            // starts after it, so a long scan earlier in the tick can't make later ones miss it.
+            var slotStart = now.Date.Add(due);
+            if (nowTime < due) slotStart = slotStart.AddDays(-1);
+            bool inWindow  = !lastStarted.HasValue || lastStarted.Value < slotStart;
+            // Example: a scan started at 02:01 blocks the 02:00 slot until 14:01, so later
+            // ticks after the same slot do not fire it again.
             bool ranRecent = lastStarted.HasValue && (now - lastStarted.Value) < TimeSpan.FromHours(12);
             // Any failed run still counts as recent, so a failure in the window waits for the next
             // day's slot.
