@@ -92,7 +92,7 @@ public class IndexScanService : IIndexScanService
         // This single save writes the final status together with every Skips and Results row added
         // through the run's collections. If the scan fails, only rows already added before the
         // failure reach the database with it.
-        await _db.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(CancellationToken.None);
         return run;
     }
 
