@@ -38,7 +38,8 @@ public class NotificationSecretProtector : INotificationSecretProtector, IConnec
         if (string.IsNullOrEmpty(plain)) return string.Empty;
         // An already-wrapped value stays as it is — re-wrapping would nest envelopes and leave
         // the inner one undecryptable after the next save cycle.
-        if (plain.StartsWith(EnvelopeV2, StringComparison.Ordinal)) return plain;
+        if (plain.StartsWith(EnvelopeV2, StringComparison.Ordinal) ||
+            plain.StartsWith(EnvelopeV1, StringComparison.Ordinal)) return plain;
 
         // New values are always written as v2; v1 is only ever read, never produced.
         return EnvelopeV2 + _cipher.Encrypt(plain);
