@@ -98,9 +98,9 @@ public class QueryStoreService : IQueryStoreService
         }
 
         // This save runs after both success and failure, so the run row written as Running above
-        // is always updated; if the token is already cancelled this save can throw and the row
-        // stays Running.
-        await _db.SaveChangesAsync(ct);
+        // is always updated; it does not take the token, so a cancelled run still has its final
+        // status persisted.
+        await _db.SaveChangesAsync(CancellationToken.None);
         return run;
     }
 
