@@ -65,7 +65,15 @@ public sealed class SelectedServerStickyFilter : IAsyncPageFilter
         var queryHasIt = http.Request.Query.ContainsKey(PropertyName);
         // Request.Form is read only when the content type is a form; reading it otherwise throws.
         var formHasIt = http.Request.HasFormContentType && http.Request.Form.ContainsKey(PropertyName);
-        if (queryHasIt || formHasIt) return;
+        if (queryHasIt || formHasIt)
+        {
+            // An explicit blank choice clears the remembered server.
+            if (http.Request.Cookies.ContainsKey(CookieName))
+            {
+                http.Response.Cookies.Delete(CookieName, new CookieOptions { Path = "/" });
+            }
+            return;
+        }
 
         // An empty cookie value is ignored, leaving the model's property null.
         if (http.Request.Cookies.TryGetValue(CookieName, out var saved) && !string.IsNullOrEmpty(saved))
