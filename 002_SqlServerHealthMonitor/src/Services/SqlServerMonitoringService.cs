@@ -109,6 +109,8 @@ namespace SqlServerHealthMonitor.Services
 
             try
             {
+                var cpuFromRingBuffer = false;
+
                 // The reader is disposed before the fallback queries run. A connection can carry
                 // only one open reader at a time unless multiple active result sets are enabled,
                 // so the fallbacks must stay outside this block.
@@ -122,12 +124,13 @@ namespace SqlServerHealthMonitor.Services
                         // one row. If no samples fall in the last two minutes, that row holds NULL
                         // and is read here as 0.
                         var cpuValue = reader.IsDBNull(0) ? 0.0 : reader.GetDouble(0);
-                        // Zero counts as out of range. An idle server that really reports 0%
-                        // therefore also goes through the alternative CPU calculation further
+                        // A real 0% from an idle server counts as in range. A NULL row or an
+                        // out-of-range value goes through the alternative CPU calculation further
                         // down.
-                        if (cpuValue > 0 && cpuValue <= 100)
+                        if (!reader.IsDBNull(0) && cpuValue >= 0 && cpuValue <= 100)
                         {
                             metrics.CpuUsagePercent = cpuValue;
+                            cpuFromRingBuffer = true;
                             _logger.LogInformation("CPU Usage from Ring Buffer: {CPU}%", metrics.CpuUsagePercent);
                         }
                         else
@@ -199,7 +202,7 @@ namespace SqlServerHealthMonitor.Services
 
                 // This check also catches values that were never set, because both failure paths
                 // above leave CPU at 0.
-                if (metrics.CpuUsagePercent <= 0 || metrics.CpuUsagePercent > 100)
+                if (!cpuFromRingBuffer && (metrics.CpuUsagePercent <= 0 || metrics.CpuUsagePercent > 100))
                 {
                     _logger.LogWarning("CPU value invalid ({CPU}%), attempting alternative calculation", metrics.CpuUsagePercent);
                     metrics.CpuUsagePercent = await GetAlternativeCpuUsage(connection);
@@ -536,14 +539,36 @@ namespace SqlServerHealthMonitor.Services
         public async Task<List<DatabaseSize>> GetDatabaseSizesAsync(string connectionString)
         {
             const string query = @"
+                SET NOCOUNT ON;
+
+                -- FILEPROPERTY only resolves files of the current database, so used space is
+                -- read inside each database in turn.
+                DECLARE @used TABLE (database_id INT, file_id INT, used_pages BIGINT);
+                DECLARE @db SYSNAME, @proc NVARCHAR(400);
+
+                DECLARE db_cursor CURSOR LOCAL FAST_FORWARD FOR
+                    SELECT name FROM sys.databases WHERE state = 0 AND HAS_DBACCESS(name) = 1;
+                OPEN db_cursor;
+                FETCH NEXT FROM db_cursor INTO @db;
+                WHILE @@FETCH_STATUS = 0
+                BEGIN
+                    SET @proc = QUOTENAME(@db) + N'.sys.sp_executesql';
+                    INSERT INTO @used (database_id, file_id, used_pages)
+                    EXEC @proc N'SELECT DB_ID(), file_id, CAST(FILEPROPERTY(name, ''SpaceUsed'') AS BIGINT) FROM sys.database_files;';
+                    FETCH NEXT FROM db_cursor INTO @db;
+                END
+                CLOSE db_cursor;
+                DEALLOCATE db_cursor;
+
                 SELECT 
                     d.name AS database_name,
                     CAST(ISNULL(SUM(CASE WHEN mf.type = 0 THEN mf.size END) * 8.0 / 1024, 0) AS FLOAT) AS data_size_mb,
                     CAST(ISNULL(SUM(CASE WHEN mf.type = 1 THEN mf.size END) * 8.0 / 1024, 0) AS FLOAT) AS log_size_mb,
-                    CAST(ISNULL(SUM(CASE WHEN mf.type = 0 THEN FILEPROPERTY(mf.name, 'SpaceUsed') END) * 8.0 / 1024, 0) AS FLOAT) AS data_used_mb,
-                    CAST(ISNULL(SUM(CASE WHEN mf.type = 1 THEN FILEPROPERTY(mf.name, 'SpaceUsed') END) * 8.0 / 1024, 0) AS FLOAT) AS log_used_mb
+                    CAST(ISNULL(SUM(CASE WHEN mf.type = 0 THEN u.used_pages END) * 8.0 / 1024, 0) AS FLOAT) AS data_used_mb,
+                    CAST(ISNULL(SUM(CASE WHEN mf.type = 1 THEN u.used_pages END) * 8.0 / 1024, 0) AS FLOAT) AS log_used_mb
                 FROM sys.databases d
                 INNER JOIN sys.master_files mf ON d.database_id = mf.database_id
+                LEFT JOIN @used u ON u.database_id = mf.database_id AND u.file_id = mf.file_id
                 WHERE d.state = 0
                 GROUP BY d.name
                 ORDER BY d.name;
