@@ -45,7 +45,7 @@ public static class AnalysisReportBuilder
 
     /// <summary>
     /// Every user or result string passes through Encode before it reaches the markup; label texts
-    /// are encoded too, through fs or Table.
+    /// are encoded too, through EncodedLabel or Table.
     /// </summary>
     public static string Build(
         QueryAnalysisResult result,
@@ -55,36 +55,36 @@ public static class AnalysisReportBuilder
     {
         // Localized label, already HTML-encoded, for direct use in markup and as a section
         // heading.
-        string fs(string key) => Encode(label(key));
+        string EncodedLabel(string key) => Encode(label(key));
         StringBuilder html = new();
         QueryExecutionPlan? plan = result.ExecutionPlan;
 
         html.Append("<!DOCTYPE html>\n<html lang=\"").Append(Encode(culture.TwoLetterISOLanguageName)).Append("\">\n<head>\n")
-            .Append("<meta charset=\"utf-8\">\n<title>").Append(fs("ReportTitle")).Append("</title>\n")
+            .Append("<meta charset=\"utf-8\">\n<title>").Append(EncodedLabel("ReportTitle")).Append("</title>\n")
             .Append("<style>").Append(Css).Append("</style>\n</head>\n<body>\n");
 
         // The timestamp uses the invariant culture and a fixed pattern so it reads the same
         // whatever the report culture is.
-        var meta = new List<string> { fs("ReportGenerated") + ": " + Encode(context.GeneratedAtUtc.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)) + " UTC" };
-        if (!string.IsNullOrWhiteSpace(context.ConnectionName)) meta.Add(fs("ReportConnection") + ": " + Encode(context.ConnectionName));
-        if (!string.IsNullOrWhiteSpace(context.DatabaseName)) meta.Add(fs("ReportDatabase") + ": " + Encode(context.DatabaseName));
+        var meta = new List<string> { EncodedLabel("ReportGenerated") + ": " + Encode(context.GeneratedAtUtc.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)) + " UTC" };
+        if (!string.IsNullOrWhiteSpace(context.ConnectionName)) meta.Add(EncodedLabel("ReportConnection") + ": " + Encode(context.ConnectionName));
+        if (!string.IsNullOrWhiteSpace(context.DatabaseName)) meta.Add(EncodedLabel("ReportDatabase") + ": " + Encode(context.DatabaseName));
         // Only added with a plan; the key names where the plan figures came from.
-        if (plan != null) meta.Add(fs("ReportPlanSource") + ": " + fs(SourceKey(plan)));
-        html.Append("<header><h1>").Append(fs("ReportTitle")).Append("</h1><p class=\"meta\">")
+        if (plan != null) meta.Add(EncodedLabel("ReportPlanSource") + ": " + EncodedLabel(SourceKey(plan)));
+        html.Append("<header><h1>").Append(EncodedLabel("ReportTitle")).Append("</h1><p class=\"meta\">")
             .Append(string.Join(" &middot; ", meta)).Append("</p></header>\n");
 
         // The badge color class comes from the raw score, while the shown number is rounded with
         // no decimals in the report culture.
         html.Append("<section class=\"score\"><div class=\"badge ").Append(Band(result.PerformanceScore)).Append("\"><span>")
             .Append(Encode(result.PerformanceScore.ToString("F0", culture))).Append("</span><small>")
-            .Append(Encode(result.PerformanceCategoryDisplay)).Append("</small></div><div><h2>").Append(fs("ReportScore"))
+            .Append(Encode(result.PerformanceCategoryDisplay)).Append("</small></div><div><h2>").Append(EncodedLabel("ReportScore"))
             .Append("</h2><p>").Append(Encode(result.OverallRecommendation)).Append("</p>");
         if (!string.IsNullOrWhiteSpace(result.ErrorMessage))
             html.Append("<p class=\"error\">").Append(Encode(result.ErrorMessage)).Append("</p>");
         html.Append("</div></section>\n");
 
         if (!string.IsNullOrWhiteSpace(result.QueryText))
-            Section(html, fs("ReportQuery"), "<pre>" + Encode(result.QueryText) + "</pre>");
+            Section(html, EncodedLabel("ReportQuery"), "<pre>" + Encode(result.QueryText) + "</pre>");
 
         var findings = new StringBuilder();
         // OrderBy is stable, so findings of equal priority keep their original order; unknown
@@ -92,7 +92,7 @@ public static class AnalysisReportBuilder
         List<QueryOptimizationSuggestion> ordered = result.OptimizationSuggestions
             .OrderBy(suggestion => PriorityRank(suggestion.Priority)).ToList();
         // With no findings the section still appears, holding a single muted line.
-        if (ordered.Count == 0) findings.Append("<p class=\"muted\">").Append(fs("ReportNoFindings")).Append("</p>");
+        if (ordered.Count == 0) findings.Append("<p class=\"muted\">").Append(EncodedLabel("ReportNoFindings")).Append("</p>");
         foreach (QueryOptimizationSuggestion suggestion in ordered)
         {
             findings.Append("<article class=\"finding ").Append(PriorityClass(suggestion.Priority)).Append("\"><h3>")
@@ -101,24 +101,24 @@ public static class AnalysisReportBuilder
                 .Append(Encode(Or(suggestion.CategoryDisplay, suggestion.Category))).Append("</p><p>")
                 .Append(Encode(suggestion.Description)).Append("</p>");
             if (!string.IsNullOrWhiteSpace(suggestion.RecommendedAction))
-                findings.Append("<p><strong>").Append(fs("ReportAction")).Append(":</strong> ").Append(Encode(suggestion.RecommendedAction)).Append("</p>");
+                findings.Append("<p><strong>").Append(EncodedLabel("ReportAction")).Append(":</strong> ").Append(Encode(suggestion.RecommendedAction)).Append("</p>");
             if (!string.IsNullOrWhiteSpace(suggestion.CodeExample))
                 findings.Append("<pre>").Append(Encode(suggestion.CodeExample)).Append("</pre>");
             findings.Append("</article>");
         }
-        Section(html, fs("ReportFindings"), findings.ToString());
+        Section(html, EncodedLabel("ReportFindings"), findings.ToString());
 
         // Duplicate CREATE INDEX texts from several suggestions are listed once; blank ones are
         // dropped.
         var indexSql = result.MissingIndexSuggestions.Select(s => s.CreateIndexSql).Where(sql => !string.IsNullOrWhiteSpace(sql)).Distinct().ToList();
         if (indexSql.Count > 0)
-            Section(html, fs("ReportIndexes"), string.Concat(indexSql.Select(sql => "<pre>" + Encode(sql) + "</pre>")));
+            Section(html, EncodedLabel("ReportIndexes"), string.Concat(indexSql.Select(sql => "<pre>" + Encode(sql) + "</pre>")));
 
         // Statements without runtime or compile figures would give an empty row, so they are left
         // out.
         List<PlanStatement> statements = plan?.Statements.Where(s => s.HasResources || s.HasCompileInfo).ToList() ?? new List<PlanStatement>();
         if (statements.Count > 0)
-            Section(html, fs("ReportStatements"), Table(label,
+            Section(html, EncodedLabel("ReportStatements"), Table(label,
                 new[] { "ReportColStatement", "ReportColElapsed", "ReportColCpu", "ReportColGrant", "ReportColOptimization", "ReportColSerial", "ReportColSetOptions" },
                 new[] { 1, 2 },
                 statements.Select(s => new[]
@@ -143,7 +143,7 @@ public static class AnalysisReportBuilder
                     ? plan.Operators.OrderByDescending(o => o.OwnElapsedMs ?? -1L)
                     : plan.Operators.OrderByDescending(o => o.EstimatedOperatorCost))
                 .Take(MaxOperators).ToList();
-            Section(html, fs("ReportOperators") + " (" + fs(measured ? "ReportOperatorsByTime" : "ReportOperatorsByCost") + ")", Table(label,
+            Section(html, EncodedLabel("ReportOperators") + " (" + EncodedLabel(measured ? "ReportOperatorsByTime" : "ReportOperatorsByCost") + ")", Table(label,
                 new[] { "ReportColOperator", "ReportColObject", "ReportColCost", "ReportColEstRows", "ReportColActualRows", "ReportColOwnTime", "ReportColWarnings" },
                 new[] { 2, 3, 4, 5 },
                 hotspots.Select(o => new[]
@@ -158,12 +158,12 @@ public static class AnalysisReportBuilder
 
         // Null-conditional: a missing plan skips the section.
         if (plan?.Parameters.Count > 0)
-            Section(html, fs("ReportParameters"), Table(label, new[] { "ReportColName", "ReportColType", "ReportColValue" }, Array.Empty<int>(),
+            Section(html, EncodedLabel("ReportParameters"), Table(label, new[] { "ReportColName", "ReportColType", "ReportColValue" }, Array.Empty<int>(),
                 plan.Parameters.Select(p => new[] { p.Name, p.DataType, p.CompiledValue ?? "–" })));
 
         // Tables are listed with the most logical reads first.
         if (result.TableIo.Count > 0)
-            Section(html, fs("ReportTableIo"), Table(label,
+            Section(html, EncodedLabel("ReportTableIo"), Table(label,
                 new[] { "ReportColTable", "ReportColScans", "ReportColLogical", "ReportColPhysical", "ReportColReadAhead" },
                 new[] { 1, 2, 3, 4 },
                 result.TableIo.OrderByDescending(t => t.LogicalReads).Select(t => new[]
@@ -172,11 +172,11 @@ public static class AnalysisReportBuilder
                 })));
 
         if (result.Waits.Count > 0)
-            Section(html, fs("ReportWaits"), Table(label, new[] { "ReportColWaitType", "ReportColWaitMs", "ReportColSignalMs" }, new[] { 1, 2 },
+            Section(html, EncodedLabel("ReportWaits"), Table(label, new[] { "ReportColWaitType", "ReportColWaitMs", "ReportColSignalMs" }, new[] { 1, 2 },
                 result.Waits.OrderByDescending(w => w.WaitTimeMs).Select(w =>
                     new[] { w.WaitType, Number(w.WaitTimeMs, culture), Number(w.SignalWaitTimeMs, culture) })));
 
-        html.Append("<footer>").Append(fs("ReportFooter")).Append(" ").Append(Encode(context.ProductName)).Append("</footer>\n")
+        html.Append("<footer>").Append(EncodedLabel("ReportFooter")).Append(" ").Append(Encode(context.ProductName)).Append("</footer>\n")
             .Append("</body>\n</html>\n");
         return html.ToString();
     }

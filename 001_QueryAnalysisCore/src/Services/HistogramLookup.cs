@@ -267,33 +267,33 @@ public static class HistogramLookup
         foreach (var step in ordered)
         {
             var first = step.Comparison!.Value;
-            var (firstBelow, firstAbove) = Parts(first, previousFirst, firstOp);
+            var (keyPart, rangePart) = Parts(first, previousFirst, firstOp);
             if (secondOp is not null)
             {
                 // Both bounds get the same per-step split, and Both keeps a part only where both
                 // admit it. Full and Partial give Partial; anything with None gives None.
-                var (bs, aa) = Parts(step.SecondComparison!.Value, previousSecond, secondOp);
+                var (secondKeyPart, secondRangePart) = Parts(step.SecondComparison!.Value, previousSecond, secondOp);
                 // Both bounds must admit a part of the step for it to count.
-                firstBelow = Both(firstBelow, bs);
-                firstAbove = Both(firstAbove, aa);
+                keyPart = Both(keyPart, secondKeyPart);
+                rangePart = Both(rangePart, secondRangePart);
             }
 
             // The minimum counts only rows that are certainly in range. Partial range rows add to
             // the maximum alone, so MinRows never exceeds MaxRows.
-            if (firstBelow == Part.Full) minRows += step.EqualRows;
-            if (firstAbove == Part.Full) minRows += step.RangeRows;
+            if (keyPart == Part.Full) minRows += step.EqualRows;
+            if (rangePart == Part.Full) minRows += step.RangeRows;
 
-            if (firstBelow == Part.Full) maxRows += step.EqualRows;
-            if (firstAbove != Part.None) maxRows += step.RangeRows;
+            if (keyPart == Part.Full) maxRows += step.EqualRows;
+            if (rangePart != Part.None) maxRows += step.RangeRows;
 
             // A step with rows the range returns is wholly in range when every part holding rows
             // is admitted, and only a partial match otherwise.
-            var matching = (firstBelow == Part.Full && step.EqualRows > 0) ||
-                (firstAbove != Part.None && step.RangeRows > 0);
+            var matching = (keyPart == Part.Full && step.EqualRows > 0) ||
+                (rangePart != Part.None && step.RangeRows > 0);
             // A part holding zero rows counts as admitted, so an empty part does not downgrade an
             // otherwise full step to IsMatch.
-            var contributing = (firstBelow == Part.Full || step.EqualRows == 0) &&
-                (firstAbove == Part.Full || step.RangeRows == 0);
+            var contributing = (keyPart == Part.Full || step.EqualRows == 0) &&
+                (rangePart == Part.Full || step.RangeRows == 0);
             if (matching)
             {
                 if (contributing) step.InRange = true;

@@ -189,7 +189,7 @@ public static class PlanOptimizationAdvisor
                 && w.Column != null);
             // The priority is High if any PlanAffectingConvert detail reports "Seek Plan",
             // whichever column it belongs to.
-            var converted = details.Any(w =>
+            var blocksSeek = details.Any(w =>
                 string.Equals(w.Kind, "PlanAffectingConvert", StringComparison.OrdinalIgnoreCase)
                 && string.Equals(w.ConvertIssue, "Seek Plan", StringComparison.OrdinalIgnoreCase));
 
@@ -200,8 +200,8 @@ public static class PlanOptimizationAdvisor
             {
                 Key = convert?.Column == null ? "PlanImplicitConversion" : "PlanImplicitConversionOn",
                 Category = "Index",
-                Priority = converted ? "High" : "Medium",
-                EstimatedImpact = converted ? "High" : "Medium",
+                Priority = blocksSeek ? "High" : "Medium",
+                EstimatedImpact = blocksSeek ? "High" : "Medium",
                 Title = convert?.Column == null
                     ? "Implicit conversion in a predicate"
                     : $"Implicit conversion on {convert.Column}",
@@ -209,7 +209,7 @@ public static class PlanOptimizationAdvisor
                     (convert?.Column == null
                         ? "A column is being converted to compare it with a value of another type. "
                         : $"{convert.Column} is being converted to compare it with a value of another type. ")
-                    + (converted
+                    + (blocksSeek
                         ? "The conversion is applied to the column, which is what stopped the index being used."
                         : "The conversion does not prevent a seek here, but it does spoil the estimate."),
                 RecommendedAction =

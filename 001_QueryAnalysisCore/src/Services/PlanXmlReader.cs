@@ -384,11 +384,11 @@ public static class PlanXmlReader
 
         op.ObjectName = ObjectNameOf(relOp);
 
-        var indexObj = OwnDescendants(relOp, Ns + "IndexScan").FirstOrDefault()
+        var scanElement = OwnDescendants(relOp, Ns + "IndexScan").FirstOrDefault()
                        ?? OwnDescendants(relOp, Ns + "TableScan").FirstOrDefault();
         // This reads the Object under the index or table scan element, whose Index attribute names
         // the index used. Plain table scans have no Index attribute and so leave the name null.
-        var indexObject = indexObj?.Descendants(Ns + "Object").FirstOrDefault();
+        var indexObject = scanElement?.Descendants(Ns + "Object").FirstOrDefault();
         op.IndexName = indexObject?.Attribute("Index")?.Value?.Trim('[', ']');
 
         var warningsEl = relOp.Element(Ns + "Warnings");

@@ -114,20 +114,20 @@ public static class StatisticsHistogramReader
                 return result;
             }
 
-            List<HistogramStatisticsCandidate> held;
+            List<HistogramStatisticsCandidate> candidates;
             await using (var cmd = new SqlCommand(StatisticsSql, conn))
             {
                 cmd.CommandTimeout = 15;
                 cmd.Parameters.AddWithValue("@objId", objectId);
                 cmd.Parameters.AddWithValue("@columnId", columnId);
-                held = new List<HistogramStatisticsCandidate>();
+                candidates = new List<HistogramStatisticsCandidate>();
                 await using var r = await cmd.ExecuteReaderAsync(timeout.Token);
                 while (await r.ReadAsync(timeout.Token))
                 {
                     // Missing staleness properties (from the outer apply) are read as 0 rather
                     // than null, so a candidate without properties shows zero rows and
                     // modifications.
-                    held.Add(new HistogramStatisticsCandidate
+                    candidates.Add(new HistogramStatisticsCandidate
                     {
                         StatsId = Convert.ToInt32(r.GetValue(0)),
                         Name = r.GetString(1),
@@ -141,7 +141,7 @@ public static class StatisticsHistogramReader
 
             // A null pick, including the case where no candidates were read, is reported as
             // NoStatistics rather than as an error.
-            var chosen = HistogramLookup.PickStatistics(held, statisticsUsedByPlan);
+            var chosen = HistogramLookup.PickStatistics(candidates, statisticsUsedByPlan);
             if (chosen is null)
             {
                 result.Problem = HistogramProblem.NoStatistics;
