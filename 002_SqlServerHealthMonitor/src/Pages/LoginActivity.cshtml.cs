@@ -128,13 +128,13 @@ public class LoginActivityModel : PageModel
             // Host and program come from each login's most recent snapshot rather than from the
             // totals. Picking that snapshot happens in memory after every matching row has been
             // loaded.
-            var latest = await _context.LoginActivitySnapshots.AsNoTracking()
+            var snapshots = await _context.LoginActivitySnapshots.AsNoTracking()
                 .Where(s => s.ServerId == selectedServerId && s.CapturedAt >= since && logins.Contains(s.LoginName))
                 .Select(s => new { s.LoginName, s.CapturedAt, s.TopHost, s.TopProgram, s.DistinctHosts })
                 .ToListAsync();
             // Grouping by login gives one entry per name, so ToDictionary cannot hit a duplicate
             // key. First is safe here because every group has at least one row.
-            var latestByLogin = latest.GroupBy(s => s.LoginName)
+            var latestByLogin = snapshots.GroupBy(s => s.LoginName)
                 .ToDictionary(g => g.Key, g => g.OrderByDescending(x => x.CapturedAt).First());
 
             // A baseline counts as usable only once its SampleCount reaches Settings.MinSamples.

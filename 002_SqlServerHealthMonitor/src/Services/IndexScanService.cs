@@ -466,14 +466,14 @@ public class IndexScanService : IIndexScanService
         {
             // Selects only the run Id, without loading Skips, since only the Id is needed to
             // filter result rows.
-            var run = await _db.IndexScanRuns.AsNoTracking()
+            var runId = await _db.IndexScanRuns.AsNoTracking()
                 .Where(r => r.ServerId == serverId && r.ScanType == scanType &&
                             (r.Status == IndexScanStatus.Succeeded || r.Status == IndexScanStatus.Partial))
                 .OrderByDescending(r => r.StartedAt)
                 .Select(r => (Guid?)r.Id)
                 .FirstOrDefaultAsync(ct);
-            if (run.HasValue)
-                runIds.Add(run.Value);
+            if (runId.HasValue)
+                runIds.Add(runId.Value);
         }
 
         if (runIds.Count == 0)

@@ -114,7 +114,7 @@ public class MultiServerService : IMultiServerService
             var totalCount = serverHealths.Count;
 
             // Get all active, unacknowledged alerts, newest first
-            var criticalAlerts = await _context.AlertInstances
+            var openAlerts = await _context.AlertInstances
                 .Include(a => a.AlertRule)
                 .Where(a => a.IsActive && !a.AcknowledgedAt.HasValue)
                 .OrderByDescending(a => a.TriggeredAt)
@@ -130,7 +130,7 @@ public class MultiServerService : IMultiServerService
                 WarningServers = warningCount,
                 CriticalServers = criticalCount,
                 OfflineServers = offlineCount,
-                ActiveAlerts = criticalAlerts,
+                ActiveAlerts = openAlerts,
                 ServerHealths = serverHealths,
                 LastUpdated = DateTime.UtcNow
             };
@@ -862,8 +862,8 @@ public class MultiServerService : IMultiServerService
 
         // ServerId on every alert / blocking / deadlock row identifies the server;
         // the server-name dictionary is kept solely for display.
-        var serverNames = await _context.SqlServerInstances.ToListAsync();
-        var nameById = serverNames.ToDictionary(s => s.Id, s => s.Name);
+        var servers = await _context.SqlServerInstances.ToListAsync();
+        var nameById = servers.ToDictionary(s => s.Id, s => s.Name);
 
         bool IncludeSource(string src) => sources == null || sources.Contains(src);
         string ServerName(string id) => nameById.TryGetValue(id, out var n) ? n : id;

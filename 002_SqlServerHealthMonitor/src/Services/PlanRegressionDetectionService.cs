@@ -104,19 +104,19 @@ public class PlanRegressionDetectionService : IPlanRegressionDetectionService
                 .Where(a => a.AlertRuleId == rule.Id && a.ServerId == serverId && a.TriggeredAt >= suppressSince)
                 .Select(a => a.AdditionalData).ToListAsync(ct);
 
-            // Candidates are the tokens of this snapshot's regressions that already appear in an
+            // The already raised tokens are those of this snapshot's regressions that appear in an
             // alert payload written inside the suppression window. The match is an ordinal
             // substring test on the stored JSON, and payloads with no data never match.
-            var candidates = regressions.Select(QueryStoreAlertPlanner.BuildToken)
+            var alreadyRaisedTokens = regressions.Select(QueryStoreAlertPlanner.BuildToken)
                 .Where(token => recent.Any(payload => payload != null && payload.Contains(token, StringComparison.Ordinal)))
                 .ToList();
 
-            var selected = QueryStoreAlertPlanner.SelectAlertable(regressions, candidates, thresholds);
+            var selected = QueryStoreAlertPlanner.SelectAlertable(regressions, alreadyRaisedTokens, thresholds);
             if (selected.Count == 0) continue;
 
             // This count goes into every selected alert's payload, so all alerts from one server
             // in one tick report the same number of suppressed similar regressions.
-            var suppressed = QueryStoreAlertPlanner.CountSuppressedByCap(regressions, candidates, thresholds);
+            var suppressed = QueryStoreAlertPlanner.CountSuppressedByCap(regressions, alreadyRaisedTokens, thresholds);
             foreach (var candidate in selected)
             {
                 var reg = candidate.Regression;

@@ -395,7 +395,7 @@ public class QueryStoreService : IQueryStoreService
     /// can say WHY Query Store has gone read-only rather than just that it has.</summary>
     private static string? DescribeReadOnly(int reason)
     {
-        const int SIZE_BASED_CLEANUP     = 0x00000001;
+        const int DATABASE_READ_ONLY     = 0x00000001;
         const int SINGLE_USER            = 0x00000002;
         const int EMERGENCY              = 0x00000004;
         const int SECONDARY_REPLICA      = 0x00000008;
@@ -405,7 +405,7 @@ public class QueryStoreService : IQueryStoreService
         const int QDS_EXCEED_MAX_DB_SIZE = 0x00080000;
 
         var parts = new List<string>();
-        if ((reason & SIZE_BASED_CLEANUP) != 0) parts.Add("database is read-only");
+        if ((reason & DATABASE_READ_ONLY) != 0) parts.Add("database is read-only");
         if ((reason & SINGLE_USER) != 0) parts.Add("database is in single-user mode");
         if ((reason & EMERGENCY) != 0) parts.Add("database is in emergency mode");
         if ((reason & SECONDARY_REPLICA) != 0) parts.Add("database is a secondary replica");

@@ -114,17 +114,17 @@ public sealed class ReportRenderer : IReportRenderer
 
         var headingColor = new Color(52, 58, 64);
 
-        foreach (var report in doc.Sections)
+        foreach (var reportSection in doc.Sections)
         {
-            var heading = section.AddParagraph(report.Title);
+            var heading = section.AddParagraph(reportSection.Title);
             heading.Format.Font.Size = 11;
             heading.Format.Font.Bold = true;
             heading.Format.SpaceBefore = Unit.FromMillimeter(4);
             heading.Format.SpaceAfter = Unit.FromMillimeter(2);
 
-            if (!report.HasRows)
+            if (!reportSection.HasRows)
             {
-                var note = section.AddParagraph(report.EmptyNote ?? doc.NoDataNote);
+                var note = section.AddParagraph(reportSection.EmptyNote ?? doc.NoDataNote);
                 note.Format.Font.Italic = true;
                 note.Format.Font.Color = Colors.Gray;
                 continue;
@@ -136,7 +136,7 @@ public sealed class ReportRenderer : IReportRenderer
 
             // Every column gets an equal share of the usable width. For example, six columns give
             // 26.7 / 6 = 4.45 cm each.
-            var columnCount = Math.Max(1, report.Columns.Count);
+            var columnCount = Math.Max(1, reportSection.Columns.Count);
             var columnWidth = Unit.FromCentimeter(UsableWidthCm / columnCount);
             for (int i = 0; i < columnCount; i++)
             {
@@ -149,9 +149,9 @@ public sealed class ReportRenderer : IReportRenderer
             headerRow.Format.Font.Bold = true;
             headerRow.Format.Font.Size = 8;
             for (int i = 0; i < columnCount; i++)
-                headerRow.Cells[i].AddParagraph(report.Columns[i] ?? string.Empty);
+                headerRow.Cells[i].AddParagraph(reportSection.Columns[i] ?? string.Empty);
 
-            foreach (var row in report.Rows)
+            foreach (var row in reportSection.Rows)
             {
                 var dataRow = table.AddRow();
                 dataRow.Format.Font.Size = 8;

@@ -199,14 +199,14 @@ namespace SqlServerHealthMonitor.Pages.Performance
                 var pct = totalWaitTime > 0 ? (w.WaitTimeMs / totalWaitTime * 100) : 0.0;
                 // Average wait per task, for example 900 ms over 3 tasks gives 300 ms. When no
                 // tasks are counted it reports 0 so there is no division by zero.
-                var avram = w.WaitingTasksCount > 0 ? (w.WaitTimeMs / w.WaitingTasksCount) : 0.0;
+                var avgWaitMs = w.WaitingTasksCount > 0 ? (w.WaitTimeMs / w.WaitingTasksCount) : 0.0;
                 return new
                 {
                     waitType = w.WaitType,
                     category = GetWaitCategory(w.WaitType),
                     waitTimeMs = w.WaitTimeMs,
                     waitingTasksCount = w.WaitingTasksCount,
-                    avgWaitMs = avram,
+                    avgWaitMs = avgWaitMs,
                     maxWaitMs = w.MaxWaitTimeMs,
                     signalWaitMs = w.SignalWaitTimeMs,
                     percentageOfTotal = pct,
@@ -306,10 +306,10 @@ namespace SqlServerHealthMonitor.Pages.Performance
                 foreach (var w in sorted.Take(TopCount))
                 {
                     var pct = totalWaitTime > 0 ? (w.WaitTimeMs / totalWaitTime * 100) : 0.0;
-                    var avram = w.WaitingTasksCount > 0 ? (w.WaitTimeMs / w.WaitingTasksCount) : 0.0;
+                    var avgWaitMs = w.WaitingTasksCount > 0 ? (w.WaitTimeMs / w.WaitingTasksCount) : 0.0;
                     // Only the description is quoted. A comma or quote inside the other fields
                     // would shift the CSV columns.
-                    sb.AppendLine(FormattableString.Invariant($"{w.WaitType},{GetWaitCategory(w.WaitType)},{w.WaitTimeMs:F2},{w.WaitingTasksCount},{avram:F2},{pct:F1}%,{GetWaitSeverity(w.WaitType, pct)},\"{GetWaitDescription(w.WaitType)}\""));
+                    sb.AppendLine(FormattableString.Invariant($"{w.WaitType},{GetWaitCategory(w.WaitType)},{w.WaitTimeMs:F2},{w.WaitingTasksCount},{avgWaitMs:F2},{pct:F1}%,{GetWaitSeverity(w.WaitType, pct)},\"{GetWaitDescription(w.WaitType)}\""));
                 }
 
                 // The timestamp uses the server's local time and goes down to the second.

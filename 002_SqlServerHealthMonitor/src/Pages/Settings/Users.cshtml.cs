@@ -205,8 +205,8 @@ public class UsersModel : PageModel
             if (user is null) { ErrorMessage = "User not found."; await LoadAsync(); return Page(); }
             // A user without 2FA is rejected early, so no audit entry or security-stamp change is
             // recorded for a no-op.
-            var was = await _userManager.GetTwoFactorEnabledAsync(user);
-            if (!was)
+            var twoFactorEnabled = await _userManager.GetTwoFactorEnabledAsync(user);
+            if (!twoFactorEnabled)
             {
                 ErrorMessage = $"{user.UserName} does not have 2FA enabled.";
                 await LoadAsync(); return Page();
