@@ -334,7 +334,7 @@ namespace SqlServerHealthMonitor.Services
         CAST(ISNULL(ips.page_count * 8.0 / 1024, 0) AS FLOAT) AS IndexSizeMB
         -- No avg_page_space_used_in_percent: it is always NULL in LIMITED mode, and the
         -- ISNULL(…, 0) that used to wrap it turned that into a page density of 0 % on
-        -- every index. SAMPLED would read the leaf pages; nothing shows it (Gotcha #17).
+        -- every index. SAMPLED would read the leaf pages; nothing shows it.
     FROM sys.tables t
     INNER JOIN sys.indexes i ON t.object_id = i.object_id
     LEFT JOIN sys.dm_db_index_physical_stats(DB_ID(), NULL, NULL, NULL, 'LIMITED') ips 

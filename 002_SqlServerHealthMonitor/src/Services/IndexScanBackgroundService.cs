@@ -10,7 +10,7 @@ using SqlServerHealthMonitor.Models;
 namespace SqlServerHealthMonitor.Services;
 
 /// <summary>
-/// PRD-indexes: scheduled (unattended) index-maintenance scans.
+/// Scheduled (unattended) index-maintenance scans.
 ///
 /// Every TickInterval this service walks the enabled servers × every scan type and
 /// triggers <see cref="IIndexScanService.RunScanAsync"/> whenever a scan is due.

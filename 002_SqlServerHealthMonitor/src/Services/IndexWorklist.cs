@@ -3,7 +3,7 @@ using SqlServerHealthMonitor.Models;
 namespace SqlServerHealthMonitor.Services;
 
 /// <summary>
-/// PRD-indexes Phase 2: one row in the Index Alert List — a persisted scan-result row
+/// One row in the Index Alert List — a persisted scan-result row
 /// tagged with the scan type it came from, so a mixed worklist can group/filter/order.
 /// </summary>
 public class IndexWorklistItem
