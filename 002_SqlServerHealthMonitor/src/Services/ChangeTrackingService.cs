@@ -146,7 +146,7 @@ public class ChangeTrackingService : IChangeTrackingService
         // everything from now on.
         var isFirstRun = state.LastTraceEventAt == null;
         var since = state.LastTraceEventAt ?? DateTime.UtcNow.AddMinutes(offsetMinutes);
-        const string sql = @"
+        const string sql = $@"
                 SET TRANSACTION ISOLATION LEVEL READ UNCOMMITTED;
                 SELECT
                     t.StartTime,
@@ -160,7 +160,7 @@ public class ChangeTrackingService : IChangeTrackingService
                     ISNULL(t.TargetLoginName, '') AS TargetLoginName,
                     ISNULL(t.RoleName, '')        AS RoleName
                 FROM sys.fn_trace_gettable(@path, DEFAULT) t
-                WHERE t.EventClass IN (46, 47, 164, 104, 105, 108, 110)
+                WHERE t.EventClass IN ({TraceEventClasses})
                   AND t.StartTime > @since
                 ORDER BY t.StartTime;";
 
