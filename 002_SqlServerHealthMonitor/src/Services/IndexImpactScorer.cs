@@ -50,10 +50,9 @@ public static class IndexImpactScorer
         if (pages <= 0 || fragmentation <= 0)
             return 0;
 
-        // Pages are 8 KB each, so pages × 8 / 1024 gives GB and fragmentation / 100 gives a
-        // fraction, and the product is in GB, not MB. Example: 131 072 pages at 50 % gives 1024 ×
-        // 0.5 / 1024 = 0.5.
-        var score = (pages * 8.0 / HighPriorityMb) * (fragmentation / MediumPriorityMb);
+        // Pages are 8 KB each, so pages × 8 / 1024 gives MB and fragmentation / 100 gives a
+        // fraction. Example: 131 072 pages at 50 % gives 1024 × 0.5 = 512.
+        var score = (pages * 8.0 / 1024) * (fragmentation / 100);
 
         // The two discounts stack. A small index that nothing reads ends at 0.01 of its base
         // score.
