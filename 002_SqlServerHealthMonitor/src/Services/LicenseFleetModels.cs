@@ -4,7 +4,7 @@ using SqlServerHealthMonitor.Models;
 namespace SqlServerHealthMonitor.Services;
 
 // ---------------------------------------------------------------------------
-// Display-only types — produced by LicenseCheckService, consumed by the views
+// Display-only types — produced by LicenseOptimizationService, consumed by the views
 // and workflows. Not persisted.
 // ---------------------------------------------------------------------------
 
