@@ -202,22 +202,17 @@ namespace SqlServerHealthMonitor.Pages.Performance
             switch (viewFilter)
             {
                 case "fragmented":
-                    var fragmented = await _indexService.GetFragmentedIndexesAsync(connectionString, "", MinFragmentation);
-                    allIndexes = fragmented;
+                    allIndexes = await _indexService.GetFragmentedIndexesAsync(connectionString, "", MinFragmentation);
                     break;
                 case "unused":
-                    var unused = await _indexService.GetUnusedIndexesAsync(connectionString);
-                    allIndexes = unused;
+                    allIndexes = await _indexService.GetUnusedIndexesAsync(connectionString);
                     break;
                 case "recommendations":
-                    var indexes = await _indexService.GetAllIndexesAsync(connectionString);
-                    allIndexes = indexes;
                     // Filter to only show indexes with recommendations
-                    allIndexes = allIndexes.Where(i => i.Recommendations.Any()).ToList();
+                    allIndexes = (await _indexService.GetAllIndexesAsync(connectionString)).Where(i => i.Recommendations.Any()).ToList();
                     break;
                 default:
-                    var all = await _indexService.GetAllIndexesAsync(connectionString);
-                    allIndexes = all;
+                    allIndexes = await _indexService.GetAllIndexesAsync(connectionString);
                     break;
             }
             // Apply additional filters

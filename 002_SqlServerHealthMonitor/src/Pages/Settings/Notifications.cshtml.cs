@@ -75,14 +75,10 @@ namespace SqlServerHealthMonitor.Pages.Settings
         {
             // A missing stored section falls back to defaults, so the form always has non-null
             // models.
-            var email = await _store.GetAsync<EmailSettings>("Email");
-            Email = email ?? new EmailSettings();
-            var teams = await _store.GetAsync<TeamsSettings>("Teams");
-            Teams = teams ?? new TeamsSettings();
-            var pd = await _store.GetAsync<PagerDutySettings>("PagerDuty");
-            PagerDuty = pd ?? new PagerDutySettings();
-            var routing = await _store.GetAsync<SeverityRoutingSettings>("_SeverityRouting");
-            Routing = routing ?? new SeverityRoutingSettings();
+            Email = await _store.GetAsync<EmailSettings>("Email") ?? new EmailSettings();
+            Teams = await _store.GetAsync<TeamsSettings>("Teams") ?? new TeamsSettings();
+            PagerDuty = await _store.GetAsync<PagerDutySettings>("PagerDuty") ?? new PagerDutySettings();
+            Routing = await _store.GetAsync<SeverityRoutingSettings>("_SeverityRouting") ?? new SeverityRoutingSettings();
             var format = await _store.GetAsync<NotificationFormatSettings>("_NotificationFormat");
             NotificationLanguage = format?.Culture ?? string.Empty;
             // ResolvedLanguage comes from NotificationCulture.Resolve, so an empty saved value
