@@ -127,8 +127,7 @@ public class ChangeTrackingService : IChangeTrackingService
             "SELECT TOP 1 path FROM sys.traces WHERE is_default = 1;", connection)
         { CommandTimeout = 15 })
         {
-            var pathResult = await pathCmd.ExecuteScalarAsync(ct);
-            tracePath = pathResult as string;
+            tracePath = await pathCmd.ExecuteScalarAsync(ct) as string;
         }
 
         if (string.IsNullOrWhiteSpace(tracePath))
@@ -667,7 +666,7 @@ public class ChangeTrackingService : IChangeTrackingService
         ChangeSeverity minSeverity,
         CancellationToken ct = default)
     {
-        var items = await _db.ServerChangeEvents
+        return await _db.ServerChangeEvents
             .Where(e => e.ServerId == serverId && e.OccurredAt >= fromUtc && e.OccurredAt <= toUtc && e.Severity >= minSeverity)
             .OrderByDescending(e => e.Severity)
             .ThenBy(e => e.OccurredAt)
@@ -684,8 +683,6 @@ public class ChangeTrackingService : IChangeTrackingService
                 NewValue = e.NewValue
             })
             .ToListAsync(ct);
-
-        return items;
     }
 
     public async Task<ChangeHarvestState?> GetHarvestStateAsync(string serverId, CancellationToken ct = default)

@@ -306,12 +306,10 @@ public class DeadlockParserService : IDeadlockParserService
     {
         try
         {
-            var history = await _context.DeadlockHistories
+            return await _context.DeadlockHistories
                 .Where(d => d.ServerId == serverId && d.Timestamp >= fromDate && d.Timestamp <= toDate)
                 .OrderByDescending(d => d.Timestamp)
                 .ToListAsync();
-
-            return history;
         }
         catch (Exception ex)
         {

@@ -29,12 +29,10 @@ namespace SqlServerHealthMonitor.Services
             try
             {
                 // Both ends of the range are inclusive. Results are ordered oldest first.
-                var data = await _context.PerformanceHistories
+                return await _context.PerformanceHistories
                     .Where(h => h.ServerId == serverId && h.Timestamp >= fromDate && h.Timestamp <= toDate)
                     .OrderBy(h => h.Timestamp)
                     .ToListAsync();
-
-                return data;
             }
             catch (Exception ex)
             {
@@ -108,11 +106,10 @@ namespace SqlServerHealthMonitor.Services
                 // one point per row, each with value 0.
                 await foreach (var item in history.AsAsyncEnumerable())
                 {
-                    var value = GetMetricValue(item, metricName);
                     trends.Add(new PerformanceTrend
                     {
                         Timestamp = item.Timestamp,
-                        Value = value,
+                        Value = GetMetricValue(item, metricName),
                         MetricName = metricName,
                         ServerId = serverId
                     });
@@ -157,12 +154,10 @@ namespace SqlServerHealthMonitor.Services
             try
             {
                 // Rows are ordered by average duration, slowest first, not by time.
-                var data = await _context.QueryPerformanceHistories
+                return await _context.QueryPerformanceHistories
                     .Where(q => q.ServerId == serverId && q.Timestamp >= fromDate && q.Timestamp <= toDate)
                     .OrderByDescending(q => q.AvgDurationMs)
                     .ToListAsync();
-
-                return data;
             }
             catch (Exception ex)
             {
@@ -180,7 +175,7 @@ namespace SqlServerHealthMonitor.Services
                 // averages and are not weighted by executions: a 100 ms average over 10 runs plus
                 // a 300 ms average over 1 run gives 200. Text comes from an arbitrary row of the
                 // group, and Timestamp is the latest snapshot.
-                var topQueries = await _context.QueryPerformanceHistories
+                return await _context.QueryPerformanceHistories
                     .Where(q => q.ServerId == serverId && q.Timestamp >= fromDate && q.Timestamp <= toDate)
                     .GroupBy(q => q.QueryHash)
                     .Select(g => new QueryPerformanceHistory
@@ -200,8 +195,6 @@ namespace SqlServerHealthMonitor.Services
                     .OrderByDescending(q => q.AvgDurationMs)
                     .Take(topCount)
                     .ToListAsync();
-
-                return topQueries;
             }
             catch (Exception ex)
             {
@@ -251,12 +244,10 @@ namespace SqlServerHealthMonitor.Services
             try
             {
                 // Rows are ordered by total wait time, largest first.
-                var data = await _context.WaitStatisticsHistories
+                return await _context.WaitStatisticsHistories
                     .Where(w => w.ServerId == serverId && w.Timestamp >= fromDate && w.Timestamp <= toDate)
                     .OrderByDescending(w => w.WaitTimeMs)
                     .ToListAsync();
-
-                return data;
             }
             catch (Exception ex)
             {
@@ -271,7 +262,7 @@ namespace SqlServerHealthMonitor.Services
             {
                 // Wait times and task counts are summed across snapshots, while PercentageOfTotal
                 // is averaged. The returned percentages therefore need not add up to 100.
-                var topWaits = await _context.WaitStatisticsHistories
+                return await _context.WaitStatisticsHistories
                     .Where(w => w.ServerId == serverId && w.Timestamp >= fromDate && w.Timestamp <= toDate)
                     .GroupBy(w => w.WaitType)
                     .Select(g => new WaitStatisticsHistory
@@ -288,8 +279,6 @@ namespace SqlServerHealthMonitor.Services
                     .OrderByDescending(w => w.WaitTimeMs)
                     .Take(topCount)
                     .ToListAsync();
-
-                return topWaits;
             }
             catch (Exception ex)
             {

@@ -481,14 +481,12 @@ public class IndexScanService : IIndexScanService
 
         // Names are de-duplicated and sorted in the database. A database that was skipped in every
         // run has no result rows and so does not appear.
-        var names = await _db.IndexScanIndexResults.AsNoTracking()
+        return await _db.IndexScanIndexResults.AsNoTracking()
             .Where(r => runIds.Contains(r.ScanRunId))
             .Select(r => r.DatabaseName)
             .Distinct()
             .OrderBy(n => n)
             .ToListAsync(ct);
-
-        return names;
     }
 
     /// <summary>

@@ -160,12 +160,10 @@ public class MultiServerService : IMultiServerService
     {
         try
         {
-            var servers = await _context.SqlServerInstances
+            return await _context.SqlServerInstances
                 .OrderBy(s => s.Environment)
                 .ThenBy(s => s.Name)
                 .ToListAsync();
-
-            return servers;
         }
         catch (Exception ex)
         {
@@ -178,13 +176,11 @@ public class MultiServerService : IMultiServerService
     {
         try
         {
-            var servers = await _context.SqlServerInstances
+            return await _context.SqlServerInstances
                 .Where(s => s.IsEnabled)
                 .OrderBy(s => s.Environment)
                 .ThenBy(s => s.Name)
                 .ToListAsync();
-
-            return servers;
         }
         catch (Exception ex)
         {
@@ -360,57 +356,57 @@ public class MultiServerService : IMultiServerService
 
             // ExecuteDeleteAsync runs directly in the database and bypasses the change tracker. It
             // joins the open transaction, so a rollback undoes these deletes too.
-            var alertInstances = await _context.AlertInstances
+            await _context.AlertInstances
                 .Where(x => x.ServerId == serverId)
                 .ExecuteDeleteAsync();
             // Alert instances are removed before their rules, so no instance is left pointing at a
             // deleted rule.
-            var alertRules = await _context.AlertRules
+            await _context.AlertRules
                 .Where(x => x.ServerId == serverId)
                 .ExecuteDeleteAsync();
-            var silences = await _context.AlertSilences
+            await _context.AlertSilences
                 .Where(x => x.ServerId == serverId)
                 .ExecuteDeleteAsync();
-            var perfHistory = await _context.PerformanceHistories
+            await _context.PerformanceHistories
                 .Where(x => x.ServerId == serverId)
                 .ExecuteDeleteAsync();
-            var queryHistory = await _context.QueryPerformanceHistories
+            await _context.QueryPerformanceHistories
                 .Where(x => x.ServerId == serverId)
                 .ExecuteDeleteAsync();
-            var waitHistory = await _context.WaitStatisticsHistories
+            await _context.WaitStatisticsHistories
                 .Where(x => x.ServerId == serverId)
                 .ExecuteDeleteAsync();
-            var blockingHistory = await _context.BlockingHistories
+            await _context.BlockingHistories
                 .Where(x => x.ServerId == serverId)
                 .ExecuteDeleteAsync();
-            var deadlockHistory = await _context.DeadlockHistories
+            await _context.DeadlockHistories
                 .Where(x => x.ServerId == serverId)
                 .ExecuteDeleteAsync();
-            var metricBaselines = await _context.MetricBaselines
+            await _context.MetricBaselines
                 .Where(x => x.ServerId == serverId)
                 .ExecuteDeleteAsync();
-            var storageHistory = await _context.StorageHistories
+            await _context.StorageHistories
                 .Where(x => x.ServerId == serverId)
                 .ExecuteDeleteAsync();
-            var tempdbHistory = await _context.TempDbUsageHistories
+            await _context.TempDbUsageHistories
                 .Where(x => x.ServerId == serverId)
                 .ExecuteDeleteAsync();
             // Cascade-delete index-scan history with set-based deletes
             // (no entity materialisation).
             // Child tables (results + skips) first, then the parent run rows.
-            var indexScanResults = await _context.IndexScanIndexResults
+            await _context.IndexScanIndexResults
                 .Where(r => _context.IndexScanRuns.Any(run => run.Id == r.ScanRunId && run.ServerId == serverId))
                 .ExecuteDeleteAsync();
             // Results and skips are selected through their parent run's ServerId. Both must go
             // before IndexScanRuns, because once the runs are deleted the subquery no longer
             // matches anything.
-            var indexScanSkips = await _context.IndexScanSkips
+            await _context.IndexScanSkips
                 .Where(r => _context.IndexScanRuns.Any(run => run.Id == r.ScanRunId && run.ServerId == serverId))
                 .ExecuteDeleteAsync();
-            var indexScanRuns = await _context.IndexScanRuns
+            await _context.IndexScanRuns
                 .Where(x => x.ServerId == serverId)
                 .ExecuteDeleteAsync();
-            var reportSchedules = await _context.ServerReportSchedules
+            await _context.ServerReportSchedules
                 .Where(x => x.ServerId == serverId)
                 .ExecuteDeleteAsync();
             // The history of the other collectors goes the same way; runs and assessments take

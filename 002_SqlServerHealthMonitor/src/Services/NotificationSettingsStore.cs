@@ -91,12 +91,11 @@ namespace SqlServerHealthMonitor.Services
         {
             // ToDictionaryAsync throws if two rows share a Channel, so this relies on one row per
             // channel.
-            var rows = await _context.NotificationConfigEntries
+            return await _context.NotificationConfigEntries
                 .AsNoTracking()
                 .ToDictionaryAsync(
                     r => r.Channel,
                     r => (r.UpdatedAt, r.UpdatedBy));
-            return rows;
         }
     }
 }
