@@ -81,9 +81,6 @@ public class ChangeTrackingService : IChangeTrackingService
             state.LastError = message.Length > 900 ? message.Substring(0, 900) : message;
             _logger.LogError(ex, "Change harvest failed for server {ServerId} ({ServerName})",
                 serverId, server.Name);
-            var partial = await PersistNewAsync(serverId, candidates, ct);
-            await _db.SaveChangesAsync(ct);
-            return partial;
         }
 
         var inserted = await PersistNewAsync(serverId, candidates, ct);
