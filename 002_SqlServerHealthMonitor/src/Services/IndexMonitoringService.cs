@@ -21,7 +21,8 @@ namespace SqlServerHealthMonitor.Services
         public async Task<List<IndexInfo>> GetFragmentedIndexesAsync(string serverId, string databaseName, double minFragmentation = 10.0)
         {
             var connectionString = await GetConnectionStringAsync(serverId);
-            return await GetFragmentedIndexesAsync(connectionString, minFragmentation);
+            return await GetFragmentedIndexesAsync(connectionString, minFragmentation,
+                string.IsNullOrWhiteSpace(databaseName) ? null : new List<string> { databaseName });
         }
 
         public Task<List<IndexInfo>> GetFragmentedIndexesAsync(string connectionString, double minFragmentation = 10.0)
@@ -259,7 +260,7 @@ namespace SqlServerHealthMonitor.Services
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "Error getting fragmented indexes from {ConnectionString}", connectionString);
+                _logger.LogError(ex, "Error getting fragmented indexes from {Server}", ConnectionStringComposer.Parse(connectionString)?.Server);
                 // A failure outside the per-database loop, such as the connect or the database
                 // list, is logged and rethrown. No partial result is returned.
                 throw;
@@ -377,7 +378,7 @@ namespace SqlServerHealthMonitor.Services
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "Error getting all indexes from {ConnectionString}", connectionString);
+                _logger.LogError(ex, "Error getting all indexes from {Server}", ConnectionStringComposer.Parse(connectionString)?.Server);
                 throw;
             }
             
@@ -853,7 +854,7 @@ namespace SqlServerHealthMonitor.Services
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "Error getting unused indexes from {ConnectionString}", connectionString);
+                _logger.LogError(ex, "Error getting unused indexes from {Server}", ConnectionStringComposer.Parse(connectionString)?.Server);
                 throw;
             }
 
@@ -974,7 +975,7 @@ namespace SqlServerHealthMonitor.Services
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "Error getting missing index suggestions from {ConnectionString}", connectionString);
+                _logger.LogError(ex, "Error getting missing index suggestions from {Server}", ConnectionStringComposer.Parse(connectionString)?.Server);
                 throw;
             }
 
@@ -1118,7 +1119,7 @@ namespace SqlServerHealthMonitor.Services
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "Error getting index maintenance history from {ConnectionString}", connectionString);
+                _logger.LogError(ex, "Error getting index maintenance history from {Server}", ConnectionStringComposer.Parse(connectionString)?.Server);
                 throw;
             }
 
@@ -1323,7 +1324,7 @@ namespace SqlServerHealthMonitor.Services
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "Error getting index health summary from {ConnectionString}", connectionString);
+                _logger.LogError(ex, "Error getting index health summary from {Server}", ConnectionStringComposer.Parse(connectionString)?.Server);
                 // Serve the previous values over a blank page: indexes age slowly and the caller
                 // already treats this as advisory, so an older summary beats showing zeros.
                 lock (_indexHealthCacheLock)
@@ -1458,7 +1459,7 @@ namespace SqlServerHealthMonitor.Services
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "Error getting index fragmentation from {ConnectionString}", connectionString);
+                _logger.LogError(ex, "Error getting index fragmentation from {Server}", ConnectionStringComposer.Parse(connectionString)?.Server);
                 throw;
             }
 
@@ -1539,9 +1540,9 @@ namespace SqlServerHealthMonitor.Services
                             GROUP BY i.object_id, i.index_id, i.name, SCHEMA_NAME(t.schema_id), t.name
                         ),
                         DuplicateGroups AS (
-                            SELECT key_columns, COUNT(*) as duplicate_count
+                            SELECT object_id, key_columns, COUNT(*) as duplicate_count
                             FROM IndexColumns
-                            GROUP BY key_columns
+                            GROUP BY object_id, key_columns
                             HAVING COUNT(*) > 1
                         )
                         SELECT
@@ -1558,7 +1559,7 @@ namespace SqlServerHealthMonitor.Services
                             CAST(0 AS BIGINT) AS [RowCount],
                             CAST(0 AS FLOAT) AS IndexSizeMB
                         FROM IndexColumns ic
-                        INNER JOIN DuplicateGroups dg ON ic.key_columns = dg.key_columns
+                        INNER JOIN DuplicateGroups dg ON ic.object_id = dg.object_id AND ic.key_columns = dg.key_columns
                         ORDER BY ic.key_columns, ic.index_name";
 
                         using (var cmd = new SqlCommand(duplicateQuery, connection))
@@ -1614,7 +1615,7 @@ namespace SqlServerHealthMonitor.Services
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "Error getting duplicate indexes from {ConnectionString}", connectionString);
+                _logger.LogError(ex, "Error getting duplicate indexes from {Server}", ConnectionStringComposer.Parse(connectionString)?.Server);
                 throw;
             }
 

@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using SqlServerHealthMonitor.Data;
 using SqlServerHealthMonitor.Models;
 using SqlServerHealthMonitor.Services;
@@ -250,6 +251,29 @@ public class IndexTests : IClassFixture<IndexTests.App>
         Assert.Empty(readPerWait.Except(metrics.GetProperty("waitStats")[0].EnumerateObject().Select(p => p.Name)));
         Assert.Equal((2, 1, 8, 75.0), (metrics.GetProperty("blockedProcesses").GetInt32(), metrics.GetProperty("slowQueriesCount").GetInt32(),
             indexes.GetProperty("totalIndexes").GetInt32(), indexes.GetProperty("healthScore").GetDouble()));
+    }
+
+    /// <summary>Keeps the formatted text of every log entry.</summary>
+    private sealed class LogText : ILogger<IndexMonitoringService>
+    {
+        public StringBuilder Text { get; } = new();
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+        public bool IsEnabled(LogLevel logLevel) => true;
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter) =>
+            Text.AppendLine(formatter(state, exception));
+    }
+
+    [Fact]
+    public async Task A_failed_index_read_logs_the_server_and_not_its_password()
+    {
+        var log = new LogText();
+        var service = new IndexMonitoringService(log, null!);
+
+        await Assert.ThrowsAsync<Microsoft.Data.SqlClient.SqlException>(() =>
+            service.GetAllIndexesAsync("Server=127.0.0.1,1;User ID=monitor;Password=hunter2;Encrypt=False;Connect Timeout=2"));
+
+        Assert.Contains("127.0.0.1,1", log.Text.ToString());
+        Assert.DoesNotContain("hunter2", log.Text.ToString());
     }
 
     [Fact]
