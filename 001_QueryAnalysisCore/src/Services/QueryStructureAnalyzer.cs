@@ -229,8 +229,9 @@ public class QueryStructureAnalyzer
             return new QueryColumnRef { TableName = tableName, ColumnName = columnName };
         }
 
-        /// <summary>Nested visitor that collects every column reference under a sub-expression,
-        /// while still sharing the parent visitor's alias resolution.</summary>
+        /// <summary>Nested visitor that collects every column reference under a sub-expression
+        /// outside its subqueries, whose clauses the parent visitor collects itself, while still
+        /// sharing the parent visitor's alias resolution.</summary>
         private sealed class ColumnCollector : TSqlFragmentVisitor
         {
             public List<QueryColumnRef> Columns { get; } = new();
@@ -239,6 +240,10 @@ public class QueryStructureAnalyzer
             public ColumnCollector(Dictionary<string, string> aliasToTable)
             {
                 _aliasToTable = aliasToTable;
+            }
+
+            public override void ExplicitVisit(ScalarSubquery node)
+            {
             }
 
             /// <summary>

@@ -233,6 +233,12 @@ public class QueryAnalysisCoreTests
         // An alias names its base table wherever the column is written.
         Assert.Equal(("Orders.CustomerId, Customers.Id", "Orders.OrderDate", "Orders.Id, Customers.Name"),
             (Names(s.JoinColumns), Names(s.OrderByColumns), Names(s.SelectColumns)));
+
+        // A subquery in the WHERE gives its select list and its own WHERE once each, to their clauses.
+        var nested = new QueryStructureAnalyzer().Analyze(
+            "SELECT c.Name FROM dbo.Customers c WHERE c.Id IN (SELECT o.CustomerId FROM dbo.Orders o WHERE o.Status = 1)");
+        Assert.Equal(("Customers.Id, Orders.Status", "Customers.Name, Orders.CustomerId"),
+            (Names(nested.WhereColumns), Names(nested.SelectColumns)));
     }
 
     [Theory]
