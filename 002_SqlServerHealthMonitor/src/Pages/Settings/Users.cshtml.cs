@@ -179,11 +179,18 @@ public class UsersModel : PageModel
             }
             else
             {
-                await _userManager.DeleteAsync(user);
-                SuccessMessage = $"User '{user.UserName}' deleted.";
-                _logger.LogInformation("User {UserName} deleted by {Admin}.",
-                    user.UserName, User.Identity?.Name);
-                await _audit.LogAsync("UserDeleted", target: user.UserName);
+                var result = await _userManager.DeleteAsync(user);
+                if (result.Succeeded)
+                {
+                    SuccessMessage = $"User '{user.UserName}' deleted.";
+                    _logger.LogInformation("User {UserName} deleted by {Admin}.",
+                        user.UserName, User.Identity?.Name);
+                    await _audit.LogAsync("UserDeleted", target: user.UserName);
+                }
+                else
+                {
+                    ErrorMessage = string.Join("; ", result.Errors.Select(e => e.Description));
+                }
             }
         }
         catch (Exception ex)
