@@ -1300,9 +1300,9 @@ WriteLiteral(@"               <div class=""alert alert-warning"">
             const statement = document.getElementById('indexStatement');
             if (statement) {
                 const text = statement.textContent;
+                const button = event.target.closest('button');
                 navigator.clipboard.writeText(text).then(() => {
                     // Show success feedback
-                    const button = event.target.closest('button');
                     const originalText = button.innerHTML;
                     button.innerHTML = '<i class=""fas fa-check me-1""></i>Copied!';
                     button.classList.remove('btn-suc");
